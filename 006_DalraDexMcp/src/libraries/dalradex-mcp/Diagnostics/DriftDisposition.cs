@@ -1,0 +1,9 @@
+namespace DalraDex.Mcp.Diagnostics;
+
+public enum DriftDisposition
+{
+    None,
+    Recoverable,
+    Fatal,
+    Misconfigured,
+}

@@ -1,0 +1,6 @@
+namespace DalraDex.Mcp.Endpoints;
+
+public static class HitlScope
+{
+    public const string Chat = "chat";
+}

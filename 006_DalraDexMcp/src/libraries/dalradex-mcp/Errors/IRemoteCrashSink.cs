@@ -1,0 +1,6 @@
+namespace DalraDex.Mcp.Errors;
+
+public interface IRemoteCrashSink
+{
+    void Emit(RemoteCrashEvent evt);
+}

@@ -1,0 +1,6 @@
+namespace DalraDex.Mcp.Plugins.Runtime;
+
+public interface IInstallablePluginCatalog
+{
+    Task<IReadOnlyList<InstallablePlugin>> ListInstallableAsync(CancellationToken ct);
+}

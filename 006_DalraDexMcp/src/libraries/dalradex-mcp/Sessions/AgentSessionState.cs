@@ -1,0 +1,10 @@
+namespace DalraDex.Mcp.Sessions;
+
+public enum AgentSessionState
+{
+    Starting,
+    Running,
+    AwaitingHitl,
+    Ended,
+    Error,
+}

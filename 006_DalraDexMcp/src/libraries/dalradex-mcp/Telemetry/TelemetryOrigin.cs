@@ -1,0 +1,9 @@
+namespace DalraDex.Mcp.Telemetry;
+
+public enum TelemetryOrigin
+{
+    Shell,
+    Renderer,
+    Launcher,
+    Host,
+}

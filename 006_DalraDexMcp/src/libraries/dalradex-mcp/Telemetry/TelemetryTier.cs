@@ -1,0 +1,8 @@
+namespace DalraDex.Mcp.Telemetry;
+
+public enum TelemetryTier
+{
+    Core,
+    Usage,
+    Diagnostics,
+}

@@ -1,0 +1,12 @@
+namespace DalraDex.Mcp.WorkingAgent;
+
+public enum ActionCategory
+{
+    Read,
+    Notify,
+    Create,
+    Modify,
+    Delete,
+    Execute,
+    External,
+}

@@ -1,0 +1,10 @@
+namespace DalraDex.Mcp.WorkingAgent;
+
+public enum AgentExecutionStatus
+{
+    Running,
+    Completed,
+    Unfulfilled,
+    Failed,
+    Cancelled,
+}

@@ -1,0 +1,8 @@
+namespace DalraDex.Mcp.WorkingAgent.AgentTree;
+
+public enum AgentSettingsUnreadableKind
+{
+    Read,
+    Parse,
+    Shape,
+}

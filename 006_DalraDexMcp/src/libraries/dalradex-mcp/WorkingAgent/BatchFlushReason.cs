@@ -1,0 +1,7 @@
+namespace DalraDex.Mcp.WorkingAgent;
+
+public enum BatchFlushReason
+{
+    Quiet,
+    Cap,
+}

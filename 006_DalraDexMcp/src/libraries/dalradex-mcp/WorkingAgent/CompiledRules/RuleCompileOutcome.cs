@@ -1,0 +1,11 @@
+namespace DalraDex.Mcp.WorkingAgent.CompiledRules;
+
+public enum RuleCompileOutcome
+{
+    Compiled,
+    Refused,
+    Failed,
+    TimedOut,
+    Unavailable,
+    TableUnreadable,
+}

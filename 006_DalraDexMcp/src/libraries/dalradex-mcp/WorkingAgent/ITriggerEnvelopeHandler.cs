@@ -1,0 +1,6 @@
+namespace DalraDex.Mcp.WorkingAgent;
+
+public interface ITriggerEnvelopeHandler
+{
+    Task HandleTriggerAsync(TriggerEnvelope envelope);
+}

@@ -1,0 +1,6 @@
+namespace DalraDex.Mcp.WorkingAgent.Pipeline;
+
+public interface IPipelineClock
+{
+    DateTimeOffset UtcNow { get; }
+}

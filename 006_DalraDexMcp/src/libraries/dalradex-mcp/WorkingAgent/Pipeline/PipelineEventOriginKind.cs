@@ -1,0 +1,9 @@
+namespace DalraDex.Mcp.WorkingAgent.Pipeline;
+
+public enum PipelineEventOriginKind
+{
+    Unknown,
+    User,
+    Cascade,
+    Inbound,
+}

@@ -1,0 +1,6 @@
+namespace DalraDex.Mcp.WorkingAgent.SelfHealing;
+
+public interface ISessionTerminator
+{
+    Task TerminateAsync(string sessionId);
+}

@@ -1,0 +1,8 @@
+namespace DalraDex.Mcp.WorkingAgent;
+
+public enum WorkingAgentStatus
+{
+    Active,
+    Paused,
+    Error,
+}

@@ -1,0 +1,9 @@
+namespace DalraDex.Search.Models;
+
+public enum FileChangeType
+{
+    Created,
+    Modified,
+    Deleted,
+    Renamed
+}

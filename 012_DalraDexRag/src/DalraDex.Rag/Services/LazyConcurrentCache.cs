@@ -1,0 +1,34 @@
+using System.Collections.Concurrent;
+
+namespace DalraDex.Rag.Services;
+
+internal sealed class LazyConcurrentCache<T>
+{
+    private readonly ConcurrentDictionary<string, Lazy<T>> _entries =
+        new(StringComparer.Ordinal);
+
+    public T GetOrLoad(string key, Func<string, T> loader)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(key);
+        ArgumentNullException.ThrowIfNull(loader);
+
+        var lazy = _entries.GetOrAdd(
+            key,
+            k => new Lazy<T>(() => loader(k), LazyThreadSafetyMode.ExecutionAndPublication));
+        return lazy.Value;
+    }
+
+    public IEnumerable<T> MaterializedValues
+    {
+        get
+        {
+            foreach (var lazy in _entries.Values)
+            {
+                if (lazy.IsValueCreated)
+                    yield return lazy.Value;
+            }
+        }
+    }
+
+    public void Clear() => _entries.Clear();
+}

@@ -1,0 +1,2 @@
+namespace DalraDex.Rag.Services;
+public sealed record VaultFileChange(string Path, string ChangeType);
