@@ -14,19 +14,19 @@ public sealed class RollingFileLoggerOptions
     public string FilePrefix { get; set; } = "";
 
     /// <summary>Prefix matched by the age-based cleanup; when null, <see cref="FilePrefix"/> is used.</summary>
-    public string? RetentionPrefix { get; }
+    public string? RetentionPrefix { get; set; }
 
     /// <summary>Remove matching files last written longer ago than this. Default: 7 days.</summary>
-    public TimeSpan RetainedFileTimeLimit { get; } = TimeSpan.FromDays(7);
+    public TimeSpan RetainedFileTimeLimit { get; set; } = TimeSpan.FromDays(7);
 
     /// <summary>Keep at most this many own files in the directory; the current file is never removed. Default: 31.</summary>
-    public int? RetainedFileCountLimit { get; } = 31;
+    public int? RetainedFileCountLimit { get; set; } = 31;
 
     /// <summary>Start another part of the same date when the current file reaches this size. Default: 64 MiB.</summary>
-    public long? FileSizeLimitBytes { get; } = 64 * 1024 * 1024;
+    public long? FileSizeLimitBytes { get; set; } = 64 * 1024 * 1024;
 
     /// <summary>Clock used for dates and retention. Default: <see cref="TimeProvider.System"/>.</summary>
-    public TimeProvider TimeProvider { get; } = TimeProvider.System;
+    public TimeProvider TimeProvider { get; set; } = TimeProvider.System;
 
     internal void Validate()
     {

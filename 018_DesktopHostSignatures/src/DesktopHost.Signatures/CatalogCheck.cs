@@ -9,15 +9,15 @@ namespace DesktopHost.Signatures;
 /// <param name="File">The member that failed; set when <see cref="CatalogVerdict.MemberNotInCatalog"/> or <see cref="CatalogVerdict.MemberHashMismatch"/>.</param>
 public sealed record CatalogCheck(
     CatalogVerdict Verdict,
-    SignatureCheck? Signature,
-    string? File)
+    SignatureCheck? Signature = null,
+    string? File = null)
 {
     public CatalogVerdict Verdict { get; } = Verdict;
 
     public string? File { get; } = File;
 
     /// <summary>Does the catalog vouch for every member?</summary>
-    public bool IsTrusted => Verdict == CatalogVerdict.Trusted;
+    public bool IsTrusted => Verdict == CatalogVerdict.Verified;
 
     public override string ToString() => Verdict switch
     {

@@ -3,7 +3,7 @@ namespace DesktopHost.Signatures;
 public enum CatalogVerdict
 {
     /// <summary>Every member is listed, verbatim where the type is verbatim, and the catalog itself is trusted.</summary>
-    Trusted,
+    Verified,
 
     /// <summary>A member is not in the catalog at all.</summary>
     MemberNotInCatalog,
@@ -13,4 +13,7 @@ public enum CatalogVerdict
 
     /// <summary>Everything matches but nothing is vouched for.</summary>
     CatalogNotTrusted,
+
+    /// <summary>No catalog was there to check, so nothing is vouched for.</summary>
+    NotValidated,
 }

@@ -237,7 +237,7 @@ public sealed class MediaWorkerReadinessCheck(DalraDex.Rag.Media.Worker.MediaWor
                     unexpectedExits == 0
                         ? $"transcription worker running (pid {pid})"
                         : $"transcription worker running (pid {pid}; {unexpectedExits} unexpected exit(s) since the host started)"),
-            DesktopHost.Processes.ProcessState.NotStarted =>
+            DesktopHost.Processes.ProcessState.Stopped =>
                 Microsoft.Extensions.Diagnostics.HealthChecks.HealthCheckResult.Healthy(
                     "transcription worker idle — starts on the first transcription"),
             _ => Microsoft.Extensions.Diagnostics.HealthChecks.HealthCheckResult.Healthy(

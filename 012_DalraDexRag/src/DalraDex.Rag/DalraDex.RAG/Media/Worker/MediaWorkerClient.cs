@@ -109,7 +109,7 @@ public sealed partial class MediaWorkerClient : IAsyncDisposable
             if (_supervisor.State is ProcessState.Running && _wire is not null)
                 return;
 
-            if (_supervisor.State is ProcessState.Faulted)
+            if (_supervisor.State is ProcessState.Failed)
                 await _supervisor.RestartAsync(ct).ConfigureAwait(false);
             else
                 await _supervisor.StartAsync(ct).ConfigureAwait(false);
