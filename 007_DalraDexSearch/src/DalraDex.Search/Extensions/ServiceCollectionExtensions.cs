@@ -2,6 +2,7 @@ using FastFind;
 using FastFind.Interfaces;
 using DalraDex.Search;
 using DalraDex.Search.Implementations;
+using DalraDex.Search.Scheduling;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -48,6 +49,10 @@ public static class ServiceCollectionExtensions
             services.TryAddSingleton<IFileSearchService, StandardFileSearchService>();
         }
 
+        services.Configure<FileSearchSchedulingOptions>(o =>
+            configuration.GetSection(FileSearchSchedulingOptions.SectionName).Bind(o));
+        services.TryAddSingleton<ReindexHandler>();
+        services.TryAddSingleton<IndexStatisticsHandler>();
         services.AddHostedService<FileSearchHostedService>();
         return services;
     }

@@ -73,7 +73,7 @@ public sealed partial class StandardFileSearchService : IFileSearchService
             AttributesToSkip = attributesToSkip
         };
 
-        var extensionsHash = options?.Extensions?.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var extensionsHash = options?.Extensions?.Select(e => e.TrimStart('.')).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         foreach (var file in new DirectoryInfo(directoryPath).EnumerateFiles("*", enumerationOptions))
         {
@@ -82,15 +82,15 @@ public sealed partial class StandardFileSearchService : IFileSearchService
             FileSearchResult? result = null;
             try
             {
-                if (extensionsHash != null && !extensionsHash.Contains(file.Extension))
+                if (extensionsHash != null && !extensionsHash.Contains(file.Extension.TrimStart('.')))
                     continue;
 
                 result = new FileSearchResult(
-                    FilePath: file.FullName,
+                    FullPath: file.FullName,
                     FileName: file.Name,
                     Size: file.Length,
-                    LastModified: file.LastWriteTimeUtc,
-                    IsIndexed: false);
+                    Modified: file.LastWriteTimeUtc,
+                    IsDirectory: false);
             }
             catch (UnauthorizedAccessException) { }
             catch (IOException) { }
