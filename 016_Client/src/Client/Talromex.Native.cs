@@ -95,6 +95,7 @@ public sealed class PendingSignIn : IDisposable
                 var waiting = Task.Delay((deadline - DateTimeOffset.UtcNow) > TimeSpan.Zero ? deadline - DateTimeOffset.UtcNow : TimeSpan.Zero, token.Token);
                 if (await Task.WhenAny(incoming, waiting) == waiting)
                 {
+                    token.Token.ThrowIfCancellationRequested();
                     throw new NativeSignInException(NativeSignInFailure.TimedOut, $"nobody answered at {client.Options.Issuer} within {client.Options.LoginTimeout:c}. Nothing is open any more — begin again when somebody is in front of the browser.", null);
                 }
 

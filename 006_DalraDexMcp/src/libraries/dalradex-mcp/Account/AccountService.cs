@@ -73,6 +73,7 @@ public sealed partial class AccountService : IDisposable
                 new NativeClientOptions(_options.Issuer, _options.ClientId)
                 {
                     Audience = _options.Audience ?? Array.Empty<string>(),
+                    LoginTimeout = _options.SignInTimeout,
                 },
                 store,
                 http);
@@ -172,7 +173,7 @@ public sealed partial class AccountService : IDisposable
     {
         try
         {
-            var session = await pending.SignIn.WaitAsync(_options.SignInTimeout, pending.Cancel.Token).ConfigureAwait(false);
+            var session = await pending.SignIn.CompleteAsync(pending.Cancel.Token).ConfigureAwait(false);
             LogSignedIn(session.Subject);
         }
         catch (OperationCanceledException) when (pending.Cancel.IsCancellationRequested)
@@ -224,9 +225,9 @@ public sealed partial class AccountService : IDisposable
     /// </summary>
     internal static AccountSignInFailure Classify(NativeSignInFailure failure) => failure switch
     {
-        NativeSignInFailure.Cancelled => AccountSignInFailure.Denied,
+        NativeSignInFailure.Refused => AccountSignInFailure.Denied,
         NativeSignInFailure.TimedOut => AccountSignInFailure.TimedOut,
-        NativeSignInFailure.PortBusy or NativeSignInFailure.Unreachable => AccountSignInFailure.Unreachable,
+        NativeSignInFailure.Loopback or NativeSignInFailure.Http => AccountSignInFailure.Unreachable,
 
         _ => AccountSignInFailure.Failed,
     };
