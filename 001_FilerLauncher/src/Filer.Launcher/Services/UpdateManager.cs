@@ -546,6 +546,34 @@ public sealed class UpdateManager
     }
 
     /// <summary>
+    /// Stages an update set for the next promotion (ISSUE-211/212): the set.staging marker goes
+    /// down first, so nothing staged so far can be promoted while this runs; each component is
+    /// downloaded through <see cref="DownloadPendingAsync"/>; then set.txt lists the staged
+    /// components and the marker goes. An interrupted or failed staging keeps the marker, so the
+    /// running set stays until a staging completes.
+    /// </summary>
+    public async Task StageUpdatesAsync(string[] components, Action<string, int>? onProgress = null, CancellationToken ct = default)
+    {
+        var pendingDir = PendingDir;
+        Directory.CreateDirectory(pendingDir);
+        var marker = Path.Combine(pendingDir, StagingMarkFileName);
+        var setFile = Path.Combine(pendingDir, PendingSetFileName);
+        await File.WriteAllTextAsync(marker, DateTime.UtcNow.ToString("o"), ct);
+        if (File.Exists(setFile))
+            DeleteFileWithRetry(setFile);
+
+        foreach (var component in components)
+            await DownloadPendingAsync(component, onProgress, ct);
+
+        // Only what actually has a zip is listed: a component the manifest had no artifact for
+        // would otherwise hold the whole set back as incomplete.
+        var staged = components.Where(c => File.Exists(Path.Combine(pendingDir, c + ".zip"))).ToArray();
+        await File.WriteAllLinesAsync(setFile, staged, ct);
+        DeleteFileWithRetry(marker);
+        _logger.LogInformation("Update set staged: {Components}", string.Join(",", staged));
+    }
+
+    /// <summary>
     /// Promotes a downloaded update as ONE ordered set — and only as a set (ISSUE-203):
     /// a set.staging marker (ISSUE-211) means an update is still staging and the present set
     /// remains active; a listed set (set.txt) is promoted only complete, and what it already

@@ -137,7 +137,11 @@ class Program
         {
             logger.LogInformation("Components missing, starting bootstrap...");
             telemetry.LogEvent("bootstrap_started");
-            var splash = Splash.Show();
+#if WINDOWS
+            ISplash? splash = Splash.Show();
+#else
+            ISplash? splash = null; // only the Windows build carries the splash
+#endif
             try
             {
                 var lastLoggedPercent = -1;
@@ -160,9 +164,9 @@ class Program
                     {
                         logger.LogInformation("Bootstrap: {Phase} {Message}", status.Phase, status.Message ?? "");
                     }
-                    splash.UpdateStatus(status.Phase, status.Percent, status.Message ?? status.Error);
+                    splash?.UpdateStatus(status.Phase, status.Percent, status.Message ?? status.Error);
                 });
-                splash.UpdateStatus("ready", 100);
+                splash?.UpdateStatus("ready", 100);
                 telemetry.LogEvent("bootstrap_completed");
                 await Task.Delay(500);
             }
@@ -175,13 +179,13 @@ class Program
                 telemetry.TrackCrash("bootstrap-failed", ex.Message, ex.StackTrace,
                     new Dictionary<string, string> { ["exception_type"] = ex.GetType().FullName ?? "Exception" });
                 bootstrapFailed = true;
-                splash.UpdateStatus("error", null, ex.Message);
+                splash?.UpdateStatus("error", null, ex.Message);
                 // Give the user a moment to read the error before the splash dismisses.
                 await Task.Delay(3000);
             }
             finally
             {
-                splash.Close();
+                splash?.Close();
                 logger.LogInformation("Bootstrap section complete, proceeding to services");
             }
         }
@@ -478,6 +482,7 @@ class Program
             return new PipeResponse
             {
                 Id = req.Id,
+                Ok = true,
                 Available = check.Available.Select(u => new UpdateInfo { Component = u.Component, From = u.FromVersion, To = u.ToVersion }).ToArray(),
                 Compatible = check.Compatible,
                 Launcher = ComponentState.Read(componentsJsonPath).Launcher.Version,
@@ -614,6 +619,7 @@ class Program
             return new PipeResponse
             {
                 Id = req.Id,
+                Ok = true,
                 Ui = state.Ui.Version,
                 Host = state.Host.Version,
                 Ai = state.Ai.Version,

@@ -275,6 +275,7 @@ public static class MacLauncher
             Id = req.Id,
             Ok = true,
             Ui = layout.Version,
+            Host = layout.Version,
             Ai = layout.Version,
             Launcher = layout.Version,
         }));
@@ -296,6 +297,7 @@ public static class MacLauncher
             return new PipeResponse
             {
                 Id = req.Id,
+                Ok = true,
                 Available = offer is null
                     ? []
                     : [new UpdateInfo { Component = "app", From = layout.Version, To = offer.Version }],

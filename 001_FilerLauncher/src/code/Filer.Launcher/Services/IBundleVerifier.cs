@@ -12,6 +12,6 @@ public interface IBundleVerifier
     /// <param name="bundlePath">
     /// Directory that is expected to contain the staged host binary.
     /// </param>
-    /// <returns>The verification verdict as a string.</returns>
-    string Verify(string bundlePath);
+    /// <returns>Null when the bundle is trusted; otherwise why it was refused.</returns>
+    string? Verify(string bundlePath);
 }

@@ -17,7 +17,7 @@ internal interface ISplash
     /// <param name="phase">The phase label.</param>
     /// <param name="percent">Optional 0–100 progress; null for an indeterminate/phase-only display.</param>
     /// <param name="detail">Optional sub-line shown under the phase label.</param>
-    void UpdateStatus(string phase, int? percent, string? detail);
+    void UpdateStatus(string phase, int? percent, string? detail = null);
 
     /// <summary>
     /// Closes the splash.
