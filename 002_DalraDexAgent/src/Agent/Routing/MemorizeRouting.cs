@@ -59,7 +59,7 @@ public static class MemorizeRouting
             var name = DisplayName(outcome.Path);
             return outcome.Status switch
             {
-                MemorizeStatus.Saved => $"Memorized `{name}`.",
+                MemorizeStatus.Succeeded => $"Memorized `{name}`.",
                 _ => $"I couldn't memorize `{name}`: {outcome.Error ?? "unknown error"}.",
             };
         }
@@ -68,7 +68,7 @@ public static class MemorizeRouting
         var failures = new List<MemorizeOutcome>();
         foreach (var outcome in outcomes)
         {
-            if (outcome.Status == MemorizeStatus.Saved)
+            if (outcome.Status == MemorizeStatus.Succeeded)
                 memorized++;
             else
                 failures.Add(outcome);

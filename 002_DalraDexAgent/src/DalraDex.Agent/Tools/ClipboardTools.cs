@@ -125,7 +125,7 @@ public sealed partial class ClipboardTools
             }
 
             if (savePath is not null
-                && DalraDex.Security.PathDenylist.GetDenialReason(PathHelper.NormalizePath(targetPath, workingDirectory: null)) is { } denyHit)
+                && DalraDex.Security.PathDenylist.GetDenialReason(PathHelper.NormalizePath(targetPath, basePath: null)) is { } denyHit)
             {
                 LogSaveDenied(savePath, denyHit);
                 return $"Error: {DalraDex.Security.PathDenylist.RefusalMessage(savePath, denyHit)}";
