@@ -779,17 +779,17 @@ public static class FilerServiceSetup
             Id = providerName,
             Wire = WireFormat.OpenAIChatCompletions,
             BaseUrl = StripApiSuffix(endpoint) + "/v1",
-        };
-        declaration.ApiKey = string.IsNullOrEmpty(key) ? null : key;
-        declaration.KeyHeader = keyHeader;
-        declaration.KeyScheme = keyScheme;
-        declaration.Headers = extraHeaders;
-        declaration.Settings = new ServerSettings
-        {
-            Timeout = networkTimeout ?? CompletionTimeout,
-            StreamIdleTimeout = networkTimeout ?? CompletionTimeout,
-            CarryImageToolResultsAsUserMessage = true,
-            InstructionsPlacement = instructionsPlacement,
+            ApiKey = string.IsNullOrEmpty(key) ? null : key,
+            KeyHeader = keyHeader,
+            KeyScheme = keyScheme,
+            Headers = extraHeaders,
+            Settings = new ServerSettings
+            {
+                Timeout = networkTimeout ?? CompletionTimeout,
+                StreamIdleTimeout = networkTimeout ?? CompletionTimeout,
+                CarryImageToolResultsAsUserMessage = true,
+                InstructionsPlacement = instructionsPlacement,
+            },
         };
 
         IChatClient client = new RejectedReasoningOptionClient(
@@ -899,7 +899,7 @@ public static class FilerServiceSetup
             ProwTransitionKind.Fallback => FallbackEventKind.Fallback,
             _ => FallbackEventKind.Exhausted,
         };
-        var category = t.Category == ErrorClassification.RateLimit ? ErrorCategory.RateLimit : ErrorCategory.Transient;
+        var category = t.Category == ErrorClassification.RateLimit ? ErrorCategory.RateLimited : ErrorCategory.Transient;
         return new FallbackEvent(kind, t.ProviderIndex, t.TotalProviders, category,
             t.Error?.Message ?? string.Empty, t.Attempt, maxRetries);
     }

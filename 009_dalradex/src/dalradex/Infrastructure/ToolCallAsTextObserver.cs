@@ -66,7 +66,7 @@ internal sealed class ToolCallAsTextObserver : DelegatingChatClient
                 // 끝난 이유는 <b>한 번만</b> 내보내므로 마지막 것이 곧 끝이다.
                 finishReason = reason.Value;
             }
-            pieces += LeakedToolCallRetryClient.Count(update.Contents, text).Pieces;
+            pieces += LeakedToolCallRetryClient.Count(update.Contents, text).Calls;
             yield return update;
         }
         if (pieces == 0 && LeakedToolCall.ContainsLeakedTemplate(text.ToString()))

@@ -1,4 +1,5 @@
 using IronHive.Agent.ErrorRecovery;
+using RecoveryCategory = IronHive.Agent.ErrorRecovery.ErrorCategory;
 using MelnoTro.Host.Protocol;
 
 namespace DalraDex.Cli.Infrastructure;
@@ -34,18 +35,18 @@ internal static class TurnFailureEvent
         };
     }
 
-    internal static string Code(ErrorCategory category) => category switch
+    internal static string Code(RecoveryCategory category) => category switch
     {
-        ErrorCategory.ContextOverflow => "context_limit",
-        ErrorCategory.RateLimit => "rate_limit",
-        ErrorCategory.Billing => "billing",
-        ErrorCategory.Authentication => "auth",
-        ErrorCategory.Network => "network",
-        ErrorCategory.Timeout => "timeout",
-        ErrorCategory.RequestRejected => "request_rejected",
-        ErrorCategory.ToolExecution => "tool_execution",
-        ErrorCategory.FileSystem => "file_system",
-        ErrorCategory.Internal => "internal",
+        RecoveryCategory.ContextOverflow => "context_limit",
+        RecoveryCategory.RateLimit => "rate_limit",
+        RecoveryCategory.Billing => "billing",
+        RecoveryCategory.Authentication => "auth",
+        RecoveryCategory.Network => "network",
+        RecoveryCategory.Timeout => "timeout",
+        RecoveryCategory.RequestRejected => "request_rejected",
+        RecoveryCategory.ToolExecution => "tool_execution",
+        RecoveryCategory.FileSystem => "file_system",
+        RecoveryCategory.Internal => "internal",
         _ => "unknown"
     };
 
