@@ -251,15 +251,15 @@ public sealed partial class LocalVisionRuntime : ILocalVisionRuntime, IAsyncDisp
 		// Cached: there is nothing to confirm and nothing to ask.
 		if (State == MediaRuntimeState.Installed)
 		{
-			return new CaptionerDescription(alias, CaptionerRepoId, known?.DisplayName, known?.License, SizeBytes: null);
+			return new CaptionerDescription(alias, CaptionerRepoId, known?.DisplayName, known?.License, DownloadBytes: null);
 		}
 
 		var sizeBytes = await _captionerSizes.AskAsync(
 			alias,
-			ask: ct => DownloadSizeQuery(alias, new CaptionerOptions(), ct),
+			question: ct => DownloadSizeQuery(alias, new CaptionerOptions(), ct),
 			Clock,
 			QuestionTimeout,
-			failed: ex => LogDescribeUnavailable(_logger, "captioner", alias, ex),
+			onUnanswerable: ex => LogDescribeUnavailable(_logger, "captioner", alias, ex),
 			cancellationToken).ConfigureAwait(false);
 		return new CaptionerDescription(alias, CaptionerRepoId, known?.DisplayName, known?.License, sizeBytes);
 	}
@@ -276,15 +276,15 @@ public sealed partial class LocalVisionRuntime : ILocalVisionRuntime, IAsyncDisp
 		// Cached: there is nothing to confirm and nothing to ask.
 		if (State == MediaRuntimeState.Installed)
 		{
-			return new ModelDownloadDescription(displayName, pair.License, SizeBytes: null);
+			return new ModelDownloadDescription(displayName, pair.License, DownloadBytes: null);
 		}
 
 		var sizeBytes = await _ocrSizes.AskAsync(
 			language,
-			ask: ct => OcrDownloadSizeQuery(language, new OcrOptions(), ct),
+			question: ct => OcrDownloadSizeQuery(language, new OcrOptions(), ct),
 			Clock,
 			QuestionTimeout,
-			failed: ex => LogDescribeUnavailable(_logger, "text recognizer", language, ex),
+			onUnanswerable: ex => LogDescribeUnavailable(_logger, "text recognizer", language, ex),
 			cancellationToken).ConfigureAwait(false);
 		return new ModelDownloadDescription(displayName, pair.License, sizeBytes);
 	}

@@ -308,7 +308,7 @@ public sealed partial class TranscriptionService : IAsyncDisposable
         var speakers = maxSpeakers is >= 1 and <= MaxSpeakerHint ? maxSpeakers : (int?)null;
         try
         {
-            var result = await _worker.TranscribeAsync(filePath, includeSegments: true, diarize, speakers, cancellationToken).ConfigureAwait(false);
+            var result = await _worker.TranscribeAsync(filePath, wordTimestamps: true, diarize, speakers, cancellationToken).ConfigureAwait(false);
             return result;
         }
         catch (MediaWorkerCrashedException ex)
@@ -320,7 +320,7 @@ public sealed partial class TranscriptionService : IAsyncDisposable
             await EnsureLoadedAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                return await _worker.TranscribeAsync(filePath, includeSegments: true, diarize, speakers, cancellationToken).ConfigureAwait(false);
+                return await _worker.TranscribeAsync(filePath, wordTimestamps: true, diarize, speakers, cancellationToken).ConfigureAwait(false);
             }
             catch (MediaWorkerCrashedException ex2)
             {

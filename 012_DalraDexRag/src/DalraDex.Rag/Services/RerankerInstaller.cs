@@ -79,7 +79,7 @@ public sealed partial class RerankerInstaller
 
         if (State == MediaRuntimeState.Installed)
         {
-            return new ModelDownloadDescription(name, license, DownloadSize: null);
+            return new ModelDownloadDescription(name, license, DownloadBytes: null);
         }
 
         var size = await _sizes.AskAsync(

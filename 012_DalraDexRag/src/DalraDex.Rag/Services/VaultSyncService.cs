@@ -1,5 +1,4 @@
 using DesktopHost.Files;
-using DalraDex.Rag.Services.Processing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileSystemGlobbing;
 using Microsoft.Extensions.Logging;

@@ -1,4 +1,3 @@
-using DalraDex.Rag.Models;
 using FluxIndex.Core.Application.Interfaces;
 using LMSupply.Embedder;
 using Microsoft.Extensions.DependencyInjection;

@@ -7,7 +7,7 @@ namespace DalraDex.Rag.Services;
 /// Failure / counter is composition's job.</summary>
 public static class VaultStuckDetector
 {
-    /// <summary>Entries at Processing whose age exceeds threshold. Age = LastProcessedAt ?? CreatedAt so
+    /// <summary>Entries at Refined whose age exceeds threshold. Age = LastProcessedAt ?? CreatedAt so
     /// a long-running re-process (status flip + LastProcessedAt touched) isn't punished from CreatedAt.</summary>
     public static IReadOnlyList<VaultEntry> FindStuck(
         IReadOnlyList<VaultEntry> entries, TimeSpan threshold, DateTimeOffset now)
@@ -15,7 +15,7 @@ public static class VaultStuckDetector
         var stuck = new List<VaultEntry>();
         foreach (var entry in entries)
         {
-            if (entry.Stage != ProcessingStage.Processing)
+            if (entry.Stage != ProcessingStage.Refined)
                 continue;
 
             var last = entry.LastProcessedAt ?? entry.CreatedAt;

@@ -120,20 +120,20 @@ public sealed partial class MediaWorkerMain : IDisposable
         {
             case "ping":
                 return JsonSerializer.SerializeToNode(
-                    new MediaWorkerProtocol.PingResult(Environment.ProcessId, IsModelLoaded: _model is not null),
+                    new MediaWorkerProtocol.PingResult(Environment.ProcessId, Loaded: _model is not null),
                     JsonRpcStdioClient.JsonOptions);
-            case MediaWorkerProtocol.LoadMethod:
+            case MediaWorkerProtocol.Load:
             {
                 var p = @params?.Deserialize<MediaWorkerProtocol.LoadParams>(JsonRpcStdioClient.JsonOptions)
                     ?? throw new JsonRpcException(JsonRpcError.InvalidParams,
-                        $"{MediaWorkerProtocol.LoadMethod} needs {{ modelId, cacheDirectory, quantizationHint, provider, allowDownload, preloadDiarization }}");
+                        $"{MediaWorkerProtocol.Load} needs {{ modelId, cacheDirectory, quantizationHint, provider, allowDownload, preloadDiarization }}");
                 return JsonSerializer.SerializeToNode(await LoadAsync(p, CancellationToken.None), JsonRpcStdioClient.JsonOptions);
             }
-            case MediaWorkerProtocol.TranscribeMethod:
+            case MediaWorkerProtocol.Transcribe:
             {
                 var p = @params?.Deserialize<MediaWorkerProtocol.TranscribeParams>(JsonRpcStdioClient.JsonOptions)
                     ?? throw new JsonRpcException(JsonRpcError.InvalidParams,
-                        $"{MediaWorkerProtocol.TranscribeMethod} needs {{ path, wordTimestamps, diarize, requestId }}");
+                        $"{MediaWorkerProtocol.Transcribe} needs {{ path, wordTimestamps, diarize, requestId }}");
                 // The crash-containment test hook (MediaWorkerProtocol.IsFailFastSentinel): verify
                 // (#6103) drives a real crash against the worker instead of hoping for one in the
                 // ONNX runtime. FailFast exits with a non-zero code, so an unexpected exit in the
@@ -141,11 +141,11 @@ public sealed partial class MediaWorkerMain : IDisposable
                 if (MediaWorkerProtocol.IsFailFastSentinel(p.Path))
                 {
                     LogFailFast(_logger, p.Path);
-                    Environment.FailFast("media worker crash hook: " + MediaWorkerProtocol.FailFastSentinelName);
+                    Environment.FailFast("media worker crash hook: " + MediaWorkerProtocol.FailFastSentinelFileName);
                 }
 
                 var model = _model ?? throw new JsonRpcException(
-                    -32010, $"no model is loaded; send {MediaWorkerProtocol.LoadMethod} first");
+                    -32010, $"no model is loaded; send {MediaWorkerProtocol.Load} first");
                 using var cts = new CancellationTokenSource();
                 if (!_inFlight.TryAdd(p.RequestId, cts))
                 {

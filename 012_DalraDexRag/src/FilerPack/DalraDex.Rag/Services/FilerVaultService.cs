@@ -195,9 +195,42 @@ public sealed partial class FilerVaultService
                 Success = false,
                 FileSizeBytes = fileSizeBytes,
                 Error = ex.Message,
-                Code = MemorizeFailureCodes.For(ex)
+                Code = MemorizeFailureCodes.For(ex, null)
             };
         }
+    }
+
+    /// <summary>
+    /// Hands the file to the vault, then waits up to <see cref="FilerRagOptions.MemorizePipelineWaitSeconds"/>
+    /// for its pipeline to settle. An entry that ends at <see cref="ProcessingStage.Error"/> is a failure with
+    /// the vault's own error; otherwise the result reports the stage the entry reached.
+    /// </summary>
+    private async Task<MemorizeResult> MemorizeAndAwaitOutcomeAsync(
+        string normalizedPath, long fileSizeBytes, string? warning, CancellationToken ct)
+    {
+        var entry = await _vault.MemorizeAsync(normalizedPath, ct);
+        var deadline = DateTime.UtcNow.AddSeconds(_options.MemorizePipelineWaitSeconds);
+        while (entry.Stage is not (ProcessingStage.Active or ProcessingStage.Error) && DateTime.UtcNow < deadline)
+        {
+            await Task.Delay(TimeSpan.FromMilliseconds(250), ct);
+            entry = await _vault.GetAsync(normalizedPath, ct) ?? entry;
+        }
+
+        if (entry.Stage == ProcessingStage.Error)
+        {
+            return new MemorizeResult
+            {
+                Success = false,
+                FilePath = normalizedPath,
+                FileSizeBytes = fileSizeBytes,
+                Error = entry.LastError ?? "The document could not be processed",
+                Code = MemorizeFailureCodes.For(null, entry.LastError)
+            };
+        }
+
+        _drift?.MarkReindexed(normalizedPath);
+        LogMemorized(_logger, normalizedPath, entry.FilepathHash);
+        return BuildSuccessResult(normalizedPath, entry, fileSizeBytes, warning);
     }
 
     /// <summary>

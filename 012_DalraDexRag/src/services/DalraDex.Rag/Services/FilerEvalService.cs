@@ -94,7 +94,7 @@ public sealed partial class FilerEvalService
         try
         {
             // 1. 검색으로 컨텍스트 수집
-            var searchResult = await _searchService.SearchAsync(testCase.Question, limit: 10, ct: ct);
+            var searchResult = await _searchService.SearchAsync(testCase.Question, topK: 10, ct: ct);
             if (!searchResult.Success)
             {
                 throw new InvalidOperationException(searchResult.Error ?? "Search failed");

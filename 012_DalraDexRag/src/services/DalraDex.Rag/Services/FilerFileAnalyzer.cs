@@ -44,7 +44,7 @@ public sealed partial class FilerFileAnalyzer
     /// </summary>
     public FileAnalysisResult Analyze(string filePath)
     {
-        var normalizedPath = PathHelper.NormalizePath(filePath, logger: null);
+        var normalizedPath = PathHelper.NormalizePath(filePath);
         var fileInfo = new FileInfo(normalizedPath);
 
         if (!fileInfo.Exists)

@@ -10,7 +10,7 @@ public static class RetrievalStatusWire
     public static string For(RetrievalStatus status) => status switch
     {
         RetrievalStatus.Empty => "empty",
-        RetrievalStatus.Timeout => "timeout",
+        RetrievalStatus.TimedOut => "timeout",
         RetrievalStatus.Error => "error",
         RetrievalStatus.NothingRelevant => "nothing_relevant",
         _ => "ok",

@@ -332,7 +332,7 @@ public sealed partial class MediaWorkerClient : IAsyncDisposable
             process.StandardOutput.BaseStream,
             process.StandardInput.BaseStream,
             _loggerFactory.CreateLogger<JsonRpcStdioClient>(),
-            description: "the transcription worker");
+            peerName: "the transcription worker");
 
         lock (_stateLock)
         {

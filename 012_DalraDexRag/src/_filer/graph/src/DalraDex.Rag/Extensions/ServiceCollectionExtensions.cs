@@ -98,6 +98,37 @@ public static class ServiceCollectionExtensions
     // 12. Embedding warmup
     services.AddFilerWarmup(ragOptions);
 
+    // 13. Media runtime: ffmpeg, the transcription worker, local vision
+    services.AddFilerMedia(configuration);
+
+    return services;
+  }
+
+  private static IServiceCollection AddFilerMedia(
+      this IServiceCollection services,
+      IConfiguration configuration)
+  {
+    services.AddOptions<DalraDex.Rag.Media.MediaRuntimeOptions>()
+        .Bind(configuration.GetSection(DalraDex.Rag.Media.MediaRuntimeOptions.SectionName));
+    services.TryAddSingleton(TimeProvider.System);
+    services.AddHttpClient("FfmpegProvisioner");
+    services.TryAddSingleton<DalraDex.Rag.Media.FfmpegProvisioner>();
+    services.TryAddSingleton<DalraDex.Rag.Media.FfmpegConverter>();
+    services.TryAddSingleton(sp => new DalraDex.Rag.Media.Worker.MediaWorkerClient(
+        sp.GetRequiredService<IOptions<DalraDex.Rag.Media.MediaRuntimeOptions>>(),
+        sp.GetRequiredService<ILoggerFactory>(),
+        sp.GetRequiredService<TimeProvider>(),
+        sp.GetService<ChildProcessGuard.ProcessGuardian>()));
+    services.TryAddSingleton(sp => new DalraDex.Rag.Media.TranscriptionService(
+        sp.GetRequiredService<IOptions<DalraDex.Rag.Media.MediaRuntimeOptions>>(),
+        sp.GetRequiredService<DalraDex.Rag.Media.Worker.MediaWorkerClient>(),
+        sp.GetRequiredService<ILogger<DalraDex.Rag.Media.TranscriptionService>>(),
+        sp.GetRequiredService<TimeProvider>()));
+    services.TryAddSingleton<DalraDex.Rag.Media.ILocalVisionRuntime>(sp => new DalraDex.Rag.Media.LocalVisionRuntime(
+        sp.GetRequiredService<IOptions<DalraDex.Rag.Media.MediaRuntimeOptions>>(),
+        sp.GetRequiredService<ILoggerFactory>()));
+    services.TryAddSingleton(sp => new DalraDex.Rag.Media.MediaInstallRequests(sp.GetRequiredService<TimeProvider>()));
+    services.TryAddSingleton<DalraDex.Rag.Media.MediaService>();
     return services;
   }
 

@@ -1,0 +1,11 @@
+namespace DalraDex.Rag.Services;
+
+/// <summary>Why <see cref="EmbeddingDriftState"/> reports drift.</summary>
+public enum EmbeddingDriftReason
+{
+    None,
+    FingerprintTupleChanged,
+    FingerprintDrift,
+    RevisionDrift,
+    VectorSpaceRevision,
+}

@@ -1,0 +1,14 @@
+namespace DalraDex.Rag.Services;
+
+/// <summary>Where the embedder warmup stands (<see cref="EmbeddingWarmupState.Status"/>).</summary>
+public enum EmbeddingWarmupStatus
+{
+    NotStarted,
+    Running,
+    Completed,
+    Failed,
+    TimedOut,
+    Skipped,
+    SkippedNoContent,
+    Disabled,
+}
