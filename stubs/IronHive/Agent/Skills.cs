@@ -121,9 +121,9 @@ public static class SkillDiscovery
 /// <summary>The skills of some roots: their list for the system prompt, and the tool that loads one.</summary>
 public sealed class SkillsLoader
 {
-    public SkillsLoader(SkillsConfig config)
+    public SkillsLoader(SkillsConfig config, Func<Skill, bool>? include = null)
     {
-        Skills = SkillDiscovery.Discover(config).Skills;
+        Skills = SkillDiscovery.Discover(config).Skills.Where(s => include?.Invoke(s) ?? true).ToList();
         LoadTool = AIFunctionFactory.Create((string name) =>
             Skills.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase)) is { } skill
                 ? $"# {skill.Name}\n(folder: {skill.Directory})\n\n{skill.Body}"
