@@ -46,7 +46,7 @@ internal sealed class ThreadPoolStallWatch : IHostedService, IDisposable
 
     internal void Report(ThreadPoolStall stall)
     {
-        _telemetry.TrackEvent(TelemetryOrigin.App, "host_pool_stall", Props(stall), message: null);
+        _telemetry.TrackEvent(TelemetryOrigin.Host, "host_pool_stall", Props(stall));
     }
 
     internal static Dictionary<string, string> Props(ThreadPoolStall stall) => new()

@@ -28,7 +28,6 @@ using FluxGuard;
 using FluxGuard.Core;
 using FluxGuard.Extensions;
 using DalraDex.Mcp.Records;
-using Microsoft.ApplicationInsights;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -115,7 +114,6 @@ public static class McpServiceCollectionExtensions
             sp.GetRequiredService<IOptions<DalraDex.Mcp.Plugins.Runtime.PluginRuntimeOptions>>(),
             sp.GetRequiredService<IOptions<AgentProcessOptions>>(),
             sp.GetRequiredService<ILoggerFactory>(),
-            accountService: null,
             capabilityIndex: sp.GetRequiredService<PluginCapabilityIndex>(),
             pendingWrites: sp.GetService<PendingWriteRegistry>(),
             versions: sp.GetRequiredService<FileVersionService>(),

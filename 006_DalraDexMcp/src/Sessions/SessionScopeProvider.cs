@@ -32,7 +32,7 @@ public class SessionScopeProvider : ISessionScopeProvider
         bool includeParent;
         try
         {
-            var resolved = await _settingsLoader.LoadResolvedAsync(leaf, ensureExists: true, ct: ct);
+            var resolved = await _settingsLoader.LoadResolvedAsync(leaf, true, ct: ct);
             includeParent = resolved.Settings.Rag.IncludeParent;
         }
         catch (OperationCanceledException) { throw; }

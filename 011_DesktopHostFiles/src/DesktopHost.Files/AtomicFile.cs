@@ -63,6 +63,24 @@ public static class AtomicFile
         catch (Exception exception) when (exception is FileNotFoundException or DirectoryNotFoundException) { return null; }
     }
 
+    // Line by line, sharing the file with a writer still appending to it.
+    public static IEnumerable<string> ReadLinesShared(string path)
+    {
+        using var reader = new StreamReader(OpenShared(path, useAsync: false), Utf8, detectEncodingFromByteOrderMarks: true);
+        while (reader.ReadLine() is { } line) yield return line;
+    }
+
+    // No lines when nothing is at the path.
+    public static IEnumerable<string> ReadLinesSharedIfExists(string path) =>
+        File.Exists(path) ? ReadLinesShared(path) : [];
+
+    public static async IAsyncEnumerable<string> ReadLinesSharedIfExistsAsync(string path, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default)
+    {
+        if (!File.Exists(path)) yield break;
+        using var reader = new StreamReader(OpenShared(path, useAsync: true), Utf8, detectEncodingFromByteOrderMarks: true);
+        while (await reader.ReadLineAsync(ct).ConfigureAwait(false) is { } line) yield return line;
+    }
+
     private static FileStream OpenShared(string path, bool useAsync) =>
         new(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 4096, useAsync);
 

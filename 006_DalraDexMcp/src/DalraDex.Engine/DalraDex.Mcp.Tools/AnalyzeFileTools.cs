@@ -2,10 +2,8 @@ using System.Collections.Generic;
 using System.Text.Json;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
-using DalraDex.Mcp.Cli;
 using DalraDex.Mcp.Status;
 using DalraDex.Rag;
-using DalraDex.Rag.Configuration;
 using DalraDex.Rag.Extensions;
 using DalraDex.Rag.Services;
 

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
-using DalraDex.Mcp.Cli;
-using DalraDex.Mcp.Rag;
 using DalraDex.Mcp.Status;
 using DalraDex.Rag;
 using DalraDex.Security;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
-using DalraDex.Diagnostics;
-using DalraDex.Mcp.Cli;
 using DalraDex.Rag;
 using DalraDex.Rag.Services;
 using DalraDex.Security;

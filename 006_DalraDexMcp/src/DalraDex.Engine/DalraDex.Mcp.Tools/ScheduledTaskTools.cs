@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Cronex;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
-using DalraDex.Mcp.Cli;
 using DalraDex.Mcp.Scheduling;
 
 namespace DalraDex.Mcp.Tools;

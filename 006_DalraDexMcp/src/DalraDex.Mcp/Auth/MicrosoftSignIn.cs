@@ -24,6 +24,9 @@ public enum MicrosoftSignInFailure
     /// <summary>The sign-in was cancelled.</summary>
     Cancelled,
 
+    /// <summary>The sign-in took longer than it may.</summary>
+    TimedOut,
+
     /// <summary>The page could not be reached.</summary>
     Unreachable,
 

@@ -9,7 +9,6 @@ using DalraDex.Mcp.WorkingAgent.Pipeline;
 using DalraDex.Mcp.WorkingAgent.Delegation;
 using Microsoft.Extensions.Logging;
 using DalraDex.Mcp.Hosting;
-using DalraDex.Mcp.Hyperlink;
 
 namespace DalraDex.Mcp.Endpoints;
 
@@ -300,13 +299,13 @@ public static class AgentEndpoints
             pendingWrites.Register(
                 effect,
                 sessionId,
-                parentToolCallId: null,
-                delegationDepth: activeChain?.Depth ?? 0,
-                delegationRoot: activeChain?.RootAgentId,
-                delegationStartedAtUtc: activeChain?.StartedAtUtc,
-                openingToolCallId: pairKey,
-                lineage: LineageFor(activeChain, effect.Path),
-                itemDeclaration: activeChain?.Lineage?.ItemFor(effect.Path));
+                null,
+                activeChain?.Depth ?? 0,
+                activeChain?.RootAgentId,
+                activeChain?.StartedAtUtc,
+                pairKey,
+                LineageFor(activeChain, effect.Path),
+                activeChain?.Lineage?.ItemFor(effect.Path));
             count++;
         }
         if (count > 0)

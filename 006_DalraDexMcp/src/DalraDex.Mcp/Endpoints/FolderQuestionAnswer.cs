@@ -134,11 +134,11 @@ internal static partial class FolderQuestionAnswer
             .Take(MaxReferenceSources)
             .Select((s, idx) => new ReferenceSource(
                 Id: $"{sessionId}:answer:{idx}:{s.ChunkIndex}",
-                Label: s.FileName ?? Path.GetFileName(s.SourcePath) ?? s.SourcePath,
+                Title: s.FileName ?? Path.GetFileName(s.SourcePath) ?? s.SourcePath,
                 Path: s.SourcePath,
-                Score: s.Score,
+                ScorePct: s.Score,
                 Snippet: s.Snippet,
-                ScopePath: s.ScopePath))
+                Scope: s.ScopePath))
             .ToList();
         var scopePath = pathScopes is { Length: > 0 } ? pathScopes[0] : null;
         // The answer's provenance, emitted BEFORE any text streams so the panel is in place while the answer

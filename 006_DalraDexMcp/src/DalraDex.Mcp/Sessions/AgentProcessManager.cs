@@ -383,7 +383,7 @@ public sealed partial class AgentProcessManager : IAsyncDisposable, DalraDex.Mcp
             return null;
         }
         var resolved = await resolver.ResolveAsync(
-            boundFolderPath, includeSessionLayer: true, ct);
+            boundFolderPath, true, ct);
         return resolved.IsEmpty ? null : resolved.Text;
     }
 

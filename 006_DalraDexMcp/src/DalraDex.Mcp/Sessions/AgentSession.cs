@@ -106,7 +106,7 @@ public sealed class AgentSession : IAsyncDisposable
       public DelegationChain? ActiveChain { get; set; }
       /// <summary>Why this working-agent session could not complete its startup reads and MCP
       /// readiness invariant. The failed startup turn is emitted before this terminal reason.</summary>
-      public (string Code, string Detail)? InitFatalReason { get; set; }
+      public (string ExceptionType, string Message)? InitFatalReason { get; set; }
       /// <summary>Why the last Working Agent turn delivered no answer. <c>null</c>
       /// when the turn delivered one. Transient turn state: overwritten by the next
       /// turn, never durable.</summary>

@@ -74,8 +74,8 @@ public sealed class SearchRetrievalTools
             minScore,
             effectiveScopes,
             strategy,
-            rerankReady: rerankerReady ? true : null,
-            cancellationToken: cancellationToken);
+            rerank: rerankerReady ? true : null,
+            ct: cancellationToken);
 
         var ragOptions = scope.ServiceProvider.GetService<Microsoft.Extensions.Options.IOptions<DalraDex.Rag.Options.FilerRagOptions>>()?.Value;
         var verdict = RerankFloor.Apply(searchResult, ragOptions?.Chat.MinRerankScore ?? 0f, strategy);
@@ -254,10 +254,10 @@ public sealed class SearchRetrievalTools
         // exact and bounded, where a string filter would be a prefix match (a.pdf also matching a.pdfx).
         var result = await searchService.SearchAsync(
             query: fileName,
-            limit: expectedChunks,
+            topK: expectedChunks,
             minScore: 0f,
-            paths: new[] { entry.SourcePath },
-            cancellationToken: cancellationToken);
+            pathScope: new[] { entry.SourcePath },
+            ct: cancellationToken);
 
         if (!result.Success)
         {

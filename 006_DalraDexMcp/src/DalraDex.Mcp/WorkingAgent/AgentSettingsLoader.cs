@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
-using static DalraDex.Mcp.WorkingAgent.AgentTree.AgentSettingsCascade;
+using static DalraDex.Mcp.WorkingAgent.AgentSettingsCascade;
 
 namespace DalraDex.Mcp.WorkingAgent.AgentTree;
 

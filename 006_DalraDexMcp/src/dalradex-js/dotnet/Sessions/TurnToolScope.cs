@@ -1,6 +1,7 @@
 namespace DalraDex.Mcp.Sessions;
 
 using System.Collections.Frozen;
+using MelnoTro.Host.Protocol;
 using Microsoft.Extensions.Logging;
 
 /// <summary>
@@ -59,6 +60,25 @@ public sealed record TurnToolScope(string? Scope, string[]? ToolNames, string? T
             throw new ArgumentException(
                 "tool_scope and tool_names cannot be combined; send one or the other.");
         return new TurnToolScope(scope, toolNames, toolMode);
+    }
+
+    /// <summary>
+    /// The turn options this scope sends for a session offered <paramref name="offeredToolNames"/>:
+    /// none → no tools; read-only → the offered tools that cannot change anything; a named set or
+    /// an offered subset → those of them offered; a tool mode alone passes through. Null when
+    /// nothing narrows the turn.
+    /// </summary>
+    public TurnOptions? Resolve(IReadOnlyList<string>? offeredToolNames, ILogger logger, string sessionId)
+    {
+        string[]? tools = Scope switch
+        {
+            None => [],
+            ReadOnly => ResolveOffered(offeredToolNames, ReadOnlyToolNames.Contains, logger, sessionId),
+            _ when ToolNames is not null => ResolveOffered(offeredToolNames, ToolNames.Contains, logger, sessionId),
+            _ when OfferedSubset is not null => ResolveOffered(offeredToolNames, OfferedSubset.Contains, logger, sessionId),
+            _ => null,
+        };
+        return tools is null && ToolMode is null ? null : new TurnOptions(tools, ToolMode);
     }
 
     /// <summary>

@@ -769,8 +769,7 @@ public sealed partial class PluginRuntimeSupervisor : IHostedService, IAsyncDisp
             process.StandardOutput.BaseStream,
             process.StandardInput.BaseStream,
             _loggerFactory.CreateLogger<JsonRpcStdioClient>(),
-            "the plugin runtime",
-            owned: false);
+            "the plugin runtime");
         var wireReady = NewReady();
         var ready = NewReady();
         lock (_stateLock)

@@ -2,6 +2,8 @@ namespace DalraDex.Mcp.Sessions;
 
 public enum AgentSessionState
 {
+    Pending,
+    Spawning,
     Starting,
     Running,
     AwaitingHitl,

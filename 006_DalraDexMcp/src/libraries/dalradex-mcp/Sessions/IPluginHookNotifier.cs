@@ -4,7 +4,7 @@ namespace DalraDex.Mcp.Sessions;
 
 public interface IPluginHookNotifier
 {
-    Task RaiseAsync(string eventName, JsonObject payload, IReadOnlyList<string> plugins, CancellationToken ct = default);
+    Task RaiseAsync(string eventName, JsonObject payload, IReadOnlyList<string>? plugins = null, CancellationToken ct = default);
 
     Task NotifyAgentCompleteAsync(string sessionId, string channelId, AgentCompletion completion, IReadOnlyList<string> plugins, string replyTo, CancellationToken ct = default);
 

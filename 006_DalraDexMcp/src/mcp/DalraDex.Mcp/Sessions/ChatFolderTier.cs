@@ -91,7 +91,7 @@ public static class ChatFolderTier
                   WorkingAgent.AgentTree.ResolvedAgentSettings resolved;
                   try
                   {
-                        resolved = await settings.LoadResolvedAsync(folder, writeScopeOnly: true, walkBoundary: walkBoundary, ct: ct).ConfigureAwait(false);
+                        resolved = await settings.LoadResolvedAsync(folder, true, walkBoundary: walkBoundary, ct: ct).ConfigureAwait(false);
                   }
                   catch (Exception ex) when (ex is not OperationCanceledException)
                   {

@@ -115,7 +115,7 @@ public static class TriggerRuleMatcher
 
         foreach (var rule in rules)
         {
-            if (rule.Trigger.Type != CompiledTriggerType.FilePattern ||
+            if (rule.Trigger.Type != CompiledTriggerType.File ||
                 string.IsNullOrWhiteSpace(rule.Trigger.Pattern))
             {
                 continue;

@@ -76,7 +76,7 @@ public sealed partial class PendingWriteRegistry
     public PendingWriteEntry Register(
         FsWriteEffect effect,
         string sessionId,
-        string parentEventId,
+        string? parentEventId,
         int parentDepth,
         string? rootAgentId = null,
         DateTimeOffset? chainStartedAtUtc = null,
