@@ -28,6 +28,7 @@ namespace FluxGuard.Core
     {
         FailOpen,
         FailClosed,
+        OpenLocal,
     }
 }
 

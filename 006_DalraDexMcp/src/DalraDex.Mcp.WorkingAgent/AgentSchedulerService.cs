@@ -369,7 +369,7 @@ public sealed partial class AgentSchedulerService : IHostedService, IAsyncDispos
         {
             var trigger = new TriggerEnvelope.Schedule(
                 AgentId: schedule.AgentId,
-                FiredAt: DateTimeOffset.UtcNow,
+                TriggeredAt: DateTimeOffset.UtcNow,
                 ScheduleName: schedule.Name,
                 CronExpression: schedule.CronExpression,
                 Prompt: current.Prompt);

@@ -49,14 +49,6 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             : normalized[..InboundHeaderMaxLength] + "…";
     }
 
-    /// <summary>HITL 等待队列条目。</summary>
-    private sealed class PendingHitlEntry
-    {
-        public TaskCompletionSource<(bool Rejected, string? UserNote)> ResponseTcs { get; } = new();
-        public required AgentSession Session { get; init; }
-        public required string ExecutionId { get; init; }
-    }
-
     /// <summary>批处理的 (Idle, Ceiling, Poll) 钟。</summary>
     internal sealed record RunClocks(TimeSpan Idle, TimeSpan Ceiling, TimeSpan Poll);
 
@@ -78,7 +70,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         IReadOnlyList<ToolCallRecord>? ToolCalls = null);
 
     private readonly record struct RuleResolution(
-        string Context,
+        string? Context,
         IReadOnlyList<TriggerRuleMatch> Matches,
         int CompiledRuleCount);
 

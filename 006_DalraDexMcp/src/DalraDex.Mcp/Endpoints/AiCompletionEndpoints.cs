@@ -173,7 +173,7 @@ public static partial class AiCompletionEndpoints
         foreach (var url in imageUrls)
         {
             var error = DataUrlImage.TryParse(url, out bytes);
-            if (error == DataUrlImage.ParseError.Ok)
+            if (error == DataUrlImage.ParseError.None)
             {
                 decoded.Add(bytes);
                 continue;

@@ -85,7 +85,7 @@ internal static partial class FolderQuestionAnswer
         var priorTurns = await PriorTurnsAsync(
             services.GetService<AgentProcessManager>()?.Get(sessionId)?.TranscriptPath, content);
         var result = await chat.ChatStreamingWithSourcesAsync(
-            content, pathScopes, agentPrompt, judge: true, priorTurns, ct);
+            content, pathScopes, agentPrompt, priorTurns: priorTurns, ct: ct);
         if (!AnswersFrom(result.RetrievalStatus))
         {
             var logger = services.GetService<ILoggerFactory>()?.CreateLogger("DalraDex.Mcp.FolderQuestionAnswer");

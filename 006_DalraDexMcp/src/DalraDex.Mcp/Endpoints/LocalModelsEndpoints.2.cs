@@ -208,7 +208,7 @@ public static partial class LocalPrefixPrimer
             try
             {
                 var messages = LocalModelsEndpoints.ParseOpenAIMessages(prefix.GetProperty("messages"));
-                var options = LocalModelsEndpoints.ParseGenerationOptions(prefix, manager.ContextLength);
+                var options = LocalModelsEndpoints.ParseGenerationOptions(prefix, manager.ContextLength, 0);
                 await foreach (var _ in model.GenerateChatStreamAsync(messages, options, giveUp.Token))
                 {
                     // The prefill is the point; the generated token is thrown away.

@@ -537,22 +537,6 @@ public static partial class LocalModelsEndpoints
         catch { /* best-effort — disconnected client */ }
     }
 
-    // ─── Chat stream events ───────────────────────────────────────────────────
-
-    /// <summary>One element of the normalized chat output: content fragments, tool-call
-    /// deltas and the finish trailer.</summary>
-    internal abstract record ChatStreamEvent;
-
-    /// <summary>A forwarded content fragment.</summary>
-    internal sealed record ContentDeltaEvent(string Content) : ChatStreamEvent;
-
-    /// <summary>A run of tool calls produced by the model.</summary>
-    internal sealed record ToolCallsDeltaEvent(IReadOnlyList<ToolCallValue> ToolCalls) : ChatStreamEvent;
-
-    /// <summary>The finish-reason/usage trailer. <see cref="ModelReported"/> tells whether the
-    /// finish reason is the model's own stop decision.</summary>
-    internal sealed record FinishEvent(string FinishReason, bool ModelReported, ChatTokenUsage? Usage, GenerationTimings? Timings) : ChatStreamEvent;
-
     /// <summary>
     /// The tool-less degradation: a <c>tool_calls</c> finish is reported as <c>stop</c>,
     /// not model-reported; every other finish is left intact.

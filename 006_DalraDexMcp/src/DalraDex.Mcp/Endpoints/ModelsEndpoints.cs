@@ -188,7 +188,7 @@ public static class ModelsEndpoints
         var apiKey = body.ApiKey;
         var providerName = body.ProviderName;
         var secretSection = body.SecretSection;
-        var headers = body.Headers is { Count: > 0 } ? body.Headers : null;
+        IReadOnlyDictionary<string, string>? headers = body.Headers is { Count: > 0 } ? body.Headers : null;
 
         // 400 if endpoint is missing - fails fast before touching the keystore or network.
         if (string.IsNullOrWhiteSpace(endpoint))

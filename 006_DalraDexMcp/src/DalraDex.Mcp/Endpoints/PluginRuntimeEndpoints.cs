@@ -72,7 +72,7 @@ public static class PluginRuntimeEndpoints
             ctx.Response.Headers.CacheControl = "no-cache";
             ctx.Response.Headers.Connection = "keep-alive";
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted, lifetime.ApplicationStopping);
-            var (token, notifications) = runtime.Notifications.Subscribe(capacity: 64, ct: linkedCts.Token);
+            var (token, notifications) = runtime.Notifications.Subscribe(capacity: 64, cancellationToken: linkedCts.Token);
             try
             {
                 await SseBusPump.PumpAsync(notifications, async (frame, ct) =>

@@ -94,7 +94,7 @@ public static class TriggerEndpoints
 
 				var envelope = new TriggerEnvelope.Inbound(
 					AgentId: agent.Id,
-					DeliveredAt: DateTimeOffset.UtcNow,
+					TriggeredAt: DateTimeOffset.UtcNow,
 					ChannelId: req.ChannelId,
 					SourcePlugin: req.SourcePlugin,
 					MessageId: req.MessageId,

@@ -48,6 +48,9 @@ public sealed class AgentSession : IAsyncDisposable
       }
 
       /// <summary>Path the manager spawned the agent with (for diagnostics / for Phase 5's filer-lens-write evidence).</summary>
+      /// <summary>True while the child is still starting up, before it takes its first turn.</summary>
+      public bool IsBusy => State is AgentSessionState.Spawning or AgentSessionState.Starting;
+
       public string? ExplorerPath { get; set; }
 
       /// <summary>Session id the agent process reported on its ready event.

@@ -2,19 +2,12 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Cronex;
-using DalraDex.Mcp.Config;
 using DalraDex.Mcp.Hosting;
 using DalraDex.Mcp.Plugins;
-using DalraDex.Mcp.Resolution;
 using DalraDex.Mcp.WorkingAgent.CompiledRules;
-using DalraDex.Mcp.WorkingAgent.Runs;
-using DalraDex.Mcp.Rag;
 using DalraDex.Mcp.Sessions;
 using DalraDex.Mcp.WorkingAgent.Delegation;
-using DalraDex.Mcp.WorkingAgent.Matching;
 using DalraDex.Mcp.WorkingAgent.Pipeline;
-using DalraDex.Mcp.WorkingAgent.Rag;
 using DalraDex.Mcp.WorkingAgent.SelfHealing;
 using DalraDex.Mcp.WorkingAgent.Templates;
 using MelnoTro.Host.Protocol;
@@ -281,10 +274,10 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     internal static OutputBlock OutputBlockFor(TrustSettings trust, bool writeUnanswered)
     {
         var mayWrite =
-            bgs(trust.AutoActions, "create") ||
-            bgs(trust.AutoActions, "modify") ||
-            bgs(trust.ConfirmActions, "create") ||
-            bgs(trust.ConfirmActions, "modify");
+            ContainsCategory(trust.AutoActions, "create") ||
+            ContainsCategory(trust.AutoActions, "modify") ||
+            ContainsCategory(trust.ConfirmActions, "create") ||
+            ContainsCategory(trust.ConfirmActions, "modify");
         if (!mayWrite)
         {
             return OutputBlock.TrustForbidsWriting;
@@ -493,7 +486,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         bool isDelegationChild = false,
         Func<CompiledRule, FileChangeInfo, bool>? eligible = null)
     {
-        var rules = bgc.TryLoad(folderPath);
+        var rules = _rulesReader.TryLoad(folderPath);
         if (rules is null)
         {
             return new RuleResolution(null, Array.Empty<TriggerRuleMatch>(), 0);
@@ -513,7 +506,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             return new RuleResolution(null, Array.Empty<TriggerRuleMatch>(), rules.Rules.Count);
         }
 
-        var context = BuildRuleContextSection(matches, bge, bgf, envelope.TriggeredAt);
+        var context = BuildRuleContextSection(matches, _pluginCapabilityIndex, _templateExpander, envelope.TriggeredAt);
         return new RuleResolution(context, matches, rules.Rules.Count);
     }
 
@@ -538,7 +531,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
 
     private sealed record PendingHitlEntry
     {
-        public required IAgentLifecycle Session { get; init; }
+        public required AgentSession Session { get; init; }
         public required string ExecutionId { get; init; }
         public TaskCompletionSource<(bool Approved, string Reason)> ResponseTcs { get; } = new();
     }

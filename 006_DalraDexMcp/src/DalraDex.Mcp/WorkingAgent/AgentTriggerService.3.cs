@@ -74,7 +74,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         PublishEvent(evt);
 
         // Raise the onFileChangeNotify plugin hook, fire-and-forget.
-        _ = bgh.RaiseAsync(
+        _ = _pluginHooks.RaiseAsync(
             "onFileChangeNotify",
             PluginHookPayloads.FileChangeNotify(notification),
             notification.PluginAllowList,

@@ -1,13 +1,11 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using DalraDex.Data;
-using DalraDex.Mcp.Cloud;
 using DalraDex.Mcp.Sessions;
+using DalraDex.Rag.Services;
 using DalraDex.Mcp.Errors;
-using DalraDex.Mcp.Watching.ChangeHandler;
+using DalraDex.Mcp.WorkingAgent.Delegation;
 using DalraDex.Mcp.WorkingAgent.Pipeline;
 using DalraDex.Mcp.WorkingAgent.SelfHealing;
-using DalraDex.Models;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -25,15 +23,15 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     private async Task<IReadOnlyList<string>> RunWithRetriesAsync(
         WorkingAgentEntry agent,
         AgentExecutionEntry execution,
-        AgentPrompt prompt,
-        string? runRole,
-        IReadOnlyList<string> expectedOutputs,
+        RunPrompt prompt,
+        ModelRole runRole,
+        IReadOnlyList<ExpectedRuleOutput> expectedOutputs,
         IReadOnlyList<string>? itemFiles,
         string? replyPlugin,
         IReadOnlyList<string>? pinnedTools,
-        ExecutionWriteScope? writeScope,
+        RunWriteScope? writeScope,
         bool picksHandOffsOnly,
-        AgentChain? chain,
+        DelegationChain? chain,
         Func<IReadOnlyList<string>, Task>? onCompleted)
     {
         IReadOnlyList<string> landed = Array.Empty<string>();
@@ -47,7 +45,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         }
 
         var trust = settings.Trust;
-        var modelSpec = _runtimeModelSettings?.RunModelSpec(runRole);
+        var modelSpec = _modelIdentity?.RunModelSpec(runRole);
         if (modelSpec is not null)
         {
             LogRunOnModelTier(agent.Id, runRole, modelSpec);
@@ -61,9 +59,9 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
 
         var context = _contextStore.Resolve(agent.FolderPath);
         var requiredPlugins = await ResolveRequiredPluginsAsync(agent.FolderPath, settings.PluginAllowList);
-        var replyToolsDue = ReplyToolsDue(replyPlugin, requiredPlugins, _pluginCatalog);
-        var relayPlugin = RelayPluginDue(replyPlugin, requiredPlugins, _pluginCatalog);
-        var notInstalled = NotInstalledPlugins(requiredPlugins, _pluginCatalog);
+        var replyToolsDue = ReplyToolsDue(replyPlugin, requiredPlugins, _pluginCapabilityIndex);
+        var relayPlugin = RelayPluginDue(replyPlugin, requiredPlugins, _pluginCapabilityIndex);
+        var notInstalled = NotInstalledPlugins(requiredPlugins, _pluginCapabilityIndex);
         if (notInstalled.Count > 0)
         {
             await RecordPluginNotInstalledAsync(agent, execution, notInstalled);
@@ -77,7 +75,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             var writeEffects = new List<FsWriteEffect>();
             var carriedWrites = CarriedWritePaths(carriedAttempts);
             execution.SessionId = sessionId;
-            await _catalog.UpdateExecutionAsync(execution, CancellationToken.None);
+            await _agentStore.UpdateExecutionAsync(execution, CancellationToken.None);
 
             var stopwatch = Stopwatch.StartNew();
             var judged = false;
@@ -215,7 +213,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
                             && relayPlugin is not null
                             && !ShouldSuppressAgentCompleteNotify(execution))
                         {
-                            var delivery = await _resultRelay.RelaySessionMessageAsync(
+                            var delivery = await _pluginHooks.RelaySessionMessageAsync(
                                 sessionId,
                                 context,
                                 execution.ActionsTaken,
@@ -268,7 +266,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
                         else
                         {
                             execution.Status = AgentExecutionStatus.Completed;
-                            execution.FactMismatches = PhotoFactCheck.ForRun(agent.FolderPath, itemFiles, attemptLanded, _photoFacts);
+                            execution.FactMismatches = PhotoFactCheck.ForRun(agent.FolderPath, itemFiles, attemptLanded, _logger);
                             var warning = CompletedRunWarning(answerWarning, outcome.ExternalUnanswered, execution.FactMismatches, stoppedAfterOutputs);
                             execution.Warning = warning?.Text;
                             execution.WarningCode = warning?.Code;
@@ -364,7 +362,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             finally
             {
                 execution.Sent = SentRecord(outbound);
-                await _catalog.UpdateExecutionAsync(execution, CancellationToken.None);
+                await _agentStore.UpdateExecutionAsync(execution, CancellationToken.None);
             }
 
             if (cancelled)
@@ -376,7 +374,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             {
                 agent.LastTriggeredAt = DateTimeOffset.UtcNow;
                 agent.TotalRuns++;
-                await _catalog.UpdateAgentAsync(agent, CancellationToken.None);
+                await _agentStore.UpdateAgentAsync(agent, CancellationToken.None);
 
                 if (ShouldSuppressAgentCompleteNotify(execution))
                 {
@@ -402,7 +400,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
                 agent.Status = WorkingAgentStatus.Error;
                 agent.LastTriggeredAt = DateTimeOffset.UtcNow;
                 agent.TotalRuns++;
-                await _catalog.UpdateAgentAsync(agent, CancellationToken.None);
+                await _agentStore.UpdateAgentAsync(agent, CancellationToken.None);
 
                 if (ShouldSuppressAgentCompleteNotify(execution))
                 {
@@ -428,7 +426,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             carriedAttempts.Add((writeEffects, attemptStartedAt));
             ResetRowForRetry(execution);
             landed = Array.Empty<string>();
-            await _catalog.UpdateExecutionAsync(execution, CancellationToken.None);
+            await _agentStore.UpdateExecutionAsync(execution, CancellationToken.None);
             await Task.Delay(delay);
         }
     }

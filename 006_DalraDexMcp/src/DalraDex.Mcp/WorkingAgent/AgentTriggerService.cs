@@ -1,10 +1,7 @@
 using DalraDex.Mcp.WorkingAgent.CompiledRules;
 using DalraDex.Mcp.WorkingAgent.Delegation;
-using DalraDex.Mcp.WorkingAgent.Foundation;
-using DalraDex.Mcp.WorkingAgent.Messaging;
 using DalraDex.Mcp.WorkingAgent.Pipeline;
 using DalraDex.Mcp.WorkingAgent.SelfHealing;
-using DalraDex.Rag.Data;
 using DalraDex.Rag.Services;
 using Microsoft.Extensions.Logging;
 
@@ -30,12 +27,12 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         foreach (var edge in edges)
         {
             // One resolution per edge — the hop and the ledger writes all use it.
-            var model = _models?.Resolve(ModelRole.Foundation);
+            var model = _modelIdentity?.Resolve(ModelRole.Foundation);
             var (child, failedReason) = await ResolveDelegationTargetAsync(parent, edge, chain, ct);
             if (child is null || failedReason is not null)
             {
                 await WriteParentDelegationLedgerAsync(parent, edge, "skipped",
-                    child?.Id, childExecutionId: null, reason: failedReason, Logger, model, ct: ct);
+                    child?.Id, childExecutionId: null, reason: failedReason, _logger, model, ct: ct);
                 stages.Add("skipped");
                 continue;
             }
@@ -53,7 +50,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             if (hop.Dispatch is null)
             {
                 await WriteParentDelegationLedgerAsync(parent, edge, "failed",
-                    child.Id, childExecutionId: null, reason: hop.FailedReason, Logger, model, ct: ct);
+                    child.Id, childExecutionId: null, reason: hop.FailedReason, _logger, model, ct: ct);
                 stages.Add("failed");
                 continue;
             }
@@ -64,7 +61,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             LogDelegationDispatching(parent.Id, child.Id, edge.Match.Rule.Id);
 
             await WriteChildDelegationLedgerAsync(parent, child, edge, advanced,
-                "accepted", Logger, model, ct);
+                "accepted", _logger, model, ct);
 
             string stage;
             string? reason;
@@ -78,7 +75,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
                 await Task.WhenAny(task.RunStarted, dispatch);
                 if (task.RunStarted.IsCompletedSuccessfully)
                     await WriteParentDelegationLedgerAsync(parent, edge, "dispatched",
-                        child.Id, task.RunStarted.Result.Id, reason: null, Logger, model, task.HandOffId, ct);
+                        child.Id, task.RunStarted.Result.Id, reason: null, _logger, model, task.HandOffId, ct);
                 await dispatch;
                 (stage, reason) = DelegationOutcome(task);
             }
@@ -91,9 +88,9 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
 
             // The child's own ledger now carries the settled outcome, so the run's parentage and
             // its end are both readable from the child's database.
-            await WriteChildDelegationLedgerAsync(parent, child, edge, advanced, stage, Logger, model, ct);
+            await WriteChildDelegationLedgerAsync(parent, child, edge, advanced, stage, _logger, model, ct);
             await WriteParentDelegationLedgerAsync(parent, edge, stage,
-                child.Id, task.ChildExecution?.Id, reason, Logger, model, task.HandOffId, ct);
+                child.Id, task.ChildExecution?.Id, reason, _logger, model, task.HandOffId, ct);
             stages.Add(stage);
         }
 
@@ -118,7 +115,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             return (null, "The target folder already handled this hand-off earlier in the chain.");
         }
 
-        var child = await _workingAgentService.GetAgentByPathAsync(edge.ResolvedTargetFolder, ct);
+        var child = await _agentStore.GetAgentByPathAsync(edge.ResolvedTargetFolder, ct);
         if (child is null)
         {
             LogDelegationTargetMissing(parent.Id, edge.ResolvedTargetFolder);
@@ -161,10 +158,8 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         WorkingAgentEntry parent, DelegationEdge edge, string stage,
         string? childAgentId, string? childExecutionId, string? reason,
         ILogger logger, ModelIdentity? model = null, string? handOffId = null, CancellationToken ct = default) =>
-        await WriteDelegationLedgerAsync(parent, edge.ResolvedTargetFolder,
-            DelegationParentStage, edge.Match.Rule.Id, stage,
-            childAgentId, childExecutionId, reason, LogParentDelegationLedgerFailed, logger, model,
-            handOffId, ct);
+        await WriteDelegationParentLedgerEntryAsync(parent, edge, stage,
+            childAgentId, childExecutionId, handOffId, reason, model, logger, ct);
 
     [LoggerMessage(Level = LogLevel.Warning,
         Message = "HD-177: parent delegation ledger write failed (parent={ParentId} → target={TargetFolder})")]
@@ -178,10 +173,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         WorkingAgentEntry parent, WorkingAgentEntry child, DelegationEdge edge,
         DelegationChain advanced, string stage, ILogger logger, ModelIdentity? model = null,
         CancellationToken ct = default) =>
-        await WriteDelegationLedgerAsync(child, advanced.CurrentFolder,
-            DelegationChildStage, edge.Match.Rule.Id, stage,
-            parent.Id, childExecutionId: null, reason: null, LogChildDelegationLedgerFailed, logger, model,
-            handOffId: advanced.Delegated?.HandOffId, ct: ct);
+        await WriteDelegationChildLedgerEntryAsync(parent, edge, advanced, child, model, stage, logger, ct);
 
     [LoggerMessage(Level = LogLevel.Warning,
         Message = "HD-6: child delegation ledger write failed (parent={ParentId} → child={ChildId})")]
@@ -279,64 +271,8 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         DelegationChain? chain = null, ModelIdentity? model = null,
         IReadOnlyDictionary<(string RuleId, string MatchedPath), string>? fileHashes = null,
         CancellationToken ct = default)
-    {
-        try
-        {
-            var ledger = new SqlitePipelineLedger(folderPath);
-            try
-            {
-                // Fan-out-control entries — one per rule that actually dispatched.
-                foreach (var (ruleId, hash) in ruleHashes)
-                {
-                    await ledger.AddEntryAsync(new AgentProcessingLogEntry
-                    {
-                        AgentId = agentId,
-                        Stage = PipelineStage.PrimaryRule,
-                        RuleId = ruleId,
-                        ContentHash = hash,
-                        Detail = "dispatched; dedup recorded after run",
-                        Model = model
-                    }, ct);
-                }
-
-                // Per-file entries — one per (rule, file) that actually dispatched. Keyed by actual
-                // file path so two files referencing the same rule each get their own dedup entry.
-                if (fileHashes is not null && fileHashes.Count > 0)
-                {
-                    var byRule = matches.ToDictionary(m => m.Rule.Id, StringComparer.OrdinalIgnoreCase);
-                    foreach (var ((ruleId, matchedPath), hash) in fileHashes)
-                    {
-                        if (!byRule.TryGetValue(ruleId, out var match)) continue;
-                        await ledger.AddEntryAsync(new AgentProcessingLogEntry
-                        {
-                            AgentId = agentId,
-                            Stage = PipelineStage.PrimaryRule,
-                            RuleId = ruleId,
-                            RuleVersion = match.Rule.RuleVersion,
-                            TriggerHash = match.TriggerHash,
-                            SourcePath = matchedPath,
-                            ContentHash = hash,
-                            Detail = "dispatched; dedup recorded after run",
-                            FromTrigger = DelegationChain.Who(chain),
-                            Model = model
-                        }, ct);
-                    }
-                }
-            }
-            finally
-            {
-                await ledger.DisposeAsync();
-            }
-        }
-        catch (Exception ex)
-        {
-            // Swallow: the ledger is bookkeeping for re-fire avoidance, not safety-critical
-            // for this run. A write failure means the rule might re-fire on the same content
-            // — wasteful but not incorrect.
-            if (logger is not null)
-                LogLedgerWriteFailedStatic(logger, ex, agentId);
-        }
-    }
+        => await WriteFileLedgerEntriesAsync(matches, ruleHashes,
+            fileHashes ?? new Dictionary<(string, string), string>(), chain, agentId, model, folderPath, logger, ct);
 
     [LoggerMessage(Level = LogLevel.Warning,
         Message = "RP-5: dispatch ledger write failed for agent {AgentId} (static)")]
@@ -412,7 +348,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             if (!await HasInstructionsForAutonomousRunAsync(agent))
             {
                 LogNoInstructionsYet(agent.Id, agent.FolderPath, "notify-first timeout",
-                    changes.Count, model: null);
+                    changes.Count, scheduleName: "none");
                 return;
             }
 
@@ -470,11 +406,11 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         if (!HandsOffOnly(localMatches, partition))
         {
             var ruleContext = localMatches.Count > 0
-                ? BuildRuleContextSection(localMatches, _envProfile, _compiledRuleWatcher, fileEnvelope.TriggeredAt)
+                ? BuildRuleContextSection(localMatches, _pluginCapabilityIndex, _templateExpander, fileEnvelope.TriggeredAt)
                 : resolution.Context;
 
-            var expectedOutputs = ExtractExpectedOutputPaths(localMatches, _compiledRuleWatcher,
-                fileEnvelope.TriggeredAt, agent.FolderPath, Logger);
+            var expectedOutputs = ExtractExpectedOutputPaths(localMatches, _templateExpander,
+                fileEnvelope.TriggeredAt, agent.FolderPath, _logger);
 
             var execution = new AgentExecutionEntry
             {
@@ -482,20 +418,19 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
                 TriggerType = "file_change",
                 TriggerFiles = string.Join("\n", changes.Select(c => $"{c.ChangeType}: {c.Path}"))
             };
-            await _workingAgentService.AddExecutionAsync(execution, CancellationToken.None);
+            await _agentStore.AddExecutionAsync(execution, CancellationToken.None);
 
             var prompt = await BuildFileChangePrompt(agent, changes, ruleContext);
 
             await ExecuteAgentAsync(
                 agent, execution, prompt, WithRuleLineage(chain, agent.Id, agent.FolderPath, localMatches, changes, fileEnvelope.TriggeredAt),
                 expectedOutputs,
-                AssignedTools: RuleCapabilityTools.ForMatches(localMatches, _envProfile),
-                AssignedModes: AppBuildingRuns.RoleFor(localMatches),
-                AppBuilding: false,
+                pinnedTools: RuleCapabilityTools.ForMatches(localMatches, _pluginCapabilityIndex),
+                runRole: AppBuildingRuns.RoleFor(localMatches),
                 // A notify-first/idle run sees the same matches the file-watcher path scoped — its
                 // prompt lists those files, so the scope must be the same files.
-                WriteScope: WriteScopeFor(agent.FolderPath, localMatches, changes, expectedOutputs, itemRun, foreignPaths),
-                ItemFiles: ItemFiles(localMatches, changes, itemRun));
+                writeScope: WriteScopeFor(agent.FolderPath, localMatches, changes, expectedOutputs, itemRun, foreignPaths),
+                itemFiles: ItemFiles(localMatches, changes, itemRun));
         }
 
         // The timeout path runs the same pipeline as the ordinary file-event path — the
@@ -518,7 +453,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         // The agent claims the changed paths plus the outputs its rule lineage may produce.
         var resolution = ResolveRuleState(folder, new TriggerEnvelope.FileEvent(agentId, firedAt, part),
             chain.IsDelegatedChild, (rule, change) => RuleLineage.MayFire(agentId, rule, change));
-        var expected = ExtractExpectedOutputPaths(resolution.Matches, _compiledRuleWatcher, firedAt, folder, Logger)
+        var expected = ExtractExpectedOutputPaths(resolution.Matches, _templateExpander, firedAt, folder, _logger)
             .Select(o => Path.GetFullPath(Path.Combine(folder, o.ResolvedPath)));
         var paths = new List<string>();
         paths.AddRange(part.Select(c => Path.GetFullPath(c.Path)));

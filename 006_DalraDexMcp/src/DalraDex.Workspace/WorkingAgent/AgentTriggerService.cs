@@ -28,7 +28,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, Dalra
     {
         try
         {
-            await _hookService.NotifyAgentCompleteAsync(sessionId, channelId, completion, pluginAllowList, replyTo);
+            await _pluginHooks.NotifyAgentCompleteAsync(sessionId, channelId, completion, pluginAllowList, replyTo);
         }
         catch (Exception ex)
         {
@@ -112,7 +112,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, Dalra
 
         // Compiled rules are the other place rules land; an agent that owns real rules there has something to do
         // even without an AGENTS.md of its own.
-        var rules = _compiledRulesStore.TryLoad(agent.FolderPath);
+        var rules = _rulesReader.TryLoad(agent.FolderPath);
         return HasAutonomousInstructions(globalMd, localMd, rules);
     }
 

@@ -1,16 +1,10 @@
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using Cronex;
 using DalraDex.Mcp.Auth;
-using DalraDex.Mcp.Core;
-using DalraDex.Mcp.IHP;
-using DalraDex.Mcp.LocalModel;
-using DalraDex.Mcp.Sdk;
 using DalraDex.Mcp.Sessions;
 using DalraDex.Mcp.Telemetry;
 using DalraDex.Mcp.WorkingAgent.Delegation;
-using DalraDex.Mcp.WorkingAgent.Http;
 using DalraDex.Mcp.WorkingAgent.Pipeline;
 using DalraDex.Mcp.WorkingAgent.SelfHealing;
 using DalraDex.Rag.Services;

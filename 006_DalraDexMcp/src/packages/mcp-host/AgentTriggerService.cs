@@ -2,7 +2,6 @@ using System.Text.Json;
 using DalraDex.Mcp.WorkingAgent.CompiledRules;
 using DalraDex.Mcp.WorkingAgent.Delegation;
 using DalraDex.Mcp.WorkingAgent.Pipeline;
-using FluxGuard;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DalraDex.Mcp.WorkingAgent;

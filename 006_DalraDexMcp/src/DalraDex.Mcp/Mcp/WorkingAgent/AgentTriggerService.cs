@@ -161,9 +161,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             return scope;
         }
         scope ??= new RunWriteScope(null, null, null, null);
-        scope = scope with { };
-        scope.HandOffs = targets.Select(static t => new RunHandOffTarget(t.Label, t.TargetFolder)).ToList();
-        return scope;
+        return scope with { HandOffs = targets.Select(static t => new RunHandOffTarget(t.Label, t.TargetFolder)).ToList() };
     }
 
     /// <summary>
@@ -222,7 +220,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         }
 
         var sched = new TriggerEnvelope.Schedule(agentId, DateTimeOffset.UtcNow, scheduleName, cronExpression, prompt);
-        var resolution = ResolveRuleState(agent.FolderPath, sched, inbound: false);
+        var resolution = ResolveRuleState(agent.FolderPath, sched);
         var partition = DelegationTargetResolver.Partition(agent.FolderPath, resolution.Matches);
         IReadOnlyList<string> hand;
 
@@ -302,7 +300,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         if (agent == null) return;
 
         var manual = new TriggerEnvelope.Manual(agentId, DateTimeOffset.UtcNow);
-        var resolution = ResolveRuleState(agent.FolderPath, manual, inbound: false);
+        var resolution = ResolveRuleState(agent.FolderPath, manual);
         var partition = chain.IsDelegatedChild
             ? new DelegationPartition()
             : DelegationTargetResolver.Partition(agent.FolderPath, resolution.Matches);
@@ -373,7 +371,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
 
         // Match (view-independent) and render (one thread snapshot per pass)
         // the Filer's own Rules over this envelope — the ResolveRuleState seam.
-        var resolution = ResolveRuleState(agent.FolderPath, envelope, inbound: false);
+        var resolution = ResolveRuleState(agent.FolderPath, envelope);
         var partition = chain.IsDelegatedChild
             ? new DelegationPartition()
             : DelegationTargetResolver.Partition(agent.FolderPath, resolution.Matches);
@@ -385,8 +383,8 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         // single thread write the Q6 contract requires (DOCS/prompting.md, inv. 16);
         // the dispatcher no longer stores.
         await WriteInboundLedgerEntryAsync(
-            agent.FolderPath, agent.Id, envelope, chain, _logger,
-            _modelIdentity?.Resolve(AppBuildingRuns.RoleFor(activeMatches)));
+            envelope, chain, agent.Id,
+            _modelIdentity?.Resolve(AppBuildingRuns.RoleFor(activeMatches)), agent.FolderPath, _logger, CancellationToken.None);
 
         // Delegation Rules are not in `activeMatches` — they hand off below from
         // their own view — so a Filer whose only matching Rules delegate runs no

@@ -42,7 +42,7 @@ public static partial class LocalModelsEndpoints
         }
         catch (Exception ex)
         {
-            GetLogger(ctx)?.LogInvalidRequestBody("POST /api/local/models/switch", ex);
+            if (GetLogger(ctx) is { } logger) LogInvalidRequestBody(logger, "POST /api/local/models/switch", ex);
             return Results.BadRequest(new { success = false, error = "Invalid request body" });
         }
 
@@ -95,8 +95,8 @@ public static partial class LocalModelsEndpoints
     /// one so a producer that stops yielding is reported via <paramref name="onStall"/>.
     /// </summary>
     private static async IAsyncEnumerable<ChatStreamEvent> WithStallWatchAsync(
-        Action<TimeSpan> onStall,
         IAsyncEnumerable<ChatStreamEvent> events,
+        Action<TimeSpan> onStall,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         using var stallWatch = new GenerationStallWatch(StallThreshold, onStall, true);

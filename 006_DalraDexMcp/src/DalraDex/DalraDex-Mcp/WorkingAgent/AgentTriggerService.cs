@@ -1,11 +1,7 @@
 using System.Text.Json;
-using Cronex;
 using DalraDex.Mcp;
-using DalraDex.Mcp.Transport;
 using DalraDex.Mcp.WorkingAgent.CompiledRules;
-using DalraDex.Mcp.WorkingAgent.Persistence;
 using DalraDex.Mcp.WorkingAgent.SelfHealing;
-using FluxFeed;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -18,14 +14,6 @@ namespace DalraDex.Mcp.WorkingAgent;
 /// </summary>
 public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgentEventPublisher
 {
-    /// <summary>
-    /// Rule-resolution result for a trigger: the resolution engine's resolver block and its parsed matches.
-    /// </summary>
-    private readonly record struct RuleResolution(
-        string Context,
-        IReadOnlyList<TriggerRuleMatch> Matches,
-        int CompiledRuleCount);
-
     /// <summary>
     /// One output a rule matched on disk must have — the expected side of the POST-RUN-OUTPUT-WATCH-1
     /// comparison, with <c>{date}</c> already resolved against the trigger instant.

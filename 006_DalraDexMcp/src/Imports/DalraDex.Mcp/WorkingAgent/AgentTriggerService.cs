@@ -1,15 +1,12 @@
 using System.Globalization;
 using System.Text;
-using DalraDex.Contracts;
 using DalraDex.Media;
 using DalraDex.Mcp.WorkingAgent.Delegation;
-using DalraDex.Kernel.Tools;
 using DalraDex.Mcp.Plugins;
 using DalraDex.Mcp.WorkingAgent.CompiledRules;
 using DalraDex.Mcp.WorkingAgent.Pipeline;
 using DalraDex.Mcp.WorkingAgent.SelfHealing;
 using DalraDex.Mcp.WorkingAgent.Templates;
-using DalraDex.Mcp.WorkingAgent.ToolSelection;
 using DalraDex.Wire;
 using Microsoft.Extensions.Logging;
 
@@ -116,7 +113,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     private string BuildRuleContextSection(IReadOnlyList<CompiledRule> matchedRules)
         => BuildRuleContextSection(
             matchedRules,
-            capabilityIndex,
+            _pluginCapabilityIndex,
             null,
             null);
 
@@ -264,7 +261,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         // the event, so the pair keeps which item fed which output - the per-item
         // lineage FE-1 R1 needs to compose a per-item proof row.
         var expectedOutputs = ExtractExpectedOutputs(
-            activeMatches, templateExpander, firedAt, agentFolderPath)
+            activeMatches, _templateExpander, firedAt, agentFolderPath)
             .Select(x => (x.Match, x.Output.ResolvedPath)).ToList();
         var lineage = RuleLineage.Plan(agentId, agentFolderPath, expectedOutputs, activeMatches, changes);
         return chain with { Lineage = lineage };
@@ -533,8 +530,8 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     /// </summary>
     internal static IEnumerable<string> InboundSenderLines(TriggerEnvelope.Inbound envelope)
     {
-        if (Clean(envelope.Sender) is { } sender) yield return "From: " + sender;
-        if (Clean(envelope.Subject) is { } subject) yield return "Subject: " + subject;
+        if (ContextInbound(envelope.Sender) is { } sender) yield return "From: " + sender;
+        if (ContextInbound(envelope.Subject) is { } subject) yield return "Subject: " + subject;
     }
 
     [LoggerMessage(Level = LogLevel.Information, Message = "Agent {AgentId} is not active, skipping trigger")]

@@ -4,6 +4,8 @@ using DalraDex.Mcp.Channels;
 using DalraDex.Mcp.Sessions;
 using DalraDex.Mcp.Versions;
 using DalraDex.Mcp.WorkingAgent;
+using DalraDex.Rag.Services;
+using ChannelOptions = DalraDex.Mcp.Channels.ChannelOptions;
 using MelnoTro.Host.Protocol;
 using Microsoft.AspNetCore.Mvc;
 
@@ -450,7 +452,7 @@ public static partial class SessionEndpoints
                 mgr, settingsLoader, loggerFactory,
                 sessionId, dead.ChannelId, dead.FolderPath, "user_chat_respawn", ct);
             await mgr.SendContextUpdateAsync(sessionId, dead.FolderPath, selectedItems: null, ct);
-            await mgr.SendMessageAsync(sessionId, content, model, scope, lockedModel: null, ct);
+            await mgr.SendMessageAsync(sessionId, content, model, scope, ct: ct);
             return fresh;
         }
         catch (Exception respawnEx) when (!ct.IsCancellationRequested)
@@ -483,7 +485,7 @@ public static partial class SessionEndpoints
         // channelId is the directory TWO levels up: .../{channelId}/sessions/{sessionId}.json
         var sessionsDir = Path.GetDirectoryName(foundTranscript);
         var channelId = Path.GetFileName(Path.GetDirectoryName(sessionsDir));
-        var folderPath = SessionFileReader.ReadSessionMeta(sessionsDir, sessionId, notFoundValue: null);
+        var folderPath = SessionFileReader.ReadSessionMeta(sessionsDir, sessionId);
 
         var log = loggerFactory.CreateLogger("DalraDex.Mcp.Sessions");
         try
@@ -524,12 +526,9 @@ public static partial class SessionEndpoints
 
         return await mgr.SpawnAsync(
             sessionId: sessionId, channelId: channelId,
-            exceptionHandling: null, pluginAllowList: pluginAllowList,
-            request: null, resumeId: null,
+            pluginAllowList: pluginAllowList,
             folderPath: folderPath, triggerSource: triggerSource,
-            extraTools: null, modelFallbackChain: null,
-            standingGrants: null, toolCategories: DalraDex.Mcp.Tools.CapabilityTools.ChatPins,
-            systemPrompt: null,
+            pinnedTools: DalraDex.Mcp.Tools.CapabilityTools.ChatPins,
             ct: ct);
     }
 

@@ -21,14 +21,7 @@ namespace DalraDex.Mcp.Endpoints;
 
 public static partial class LocalModelsEndpoints
 {
-    public static IEndpointRouteBuilder MapLocalModelsEndpoints(this IEndpointRouteBuilder app)
-    {
-        app.MapGet("/v1/models", LocalModelsEndpoints.ListModelsAsync);
-        app.MapPost("/v1/chat/completions", LocalModelsEndpoints.ChatCompletionAsync);
-        return app;
-    }
-
-    private static async Task ChatCompletionAsync(HttpContext ctx)
+    private static async Task HandleChatCompletions(HttpContext ctx)
     {
         var manager = ctx.RequestServices.GetService<LocalModelManager>();
 
@@ -70,9 +63,9 @@ public static partial class LocalModelsEndpoints
             {
                 var waitStarted = Environment.TickCount64;
                 var loaded = await LocalModelWarmGate.WaitForLoadAsync(
-                    () => manager.CurrentModel is not null,
                     () => manager.IsWarming,
-                    () => manager.LastLoadError is not null,
+                    () => LocalModelWarmGate.IsRealDownload(manager.State, manager.DownloadProgressPercent),
+                    () => manager.CurrentModel is not null,
                     LocalModelWarmGate.DefaultMaxWait,
                     LocalModelWarmGate.DefaultPollInterval,
                     ctx.RequestAborted,
@@ -182,10 +175,13 @@ public static partial class LocalModelsEndpoints
             {
                 var waiter = CallerScope.AgentSessionId(ctx);
                 var sessions = waiter == null ? null : ctx.RequestServices.GetService<AgentProcessManager>();
-                lease = await gate.AcquireAsync(
-                    ctx.RequestAborted,
-                    waiter,
-                    sessions == null ? null : new Action<bool>(waiting => sessions.Get(waiter)?.Publish(new LocalModelWaitEvent(waiting))));
+                // A caller that has to queue behind another inference tells its session so.
+                var onWaiting = sessions == null ? null : new Action<bool>(waiting => sessions.Get(waiter!)?.Publish(new LocalModelWaitEvent(waiting)));
+                var acquiring = gate.AcquireAsync(ctx.RequestAborted);
+                var queued = !acquiring.IsCompleted;
+                if (queued) onWaiting?.Invoke(true);
+                try { lease = await acquiring; }
+                finally { if (queued) onWaiting?.Invoke(false); }
             }
             catch (OperationCanceledException)
             {
@@ -231,7 +227,7 @@ public static partial class LocalModelsEndpoints
             var id = $"chatcmpl-{Guid.NewGuid():N}";
             var created = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var hasTools = generationOptions.Tools is { Count: > 0 };
-            ITextGenerator generator = manager.CurrentModel;
+            IGeneratorModel generator = manager.CurrentModel;
 
             if (stream)
             {
@@ -262,17 +258,17 @@ public static partial class LocalModelsEndpoints
                     long? firstContentAt = null;
                     long? firstReasoningAt = null;
 
-                    var events = BuildChatStreamEventsAsync(
+                    var events = ReadChatStreamEventsAsync(
                         generator.GenerateChatStreamAsync(messages, generationOptions, ctx.RequestAborted),
                         ctx.RequestAborted);
-                    var watched = WithStallWatch(
+                    var watched = WithStallWatchAsync(
                         events,
                         stalledFor =>
                         {
                             var logger = GetLogger(ctx);
                             if (logger != null)
                             {
-                                LogGenerationStalled(logger, servedModel, (long)stalledFor.TotalMilliseconds, generatedChars);
+                                LogGenerationStalled(logger, servedModel, (long)stalledFor.TotalMilliseconds, generatedChars, inputTokens, manager.IsGpuActive);
                             }
                         },
                         ctx.RequestAborted);
@@ -492,8 +488,8 @@ public static partial class LocalModelsEndpoints
                     else
                     {
                         var collected = await CollectTextCompletionAsync(
-                            WithStallWatch(
-                                BuildChatStreamEventsAsync(
+                            WithStallWatchAsync(
+                                ReadChatStreamEventsAsync(
                                     generator.GenerateChatStreamAsync(messages, generationOptions, ctx.RequestAborted),
                                     ctx.RequestAborted),
                                 stalledFor =>
@@ -501,7 +497,7 @@ public static partial class LocalModelsEndpoints
                                     var logger = GetLogger(ctx);
                                     if (logger != null)
                                     {
-                                        LogGenerationStalled(logger, servedModel, (long)stalledFor.TotalMilliseconds, 0);
+                                        LogGenerationStalled(logger, servedModel, (long)stalledFor.TotalMilliseconds, 0, inputTokens, manager.IsGpuActive);
                                     }
                                 },
                                 ctx.RequestAborted),

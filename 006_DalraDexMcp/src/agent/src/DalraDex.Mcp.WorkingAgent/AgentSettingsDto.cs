@@ -136,7 +136,7 @@ public sealed class WatchSettings
     /// null when valid; otherwise a (field path, English reason) for the first
     /// out-of-range value. No I/O.
     /// </summary>
-    public (string Path, string Reason)? FirstOutOfRange()
+    public (string Field, string Message)? FirstOutOfRange()
     {
         if (DebounceMs < DebounceRangeMs.Min || DebounceMs > DebounceRangeMs.Max)
             return ("$.settings.watch.debounce_ms",

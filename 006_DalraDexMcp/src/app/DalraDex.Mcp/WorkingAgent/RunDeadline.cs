@@ -51,15 +51,15 @@ internal sealed class RunDeadline : IDisposable
             // A run that warms its model first reports here when that work has finished;
             // only such a run gets a pre-first-token ceiling.
             isStarting ?? (() => false),
-            onIdle: OnIdle,
-            idle: idle,
+            onTimeout: OnIdle,
+            timeout: idle,
             pollInterval: pollInterval,
-            preFirstTokenCeiling: isStarting is null ? TimeSpan.Zero : ceiling,
+            warmupCeiling: isStarting is null ? TimeSpan.Zero : ceiling,
             ct: _guardStop.Token,
             lastActivityMs: externalActivityMs is null
                 ? () => Volatile.Read(ref _lastActivityMs)
                 : () => Math.Max(Volatile.Read(ref _lastActivityMs), externalActivityMs()),
-            oldestActivityMs: _tools.OldestSinceMs,
+            toolInFlightSinceMs: _tools.OldestSinceMs,
             toolBudget: _toolBudget,
             waitingForSlotSinceMs: waitingForSlotSinceMs,
             slotWaitCeiling: _slotWaitCeiling);

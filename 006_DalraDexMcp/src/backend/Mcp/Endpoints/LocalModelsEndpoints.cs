@@ -30,14 +30,6 @@ public static partial class LocalModelsEndpoints
         public readonly StringBuilder Arguments = new();
     }
 
-    /// <summary>One fully collected streaming round-trip.</summary>
-    internal readonly record struct CollectedCompletion(
-        string Content,
-        string? FinishReason,
-        bool ModelReported,
-        int DroppedToolCalls,
-        ChatTokenUsage Usage);
-
     /// <summary>
     /// Fires <paramref name="onStall"/> once when no progress has been recorded for
     /// <paramref name="threshold"/>; recording progress re-arms it. Unless

@@ -46,8 +46,8 @@ public sealed partial class CompiledRulesReader
 			folderPath,
 			new RuleCompileStatus(
 				RuleCompileOutcome.TableUnreadable,
-				Error: null,
-				CompiledAt: DateTimeOffset.UtcNow,
+				SourceHash: string.Empty,
+				At: DateTimeOffset.UtcNow,
 				Reason: reason));
 	}
 

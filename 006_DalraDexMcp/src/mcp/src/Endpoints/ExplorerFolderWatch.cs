@@ -65,7 +65,7 @@ public static partial class ExplorerFolderWatch
                     await response.Body.FlushAsync(ct);
                 },
                 heartbeatInterval: SseBusPump.HeartbeatInterval,
-                cancellationToken: linkedCts.Token);
+                ct: linkedCts.Token);
         }
         catch (OperationCanceledException)
         {

@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using OpenTelemetry.Trace;
 using DalraDex.Rag.Services;
 using DalraDex.Rag.Options;
 using LMSupply;
@@ -131,8 +130,8 @@ public static partial class LocalModelsEndpoints
             .Select(wk => new
             {
                 id = wk.Id,
-                label = wk.Label,
-                hint = wk.Hint,
+                label = wk.DisplayName,
+                hint = wk.QualityTag,
                 downloaded = LocalModelInventory.OnnxRepoOf(wk.Id) is { } onnx && onDiskModels.Contains(onnx),
             })
             .ToArray();
@@ -282,32 +281,22 @@ public static partial class LocalModelsEndpoints
                 if (status.State == ModelState.Downloading && manager is not null)
                 {
                     // Join the already-running download and relay its progress events.
-                    await foreach (var evt in ending.JoinAsync())
-                    {
-                        await channel.Writer.WriteAsync(evt);
-
-                        if (evt is DownloadProgressEvent progress && progress.IsTerminal)
-                            break;
-                    }
-
-                    if (ending.ModelTerminalReported is not true && ending.ModelTrackedOutcome is not null)
-                    {
-                        var outcome = ending.ModelTrackedOutcome.Value;
-                        var doneChannelEvt = outcome.Success
-                            ? (DownloadProgressEvent)DownloadProgressEvent.ForCompleted(outcome.ModelId, false)
-                            : DownloadProgressEvent.ForError(
-                                outcome.ModelId,
-                                outcome.Error is null ? "Request error" : DownloadMessages.Shape(outcome.Error));
-                        await channel.Writer.WriteAsync(doneChannelEvt);
-                    }
+                    await ConsentedModelDownload.RunAsync(lifecycle, GeneratorKind, modelId,
+                        joined =>
+                        {
+                            if (joined.Progress is { } p)
+                                channel.Writer.TryWrite(DownloadProgressEvent.ForProgress(modelId, p));
+                        },
+                        ctx.RequestAborted);
                 }
                 else
                 {
+                    tracker.Updated += ending.Report;
                     await foreach (var evt in lifecycle.DownloadAndWarmAsync(
                         GeneratorKind,
                         modelId,
                         new Progress<DownloadProgress>(p => tracker.Update(p)),
-                        ending.Use(tracker),
+                        tracker,
                         ctx.RequestAborted))
                     {
                         await channel.Writer.WriteAsync(evt);

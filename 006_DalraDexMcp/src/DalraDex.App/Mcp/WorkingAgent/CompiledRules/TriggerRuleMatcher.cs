@@ -10,7 +10,7 @@ namespace DalraDex.Mcp.WorkingAgent.CompiledRules;
 ///
 /// Each trigger family matches against ITS OWN envelope shape:
 /// <list type="bullet">
-///   <item><description><see cref="CompiledTriggerType.FilePattern"/> ↔ file events — the change path relativized
+///   <item><description><see cref="CompiledTriggerType.File"/> ↔ file events — the change path relativized
 ///         against the agent's folder root, matched with Microsoft.Extensions.FileSystemGlobbing
 ///         against every brace expansion of the pattern, with the pattern's wildcards captured for <c>{$N}</c>.</description></item>
 ///   <item><description><see cref="CompiledTriggerType.Cron"/> ↔ <see cref="TriggerEnvelope.Schedule"/> — the

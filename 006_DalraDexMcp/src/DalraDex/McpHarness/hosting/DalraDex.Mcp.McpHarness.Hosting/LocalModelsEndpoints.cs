@@ -57,42 +57,4 @@ public static partial class LocalModelsEndpoints
         bool ModelReported,
         ChatTokenUsage? Usage = null,
         GenerationTimings? Timings = null) : ChatStreamEvent;
-
-    [LoggerMessage(LogLevel.Error,
-        "Counting the prompt's tokens failed on {ModelId} — answered as a failed generation; the model stays loaded (a server that exited is replaced on its next call).")]
-    private static partial void LogTokenCountFailed(ILogger logger, string modelId, Exception ex);
-
-    [LoggerMessage(LogLevel.Information,
-        "No local model resident — lazy auto-loading {ModelId} for first chat message (ISSUE-183).")]
-    private static partial void LogLazyAutoLoad(ILogger logger, string modelId);
-
-    [LoggerMessage(LogLevel.Information,
-        "Chat request held {HeldMs} ms until the local model finished loading ({ModelId}) — served instead of the still-loading stand-in (HD-147).")]
-    private static partial void LogWarmGateHeld(ILogger logger, long heldMs, string modelId);
-
-    [LoggerMessage(LogLevel.Warning,
-        "Completion token count failed — usage.completion_tokens reported as 0 (ISSUE-193).")]
-    private static partial void LogCompletionTokenCountFailed(ILogger logger, Exception ex);
-
-    [LoggerMessage(LogLevel.Debug,
-        "Rejected invalid request body on {Endpoint} (ISSUE-193).")]
-    private static partial void LogInvalidRequestBody(ILogger logger, string endpoint, Exception ex);
-
-    [LoggerMessage(LogLevel.Error,
-        "Streaming generation failed for {Model} (promptTokens={PromptTokens}, messagesCount={MessagesCount}, totalMessageChars={TotalMessageChars}, messageRoles=[{MessageRoles}]) — the client gets an error, not an answer (LocalRouteWire).")]
-    private static partial void LogStreamingGenerationFailed(ILogger logger, string model, int promptTokens,
-        int messagesCount, int totalMessageChars, string messageRoles, Exception ex);
-
-    [LoggerMessage(LogLevel.Warning,
-        "{Model} produced {Count} tool call(s) for a request that offered no tools — left out of the response.")]
-    private static partial void LogToolCallsWithoutTools(ILogger logger, string model, int count);
-
-    [LoggerMessage(LogLevel.Warning,
-        "No output from {Model} for {IdleMs} ms ({Chars} char(s) streamed so far, promptTokens={PromptTokens}, isGpuActive={IsGpuActive}) — the local model server may have stopped processing this request; still waiting for the caller's own timeout.")]
-    private static partial void LogGenerationStalled(ILogger logger, string model, long idleMs, int chars,
-        int promptTokens, bool? isGpuActive);
-
-    [LoggerMessage(LogLevel.Debug,
-        "Local model cache size unavailable for {Scope} (ISSUE-193).")]
-    private static partial void LogCacheSizeUnavailable(ILogger logger, string scope, Exception ex);
 }

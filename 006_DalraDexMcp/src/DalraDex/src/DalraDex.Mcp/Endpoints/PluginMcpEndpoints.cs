@@ -1,9 +1,11 @@
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using DalraDex.Mcp.Hosting;
 using DalraDex.Mcp.Plugins.Runtime;
 using DalraDex.Mcp.Sessions;
 using DalraDex.Mcp.WorkingAgent;
+using DalraDex.Mcp.WorkingAgent.Delegation;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
@@ -49,7 +51,7 @@ public static partial class PluginMcpEndpoints
         var method = request?["method"]?.GetValue<string>() ?? "";
         var id = request?["id"]?.DeepClone();
         var @params = request?["params"];
-        var channelId = ctx.GetProcessIdAttribute();
+        var channelId = CallerScope.AgentSessionId(ctx);
         LogRequest(logger, method, channelId ?? "(none)");
 
         // A notification carries no id and asks for no answer.
@@ -58,7 +60,7 @@ public static partial class PluginMcpEndpoints
 
         // Restricted context: the allow-list from the session process.
         var allowList = channelId is not null
-                        && sessions?.GetSpec(channelId)?.Plugins is { } plugins
+                        && sessions?.Get(channelId)?.PluginAllowList is { } plugins
             ? plugins
             : null;
 
@@ -73,7 +75,7 @@ public static partial class PluginMcpEndpoints
                     ["serverInfo"] = new JsonObject
                     {
                         ["name"] = "dalradex-plugins",
-                        ["version"] = AboutInterop.AssemblyVersion,
+                        ["version"] = typeof(PluginMcpEndpoints).Assembly.GetName().Version?.ToString(3) ?? "0.0.0",
                     },
                 });
 
@@ -88,7 +90,7 @@ public static partial class PluginMcpEndpoints
                 {
                     tools = await runtime.ListToolsAsync(ctx.RequestAborted);
                 }
-                catch (PluginRuntimeUnavailableException ex)
+                catch (Exception ex) when (PluginRuntimeEndpoints.RuntimeGone(ex))
                 {
                     // Nothing meaningful to list for this agent — an empty
                     // list is the honest answer, not a protocol error.
@@ -116,7 +118,7 @@ public static partial class PluginMcpEndpoints
                 {
                     tools = await runtime.ListToolsAsync(ctx.RequestAborted);
                 }
-                catch (PluginRuntimeUnavailableException ex)
+                catch (Exception ex) when (PluginRuntimeEndpoints.RuntimeGone(ex))
                 {
                     LogRuntimeUnavailable(logger, ex, method);
                     return JsonRpcResult(id, ErrorContent(ex.Message));
@@ -127,27 +129,19 @@ public static partial class PluginMcpEndpoints
                     return JsonRpcResult(id, denied);
 
                 var tool = resolved!;
+                // The live process gets the run's inputs too — its folder and
+                // channel — and a plugin's written files count as this session's.
+                var session = channelId is null ? null : sessions?.Get(channelId);
                 var call = new PluginToolCall(
-                    ToolId: tool.Id,
-                    Arguments: (args as JsonObject ?? new JsonObject())
-                        .WithInvocationTarget(tool, args));
-                if (channelId is not null)
-                {
-                    // The live process gets the run's inputs too — working
-                    // directory, output directory, transcript — and a
-                    // plugin's written files count as this session's.
-                    var session = sessions!.Require(channelId);
-                    call = call
-                        .WithSessionContext(sessions.ToSessionContext(session))
-                        .WithSession(session);
-                }
+                    Guid.NewGuid().ToString("N"), channelId ?? "", session?.ActiveChain ?? DelegationChain.Empty, session);
 
                 JsonObject content;
                 try
                 {
-                    content = ToMcpContent(await runtime.CallToolAsync(call, ctx.RequestAborted));
+                    content = ToMcpContent((await runtime.CallToolAsync(
+                        tool.Name, args, session?.FolderPath, session?.ChannelId, ctx.RequestAborted, call))!);
                 }
-                catch (PluginRuntimeUnavailableException ex)
+                catch (Exception ex) when (PluginRuntimeEndpoints.RuntimeGone(ex))
                 {
                     LogRuntimeUnavailable(logger, ex, method);
                     content = ErrorContent(ex.Message);
@@ -156,16 +150,13 @@ public static partial class PluginMcpEndpoints
                 // WriteFile saves straight to the working directory; say so
                 // in as many words, so the agent leaves the file alone
                 // instead of rewriting it through a second call.
-                content = WithSavedFiles(content, channelId is null
-                    ? tool.WrittenFiles
-                    : sessions!.Require(channelId).Written.Paths);
+                content = WithSavedFiles(content, call.Written);
 
                 // Workspaces: an observed send through the session's
                 // connectors, only when there is a workspace to record it
                 // against and the tool accepted it.
-                if (channelId is not null)
-                    await sessions!.ObserveOutboundSendAsync(
-                        channelId, SendOf(tool, call.Arguments, content));
+                if (session is not null && SendOf(tool, args ?? new JsonObject(), content) is { } send)
+                    session.RecordOutboundSend(send);
                 return JsonRpcResult(id, content);
             }
 

@@ -2,7 +2,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.FileSystemGlobbing;
 using Microsoft.Extensions.Logging;
-using DalraDex.Mcp.TraceCapture;
 using DalraDex.Mcp.WorkingAgent.CompiledRules;
 using DalraDex.Mcp.WorkingAgent.Pipeline;
 

@@ -1,0 +1,211 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using DalraDex.Mcp.Channels;
+using DalraDex.Mcp.Diagnostics;
+using DalraDex.Mcp.Endpoints;
+using DalraDex.Mcp.Hosting;
+using DalraDex.Mcp.Plugins;
+using DalraDex.Mcp.Plugins.Runtime;
+using DalraDex.Mcp.Sessions;
+using DalraDex.Mcp.Telemetry;
+using DalraDex.Mcp.Versions;
+using DalraDex.Mcp.WorkingAgent.AgentTree;
+using DalraDex.Mcp.WorkingAgent.Pipeline;
+using DalraDex.Rag.Extensions;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using TauriKit.Sidecar.Loopback;
+
+namespace FilerHost.Tests;
+
+/// <summary>
+/// The endpoint groups through a real loopback server, joined as the host joins them: the loopback bearer
+/// scheme in front of every route, the RAG side from <c>AddFilerRag</c> (its local model is the stand-in
+/// generator), and agent sessions that start the real dalradex, which answers through the host's own
+/// <c>/v1</c> gateway.
+/// </summary>
+public sealed class EndpointTests : IAsyncLifetime
+{
+    private readonly HostCredentials _credentials = new();
+    private WebApplication _app = null!;
+    private HttpClient _user = null!;
+    private string _url = null!;
+
+    public async Task InitializeAsync()
+    {
+        var data = Programs.NewFolder();
+        Environment.SetEnvironmentVariable("LMSUPPLY_CACHE_DIR", Path.Combine(data, "models"));
+        using (var probe = new TcpListener(IPAddress.Loopback, 0))
+        {
+            probe.Start();
+            _url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        }
+
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls(_url);
+        builder.Logging.ClearProviders();
+        builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["FilerRag:DataPath"] = Path.Combine(data, "rag"),
+            ["FilerRag:Offline:Enabled"] = "true",
+            ["FilerRag:Offline:Model"] = "gguf:qwen3-fast",
+            ["FilerRag:Chat:Enabled"] = "true",
+            ["FilerRag:Chat:Model"] = "gguf:qwen3-fast",
+            ["AgentProcess:ExecutablePath"] = Programs.Dalradex,
+            ["AgentProcess:HostUrl"] = _url,
+        });
+        var services = builder.Services;
+        services.AddFilerRag(builder.Configuration);
+        services.Configure<AgentProcessOptions>(builder.Configuration.GetSection("AgentProcess"));
+        services.Configure<ChannelOptions>(o => o.ChannelsBasePath = Path.Combine(data, "channels"));
+        services.AddSingleton(_credentials);
+        services.AddSingleton<HostInstance>();
+        services.AddSingleton<ChannelRegistry>();
+        services.AddSingleton<ChannelResolver>();
+        services.AddSingleton<FolderChannelService>();
+        services.AddSingleton<DirectMessages>();
+        services.AddSingleton(sp => new PluginRuntimeSupervisor(
+            Options.Create(new PluginRuntimeOptions()), sp.GetRequiredService<IOptions<AgentProcessOptions>>(),
+            sp.GetRequiredService<ILoggerFactory>(), hostCredentials: _credentials));
+        services.AddSingleton<IPluginHookNotifier, PluginHookNotifier>();
+        services.AddSingleton<WorkingAgentSettingsLoader>();
+        services.AddSingleton<AgentContextResolver>();
+        services.AddSingleton(new PendingWriteRegistry(new WallClock()));
+        services.AddSingleton<IDefensivePathTracker, DefensivePathTracker>();
+        services.AddSingleton(new ApprovalLoadMeter(null, false));
+        services.AddSingleton<AgentProcessManager>();
+        services.AddScoped<ISessionScopeProvider, SessionScopeProvider>();
+        services.AddSingleton(OopsBinary.Resolve(new ConfigurationBuilder().AddInMemoryCollection([new("FilerVersions:BinaryPath", Programs.Oops)]).Build()));
+        services.AddSingleton<FileVersionService>();
+        services.AddSingleton<AppUndoService>();
+        services.AddSingleton<AppVersionService>();
+        services.AddAuthentication(LoopbackAuthentication.Scheme)
+            .AddLoopbackBearer(o => o.ValidateToken = _credentials.Validate);
+        services.AddAuthorizationBuilder()
+            .SetFallbackPolicy(new AuthorizationPolicyBuilder(LoopbackAuthentication.Scheme).RequireAuthenticatedUser().Build());
+
+        _app = builder.Build();
+        _app.UseAuthentication();
+        _app.UseAuthorization();
+        StatusEndpoints.MapStatusEndpoints(_app);
+        ConfigEndpoints.MapConfigEndpoints(_app);
+        FileEndpoints.MapFileEndpoints(_app);
+        ChannelEndpoints.MapChannelEndpoints(_app);
+        SessionEndpoints.MapSessionEndpoints(_app);
+        AgentEndpoints.MapAgentEndpoints(_app);
+        LocalModelsEndpoints.MapLocalModelsEndpoints(_app);
+        await _app.StartAsync();
+
+        _user = new HttpClient { BaseAddress = new Uri(_url), Timeout = TimeSpan.FromMinutes(3) };
+        _user.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _credentials.Issue(ClientKind.LocalUser, null));
+    }
+
+    public async Task DisposeAsync()
+    {
+        _user.Dispose();
+        await _app.Services.GetRequiredService<AgentProcessManager>().DisposeAsync();
+        await _app.DisposeAsync();
+    }
+
+    private async Task<JsonNode> Json(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {body}");
+        return JsonNode.Parse(body)!;
+    }
+
+    [Fact]
+    public async Task Routes_refuse_a_missing_or_unknown_token_and_serve_the_window_token()
+    {
+        using var anonymous = new HttpClient { BaseAddress = new Uri(_url) };
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/api/status")).StatusCode);
+        anonymous.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "forged");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsJsonAsync("/api/sessions", new { })).StatusCode);
+
+        var status = await Json(await _user.GetAsync("/api/status"));
+        Assert.Equal(0, (int)status["totalEntries"]!);
+        var config = await Json(await _user.GetAsync("/api/config/"));
+        Assert.Equal("local", (string?)config["chat"]!["provider"]);
+    }
+
+    [Fact]
+    public async Task Explorer_creates_lists_moves_and_refuses_a_folder_moved_into_itself()
+    {
+        var root = Programs.NewFolder();
+        var folder = Path.Combine(root, "Reports");
+        Assert.Equal(HttpStatusCode.OK, (await _user.PostAsJsonAsync("/api/files/create-folder", new { path = folder })).StatusCode);
+        var created = await _user.PostAsJsonAsync("/api/files/create-folder", new { path = folder });
+        Assert.Equal("item_exists", (string?)(await created.Content.ReadFromJsonAsync<JsonNode>())!["code"]);
+        File.WriteAllText(Path.Combine(root, "a.txt"), "a");
+
+        var moved = await Json(await _user.PostAsJsonAsync("/api/files/move", new { path = Path.Combine(root, "a.txt"), destination = folder }));
+        Assert.Equal(Path.Combine(folder, "a.txt"), (string?)moved["path"]);
+        var listed = await Json(await _user.PostAsJsonAsync("/api/files/list", new { path = folder }));
+        Assert.Contains("a.txt", listed.ToJsonString());
+
+        var into = await _user.PostAsJsonAsync("/api/files/copy", new { path = folder, destination = folder });
+        Assert.Equal(HttpStatusCode.Conflict, into.StatusCode);
+        Assert.Equal("item_into_itself", (string?)(await into.Content.ReadFromJsonAsync<JsonNode>())!["code"]);
+    }
+
+    [Fact]
+    public async Task Local_model_downloads_then_serves_v1_models_and_chat_completions_from_the_stand_in()
+    {
+        var download = await _user.PostAsJsonAsync("/api/local/models/download", new { modelId = "gguf:qwen3-fast" });
+        Assert.Contains("\"type\":\"Complete\"", await download.Content.ReadAsStringAsync());
+
+        var completion = await Json(await _user.PostAsJsonAsync("/v1/chat/completions", new
+        {
+            model = "local",
+            messages = new[] { new { role = "user", content = "Name the capital of France" } },
+        }));
+        Assert.Contains("capital of France", (string?)completion["choices"]![0]!["message"]!["content"]);
+        Assert.Equal("stop", (string?)completion["choices"]![0]!["finish_reason"]);
+
+        var models = await Json(await _user.GetAsync("/v1/models"));
+        Assert.Equal("list", (string?)models["object"]);
+        Assert.NotEqual("local", (string?)models["data"]![0]!["id"]);
+        Assert.True((int)models["data"]![0]!["context_length"]! > 0);
+    }
+
+    [Fact]
+    public async Task A_chat_session_streams_a_turn_through_its_dalradex_child_and_keeps_it_in_the_transcript()
+    {
+        await _user.PostAsJsonAsync("/api/local/models/download", new { modelId = "gguf:qwen3-fast" });
+        var folder = Programs.NewFolder();
+        var channelId = (string)(await Json(await _user.PostAsJsonAsync("/api/channels", new { path = folder })))["channelId"]!;
+        var created = await Json(await _user.PostAsJsonAsync("/api/sessions", new { channel_id = channelId, path = folder }));
+        var id = (string)created["sessionId"]!;
+
+        using var turn = await _user.PostAsJsonAsync($"/api/sessions/{id}/chat", new { content = "Say hello to the team" });
+        Assert.Equal("text/event-stream", turn.Content.Headers.ContentType?.MediaType);
+        var events = (await turn.Content.ReadAsStringAsync()).Split("\n\n", StringSplitOptions.RemoveEmptyEntries)
+            .Select(frame => frame.Split('\n'))
+            .Select(lines => (Name: lines[0]["event: ".Length..], Data: JsonNode.Parse(lines[1]["data: ".Length..])!))
+            .ToList();
+        Assert.Equal("turn_end", events[^1].Name);
+        Assert.DoesNotContain(events, e => e.Name == "error");
+        var text = string.Concat(events.Where(e => e.Name == "text_delta").Select(e => (string?)e.Data["content"]));
+        Assert.Contains("Say hello to the team", text);
+
+        var history = await Json(await _user.GetAsync($"/api/sessions/{id}/history"));
+        Assert.Equal(["user", "assistant"], history.AsArray().Select(m => (string?)m!["role"]));
+        Assert.Equal(text, (string?)history[1]!["content"]);
+        var listed = await Json(await _user.GetAsync($"/api/channels/{channelId}/sessions"));
+        Assert.Equal(id, (string?)Assert.Single(listed.AsArray())!["id"]);
+    }
+}
+
+internal sealed class WallClock : IPipelineClock
+{
+    public DateTimeOffset UtcNow => DateTimeOffset.UtcNow;
+}

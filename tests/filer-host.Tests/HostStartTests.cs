@@ -1,0 +1,88 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using LMSupply.Transcriber;
+using TauriKit.Sidecar.Loopback;
+
+namespace FilerHost.Tests;
+
+/// <summary>The built filer-host started as the launcher starts it, and as the media worker child.</summary>
+public class HostStartTests
+{
+    [Fact]
+    public async Task The_host_announces_url_and_token_serves_health_without_a_token_and_nothing_else_without_it()
+    {
+        var home = Programs.NewFolder();
+        using var host = Start(home);
+        var ready = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.OutputDataReceived += (_, e) => { if (e.Data?.StartsWith("FILER_HOST_READY ", StringComparison.Ordinal) == true) ready.TrySetResult(e.Data); };
+        host.BeginOutputReadLine();
+        try
+        {
+            var fields = (await ready.Task.WaitAsync(TimeSpan.FromSeconds(60))).Split(' ').Skip(1)
+                .Select(f => f.Split('=', 2)).ToDictionary(kv => kv[0], kv => Uri.UnescapeDataString(kv[1]));
+            var url = fields["url"];
+            Assert.Equal($"http://127.0.0.1:{fields["port"]}", url);
+            Assert.Equal(int.Parse(fields["port"]), LoopbackPort.Recall(Path.Combine(home, "run", "host.port")));
+
+            using var http = new HttpClient { BaseAddress = new Uri(url) };
+            Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/health")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("/api/status")).StatusCode);
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "forged");
+            Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("/api/status")).StatusCode);
+        }
+        finally
+        {
+            host.Kill(entireProcessTree: true);
+        }
+    }
+
+    [Fact]
+    public async Task The_media_worker_answers_ping_and_transcribes_with_the_model_it_loaded()
+    {
+        var home = Programs.NewFolder();
+        var models = Path.Combine(home, "models");
+        await (await LocalTranscriber.LoadAsync(new TranscriberOptions { ModelId = "tiny", CacheDirectory = models })).DisposeAsync();
+        var clip = Path.Combine(home, "clip.wav");
+        File.WriteAllBytes(clip, new byte[64]);
+        using var worker = Start(home, "--media-worker");
+        var id = 0;
+        async Task<JsonNode> Call(string method, object? @params = null)
+        {
+            var request = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = ++id, ["method"] = method, ["params"] = JsonSerializer.SerializeToNode(@params) };
+            await worker.StandardInput.WriteLineAsync(request.ToJsonString());
+            await worker.StandardInput.FlushAsync();
+            return JsonNode.Parse((await worker.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30)))!)!;
+        }
+
+        try
+        {
+            var ping = await Call("ping");
+            Assert.Equal((worker.Id, false), ((int)ping["result"]!["pid"]!, (bool)ping["result"]!["loaded"]!));
+            Assert.Equal(-32010, (int)(await Call("transcribe", new { path = clip, requestId = "r0" }))["error"]!["code"]!);
+
+            var loaded = await Call("load", new { modelId = "tiny", cacheDirectory = models });
+            Assert.Equal("tiny", (string)loaded["result"]!["modelId"]!);
+            var text = (string)(await Call("transcribe", new { path = clip, requestId = "r1" }))["result"]!["text"]!;
+            Assert.Contains("clip.wav", text);
+        }
+        finally
+        {
+            worker.StandardInput.Close();
+            Assert.True(worker.WaitForExit(10_000));
+        }
+    }
+
+    private static Process Start(string home, params string[] args)
+    {
+        var start = new ProcessStartInfo(Programs.FilerHost, args)
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            Environment = { ["FILER_HOME"] = home, ["LMSUPPLY_CACHE_DIR"] = Path.Combine(home, "models") },
+        };
+        return Process.Start(start)!;
+    }
+}
