@@ -2,36 +2,28 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using DalraDex.Mcp.Channels;
-using DalraDex.Mcp.Diagnostics;
-using DalraDex.Mcp.Endpoints;
+using DalraDex.Mcp.Extensions;
 using DalraDex.Mcp.Hosting;
-using DalraDex.Mcp.Plugins;
-using DalraDex.Mcp.Plugins.Runtime;
 using DalraDex.Mcp.Sessions;
-using DalraDex.Mcp.Telemetry;
-using DalraDex.Mcp.Versions;
-using DalraDex.Mcp.WorkingAgent.AgentTree;
-using DalraDex.Mcp.WorkingAgent.Pipeline;
 using DalraDex.Rag.Extensions;
+using DalraDex.Search.Extensions;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Options;
 using TauriKit.Sidecar.Loopback;
 
 namespace FilerHost.Tests;
 
 /// <summary>
-/// The endpoint groups through a real loopback server, joined as the host joins them: the loopback bearer
-/// scheme in front of every route, the RAG side from <c>AddFilerRag</c> (its local model is the stand-in
-/// generator), and agent sessions that start the real dalradex, which answers through the host's own
-/// <c>/v1</c> gateway.
+/// The endpoint groups through a real loopback server, joined as the host joins them: the program's
+/// registrations (<c>AddFilerRag</c>, <c>AddFilerSearch</c>, <c>AddFilerMcp</c>), the loopback bearer scheme in
+/// front of every route and <c>MapFilerMcpEndpoints</c>. The local model is the stand-in generator, and agent
+/// sessions start the real dalradex, which answers through the host's own <c>/v1</c> gateway.
 /// </summary>
 public sealed class EndpointTests : IAsyncLifetime
 {
@@ -40,10 +32,12 @@ public sealed class EndpointTests : IAsyncLifetime
     private HttpClient _user = null!;
     private string _url = null!;
 
+    // The local model cache (LMSupply's) under the test run's temporary home.
+    static EndpointTests() => Environment.SetEnvironmentVariable("LMSUPPLY_CACHE_DIR", Path.Combine(Programs.Home, "models"));
+
     public async Task InitializeAsync()
     {
         var data = Programs.NewFolder();
-        Environment.SetEnvironmentVariable("LMSUPPLY_CACHE_DIR", Path.Combine(data, "models"));
         using (var probe = new TcpListener(IPAddress.Loopback, 0))
         {
             probe.Start();
@@ -62,32 +56,18 @@ public sealed class EndpointTests : IAsyncLifetime
             ["FilerRag:Chat:Model"] = "gguf:qwen3-fast",
             ["AgentProcess:ExecutablePath"] = Programs.Dalradex,
             ["AgentProcess:HostUrl"] = _url,
+            ["FilerVersions:BinaryPath"] = Programs.Oops,
+            // The file-name index is not what these tests are about: bounded, without folder watchers.
+            ["FileSearch:Indexing:EnableMonitoring"] = "false",
+            ["FileSearch:Indexing:MaxFileCount"] = "1000",
         });
         var services = builder.Services;
         services.AddFilerRag(builder.Configuration);
-        services.Configure<AgentProcessOptions>(builder.Configuration.GetSection("AgentProcess"));
+        services.AddFilerSearch(builder.Configuration);
+        services.AddFilerMcp(builder.Configuration);
         services.Configure<ChannelOptions>(o => o.ChannelsBasePath = Path.Combine(data, "channels"));
         services.AddSingleton(_credentials);
         services.AddSingleton<HostInstance>();
-        services.AddSingleton<ChannelRegistry>();
-        services.AddSingleton<ChannelResolver>();
-        services.AddSingleton<FolderChannelService>();
-        services.AddSingleton<DirectMessages>();
-        services.AddSingleton(sp => new PluginRuntimeSupervisor(
-            Options.Create(new PluginRuntimeOptions()), sp.GetRequiredService<IOptions<AgentProcessOptions>>(),
-            sp.GetRequiredService<ILoggerFactory>(), hostCredentials: _credentials));
-        services.AddSingleton<IPluginHookNotifier, PluginHookNotifier>();
-        services.AddSingleton<WorkingAgentSettingsLoader>();
-        services.AddSingleton<AgentContextResolver>();
-        services.AddSingleton(new PendingWriteRegistry(new WallClock()));
-        services.AddSingleton<IDefensivePathTracker, DefensivePathTracker>();
-        services.AddSingleton(new ApprovalLoadMeter(null, false));
-        services.AddSingleton<AgentProcessManager>();
-        services.AddScoped<ISessionScopeProvider, SessionScopeProvider>();
-        services.AddSingleton(OopsBinary.Resolve(new ConfigurationBuilder().AddInMemoryCollection([new("FilerVersions:BinaryPath", Programs.Oops)]).Build()));
-        services.AddSingleton<FileVersionService>();
-        services.AddSingleton<AppUndoService>();
-        services.AddSingleton<AppVersionService>();
         services.AddAuthentication(LoopbackAuthentication.Scheme)
             .AddLoopbackBearer(o => o.ValidateToken = _credentials.Validate);
         services.AddAuthorizationBuilder()
@@ -96,13 +76,7 @@ public sealed class EndpointTests : IAsyncLifetime
         _app = builder.Build();
         _app.UseAuthentication();
         _app.UseAuthorization();
-        StatusEndpoints.MapStatusEndpoints(_app);
-        ConfigEndpoints.MapConfigEndpoints(_app);
-        FileEndpoints.MapFileEndpoints(_app);
-        ChannelEndpoints.MapChannelEndpoints(_app);
-        SessionEndpoints.MapSessionEndpoints(_app);
-        AgentEndpoints.MapAgentEndpoints(_app);
-        LocalModelsEndpoints.MapLocalModelsEndpoints(_app);
+        _app.MapFilerMcpEndpoints();
         await _app.StartAsync();
 
         _user = new HttpClient { BaseAddress = new Uri(_url), Timeout = TimeSpan.FromMinutes(3) };
@@ -135,10 +109,15 @@ public sealed class EndpointTests : IAsyncLifetime
         Assert.Equal(0, (int)status["totalEntries"]!);
         var config = await Json(await _user.GetAsync("/api/config/"));
         Assert.Equal("local", (string?)config["chat"]!["provider"]);
+        Assert.False((bool)(await Json(await _user.GetAsync("/api/account")))["enabled"]!);
+
+        // The plugin MCP endpoint answers on its own when no plugin runtime is configured: no tools, not an error.
+        var tools = await Json(await _user.PostAsJsonAsync("/plugins/mcp", new { jsonrpc = "2.0", id = 1, method = "tools/list" }));
+        Assert.Empty(tools["result"]!["tools"]!.AsArray());
     }
 
     [Fact]
-    public async Task Explorer_creates_lists_moves_and_refuses_a_folder_moved_into_itself()
+    public async Task Explorer_creates_moves_lists_probes_and_previews_and_refuses_a_folder_moved_into_itself()
     {
         var root = Programs.NewFolder();
         var folder = Path.Combine(root, "Reports");
@@ -152,6 +131,15 @@ public sealed class EndpointTests : IAsyncLifetime
         var listed = await Json(await _user.PostAsJsonAsync("/api/files/list", new { path = folder }));
         Assert.Contains("a.txt", listed.ToJsonString());
 
+        var access = await Json(await _user.PostAsJsonAsync("/api/files/access", new { path = folder }));
+        Assert.True((bool)access["canCreateFiles"]!);
+        var text = await Json(await _user.PostAsJsonAsync("/api/files/text", new { path = Path.Combine(folder, "a.txt") }));
+        Assert.Equal("a", (string?)text["text"]);
+        File.WriteAllBytes(Path.Combine(folder, "b.bin"), [1, 0, 2]);
+        var binary = await _user.PostAsJsonAsync("/api/files/text", new { path = Path.Combine(folder, "b.bin") });
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, binary.StatusCode);
+        Assert.Contains("item_not_text", await binary.Content.ReadAsStringAsync());
+
         var into = await _user.PostAsJsonAsync("/api/files/copy", new { path = folder, destination = folder });
         Assert.Equal(HttpStatusCode.Conflict, into.StatusCode);
         Assert.Equal("item_into_itself", (string?)(await into.Content.ReadFromJsonAsync<JsonNode>())!["code"]);
@@ -162,6 +150,8 @@ public sealed class EndpointTests : IAsyncLifetime
     {
         var download = await _user.PostAsJsonAsync("/api/local/models/download", new { modelId = "gguf:qwen3-fast" });
         Assert.Contains("\"type\":\"Complete\"", await download.Content.ReadAsStringAsync());
+        var described = await Json(await _user.GetAsync("/api/local/models/describe?ids=gguf:qwen3-fast"));
+        Assert.True((bool)described[0]!["cached"]!);
 
         var completion = await Json(await _user.PostAsJsonAsync("/v1/chat/completions", new
         {
@@ -175,6 +165,9 @@ public sealed class EndpointTests : IAsyncLifetime
         Assert.Equal("list", (string?)models["object"]);
         Assert.NotEqual("local", (string?)models["data"]![0]!["id"]);
         Assert.True((int)models["data"]![0]!["context_length"]! > 0);
+        var current = await Json(await _user.GetAsync("/api/local/models/current"));
+        Assert.Equal((string?)models["data"]![0]!["id"], (string?)current["modelId"]);
+        Assert.Equal(_app.Services.GetRequiredService<HostInstance>().Id, (string?)current["instanceId"]);
     }
 
     [Fact]
@@ -200,12 +193,10 @@ public sealed class EndpointTests : IAsyncLifetime
         var history = await Json(await _user.GetAsync($"/api/sessions/{id}/history"));
         Assert.Equal(["user", "assistant"], history.AsArray().Select(m => (string?)m!["role"]));
         Assert.Equal(text, (string?)history[1]!["content"]);
+        Assert.Equal("local", (string?)history[1]!["model"]!["provider"]);
+        Assert.Equal("local", (string?)events.Single(e => e.Name == "model").Data["provider"]);
         var listed = await Json(await _user.GetAsync($"/api/channels/{channelId}/sessions"));
         Assert.Equal(id, (string?)Assert.Single(listed.AsArray())!["id"]);
     }
 }
 
-internal sealed class WallClock : IPipelineClock
-{
-    public DateTimeOffset UtcNow => DateTimeOffset.UtcNow;
-}

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using LMSupply.Transcriber;
@@ -12,7 +13,7 @@ namespace FilerHost.Tests;
 public class HostStartTests
 {
     [Fact]
-    public async Task The_host_announces_url_and_token_serves_health_without_a_token_and_nothing_else_without_it()
+    public async Task The_host_announces_url_and_token_serves_health_without_a_token_and_its_routes_and_tools_only_with_it()
     {
         var home = Programs.NewFolder();
         using var host = Start(home);
@@ -32,6 +33,14 @@ public class HostStartTests
             Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("/api/status")).StatusCode);
             http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "forged");
             Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("/api/status")).StatusCode);
+
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", fields["token"]);
+            Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/api/status")).StatusCode);
+            using var list = new HttpRequestMessage(HttpMethod.Post, "/") { Content = new StringContent("""{"jsonrpc":"2.0","id":1,"method":"tools/list"}""", Encoding.UTF8, "application/json") };
+            list.Headers.Accept.ParseAdd("application/json, text/event-stream");
+            var listed = await (await http.SendAsync(list)).Content.ReadAsStringAsync();
+            var tools = JsonNode.Parse(listed.Split('\n').First(l => l.StartsWith("data: ", StringComparison.Ordinal))[6..])!["result"]!["tools"]!.AsArray();
+            Assert.Contains(tools, t => (string)t!["name"]! == "memorize_file");
         }
         finally
         {

@@ -2,10 +2,13 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using DesktopHost.Logging;
 using DalraDex.Mcp.Endpoints;
 using DalraDex.Mcp.Extensions;
 using DalraDex.Mcp.Hosting;
 using DalraDex.Mcp.WorkingAgent;
+using DalraDex.Mcp.WorkingAgent.Delegation;
 using DalraDex.Mcp.WorkingAgent.Pipeline;
 using DalraDex.Rag.Extensions;
 using DalraDex.Search.Extensions;
@@ -42,7 +45,7 @@ public sealed class WorkingAgentTests : IAsyncLifetime
             new("AgentProcess:ExecutablePath", Programs.Dalradex),
         ]);
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
-        builder.Logging.ClearProviders();
+        builder.Logging.ClearProviders(); builder.Logging.AddRollingFile("/tmp/wa-logs", "host").SetMinimumLevel(LogLevel.Information); //DIAG
         var credentials = new HostCredentials();
         builder.Services.AddSingleton(credentials);
         builder.Services.AddFilerRag(builder.Configuration);
@@ -62,17 +65,16 @@ public sealed class WorkingAgentTests : IAsyncLifetime
 
     public async Task DisposeAsync() => await _app.DisposeAsync();
 
-    /// <summary>A registered agent on a fresh folder with AGENTS.md and one compiled file rule over *.txt.</summary>
-    private async Task<WorkingAgentEntry> AgentAsync(string? settingsJson = null)
+    private const string FileTextRule = """{"id": "file-text", "trigger": {"type": "File", "event": "created", "pattern": "*.txt"}, "action": "file the text", "capability_refs": [], "output_template": ""}""";
+
+    /// <summary>A registered agent on a fresh folder with AGENTS.md and compiled rules (by default one file rule over *.txt).</summary>
+    private async Task<WorkingAgentEntry> AgentAsync(string? settingsJson = null, string rules = FileTextRule)
     {
         var folder = Programs.NewFolder();
         await DotFilerManager.InitializeAsync(folder);
         await DotFilerManager.WriteAgentsMdAsync(folder, "# Inbox\nWhen a text file arrives, file it.\n");
-        await File.WriteAllTextAsync(Path.Combine(folder, ".filer", "compiled-rules.json"), """
-            {"schema_version": 1, "source_hash": "test", "compiled_at": "2025-01-01T00:00:00Z",
-             "rules": [{"id": "file-text", "trigger": {"type": "File", "event": "created", "pattern": "*.txt"},
-                        "action": "file the text", "capability_refs": [], "output_template": ""}]}
-            """);
+        await File.WriteAllTextAsync(Path.Combine(folder, ".filer", "compiled-rules.json"),
+            $$"""{"schema_version": 1, "source_hash": "test", "compiled_at": "2025-01-01T00:00:00Z", "rules": [{{rules}}]}""");
         if (settingsJson is not null)
             await File.WriteAllTextAsync(Path.Combine(folder, ".filer", "settings.json"), settingsJson);
         var agent = new WorkingAgentEntry { FolderPath = folder, Status = WorkingAgentStatus.Active };
@@ -155,24 +157,122 @@ public sealed class WorkingAgentTests : IAsyncLifetime
         Assert.Contains("not valid JSON", run.FailureMessage);
     }
 
-    /// <summary>The scripted model: every request is answered with "Filed: " and the first words of its last message.</summary>
+    [Fact]
+    public async Task An_inbound_message_runs_once_and_its_repeat_is_skipped()
+    {
+        var agent = await AgentAsync(rules: """{"id": "mail-in", "trigger": {"type": "Inbound", "channel_hint": "mail"}, "action": "file the mail", "capability_refs": [], "output_template": ""}""");
+        var triggers = Services.GetRequiredService<AgentTriggerService>();
+        var message = new TriggerEnvelope.Inbound(agent.Id, DateTimeOffset.UtcNow, "chan-1", "mail", "msg-1", "Please file the invoice", "ann@example.com", "Invoice");
+        await triggers.HandleTriggerAsync(message);
+
+        var run = await SettledRunAsync(agent.Id, "inbound");
+        Assert.Equal(AgentExecutionStatus.Completed, run.Status);
+        Assert.Contains("Filed:", run.ActionsTaken);
+        await triggers.HandleTriggerAsync(message);
+        Assert.Single(await Services.GetRequiredService<WorkingAgentStore>().GetExecutionsByAgentAsync(agent.Id));
+        await using var ledger = new SqlitePipelineLedger(agent.FolderPath);
+        Assert.Single(await ledger.QueryAsync(new LedgerQuery { AgentId = agent.Id, TriggerType = "inbound" }), r => r.MessageId == "msg-1" && r.SourcePlugin == "mail");
+    }
+
+    [Fact]
+    public async Task A_confirm_tier_write_waits_for_the_person_runs_when_approved_and_times_out_unanswered()
+    {
+        // Trust "cautious" puts create/modify under confirm; the message has the scripted model write done.txt, the rule's output.
+        const string rule = """{"id": "make-done", "trigger": {"type": "Inbound"}, "action": "write done.txt", "capability_refs": [], "output_template": "done.txt"}""";
+        const string cautious = """{"trust": {"level": "cautious"}}""";
+        var answered = await AgentAsync(cautious, rule);
+        var silent = await AgentAsync(cautious, rule);
+        var triggers = Services.GetRequiredService<AgentTriggerService>();
+        var (token, stream) = triggers.SubscribeGlobal();
+        var asked = new List<AgentExecutionEvent>();
+        var reading = Task.Run(async () =>
+        {
+            await foreach (var e in stream)
+            {
+                if (e.Type != "hitl_request") continue;
+                lock (asked) asked.Add(e);
+                // The request is published just before the host starts waiting for it: answer once it is waited for.
+                while (e.AgentId == answered.Id && !triggers.RespondHitl(e.AgentId, e.RequestId!, true, "go ahead"))
+                    await Task.Delay(50);
+            }
+        });
+
+        var runs = Task.WhenAll(new[] { answered, silent }.Select(a => triggers.HandleTriggerAsync(
+            new TriggerEnvelope.Inbound(a.Id, DateTimeOffset.UtcNow, "chan-1", "mail", "m-" + a.Id, $"WRITE:{a.FolderPath}/done.txt"))));
+        var run = await SettledRunAsync(answered.Id, "inbound", 30);
+        lock (asked) Assert.True(run.Status == AgentExecutionStatus.Completed, $"DIAG {run.Status} | {run.ActionsTaken} | {run.FailureMessage} | {run.ToolsCalled} | asked={string.Join(",", asked.Select(a => a.AgentId + ":" + a.Action + ":" + a.Target))}");
+        Assert.Equal("done", await File.ReadAllTextAsync(Path.Combine(answered.FolderPath, "done.txt")));
+
+        // Nobody answers the other: after AgentTriggerService.HitlTimeout the write is denied and the run says so.
+        var unanswered = await SettledRunAsync(silent.Id, "inbound", seconds: 200);
+        await runs;
+        triggers.Unsubscribe(token);
+        Assert.Equal(AgentExecutionStatus.Unfulfilled, unanswered.Status);
+        Assert.Contains("no one answered within 2 minutes", unanswered.FailureMessage);
+        Assert.False(File.Exists(Path.Combine(silent.FolderPath, "done.txt")));
+        lock (asked)
+            Assert.Equal([answered.Id, silent.Id], asked.Select(e => e.AgentId).OrderBy(id => id == answered.Id ? 0 : 1));
+    }
+
+    [Fact]
+    public async Task A_hand_off_runs_the_target_folders_agent_and_a_chain_past_the_depth_limit_is_refused()
+    {
+        var target = await AgentAsync(rules: """{"id": "take-it", "trigger": {"type": "Chat"}, "action": "take what comes", "capability_refs": [], "output_template": ""}""");
+        var source = await AgentAsync(rules: $$"""{"id": "to-target", "trigger": {"type": "Chat"}, "action": "delegate", "capability_refs": [], "output_template": "", "target_folder": {{JsonSerializer.Serialize(target.FolderPath)}}}""");
+        var triggers = Services.GetRequiredService<AgentTriggerService>();
+        await triggers.HandleTriggerAsync(new TriggerEnvelope.Manual(source.Id, DateTimeOffset.UtcNow));
+
+        var child = await SettledRunAsync(target.Id, "manual");
+        Assert.Equal(AgentExecutionStatus.Completed, child.Status);
+        Assert.Empty(await Services.GetRequiredService<WorkingAgentStore>().GetExecutionsByAgentAsync(source.Id));
+        await using (var ledger = new SqlitePipelineLedger(source.FolderPath))
+            Assert.Contains(await ledger.QueryAsync(new LedgerQuery { TriggerType = "delegation" }),
+                r => r.Metadata["delegation_stage"] == "completed" && r.Metadata["child_execution_id"] == child.Id);
+        await using (var ledger = new SqlitePipelineLedger(target.FolderPath))
+            Assert.Contains(await ledger.QueryAsync(new LedgerQuery { TriggerType = "delegation" }),
+                r => r.Metadata["parent_agent_id"] == source.Id && r.Depth == 1);
+
+        // A cascade that arrives already at the chain's depth limit runs nothing.
+        var deep = PipelineEventOrigin.Cascade("e1", "wa-other-1", DelegationChain.MaxDepth, source.Id, DateTimeOffset.UtcNow);
+        await triggers.HandleTriggerAsync(new TriggerEnvelope.FileEvent(target.Id, DateTimeOffset.UtcNow,
+            [new FileChangeInfo(Path.Combine(target.FolderPath, "deep.txt"), "Created", deep)]));
+        var refused = (await Services.GetRequiredService<WorkingAgentStore>().GetExecutionsByAgentAsync(target.Id)).Single(e => e.TriggerType == "file_change");
+        Assert.Equal(AgentExecutionStatus.Cancelled, refused.Status);
+        Assert.Null(refused.SessionId);
+        Assert.Contains($"passed between folders {DelegationChain.MaxDepth} times", refused.FailureMessage);
+    }
+
+    /// <summary>The scripted model: every request is answered with "Filed: " and the first words of its last message,
+    /// except that when the instructions say "WRITE:&lt;path&gt;" its first answer is a WriteFile call on that path.</summary>
     private static async Task ModelAsync(HttpContext ctx)
     {
         var body = JsonNode.Parse(await new StreamReader(ctx.Request.Body).ReadToEndAsync())!;
-        var last = body["messages"]!.AsArray().Last()!;
-        var text = last["content"] is JsonArray parts ? string.Concat(parts.Select(p => (string?)p!["text"])) : (string?)last["content"] ?? "";
-        var message = new JsonObject { ["role"] = "assistant", ["content"] = "Filed: " + string.Join(' ', text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Take(8)) };
+        var messages = body["messages"]!.AsArray();
+        static string Text(JsonNode? m) => m?["content"] is JsonArray parts ? string.Concat(parts.Select(p => (string?)p!["text"])) : (string?)m?["content"] ?? "";
+        var write = Regex.Match(string.Concat(messages.Select(Text)), @"WRITE:(\S+)");
+        var message = write.Success && !messages.Any(m => (string?)m!["role"] == "tool")
+            ? new JsonObject
+            {
+                ["role"] = "assistant", ["content"] = null,
+                ["tool_calls"] = new JsonArray(new JsonObject
+                {
+                    ["index"] = 0, ["id"] = "call_1", ["type"] = "function",
+                    ["function"] = new JsonObject { ["name"] = "WriteFile", ["arguments"] = new JsonObject { ["path"] = write.Groups[1].Value, ["content"] = "done" }.ToJsonString() },
+                }),
+            }
+            : new JsonObject { ["role"] = "assistant", ["content"] = "Filed: " + string.Join(' ', Text(messages.Last()).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Take(8)) };
+        var finish = message["tool_calls"] is null ? "stop" : "tool_calls";
         if (body["stream"]?.GetValue<bool>() != true)
         {
             await ctx.Response.WriteAsJsonAsync(new JsonObject
             {
                 ["id"] = "c1", ["object"] = "chat.completion", ["created"] = 0, ["model"] = "local",
-                ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["message"] = message, ["finish_reason"] = "stop" }),
+                ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["message"] = message, ["finish_reason"] = finish }),
             });
             return;
         }
         ctx.Response.ContentType = "text/event-stream";
-        foreach (var chunk in new[] { new JsonObject { ["index"] = 0, ["delta"] = message }, new JsonObject { ["index"] = 0, ["delta"] = new JsonObject(), ["finish_reason"] = "stop" } })
+        foreach (var chunk in new[] { new JsonObject { ["index"] = 0, ["delta"] = message }, new JsonObject { ["index"] = 0, ["delta"] = new JsonObject(), ["finish_reason"] = finish } })
             await ctx.Response.WriteAsync($"data: {new JsonObject { ["id"] = "c1", ["object"] = "chat.completion.chunk", ["created"] = 0, ["model"] = "local", ["choices"] = new JsonArray(chunk) }.ToJsonString()}\n\n");
         await ctx.Response.WriteAsync("data: [DONE]\n\n");
     }

@@ -76,6 +76,7 @@ public static class Program
         builder.Services.AddHostedService<StalePartCacheScanner>();
         builder.Services.AddHostedService<ThreadPoolStallWatch>();
         builder.Services.AddSingleton(credentials);
+        builder.Services.AddSingleton<HostInstance>();
         builder.Services.AddAuthentication(LoopbackAuthentication.Scheme)
             .AddLoopbackBearer(o => o.ValidateToken = credentials.Validate);
         builder.Services.AddAuthorizationBuilder()
@@ -90,6 +91,7 @@ public static class Program
         app.UseAuthentication();
         app.UseAuthorization();
         app.MapHealthChecks("/health").AllowAnonymous();
+        app.MapFilerMcpEndpoints();
         return app;
     }
 }

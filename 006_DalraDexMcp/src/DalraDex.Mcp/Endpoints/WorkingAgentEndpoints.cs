@@ -38,7 +38,7 @@ public static class WorkingAgentEndpoints
                 int disabledGuardRulesCount;
                 try
                 {
-                    var resolved = await settingsLoader.LoadResolvedAsync(agent.FolderPath, useTier: true, null, ct);
+                    var resolved = await settingsLoader.LoadResolvedAsync(agent.FolderPath, true, null, ct);
                     triggerToolScope = resolved.Settings.TriggerToolScope;
                     trustLevel = TrustTierTable.Resolve(resolved.Settings.Trust.Level).Id;
                     pluginAllowList = resolved.Settings.PluginAllowList;
@@ -390,7 +390,7 @@ public static class WorkingAgentEndpoints
             SetSettingsRequest? req;
             try
             {
-                req = await http.Request.ReadFromJsonAsync(AgentSettingsJson.Request, ct);
+                req = await http.Request.ReadFromJsonAsync<SetSettingsRequest>(AgentSettingsJson.Request, ct);
             }
             catch (JsonException ex)
             {
@@ -407,7 +407,7 @@ public static class WorkingAgentEndpoints
 
             if (req.Settings.TriggerToolScope is { } toolScope)
             {
-                try { TurnToolScope.Parse(toolScope, outputsWritePath: null, denyWritePath: null); }
+                try { TurnToolScope.Parse(toolScope, null, null); }
                 catch (ArgumentException ex)
                 {
                     return Results.BadRequest(new { error = ex.Message, code = "settings_invalid", field = "$.settings.trigger_tool_scope" });

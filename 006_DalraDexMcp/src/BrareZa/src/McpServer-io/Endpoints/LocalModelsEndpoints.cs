@@ -87,12 +87,12 @@ public static partial class LocalModelsEndpoints
         app.MapGet("/api/local/models", HandleList);
         app.MapGet("/api/local/models/current", HandleCurrent);
         app.MapGet("/api/local/models/cached/{*modelId}", HandleCachedCheck);
-        app.MapGet("/api/local/models/describe", HandleDescribe);
+        app.MapGet("/api/local/models/describe", (Func<HttpContext, Task<IResult>>)HandleDescribe);
         app.MapDelete("/api/local/models/{*modelId}", HandleDelete);
 
         // Model management endpoints
         app.MapPost("/api/local/models/download", HandleDownload);
-        app.MapPost("/api/local/models/switch", HandleSwitch);
+        app.MapPost("/api/local/models/switch", (Func<HttpContext, Task<IResult>>)HandleSwitch);
 
         // Chat completions (on-device, OpenAI-compatible)
         app.MapPost("/v1/chat/completions", HandleChatCompletions);
