@@ -74,7 +74,7 @@ internal sealed partial class FileIndexEngine : ISearchEngine
                     Watch(root);
                 }
 
-                _isMonitoring = _watchers.Count > 0;
+                lock (_watchers) _isMonitoring = _watchers.Count > 0;
             }
 
             _walkCts = new CancellationTokenSource();
@@ -365,7 +365,7 @@ internal sealed partial class FileIndexEngine : ISearchEngine
             watcher.Renamed += (_, e) => OnRenamed(root, e.OldFullPath, e.FullPath);
             watcher.Error += (_, e) => LogWatchError(_logger, path, e.GetException());
             watcher.EnableRaisingEvents = true;
-            _watchers.Add(watcher);
+            lock (_watchers) _watchers.Add(watcher);
         }
         catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException)
         {
@@ -478,12 +478,15 @@ internal sealed partial class FileIndexEngine : ISearchEngine
     private void DisposeWatchers()
     {
         _isMonitoring = false;
-        foreach (var watcher in _watchers)
+        lock (_watchers)
         {
-            watcher.Dispose();
-        }
+            foreach (var watcher in _watchers)
+            {
+                watcher.Dispose();
+            }
 
-        _watchers.Clear();
+            _watchers.Clear();
+        }
     }
 
     private sealed record Root(string Path, string[] Excluded);

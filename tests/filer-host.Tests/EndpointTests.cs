@@ -179,12 +179,17 @@ public sealed class EndpointTests : IAsyncLifetime
         var created = await Json(await _user.PostAsJsonAsync("/api/sessions", new { channel_id = channelId, path = folder }));
         var id = (string)created["sessionId"]!;
 
-        using var turn = await _user.PostAsJsonAsync($"/api/sessions/{id}/chat", new { content = "Say hello to the team" });
-        Assert.Equal("text/event-stream", turn.Content.Headers.ContentType?.MediaType);
-        var events = (await turn.Content.ReadAsStringAsync()).Split("\n\n", StringSplitOptions.RemoveEmptyEntries)
-            .Select(frame => frame.Split('\n'))
-            .Select(lines => (Name: lines[0]["event: ".Length..], Data: JsonNode.Parse(lines[1]["data: ".Length..])!))
-            .ToList();
+        async Task<List<(string Name, JsonNode Data)>> Turn(string content)
+        {
+            using var turn = await _user.PostAsJsonAsync($"/api/sessions/{id}/chat", new { content });
+            Assert.Equal("text/event-stream", turn.Content.Headers.ContentType?.MediaType);
+            return (await turn.Content.ReadAsStringAsync()).Split("\n\n", StringSplitOptions.RemoveEmptyEntries)
+                .Select(frame => frame.Split('\n'))
+                .Select(lines => (Name: lines[0]["event: ".Length..], Data: JsonNode.Parse(lines[1]["data: ".Length..])!))
+                .ToList();
+        }
+
+        var events = await Turn("Say hello to the team");
         Assert.Equal("turn_end", events[^1].Name);
         Assert.DoesNotContain(events, e => e.Name == "error");
         var text = string.Concat(events.Where(e => e.Name == "text_delta").Select(e => (string?)e.Data["content"]));
@@ -195,6 +200,12 @@ public sealed class EndpointTests : IAsyncLifetime
         Assert.Equal(text, (string?)history[1]!["content"]);
         Assert.Equal("local", (string?)history[1]!["model"]!["provider"]);
         Assert.Equal("local", (string?)events.Single(e => e.Name == "model").Data["provider"]);
+
+        // A question on the local route is answered from the folder's own index, without the agent.
+        var answer = await Turn("What is in this folder?");
+        Assert.Equal(["reference", "text_delta"], answer.Select(e => e.Name).Distinct().Take(2));
+        Assert.Equal("turn_end", answer[^1].Name);
+
         var listed = await Json(await _user.GetAsync($"/api/channels/{channelId}/sessions"));
         Assert.Equal(id, (string?)Assert.Single(listed.AsArray())!["id"]);
     }
