@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using DesktopHost.Logging;
 using DalraDex.Mcp.Endpoints;
 using DalraDex.Mcp.Extensions;
 using DalraDex.Mcp.Hosting;
@@ -45,7 +44,7 @@ public sealed class WorkingAgentTests : IAsyncLifetime
             new("AgentProcess:ExecutablePath", Programs.Dalradex),
         ]);
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
-        builder.Logging.ClearProviders(); builder.Logging.AddRollingFile("/tmp/wa-logs", "host").SetMinimumLevel(LogLevel.Information); //DIAG
+        builder.Logging.ClearProviders();
         var credentials = new HostCredentials();
         builder.Services.AddSingleton(credentials);
         builder.Services.AddFilerRag(builder.Configuration);
@@ -199,19 +198,19 @@ public sealed class WorkingAgentTests : IAsyncLifetime
 
         var runs = Task.WhenAll(new[] { answered, silent }.Select(a => triggers.HandleTriggerAsync(
             new TriggerEnvelope.Inbound(a.Id, DateTimeOffset.UtcNow, "chan-1", "mail", "m-" + a.Id, $"WRITE:{a.FolderPath}/done.txt"))));
-        var run = await SettledRunAsync(answered.Id, "inbound", 30);
-        lock (asked) Assert.True(run.Status == AgentExecutionStatus.Completed, $"DIAG {run.Status} | {run.ActionsTaken} | {run.FailureMessage} | {run.ToolsCalled} | asked={string.Join(",", asked.Select(a => a.AgentId + ":" + a.Action + ":" + a.Target))}");
+        var run = await SettledRunAsync(answered.Id, "inbound");
+        Assert.Equal(AgentExecutionStatus.Completed, run.Status);
         Assert.Equal("done", await File.ReadAllTextAsync(Path.Combine(answered.FolderPath, "done.txt")));
 
-        // Nobody answers the other: after AgentTriggerService.HitlTimeout the write is denied and the run says so.
-        var unanswered = await SettledRunAsync(silent.Id, "inbound", seconds: 200);
+        // Nobody answers the other: after HitlTimeout (a fixed 2 minutes, no setting shortens it) the write is denied and the run says so.
+        var unanswered = await SettledRunAsync(silent.Id, "inbound", seconds: (int)AgentTriggerService.HitlTimeout.TotalSeconds + 90);
         await runs;
         triggers.Unsubscribe(token);
         Assert.Equal(AgentExecutionStatus.Unfulfilled, unanswered.Status);
         Assert.Contains("no one answered within 2 minutes", unanswered.FailureMessage);
         Assert.False(File.Exists(Path.Combine(silent.FolderPath, "done.txt")));
         lock (asked)
-            Assert.Equal([answered.Id, silent.Id], asked.Select(e => e.AgentId).OrderBy(id => id == answered.Id ? 0 : 1));
+            Assert.All(new[] { answered, silent }, a => Assert.Contains(asked, e => e.AgentId == a.Id && e.Action == "create"));
     }
 
     [Fact]
@@ -243,7 +242,7 @@ public sealed class WorkingAgentTests : IAsyncLifetime
     }
 
     /// <summary>The scripted model: every request is answered with "Filed: " and the first words of its last message,
-    /// except that when the instructions say "WRITE:&lt;path&gt;" its first answer is a WriteFile call on that path.</summary>
+    /// except that when a message says "WRITE:&lt;path&gt;" its first answer is a WriteFile call on that path.</summary>
     private static async Task ModelAsync(HttpContext ctx)
     {
         var body = JsonNode.Parse(await new StreamReader(ctx.Request.Body).ReadToEndAsync())!;
