@@ -93,7 +93,8 @@ internal static class HttpSessionMode
                 using var cts = CancellationTokenSource.CreateLinkedTokenSource(shutdown.Token);
                 Volatile.Write(ref turnCts, cts);
                 var before = usage?.Totals.TotalTokens ?? 0;
-                var content = TurnContent(msg.Content, context);
+                // The host's per-turn instructions (a working agent's AGENTS.md and matched rules) lead the turn.
+                var content = TurnContent(msg.Scope?.Instructions is { Length: > 0 } instructions ? instructions + "\n\n" + msg.Content : msg.Content, context);
                 string? stop = null;
                 try
                 {
