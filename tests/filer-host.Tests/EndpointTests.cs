@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using DalraDex.Mcp.Channels;
 using DalraDex.Mcp.Extensions;
 using DalraDex.Mcp.Hosting;
+using DalraDex.Mcp.Plugins.Runtime;
 using DalraDex.Mcp.Sessions;
 using DalraDex.Rag.Extensions;
 using DalraDex.Search.Extensions;
@@ -35,7 +36,10 @@ public sealed class EndpointTests : IAsyncLifetime
     // The local model cache (LMSupply's) under the test run's temporary home.
     static EndpointTests() => Environment.SetEnvironmentVariable("LMSUPPLY_CACHE_DIR", Path.Combine(Programs.Home, "models"));
 
-    public async Task InitializeAsync()
+    public Task InitializeAsync() => StartAsync(pluginRuntime: null);
+
+    // The host as the program joins it, with the given plugin runtime command (FILER_PLUGIN_RUNTIME_CMD's setting).
+    private async Task StartAsync(string? pluginRuntime)
     {
         var data = Programs.NewFolder();
         using (var probe = new TcpListener(IPAddress.Loopback, 0))
@@ -65,6 +69,8 @@ public sealed class EndpointTests : IAsyncLifetime
         services.AddFilerRag(builder.Configuration);
         services.AddFilerSearch(builder.Configuration);
         services.AddFilerMcp(builder.Configuration);
+        if (pluginRuntime is not null)
+            services.Configure<PluginRuntimeOptions>(o => o.Command = pluginRuntime);
         services.Configure<ChannelOptions>(o => o.ChannelsBasePath = Path.Combine(data, "channels"));
         services.AddSingleton(_credentials);
         services.AddSingleton<HostInstance>();
@@ -209,5 +215,61 @@ public sealed class EndpointTests : IAsyncLifetime
         var listed = await Json(await _user.GetAsync($"/api/channels/{channelId}/sessions"));
         Assert.Equal(id, (string?)Assert.Single(listed.AsArray())!["id"]);
     }
-}
 
+    [Fact]
+    public async Task Plugin_routes_answer_from_the_plugins_own_files_and_the_mcp_route_keeps_a_tools_text_and_isError()
+    {
+        await DisposeAsync();
+        await StartAsync(Programs.PluginRuntime);
+        var source = Programs.NewFolder();
+        var src = Path.GetFileName(source);
+        const string Version = """["dotnet","--version"]""";
+        void Plugin(string name, string version, string declarations)
+        {
+            Directory.CreateDirectory(Path.Combine(source, name));
+            File.WriteAllText(Path.Combine(source, name, "README.md"), "# " + name);
+            File.WriteAllText(Path.Combine(source, name, "plugin.json"), $$"""{"name":"{{name}}","version":"{{version}}",{{declarations}}}""");
+        }
+        Plugin("hello", "1.0.0", $$$"""
+            "permissions":["shell"],"tools":[{"id":"version","command":{{{Version}}}},{"id":"fail","command":["dotnet","no-such-command"]}],
+            "commands":[{"id":"version","contexts":["explorer"],"fileExtensions":[".txt"],"command":{{{Version}}}}],
+            "actions":[{"id":"summarize","fileExtensions":[".md"],"prompt":"Summarize {{paths}} as {{style}}"},{"id":"count","command":{{{Version}}}}],
+            "settings":[{"key":"hello.test","type":"button","command":{{{Version}}}}],"views":[{"id":"main","kind":"table"}]
+            """);
+        Plugin("tally", "0.1.0", """ "tools":[] """);
+        async Task<JsonNode> Send(string route, object? body = null, HttpMethod? method = null) => await Json(await _user.SendAsync(
+            new HttpRequestMessage(method ?? (body is null ? HttpMethod.Get : HttpMethod.Post), route) { Content = body is null ? null : JsonContent.Create(body) }));
+        async Task<JsonNode> Manager(string route, object? body = null) => await Send("/api/plugins/manager/" + route, body);
+
+        await Manager("sources", new { url = source });
+        await Manager("plugins", new { source = src, name = "hello" });
+        await Manager("plugins/from-url", new { url = Path.Combine(source, "tally") });
+        Assert.Equal(["hello", "tally"], (await Manager("installed"))["plugins"]!.AsArray().Select(p => (string?)p!["name"]));
+
+        // A tool's text comes back once, as the tool printed it; a failed tool stays an error.
+        async Task<JsonNode> Call(string name) => (await Send("/plugins/mcp", new { jsonrpc = "2.0", id = 1, method = "tools/call", @params = new { name, arguments = new { } } }))["result"]!;
+        var called = await Call("hello.version");
+        Assert.Matches(@"^\d+\.\d+\.\d+\s*$", (string?)Assert.Single(called["content"]!.AsArray())!["text"]);
+        Assert.Null(called["isError"]);
+        Assert.True((bool)(await Call("hello.fail"))["isError"]!);
+
+        // Every manager answer comes from plugin.json and README.md; commands, actions and buttons run their command.
+        Assert.Equal("shell", (string?)(await Manager($"permissions?source={src}&name=hello"))["permissions"]![0]);
+        Assert.Equal("# hello", (string?)(await Manager($"readme?source={src}&name=hello"))["readme"]);
+        Assert.Equal("hello.test", (string?)(await Manager("settings-schemas"))["schemas"]![0]!["settings"]![0]!["key"]);
+        Assert.Equal("main", (string?)(await Manager("views"))["views"]![0]!["id"]);
+        Assert.Equal("table", (string?)(await Manager("views/hello/main"))["kind"]);
+        Assert.Equal(source, (string?)(await Manager("registry"))["sources"]![0]!["url"]);
+        Assert.Equal("version", (string?)Assert.Single((await Manager("commands/for-context", new { context = "explorer", fileExtensions = new[] { ".txt" } }))["commands"]!.AsArray())!["id"]);
+        Assert.Equal(["summarize", "count"], (await Manager("actions/for-context", new { files = new[] { "a.md" } }))["actions"]!.AsArray().Select(a => (string?)a!["id"]));
+        Assert.Equal("Summarize a.md as haiku", (string?)(await Manager("actions/render-prompt", new { plugin = "hello", actionId = "summarize", paths = new[] { "a.md" }, @params = new { style = "haiku" } }))["prompt"]);
+        Assert.Matches(@"^\d+\.", (string?)(await Manager("actions/invoke-tool", new { plugin = "hello", actionId = "count", paths = new[] { "a.md" } }))["data"]);
+        Assert.Matches(@"^\d+\.", (string?)(await Send("/api/plugins/runtime/commands/hello/version", new { args = new { } }))["markdown"]);
+        Assert.Matches(@"^\d+\.", (string?)(await Send("/api/plugins/runtime/settings/actions/hello/hello.test", new { }))["markdown"]);
+
+        Plugin("hello", "1.1.0", """ "tools":[] """);
+        Assert.Equal("1.1.0", (string?)(await Manager("updates/check", new { }))["updates"]![0]!["version"]);
+        Assert.Equal(["hello"], (await Manager("updates/apply", new { source = src }))["updated"]!.AsArray().Select(n => (string?)n));
+        Assert.True((bool)(await Send($"/api/plugins/manager/plugins/{src}/hello", method: HttpMethod.Delete))["changed"]!);
+    }
+}

@@ -94,40 +94,6 @@ public class HostJobsTests
     }
 
     [Fact]
-    public async Task Plugin_runtime_starts_installs_from_a_local_folder_lists_tools_and_calls_one()
-    {
-        var source = Programs.NewFolder();
-        var plugin = Path.Combine(source, "hello");
-        Directory.CreateDirectory(plugin);
-        File.WriteAllText(Path.Combine(plugin, "plugin.json"), """
-            {"name":"hello","version":"1.0.0","capabilities":["greet"],
-             "tools":[{"id":"version","description":"The dotnet version","command":["dotnet","--version"]}]}
-            """);
-        var runtime = Runtime(Programs.PluginRuntime);
-        await runtime.StartAsync(default);
-        try
-        {
-            Assert.True(await runtime.WaitReadyAsync(default));
-            using var jobs = new PluginManagerJobs(runtime, NullLogger<PluginManagerJobs>.Instance, null);
-            await jobs.RunAsync("manager/sources/add", new JsonObject { ["url"] = source }, default);
-            var installed = await jobs.RunAsync("manager/install", new JsonObject { ["source"] = Path.GetFileName(source), ["name"] = "hello" }, default);
-            Assert.True((bool)installed!["changed"]!);
-            Assert.True(await runtime.WaitReadyAsync(default));
-
-            var tool = Assert.Single(await runtime.ListToolsAsync(default));
-            Assert.Equal("hello.version", tool.Name);
-            var result = await runtime.CallToolAsync(tool.Name, new JsonObject(), null, null, default);
-            Assert.False((bool)result!["isError"]!);
-            Assert.Matches(@"^\d+\.\d+", (string)result["content"]![0]!["text"]!);
-            Assert.Equal(["hello"], runtime.Snapshot().Plugins);
-        }
-        finally
-        {
-            await runtime.StopAsync(default);
-        }
-    }
-
-    [Fact]
     public async Task Channel_registry_registers_resolves_by_path_and_unregisters_a_folder()
     {
         var registry = Registry();
