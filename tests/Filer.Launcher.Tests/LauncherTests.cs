@@ -82,14 +82,12 @@ public sealed class LauncherTests : IDisposable
         // The handlers as the launcher registers them.
         var pipeName = "filer-test-" + Guid.NewGuid().ToString("N")[..8];
         var server = new PipeServer(pipeName, NullLogger<PipeServer>.Instance);
-        server.RegisterHandler("status", req => Task.FromResult(new PipeResponse
+        server.RegisterHandler("status", req =>
         {
-            Id = req.Id,
-            Ok = true,
-            Host = supervisor.Status.ToString().ToLowerInvariant(),
-            HostUrl = supervisor.HostUrl,
-            RolledBack = updates.ReadState().LastRollback is { } last ? RollbackInfo.FromRecord(last) : null,
-        }));
+            var reply = supervisor.StatusReply(req);
+            reply.RolledBack = updates.ReadState().LastRollback is { } last ? RollbackInfo.FromRecord(last) : null;
+            return Task.FromResult(reply);
+        });
         server.RegisterHandler("versions", req =>
         {
             var state = ComponentState.Read(Path.Combine(_home, "components.json"));
@@ -227,6 +225,51 @@ public sealed class LauncherTests : IDisposable
         await supervisor.StopHostAsync();
         Assert.Equal(ProcessSupervisor.HostState.Stopped, supervisor.Status);
         Assert.Null(supervisor.HostUrl);
+    }
+
+    [Fact]
+    public async Task The_pipe_status_and_host_status_carry_the_current_host_token_across_a_restart()
+    {
+        FakeHost();
+        using var supervisor = Supervisor();
+        var pipeName = "filer-test-" + Guid.NewGuid().ToString("N")[..8];
+        var server = new PipeServer(pipeName, NullLogger<PipeServer>.Instance);
+        server.RegisterHandler("status", req => Task.FromResult(supervisor.StatusReply(req)));
+        supervisor.OnHostStatusChanged += (state, reason) => _ = server.BroadcastEventAsync(supervisor.StatusEvent(state, reason));
+        await server.StartAsync(CancellationToken.None);
+        using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.CurrentUserOnly);
+        await client.ConnectAsync(5000);
+        using var writer = new StreamWriter(client, leaveOpen: true) { AutoFlush = true };
+        using var reader = new StreamReader(client, leaveOpen: true);
+        async Task<JsonElement> Next(Func<JsonElement, bool> match)
+        {
+            while (true)
+            {
+                var line = JsonDocument.Parse((await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30)))!).RootElement;
+                if (match(line)) return line;
+            }
+        }
+        async Task<string?> StatusToken()
+        {
+            await writer.WriteLineAsync("""{"id":1,"cmd":"status"}""");
+            var reply = await Next(l => l.TryGetProperty("id", out _));
+            return reply.TryGetProperty("hostToken", out var token) ? token.GetString() : null;
+        }
+        Task<JsonElement> Running() => Next(l => l.TryGetProperty("event", out _) && l.GetProperty("status").GetString() == "running");
+
+        Assert.Null(await StatusToken());
+        await supervisor.StartHostAsync(CancellationToken.None);
+        var first = (await Running()).GetProperty("token").GetString();
+        Assert.StartsWith("t", first);
+        Assert.Equal(first, await StatusToken());
+
+        await supervisor.RestartHostAsync(new ProcessSupervisor.StopReason("test", 0), CancellationToken.None);
+        var second = (await Running()).GetProperty("token").GetString();
+        Assert.NotEqual(first, second);
+        Assert.Equal(second, await StatusToken());
+
+        await supervisor.StopHostAsync();
+        await server.StopAsync(CancellationToken.None);
     }
 
     [Fact]

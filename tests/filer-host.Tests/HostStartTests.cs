@@ -13,7 +13,7 @@ namespace FilerHost.Tests;
 public class HostStartTests
 {
     [Fact]
-    public async Task The_host_announces_url_and_token_serves_health_without_a_token_and_its_routes_and_tools_only_with_it()
+    public async Task The_host_announces_url_and_token_serves_health_without_a_token_and_its_routes_and_tools_only_with_it_and_stops_on_shutdown()
     {
         var home = Programs.NewFolder();
         using var host = Start(home);
@@ -41,6 +41,11 @@ public class HostStartTests
             var listed = await (await http.SendAsync(list)).Content.ReadAsStringAsync();
             var tools = JsonNode.Parse(listed.Split('\n').First(l => l.StartsWith("data: ", StringComparison.Ordinal))[6..])!["result"]!["tools"]!.AsArray();
             Assert.Contains(tools, t => (string)t!["name"]! == "memorize_file");
+
+            // The launcher's graceful stop: the host ends on its own, not by a kill.
+            Assert.Equal(HttpStatusCode.Accepted, (await http.PostAsync("/shutdown", null)).StatusCode);
+            Assert.True(host.WaitForExit(30_000));
+            Assert.Equal(0, host.ExitCode);
         }
         finally
         {

@@ -24,7 +24,8 @@ namespace DalraDex.Mcp;
 /// <see cref="MediaWorkerClient"/> starts (JSON-RPC lines on stdin and stdout). Otherwise it serves on a
 /// loopback port remembered in <c>~/.filer/run/host.port</c>, announces itself with one line,
 /// <c>FILER_HOST_READY port=… url=… token=…</c> (the token is this launch's local-user token), and runs
-/// until it is stopped. <c>GET /health</c> needs no token; every other route does.
+/// until it is stopped (<c>POST /shutdown</c>, the local user only). <c>GET /health</c> needs no token; every
+/// other route does.
 /// </summary>
 public static class Program
 {
@@ -91,6 +92,7 @@ public static class Program
         app.UseAuthentication();
         app.UseAuthorization();
         app.MapHealthChecks("/health").AllowAnonymous();
+        app.MapShutdown().RequireLocalUser();
         app.MapFilerMcpEndpoints();
         return app;
     }

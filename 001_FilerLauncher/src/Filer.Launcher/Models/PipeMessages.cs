@@ -50,6 +50,11 @@ public sealed class PipeResponse
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? HostUrl { get; set; }
 
+    /// <summary>The running host's current token, beside <see cref="HostUrl"/>.</summary>
+    [JsonPropertyName("hostToken")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? HostToken { get; set; }
+
     [JsonPropertyName("rolledBack")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public RollbackInfo? RolledBack { get; set; }
@@ -96,6 +101,11 @@ public sealed class PipeEvent
     [JsonPropertyName("url")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? Url { get; set; }
+
+    /// <summary>The host's current token, beside <see cref="Url"/>.</summary>
+    [JsonPropertyName("token")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? Token { get; set; }
 
     [JsonPropertyName("reason")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]

@@ -307,17 +307,7 @@ class Program
         // Forward host status changes to UI via pipe events
         supervisor.OnHostStatusChanged += (status, reason) =>
         {
-            var evt = new PipeEvent
-            {
-                Event = "host:status",
-                Status = status.ToString().ToLowerInvariant(),
-                Url = supervisor.HostUrl
-            };
-            if (reason != null)
-            {
-                evt.Reason = reason;
-            }
-            _ = pipeServer.BroadcastEventAsync(evt);
+            _ = pipeServer.BroadcastEventAsync(supervisor.StatusEvent(status, reason));
 
             switch ((status, reason))
             {
@@ -456,15 +446,11 @@ class Program
         async Task<PipeResponse> HandleStatusAsync(PipeRequest req)
         {
             var lastRollback = updateManager.ReadState().LastRollback;
-            return new PipeResponse
-            {
-                Id = req.Id,
-                Host = supervisor.Status.ToString().ToLowerInvariant(),
-                HostUrl = supervisor.HostUrl,
-                Ok = !bootstrapFailed,
-                Status = bootstrapFailed ? "bootstrap_failed" : null,
-                RolledBack = lastRollback == null ? null : RollbackInfo.FromRecord(lastRollback)
-            };
+            var reply = supervisor.StatusReply(req);
+            reply.Ok = !bootstrapFailed;
+            reply.Status = bootstrapFailed ? "bootstrap_failed" : null;
+            reply.RolledBack = lastRollback == null ? null : RollbackInfo.FromRecord(lastRollback);
+            return reply;
         }
 
         async Task<PipeResponse> HandleRestartHostAsync(PipeRequest req)

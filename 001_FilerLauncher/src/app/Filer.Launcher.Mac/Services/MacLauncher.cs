@@ -198,13 +198,7 @@ public static class MacLauncher
 
         // ---- Pipe request handlers ---------------------------------------
         var hostGate = new SemaphoreSlim(1, 1);
-        pipeServer.RegisterHandler("status", req => Task.FromResult(new PipeResponse
-        {
-            Id = req.Id,
-            Host = supervisor.Status.ToString().ToLowerInvariant(),
-            HostUrl = supervisor.HostUrl,
-            Ok = true,
-        }));
+        pipeServer.RegisterHandler("status", req => Task.FromResult(supervisor.StatusReply(req)));
 
         pipeServer.RegisterHandler("restart-host", req =>
         {
@@ -401,15 +395,7 @@ public static class MacLauncher
 
         supervisor.OnHostStatusChanged += (status, reason) =>
         {
-            var evt = new PipeEvent
-            {
-                Event = "host:status",
-                Status = status.ToString().ToLowerInvariant(),
-                Url = supervisor.HostUrl,
-            };
-            if (reason is not null)
-                evt.Reason = reason;
-            _ = pipeServer.BroadcastEventAsync(evt);
+            _ = pipeServer.BroadcastEventAsync(supervisor.StatusEvent(status, reason));
             if (status == ProcessSupervisor.HostState.Running)
                 telemetry.LogEvent("host_ready", new Dictionary<string, string>
                 {
