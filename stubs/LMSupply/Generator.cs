@@ -99,9 +99,11 @@ namespace LMSupply.Generator.Gguf
 {
     public sealed record GgufModelInfo(string Alias, string RepoId, string DisplayName, long? EstimatedSizeBytes, int ContextLength);
 
-    /// <summary>The GGUF chat models, by alias (with or without the <c>gguf:</c> prefix) or repository id.</summary>
+    /// <summary>The GGUF chat models, by alias (with or without the <c>gguf:</c> prefix) or repository id; <c>default</c> is the curated default.</summary>
     public static class GgufModelRegistry
     {
+        private const string CuratedDefault = "qwen3-balanced";
+
         private static readonly GgufModelInfo[] Models =
         [
             new("qwen3-fast", "unsloth/Qwen3-1.7B-GGUF", "Qwen3 1.7B (stand-in)", ModelCacheLayout.StandInBytes, 32768),
@@ -115,6 +117,7 @@ namespace LMSupply.Generator.Gguf
         public static GgufModelInfo? Resolve(string aliasOrRepoId)
         {
             var alias = aliasOrRepoId.StartsWith("gguf:", StringComparison.OrdinalIgnoreCase) ? aliasOrRepoId[5..] : aliasOrRepoId;
+            alias = alias.Equals("default", StringComparison.OrdinalIgnoreCase) ? CuratedDefault : alias;
             return Models.FirstOrDefault(m => m.Alias.Equals(alias, StringComparison.OrdinalIgnoreCase)
                 || m.RepoId.Equals(alias, StringComparison.OrdinalIgnoreCase));
         }

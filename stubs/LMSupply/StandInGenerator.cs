@@ -258,7 +258,8 @@ internal sealed partial class StandInGenerator(
         }
     }
 
-    [GeneratedRegex(@"^/call\s+(\S+)\s*(.*)$", RegexOptions.Singleline)]
+    // The user's own words may follow bracketed context lines ([Now: …], [WorkingPath: …], [Selected: …]).
+    [GeneratedRegex(@"^(?:\[[^\n]*\]\s*)*/call\s+(\S+)\s*(.*)$", RegexOptions.Singleline)]
     private static partial Regex CallCommand();
 
     [GeneratedRegex(@"^#{1,6}[ \t]+(.+)$", RegexOptions.Multiline)]

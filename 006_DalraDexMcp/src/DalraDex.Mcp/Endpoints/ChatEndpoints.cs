@@ -3,6 +3,7 @@ using DalraDex.Mcp.WorkingAgent.AgentTree;
 using DalraDex.Rag.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 
 namespace DalraDex.Mcp.Endpoints;
 
@@ -21,6 +22,7 @@ public static class ChatEndpoints
             FilerChatService chat,
             ISessionScopeProvider scope,
             AgentContextResolver resolver,
+            [FromServices] LocalModelManager? models,
             CancellationToken ct) =>
         {
             if (string.IsNullOrWhiteSpace(request?.Message))
@@ -28,7 +30,15 @@ public static class ChatEndpoints
 
             var pathScopes = await ResolvePathScopesAsync(request.PathScopes, scope, ct);
             var agentPrompt = await ResolveAgentContextPromptAsync(pathScopes, resolver, ct);
-            var result = await chat.ChatWithSourcesAsync(request.Message, pathScopes, agentPrompt, ct);
+            ChatResult result;
+            try
+            {
+                result = await chat.ChatWithSourcesAsync(request.Message, pathScopes, agentPrompt, ct);
+            }
+            catch (InvalidOperationException ex) when (models is { CurrentModel: null })
+            {
+                return Results.Conflict(new { error = ex.Message, code = "local_model_not_loaded" });
+            }
             return Results.Ok(new
             {
                 content = result.Content,

@@ -257,6 +257,7 @@ public static partial class LocalModelsEndpoints
         var status = await lifecycle.GetStatusAsync(GeneratorKind, modelId, ctx.RequestAborted);
         if (status.State == ModelState.Cached)
         {
+            await WarmAfterDownloadAsync(ctx, modelId);
             await WriteSSE(ctx, new { type = "Complete", modelId, progress = 100 });
             return;
         }
@@ -333,8 +334,16 @@ public static partial class LocalModelsEndpoints
         {
             // The download completed — the pending offer is spent.
             manager?.SetPendingDownloadConsent(null);
+            await WarmAfterDownloadAsync(ctx, modelId);
             await WriteSSE(ctx, new { type = "Complete", modelId, progress = 100 });
         }
+    }
+
+    /// <summary>The warm-up WarmupService defers for consent: the model now on disk loads unless one is resident.</summary>
+    private static async Task WarmAfterDownloadAsync(HttpContext ctx, string modelId)
+    {
+        if (ctx.RequestServices.GetService<LocalModelManager>() is { } manager)
+            await manager.LoadIfNoneResidentAsync([modelId], OfflineMaxContext(ctx), null, null, ctx.RequestAborted);
     }
 
     // OpenAI-compatible endpoints
