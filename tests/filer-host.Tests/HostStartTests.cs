@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -17,13 +18,9 @@ public class HostStartTests
     {
         var home = Programs.NewFolder();
         using var host = Start(home);
-        var ready = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        host.OutputDataReceived += (_, e) => { if (e.Data?.StartsWith("FILER_HOST_READY ", StringComparison.Ordinal) == true) ready.TrySetResult(e.Data); };
-        host.BeginOutputReadLine();
         try
         {
-            var fields = (await ready.Task.WaitAsync(TimeSpan.FromSeconds(60))).Split(' ').Skip(1)
-                .Select(f => f.Split('=', 2)).ToDictionary(kv => kv[0], kv => Uri.UnescapeDataString(kv[1]));
+            var fields = await ReadyAsync(host);
             var url = fields["url"];
             Assert.Equal($"http://127.0.0.1:{fields["port"]}", url);
             Assert.Equal(int.Parse(fields["port"]), LoopbackPort.Recall(Path.Combine(home, "run", "host.port")));
@@ -36,15 +33,65 @@ public class HostStartTests
 
             http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", fields["token"]);
             Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/api/status")).StatusCode);
-            using var list = new HttpRequestMessage(HttpMethod.Post, "/") { Content = new StringContent("""{"jsonrpc":"2.0","id":1,"method":"tools/list"}""", Encoding.UTF8, "application/json") };
-            list.Headers.Accept.ParseAdd("application/json, text/event-stream");
-            var listed = await (await http.SendAsync(list)).Content.ReadAsStringAsync();
+            var listed = await McpAsync(http, """{"jsonrpc":"2.0","id":1,"method":"tools/list"}""");
             var tools = JsonNode.Parse(listed.Split('\n').First(l => l.StartsWith("data: ", StringComparison.Ordinal))[6..])!["result"]!["tools"]!.AsArray();
             Assert.Contains(tools, t => (string)t!["name"]! == "memorize_file");
         }
         finally
         {
             host.Kill(entireProcessTree: true);
+        }
+    }
+
+    [Fact]
+    public async Task After_the_consented_download_local_chat_answers_with_sources_and_calls_tools_in_a_session_and_the_next_start_warms_the_model()
+    {
+        var (home, folder) = (Programs.NewFolder(), Programs.NewFolder());
+        var note = Path.Combine(folder, "note.txt");
+        File.WriteAllText(note, "The secret word is pomegranate.");
+        using (var host = Start(home, "--AgentProcess:ExecutablePath=" + Programs.Dalradex))
+        {
+            try
+            {
+                using var http = await ConnectAsync(host);
+                var noModel = await http.PostAsJsonAsync("/api/chat", new { message = "What is the secret word?" });
+                Assert.Equal("local_model_not_loaded", (string?)(await noModel.Content.ReadFromJsonAsync<JsonNode>())!["code"]);
+                Assert.Contains("Successfully memorized", await McpAsync(http, JsonSerializer.Serialize(
+                    new { jsonrpc = "2.0", id = 2, method = "tools/call", @params = new { name = "memorize_file", arguments = new { filePath = note } } })));
+                await (await http.PostAsJsonAsync("/api/local/models/download", new { modelId = "gguf:qwen3-balanced" })).Content.ReadAsStringAsync();
+
+                var answer = await (await http.PostAsJsonAsync("/api/chat", new { message = "What is the secret word?" })).Content.ReadFromJsonAsync<JsonNode>();
+                Assert.Contains("pomegranate", (string?)answer!["content"]);
+                Assert.Equal(note, (string?)answer["sources"]![0]!["sourcePath"]);
+
+                var session = (string)(await (await http.PostAsJsonAsync("/api/sessions", new { path = folder })).Content.ReadFromJsonAsync<JsonNode>())!["sessionId"]!;
+                var turn = await (await http.PostAsJsonAsync($"/api/sessions/{session}/chat", new { content = "/call ReadFile " + JsonSerializer.Serialize(new { path = note }) })).Content.ReadAsStringAsync();
+                var (start, end, text) = (turn.IndexOf("event: tool_start"), turn.IndexOf("event: tool_end"), turn.IndexOf("event: text_delta"));
+                Assert.True(0 <= start && start < end && end < text, turn);
+                Assert.Contains("pomegranate", turn[end..text]);
+            }
+            finally
+            {
+                host.Kill(entireProcessTree: true);
+            }
+        }
+
+        using var restarted = Start(home);
+        try
+        {
+            using var http = await ConnectAsync(restarted);
+            // The warm-up runs beside the start, without any chat.
+            string? modelId = null;
+            for (var tries = 0; modelId is null && tries < 50; tries++)
+            {
+                await Task.Delay(200);
+                modelId = (string?)(await http.GetFromJsonAsync<JsonNode>("/api/local/models/current"))!["modelId"];
+            }
+            Assert.NotNull(modelId);
+        }
+        finally
+        {
+            restarted.Kill(entireProcessTree: true);
         }
     }
 
@@ -82,6 +129,31 @@ public class HostStartTests
             worker.StandardInput.Close();
             Assert.True(worker.WaitForExit(10_000));
         }
+    }
+
+    /// <summary>The ready line's fields (port, url, token), read from the started host's stdout.</summary>
+    private static async Task<Dictionary<string, string>> ReadyAsync(Process host)
+    {
+        var ready = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.OutputDataReceived += (_, e) => { if (e.Data?.StartsWith("FILER_HOST_READY ", StringComparison.Ordinal) == true) ready.TrySetResult(e.Data); };
+        host.BeginOutputReadLine();
+        return (await ready.Task.WaitAsync(TimeSpan.FromSeconds(60))).Split(' ').Skip(1)
+            .Select(f => f.Split('=', 2)).ToDictionary(kv => kv[0], kv => Uri.UnescapeDataString(kv[1]));
+    }
+
+    private static async Task<HttpClient> ConnectAsync(Process host)
+    {
+        var fields = await ReadyAsync(host);
+        var http = new HttpClient { BaseAddress = new Uri(fields["url"]) };
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", fields["token"]);
+        return http;
+    }
+
+    private static async Task<string> McpAsync(HttpClient http, string body)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, "/") { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+        request.Headers.Accept.ParseAdd("application/json, text/event-stream");
+        return await (await http.SendAsync(request)).Content.ReadAsStringAsync();
     }
 
     private static Process Start(string home, params string[] args)
