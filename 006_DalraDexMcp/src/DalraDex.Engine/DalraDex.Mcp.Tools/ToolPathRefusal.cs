@@ -10,16 +10,19 @@ namespace DalraDex.Mcp.Tools;
 /// </summary>
 internal static class ToolPathRefusal
 {
+    /// <summary>The refusal of a blank path.</summary>
+    public const string Blank = "No file path was given: name the file by its full path.";
+
     /// <summary>
-    /// Returns a refusal message for <paramref name="path"/> if it resolves
-    /// into a denied location, otherwise null. Relative paths are resolved
+    /// Returns a refusal message for <paramref name="path"/> if it is blank or
+    /// resolves into a denied location, otherwise null. Relative paths are resolved
     /// against <paramref name="baseFolder"/> before normalization.
     /// </summary>
     public static string? For(string? path, string? baseFolder = null)
     {
         if (string.IsNullOrWhiteSpace(path))
         {
-            return null;
+            return Blank;
         }
 
         string normalized;

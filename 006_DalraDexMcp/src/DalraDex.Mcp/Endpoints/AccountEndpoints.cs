@@ -2,6 +2,7 @@ using DalraDex.Mcp.Account;
 using DalraDex.Mcp.Hosting;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Talromex.Native;
 
 namespace DalraDex.Mcp.Endpoints;
 
@@ -40,8 +41,17 @@ public static class AccountEndpoints
         group.MapPost("/sign-in", async (AccountService account, CancellationToken ct) =>
         {
             if (!account.Enabled) return Results.NotFound();
-            var authorizationUrl = await account.BeginSignInAsync(ct);
-            return Results.Ok(new { authorizationUrl = authorizationUrl.AbsoluteUri });
+            try
+            {
+                var authorizationUrl = await account.BeginSignInAsync(ct);
+                return Results.Ok(new { authorizationUrl = authorizationUrl.AbsoluteUri });
+            }
+            catch (NativeSignInException ex)
+            {
+                return Results.Json(
+                    new { message = "The sign-in could not start.", code = FailureCode(AccountService.Classify(ex.Failure)) },
+                    statusCode: 502);
+            }
         });
 
         group.MapDelete("/sign-in", (AccountService account) =>

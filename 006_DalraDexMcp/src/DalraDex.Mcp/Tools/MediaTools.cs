@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using DalraDex.Mcp.Versions;
 using DalraDex.Rag.Media;
 using ModelContextProtocol.Server;
 
@@ -9,7 +10,7 @@ namespace DalraDex.Mcp.Tools;
 /// Uses the built-in media runtime managed by Filer.
 /// </summary>
 [McpServerToolType]
-public sealed class MediaTools(MediaService mediaService)
+public sealed class MediaTools(MediaService mediaService, IPreReplaceVersioning versioning)
 {
     private readonly MediaService _mediaService = mediaService;
 
@@ -29,7 +30,8 @@ public sealed class MediaTools(MediaService mediaService)
         if (refusal is not null)
             return new MediaToolResult { Success = false, Error = refusal };
 
-        var result = await _mediaService.ConvertAudioAsync(filePath, format, cancellationToken);
+        var result = await _mediaService.ConvertAudioAsync(filePath, format, cancellationToken,
+            (existing, ct) => versioning.KeepAsync(existing, "convert_audio", ct));
         return new MediaToolResult
         {
             Success = result.Success,

@@ -85,6 +85,11 @@ public sealed class VaultManagementTools
         string filePath,
         CancellationToken cancellationToken = default)
     {
+        if (string.IsNullOrWhiteSpace(filePath))
+        {
+            return new UnmemorizeFileResult { Success = false, FilePath = filePath, Message = ToolPathRefusal.Blank };
+        }
+
         using var scope = _scopeFactory.CreateScope();
         var memorizeFile = scope.ServiceProvider.GetRequiredService<FilerVaultService>();
         var success = await memorizeFile.UnmemorizeFileAsync(filePath, cancellationToken);

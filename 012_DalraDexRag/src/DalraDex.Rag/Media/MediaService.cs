@@ -35,8 +35,11 @@ public sealed partial class MediaService
         _logger = logger;
     }
 
-    /// <summary>Converts <paramref name="filePath"/> to <paramref name="format"/> (mp3 or wav) next to it.</summary>
-    public async Task<MediaOperationResult> ConvertAudioAsync(string filePath, string format, CancellationToken cancellationToken)
+    /// <summary>
+    /// Converts <paramref name="filePath"/> to <paramref name="format"/> (mp3 or wav) next to it;
+    /// <paramref name="beforeReplace"/> runs before an existing output is replaced.
+    /// </summary>
+    public async Task<MediaOperationResult> ConvertAudioAsync(string filePath, string format, CancellationToken cancellationToken, Func<string, CancellationToken, Task>? beforeReplace = null)
     {
         format = format.Trim().TrimStart('.').ToLowerInvariant();
         if (Refusal(filePath) is { } refused)
@@ -48,10 +51,10 @@ public sealed partial class MediaService
 
         try
         {
-            var output = await _converter.ConvertAsync(_ffmpeg.FfmpegExePath, filePath, format, cancellationToken).ConfigureAwait(false);
+            var output = await _converter.ConvertAsync(_ffmpeg.FfmpegExePath, filePath, format, cancellationToken, beforeReplace).ConfigureAwait(false);
             return new MediaOperationResult { Success = true, OutputPath = output };
         }
-        catch (InvalidOperationException ex)
+        catch (Exception ex) when (ex is InvalidOperationException or Services.PreReplaceVersionException)
         {
             LogFailed(_logger, "convert", filePath, ex);
             return Failed(ex.Message);

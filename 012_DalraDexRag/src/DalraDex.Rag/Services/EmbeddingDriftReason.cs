@@ -5,7 +5,7 @@ public enum EmbeddingDriftReason
 {
     None,
     FingerprintTupleChanged,
-    FingerprintDrift,
-    RevisionDrift,
+    FingerprintDrift = FingerprintTupleChanged,
     VectorSpaceRevision,
+    RevisionDrift = VectorSpaceRevision,
 }

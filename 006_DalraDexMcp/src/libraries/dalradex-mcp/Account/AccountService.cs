@@ -117,7 +117,23 @@ public sealed partial class AccountService : IDisposable
 
         CancelSignIn();
 
-        var pending = await client.BeginSignInAsync(cancellationToken).ConfigureAwait(false);
+        PendingSignIn pending;
+        try
+        {
+            pending = await client.BeginSignInAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (NativeSignInException ex)
+        {
+            // A sign-in that cannot start is recorded like one that did not finish.
+            lock (_gate)
+            {
+                _lastFailure = Classify(ex.Failure);
+            }
+
+            LogSignInFailed(ex, ex.Failure, ex.Error);
+            throw;
+        }
+
         var held = new Pending(pending, new CancellationTokenSource());
         Pending? abandoned;
         lock (_gate)

@@ -92,8 +92,8 @@ public static class EmbeddingIdentityEndpoints
             DriftDetected: state.DriftDetected,
             DriftReason: state.DriftReason switch
             {
-                EmbeddingDriftReason.FingerprintDrift => "fingerprint",
-                EmbeddingDriftReason.RevisionDrift => "vector-space-revision",
+                EmbeddingDriftReason.FingerprintTupleChanged => "fingerprint",
+                EmbeddingDriftReason.VectorSpaceRevision => "vector-space-revision",
                 _ => null
             },
             CurrentModel: state.CurrentModel,

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using DalraDex.IO;
+using DalraDex.Mcp.Endpoints;
 using DalraDex.Rag.Services;
 using DalraDex.Search;
 using DalraDex.Search.Models;
@@ -220,7 +221,7 @@ public sealed class FileSearchTools
             indexStats = await _searchService.GetStatisticsAsync(cancellationToken).ConfigureAwait(false);
 
             var scoped = locationList is not null || !string.IsNullOrWhiteSpace(basePath);
-            if (scoped && !IndexAnswersAScope(indexStats))
+            if (scoped && !IndexAnswersAScope(indexStats, locationList ?? [basePath!]))
             {
                 // The index cannot answer for this scope on its own - it walked its cap, or it has no record of
                 // watching the folder at all. Look through the folder itself, so a missing file there is a real
@@ -279,11 +280,13 @@ public sealed class FileSearchTools
     /// <summary>
     /// Whether the index can answer for a scoped search, including one over a folder that does not exist yet.
     /// The standard engine records every watch, so it never needs the fallback walk; anything else answers only
-    /// once its initial scan completed — mid-scan, a folder it has not reached reads as empty.
+    /// once its initial scan completed — mid-scan, a folder it has not reached reads as empty. No engine answers
+    /// for a scope in a folder it excludes.
     /// </summary>
-    internal static bool IndexAnswersAScope(IndexingStatistics stats) =>
-        stats.EngineType == "Standard"
-        || (stats is not null && !stats.IndexCapReached && !stats.IsIndexing && stats.IsMonitoring);
+    internal static bool IndexAnswersAScope(IndexingStatistics stats, IEnumerable<string> scopes) =>
+        !scopes.Any(scope => stats.ExcludedPaths.Any(excluded => VolumePath.Same(scope, excluded) || VolumePath.IsUnder(scope, excluded)))
+        && (stats.EngineType == "Standard"
+        || (stats is not null && !stats.IndexCapReached && !stats.IsIndexing && stats.IsMonitoring));
 
     private static string? ScopeProblem(IEnumerable<string> scopes)
     {
