@@ -7,8 +7,11 @@ using DalraDex.Mcp.Channels;
 using DalraDex.Mcp.Extensions;
 using DalraDex.Mcp.Hosting;
 using DalraDex.Mcp.Sessions;
+using DalraDex.Mcp.Tools;
 using DalraDex.Rag.Extensions;
+using DalraDex.Rag.Services;
 using DalraDex.Search.Extensions;
+using FluxIndex.Core.Domain.ValueObjects;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -209,5 +212,22 @@ public sealed class EndpointTests : IAsyncLifetime
         var listed = await Json(await _user.GetAsync($"/api/channels/{channelId}/sessions"));
         Assert.Equal(id, (string?)Assert.Single(listed.AsArray())!["id"]);
     }
-}
 
+    [Fact]
+    public async Task Embedding_identity_names_why_the_stored_vectors_drifted()
+    {
+        var doc = Path.Combine(Programs.NewFolder(), "plan.md");
+        File.WriteAllText(doc, "# Plan\n\nTomatoes and basil.\n");
+        Assert.True((await _app.Services.GetRequiredService<VaultManagementTools>().MemorizeFile(doc)).Success);
+        using var scope = _app.Services.CreateScope();
+        var detector = scope.ServiceProvider.GetRequiredService<EmbeddingIdentityDetector>();
+        async Task<string?> Reason() => (string?)(await Json(await _user.GetAsync("/api/embedding-identity")))["driftReason"];
+
+        // The embedder computes another vector space than the stored vectors were made in...
+        Assert.True(await detector.ObserveVectorSpaceRevisionAsync("hashed-words-v2"));
+        Assert.Equal("vector-space-revision", await Reason());
+        // ... or is another model than the one they were embedded with.
+        Assert.True((await detector.EvaluateAsync(new EmbeddingIdentity { Provider = "local", Model = "hash-768", Dimension = 768 })).DriftDetected);
+        Assert.Equal("fingerprint", await Reason());
+    }
+}

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Sockets;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
@@ -17,13 +18,9 @@ public class HostStartTests
     {
         var home = Programs.NewFolder();
         using var host = Start(home);
-        var ready = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        host.OutputDataReceived += (_, e) => { if (e.Data?.StartsWith("FILER_HOST_READY ", StringComparison.Ordinal) == true) ready.TrySetResult(e.Data); };
-        host.BeginOutputReadLine();
         try
         {
-            var fields = (await ready.Task.WaitAsync(TimeSpan.FromSeconds(60))).Split(' ').Skip(1)
-                .Select(f => f.Split('=', 2)).ToDictionary(kv => kv[0], kv => Uri.UnescapeDataString(kv[1]));
+            var fields = await ReadyAsync(host);
             var url = fields["url"];
             Assert.Equal($"http://127.0.0.1:{fields["port"]}", url);
             Assert.Equal(int.Parse(fields["port"]), LoopbackPort.Recall(Path.Combine(home, "run", "host.port")));
@@ -41,6 +38,30 @@ public class HostStartTests
             var listed = await (await http.SendAsync(list)).Content.ReadAsStringAsync();
             var tools = JsonNode.Parse(listed.Split('\n').First(l => l.StartsWith("data: ", StringComparison.Ordinal))[6..])!["result"]!["tools"]!.AsArray();
             Assert.Contains(tools, t => (string)t!["name"]! == "memorize_file");
+        }
+        finally
+        {
+            host.Kill(entireProcessTree: true);
+        }
+    }
+
+    [Fact]
+    public async Task Account_sign_in_with_its_server_unreachable_answers_a_failure_code_and_records_it()
+    {
+        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var closed = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        using var host = Start(Programs.NewFolder(), $"--FilerAccount:Issuer={closed}", "--FilerAccount:ClientId=filer-tests");
+        try
+        {
+            var fields = await ReadyAsync(host);
+            using var http = new HttpClient { BaseAddress = new Uri(fields["url"]) };
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", fields["token"]);
+            var signIn = await http.PostAsync("/api/account/sign-in", null);
+            Assert.Equal(HttpStatusCode.BadGateway, signIn.StatusCode);
+            Assert.Equal("account_unreachable", (string?)JsonNode.Parse(await signIn.Content.ReadAsStringAsync())!["code"]);
+            Assert.Equal("account_unreachable", (string?)JsonNode.Parse(await http.GetStringAsync("/api/account"))!["lastFailure"]);
         }
         finally
         {
@@ -82,6 +103,16 @@ public class HostStartTests
             worker.StandardInput.Close();
             Assert.True(worker.WaitForExit(10_000));
         }
+    }
+
+    /// <summary>The fields of the host's ready line.</summary>
+    private static async Task<Dictionary<string, string>> ReadyAsync(Process host)
+    {
+        var ready = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.OutputDataReceived += (_, e) => { if (e.Data?.StartsWith("FILER_HOST_READY ", StringComparison.Ordinal) == true) ready.TrySetResult(e.Data); };
+        host.BeginOutputReadLine();
+        return (await ready.Task.WaitAsync(TimeSpan.FromSeconds(60))).Split(' ').Skip(1)
+            .Select(f => f.Split('=', 2)).ToDictionary(kv => kv[0], kv => Uri.UnescapeDataString(kv[1]));
     }
 
     private static Process Start(string home, params string[] args)
