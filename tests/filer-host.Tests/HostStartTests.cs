@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Sockets;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
@@ -97,6 +98,28 @@ public class HostStartTests
         finally
         {
             restarted.Kill(entireProcessTree: true);
+        }
+    }
+
+    [Fact]
+    public async Task Account_sign_in_with_its_server_unreachable_answers_a_failure_code_and_records_it()
+    {
+        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var closed = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        using var host = Start(Programs.NewFolder(), $"--FilerAccount:Issuer={closed}", "--FilerAccount:ClientId=filer-tests");
+        try
+        {
+            using var http = await ConnectAsync(host);
+            var signIn = await http.PostAsync("/api/account/sign-in", null);
+            Assert.Equal(HttpStatusCode.BadGateway, signIn.StatusCode);
+            Assert.Equal("account_unreachable", (string?)JsonNode.Parse(await signIn.Content.ReadAsStringAsync())!["code"]);
+            Assert.Equal("account_unreachable", (string?)JsonNode.Parse(await http.GetStringAsync("/api/account"))!["lastFailure"]);
+        }
+        finally
+        {
+            host.Kill(entireProcessTree: true);
         }
     }
 
