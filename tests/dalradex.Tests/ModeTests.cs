@@ -68,7 +68,7 @@ public sealed class ModeTests : IDisposable
     }
 
     [Fact]
-    public async Task Http_session_runs_a_turn_with_a_file_tool_and_a_refused_tool_call()
+    public async Task Http_session_runs_a_turn_with_a_file_tool_a_refused_tool_call_and_a_cancelled_one()
     {
         await using var host = await FakeHost.StartAsync();
         var folder = Directory.CreateDirectory(Path.Combine(_home, "work")).FullName;
@@ -105,6 +105,14 @@ public sealed class ModeTests : IDisposable
         Assert.NotNull(refused.Refusal);
         SkipTo<TurnEndEvent>(host);
         Assert.True(File.Exists(file));
+
+        // A turn cancelled while its call waits for approval leaves no event of its own in the next turn's stream.
+        await host.Inbox.Writer.WriteAsync(new UserMessageRequest($"call DeleteFile {file}"));
+        SkipTo<HitlRequestEvent>(host);
+        await host.Inbox.Writer.WriteAsync(new CancelRequest());
+        SkipTo<TurnEndEvent>(host);
+        await host.Inbox.Writer.WriteAsync(new UserMessageRequest("hello"));
+        Assert.Equal("Echo: hello", Assert.IsType<TextDeltaEvent>(host.Next()).Content);
 
         await host.Inbox.Writer.WriteAsync(new ShutdownRequest());
         await agent.WaitForExitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);

@@ -17,7 +17,7 @@ namespace DalraDex.Cli.Infrastructure;
 /// </summary>
 public static class HitlApprovalGate
 {
-    private static readonly string[] TargetArguments = ["path", "destination", "source", "outputPath", "command", "url", "name"];
+    private static readonly string[] TargetArguments = ["path", "filePath", "filePaths", "destination", "source", "outputPath", "command", "url", "name"];
 
     /// <summary>The approval request's text for an action category and its target.</summary>
     public static Func<string, string, string> EventFormat(AgentSpawnEnvironment env, DeclaredToolCategories? declared)
@@ -79,11 +79,13 @@ public static class HitlApprovalGate
             if (action == PermissionAction.Allow)
                 return null;
 
+            string? reason = null;
             async Task<bool> AskAsync()
             {
                 var answer = await bridge.AskAsync(category, target, ct);
                 if (answer is null)
                     throw new TimeoutException("No answer to the approval request.");
+                reason = answer.Reason;
                 return answer.Approved;
             }
 
@@ -103,7 +105,7 @@ public static class HitlApprovalGate
                 return null;
             logger.LogInformation("The user declined {Tool} ({Category})", tool, category);
             return Refuse(ToolCallRefusalKind.UserRejected,
-                $"The user declined '{tool}' on {target}. Do not try it again; ask what they want instead.");
+                $"The user declined '{tool}' on {target}. Do not try it again; ask what they want instead.") with { Reason = reason ?? "" };
         });
     }
 

@@ -16,15 +16,15 @@ public sealed class HostPreEditSnapshot(string hostUrl, string sessionId, HttpMe
 
     public async Task<SnapshotAnswer> BeforeChangeAsync(string fullPath, string tool, CancellationToken ct)
     {
-        if (!File.Exists(fullPath))
-            return SnapshotAnswer.NotNeeded;
+        // A creation has nothing to keep, whatever the host answers; the host notes the file as one the turn created.
+        var creating = !File.Exists(fullPath);
         try
         {
             using var response = await _http.PostAsJsonAsync(AgentHostWire.SnapshotUrl(hostUrl, sessionId), new { path = fullPath, tool }, ct);
             using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
             var saved = doc.RootElement.TryGetProperty("saved", out var s) && s.ValueKind == JsonValueKind.True;
             var reason = doc.RootElement.TryGetProperty("reason", out var r) ? r.GetString() : null;
-            if (response.IsSuccessStatusCode)
+            if (response.IsSuccessStatusCode || creating)
                 return saved ? SnapshotAnswer.Saved : SnapshotAnswer.NotNeeded;
             log($"[dalradex:WARN] pre-edit snapshot refused ({(int)response.StatusCode}): {reason}");
             return SnapshotAnswer.Failed(reason ?? $"The host could not keep a copy of the file (HTTP {(int)response.StatusCode}).");
@@ -32,7 +32,7 @@ public sealed class HostPreEditSnapshot(string hostUrl, string sessionId, HttpMe
         catch (Exception ex) when (ex is HttpRequestException or JsonException or TaskCanceledException && !ct.IsCancellationRequested)
         {
             log($"[dalradex:WARN] pre-edit snapshot failed: {ex.GetType().Name}: {ex.Message}");
-            return SnapshotAnswer.Failed("A copy of the file could not be kept before the change, so the change was not made.");
+            return creating ? SnapshotAnswer.NotNeeded : SnapshotAnswer.Failed("A copy of the file could not be kept before the change, so the change was not made.");
         }
     }
 }

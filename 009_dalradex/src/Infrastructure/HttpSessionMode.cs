@@ -92,6 +92,8 @@ internal static class HttpSessionMode
             {
                 using var cts = CancellationTokenSource.CreateLinkedTokenSource(shutdown.Token);
                 Volatile.Write(ref turnCts, cts);
+                // A cancelled turn's late tool events (its aborted call's tool_end) are not this turn's.
+                while (toolEvents.TryRead(out _)) { }
                 var before = usage?.Totals.TotalTokens ?? 0;
                 // The host's per-turn instructions (a working agent's AGENTS.md and matched rules) lead the turn.
                 var content = TurnContent(msg.Scope?.Instructions is { Length: > 0 } instructions ? instructions + "\n\n" + msg.Content : msg.Content, context);

@@ -19,7 +19,7 @@ public sealed class PreEditSnapshotGate(IPreEditSnapshot snapshot, ILogger logge
     public async ValueTask<object?> InvokeAsync(FunctionInvocationContext context, ToolInvocationNext next, CancellationToken cancellationToken)
     {
         var tool = context.Function.Name;
-        if (ToolActionCategories.TryResolve(tool, context.Arguments, out var category) && category is "modify" or "delete")
+        if (ToolActionCategories.TryResolve(tool, context.Arguments, out var category) && category is "create" or "modify" or "delete")
         {
             foreach (var name in PathArguments)
             {
