@@ -116,8 +116,18 @@ public static class AgentEndpoints
             }
 
             // Update session state on lifecycle events
-            if (ev is HitlRequestEvent)
+            if (ev is HitlRequestEvent hitl)
+            {
+                // A request this chat's standing grants cover is answered at once; any other waits for the person.
+                if (session.Grants.Covers(hitl.Action, hitl.Target, hitl.Description))
+                {
+                    await mgr.SendHitlResponseAsync(sessionId, true, null, hitl.Id);
+                    return Results.NoContent();
+                }
+                session.Grants.Asked(hitl.Id, hitl.Action, hitl.Target, hitl.Description);
+                session.ApprovalLoad.Asked(hitl.Id, hitl.Action, Environment.TickCount64);
                 session.State = AgentSessionState.AwaitingHitl;
+            }
             else if (ev is TurnEndEvent)
                 session.State = AgentSessionState.Running;
 

@@ -767,7 +767,7 @@ public static class WorkingAgentEndpoints
             ruleLess = new RuleLessHistory(hasInstructions, history);
         }
         return await PendingTriggerScanner.ScanAsync(
-            agent, rulesReader, settings.Watch.IgnorePatterns,
+            agent, rulesReader, settings.Watch.IgnorePatterns ?? [],
             !string.Equals(settings.Watch.Depth, "shallow", StringComparison.OrdinalIgnoreCase),
             loggerFactory.CreateLogger("PendingTriggerScanner"), ct, ruleLess);
     }

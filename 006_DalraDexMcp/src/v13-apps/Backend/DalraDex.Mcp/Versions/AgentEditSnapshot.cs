@@ -19,7 +19,10 @@ public static class AgentEditSnapshot
         if (PathDenylist.IsDenied(fullPath))
             return new Outcome(false, null, "denied");
         if (!File.Exists(fullPath))
+        {
+            session?.CreatedThisTurn[fullPath] = 0;
             return new Outcome(false, null, "new_file");
+        }
         if (session is not null && session.VersionedThisTurn.TryGetValue(fullPath, out var kept))
             return new Outcome(false, kept, "kept_this_turn");
 
