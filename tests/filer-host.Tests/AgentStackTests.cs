@@ -26,7 +26,7 @@ public class AgentStackTests
     }
 
     [Fact]
-    public async Task An_agent_edit_is_kept_once_per_turn_and_app_undo_puts_the_turn_back()
+    public async Task An_agent_edit_is_kept_once_per_turn_a_created_file_is_noted_and_app_undo_puts_the_turn_back()
     {
         var folder = Programs.NewFolder();
         var app = Path.Combine(AppUndoService.ArtifactsDir(folder), "budget");
@@ -43,14 +43,15 @@ public class AgentStackTests
         File.WriteAllText(page, "v2");
         Assert.Equal("kept_this_turn", (await AgentEditSnapshot.KeepAsync(session, "s", page, "write_file", versions, Programs.Home, default)).Reason);
         var added = Path.Combine(app, "extra.css");
+        Assert.Equal("new_file", (await AgentEditSnapshot.KeepAsync(session, "s", added, "write_file", versions, Programs.Home, default)).Reason);
         File.WriteAllText(added, "x");
 
         var undo = new AppUndoService(versions);
-        var preview = await undo.PreviewAsync(folder, "t1", [added], default);
+        var preview = await undo.PreviewAsync(folder, "t1", session.CreatedThisTurn.Keys, default);
         var listed = Assert.Single(preview.Apps);
         Assert.Equal(("budget", "index.html", "extra.css"), (listed.Name, Assert.Single(listed.Files).Name, Assert.Single(listed.Added)));
 
-        var outcome = await undo.UndoAsync(folder, "t1", "budget", [added], removeAdded: true, default);
+        var outcome = await undo.UndoAsync(folder, "t1", "budget", session.CreatedThisTurn.Keys, removeAdded: true, default);
         Assert.Null(outcome.Failed);
         Assert.Equal("v1", File.ReadAllText(page));
         Assert.False(File.Exists(added));

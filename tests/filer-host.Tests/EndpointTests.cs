@@ -171,6 +171,49 @@ public sealed class EndpointTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task An_approval_for_this_chat_is_granted_listed_covers_later_requests_of_its_shape_and_is_revoked()
+    {
+        var folder = Programs.NewFolder();
+        var id = (string)(await Json(await _user.PostAsJsonAsync("/api/sessions", new { path = folder })))["sessionId"]!;
+        await _app.Services.GetRequiredService<AgentProcessManager>().Get(id)!.WaitForReadyAsync(default);
+        // The agent asks on its events route; the session then waits for the person unless a grant answered at once.
+        async Task<string> Ask(string requestId, string file)
+        {
+            var target = Path.Combine(folder, file);
+            var asked = await _user.PostAsJsonAsync($"/api/agent/{id}/events", new { type = "hitl_request", id = requestId, action = "create", target, description = "create " + target });
+            Assert.Equal(HttpStatusCode.NoContent, asked.StatusCode);
+            return (string)(await Json(await _user.GetAsync($"/api/sessions/{id}")))["state"]!;
+        }
+
+        Assert.Equal("awaitingHitl", await Ask("r1", "a.txt"));
+        var answered = await Json(await _user.PostAsJsonAsync($"/api/sessions/{id}/hitl", new { approved = true, request_id = "r1", scope = "chat" }));
+        Assert.Equal(("create", folder), ((string?)answered["granted"], (string?)answered["root"]));
+        Assert.Equal("create", (string?)(await Json(await _user.GetAsync($"/api/sessions/{id}/grants")))[0]!["category"]);
+        await _user.PostAsJsonAsync($"/api/agent/{id}/events", new { type = "turn_end" });
+        Assert.Equal("running", await Ask("r2", "b.txt"));
+
+        Assert.Equal(HttpStatusCode.NoContent, (await _user.DeleteAsync($"/api/sessions/{id}/grants/create")).StatusCode);
+        Assert.Empty((await Json(await _user.GetAsync($"/api/sessions/{id}/grants"))).AsArray());
+        Assert.Equal("awaitingHitl", await Ask("r3", "c.txt"));
+    }
+
+    [Fact]
+    public async Task Pending_files_are_listed_for_an_agent_with_default_settings()
+    {
+        var folder = Programs.NewFolder();
+        Directory.CreateDirectory(Path.Combine(folder, ".filer"));
+        File.WriteAllText(Path.Combine(folder, ".filer", "compiled-rules.json"),
+            """{"schema_version": 1, "source_hash": "test", "compiled_at": "2025-01-01T00:00:00Z", "rules": [{"id": "file-text", "trigger": {"type": "File", "event": "created", "pattern": "*.txt"}, "action": "file the text", "capability_refs": [], "output_template": ""}]}""");
+        File.WriteAllText(Path.Combine(folder, "note.txt"), "buy milk");
+        // Only a file written since the agent started counts; this one is dated after its start.
+        File.SetLastWriteTimeUtc(Path.Combine(folder, "note.txt"), DateTime.UtcNow.AddMinutes(5));
+        var agent = await Json(await _user.PostAsJsonAsync("/api/agents", new { folderPath = folder }));
+
+        var pending = await Json(await _user.GetAsync($"/api/agents/{(string)agent["id"]!}/pending-files"));
+        Assert.Equal(["note.txt"], pending["files"]!.AsArray().Select(f => (string?)f));
+    }
+
+    [Fact]
     public async Task A_chat_session_streams_a_turn_through_its_dalradex_child_and_keeps_it_in_the_transcript()
     {
         await _user.PostAsJsonAsync("/api/local/models/download", new { modelId = "gguf:qwen3-fast" });
