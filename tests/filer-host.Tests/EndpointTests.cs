@@ -211,8 +211,7 @@ public sealed class EndpointTests : IAsyncLifetime
     {
         var folder = Programs.NewFolder();
         Directory.CreateDirectory(Path.Combine(folder, ".filer"));
-        File.WriteAllText(Path.Combine(folder, ".filer", "compiled-rules.json"),
-            """{"schema_version": 1, "source_hash": "test", "compiled_at": "2025-01-01T00:00:00Z", "rules": [{"id": "file-text", "trigger": {"type": "File", "event": "created", "pattern": "*.txt"}, "action": "file the text", "capability_refs": [], "output_template": ""}]}""");
+        File.WriteAllText(Path.Combine(folder, ".filer", "compiled-rules.json"), WorkingAgentTests.CompiledRules());
         File.WriteAllText(Path.Combine(folder, "note.txt"), "buy milk");
         // Only a file written since the agent started counts; this one is dated after its start.
         File.SetLastWriteTimeUtc(Path.Combine(folder, "note.txt"), DateTime.UtcNow.AddMinutes(5));

@@ -64,7 +64,11 @@ public sealed class WorkingAgentTests : IAsyncLifetime
 
     public async Task DisposeAsync() => await _app.DisposeAsync();
 
-    private const string FileTextRule = """{"id": "file-text", "trigger": {"type": "File", "event": "created", "pattern": "*.txt"}, "action": "file the text", "capability_refs": [], "output_template": ""}""";
+    internal const string FileTextRule = """{"id": "file-text", "trigger": {"type": "File", "event": "created", "pattern": "*.txt"}, "action": "file the text", "capability_refs": [], "output_template": ""}""";
+
+    /// <summary>A compiled-rules.json holding the given rules.</summary>
+    internal static string CompiledRules(string rules = FileTextRule) =>
+        $$"""{"schema_version": 1, "source_hash": "test", "compiled_at": "2025-01-01T00:00:00Z", "rules": [{{rules}}]}""";
 
     /// <summary>A registered agent on a fresh folder with AGENTS.md and compiled rules (by default one file rule over *.txt).</summary>
     private async Task<WorkingAgentEntry> AgentAsync(string? settingsJson = null, string rules = FileTextRule)
@@ -72,8 +76,7 @@ public sealed class WorkingAgentTests : IAsyncLifetime
         var folder = Programs.NewFolder();
         await DotFilerManager.InitializeAsync(folder);
         await DotFilerManager.WriteAgentsMdAsync(folder, "# Inbox\nWhen a text file arrives, file it.\n");
-        await File.WriteAllTextAsync(Path.Combine(folder, ".filer", "compiled-rules.json"),
-            $$"""{"schema_version": 1, "source_hash": "test", "compiled_at": "2025-01-01T00:00:00Z", "rules": [{{rules}}]}""");
+        await File.WriteAllTextAsync(Path.Combine(folder, ".filer", "compiled-rules.json"), CompiledRules(rules));
         if (settingsJson is not null)
             await File.WriteAllTextAsync(Path.Combine(folder, ".filer", "settings.json"), settingsJson);
         var agent = new WorkingAgentEntry { FolderPath = folder, Status = WorkingAgentStatus.Active };
