@@ -175,6 +175,8 @@ public sealed class PipeSession : IAsyncDisposable
 		{
 			var buffer = new byte[4096];
 			var pending = new StringBuilder();
+			var decoder = Encoding.UTF8.GetDecoder();
+			var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 
 			while (!ct.IsCancellationRequested && _pipe.IsConnected)
 			{
@@ -192,7 +194,8 @@ public sealed class PipeSession : IAsyncDisposable
 
 				if (n == 0) break; // client closed
 
-				pending.Append(Encoding.UTF8.GetString(buffer, 0, n));
+				var charCount = decoder.GetChars(buffer, 0, n, chars, 0);
+				pending.Append(chars, 0, charCount);
 
 				// Process full lines (NDJSON).
 				while (true)
