@@ -87,7 +87,7 @@ public static class UiSlots
             // behind-mode slot serves from the complete shared runtime — treat it as
             // present, else a restored install still re-provisions a working UI every launch
             if (File.Exists(Path.Combine(dir, "resources", "app.asar"))
-                && Directory.Exists(RuntimeStoreDir(componentsDir, runtimeId)))
+                && RuntimeStoreIsValid(RuntimeStoreDir(componentsDir, runtimeId)))
                 return true;
         }
         return false;
