@@ -126,6 +126,30 @@ public sealed class UpdateTests : IAsyncDisposable
         Assert.Equal("1.1.0", updates.ReadState().Host.Version);
     }
 
+    [Fact]
+    public void A_pending_UI_of_a_set_still_staging_or_listed_with_the_host_is_not_promoted_alone_before_launch()
+    {
+        var updates = Installed();
+        var pending = Directory.CreateDirectory(Path.Combine(_home, "pending-updates")).FullName;
+        using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(pending, "ui.zip"), System.IO.Compression.ZipArchiveMode.Create))
+        {
+            zip.CreateEntry("Filer.exe");
+            zip.CreateEntry("resources/app.asar");
+        }
+        File.WriteAllText(Path.Combine(pending, "ui.version"), "1.1.0");
+
+        File.WriteAllText(Path.Combine(pending, UpdateManager.StagingMarkFileName), "");
+        Assert.Equal(UiRecoveryOutcome.NotNeeded, updates.RecoverUiIfNeeded());
+        File.Delete(Path.Combine(pending, UpdateManager.StagingMarkFileName));
+        File.WriteAllLines(Path.Combine(pending, UpdateManager.PendingSetFileName), ["host", "ui"]);
+        Assert.Equal(UiRecoveryOutcome.NotNeeded, updates.RecoverUiIfNeeded());
+        Assert.Equal("1.0.0", updates.ReadState().Ui.Version);
+
+        File.WriteAllLines(Path.Combine(pending, UpdateManager.PendingSetFileName), ["ui"]);
+        Assert.Equal(UiRecoveryOutcome.Recovered, updates.RecoverUiIfNeeded());
+        Assert.Equal("1.1.0", updates.ReadState().Ui.Version);
+    }
+
     /// <summary>A first-run manifest with host, ai and ui, and the bootstrap that reads it.</summary>
     private (BootstrapService Bootstrap, string Url) FirstRun()
     {

@@ -247,6 +247,14 @@ public sealed class UpdateManager
                 Verified(() => _signatures.CheckComponent(zipPath, component, componentManifest.Version),
                     component, componentManifest.Version, zipPath);
 
+                // The ui goes into its own versioned slot, and its pointer flips only once the slot is complete.
+                if (component == "ui")
+                {
+                    ApplyUiVersioned(zipPath, componentManifest.Version, null, local);
+                    onProgress?.Invoke(component, progressBase + componentProgressRange);
+                    continue;
+                }
+
                 // Backup old files (move existing dir to rollback, extract fresh files)
                 onProgress?.Invoke(component, progressBase + (int)(60 * componentProgressRange / 100.0));
                 var componentDir = Path.Combine(_componentsDir, component);
@@ -255,6 +263,8 @@ public sealed class UpdateManager
                 // Clean rollback directory for this component
                 if (Directory.Exists(rollbackPath))
                     Directory.Delete(rollbackPath, recursive: true);
+                // The backup now holds what runs, so an earlier window for this component starts over from it.
+                local.Probation?.Components.Remove(component);
 
                 // Move current to rollback.
                 if (Directory.Exists(componentDir))
@@ -268,7 +278,15 @@ public sealed class UpdateManager
                 onProgress?.Invoke(component, progressBase + (int)(70 * componentProgressRange / 100.0));
                 if (!Directory.Exists(componentDir))
                     Directory.CreateDirectory(componentDir);
-                ZipFile.ExtractToDirectory(zipPath, componentDir, overwriteFiles: true);
+                try
+                {
+                    ZipFile.ExtractToDirectory(zipPath, componentDir, overwriteFiles: true);
+                }
+                catch
+                {
+                    RestoreFromRollback(component);
+                    throw;
+                }
 
                 // Final phase: ~10% of the component's slice
                 onProgress?.Invoke(component, progressBase + (int)(90 * componentProgressRange / 100.0));
@@ -758,6 +776,8 @@ public sealed class UpdateManager
                 // Backup current.
                 if (Directory.Exists(rollbackPath))
                     Directory.Delete(rollbackPath, recursive: true);
+                // The backup now holds what runs, so an earlier window for this component starts over from it.
+                local.Probation?.Components.Remove(component);
                 if (Directory.Exists(componentDir))
                 {
                     if (!Directory.Exists(_rollbackDir))
@@ -946,6 +966,13 @@ public sealed class UpdateManager
         var pendingZip = Path.Combine(pendingDir, "ui.zip");
 
         if (!File.Exists(pendingZip))
+            return UiRecoveryOutcome.NotNeeded;
+
+        // A set still staging, or a listed set with more than the ui, is promoted only as a set.
+        if (File.Exists(Path.Combine(pendingDir, StagingMarkFileName)))
+            return UiRecoveryOutcome.NotNeeded;
+        var setFile = Path.Combine(pendingDir, PendingSetFileName);
+        if (File.Exists(setFile) && File.ReadAllLines(setFile).Any(l => l.Trim().Length > 0 && l.Trim() != "ui"))
             return UiRecoveryOutcome.NotNeeded;
 
         var versionFile = Path.Combine(pendingDir, "ui.version");
