@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Text;
+using System.Text.RegularExpressions;
 using DalraDex.Agent.Options;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -428,16 +429,29 @@ public sealed partial class ProcessTools
 
             var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
-            // The local address is the second column; the PID is typically the last column on Windows netstat
+            // On Windows netstat the local address is the second column and the PID is the last column;
+            // on ss the local address is the fourth column and PIDs appear as "pid=N" in the process column
             if (parts.Length >= 2)
             {
-                var localAddress = parts.Length >= 2 ? parts[1] : "";
+                var localAddress = OperatingSystem.IsWindows()
+                    ? parts[1]
+                    : (parts.Length >= 4 ? parts[3] : "");
                 if (!localAddress.EndsWith(portPattern, StringComparison.Ordinal))
                 {
                     continue;
                 }
 
-                if (int.TryParse(parts[parts.Length - 1], out var processId) && processId > 0)
+                if (!OperatingSystem.IsWindows())
+                {
+                    foreach (Match match in Regex.Matches(line, @"pid=(\d+)"))
+                    {
+                        if (int.TryParse(match.Groups[1].Value, out var ssPid) && ssPid > 0)
+                        {
+                            pids.Add(ssPid);
+                        }
+                    }
+                }
+                else if (int.TryParse(parts[parts.Length - 1], out var processId) && processId > 0)
                 {
                     pids.Add(processId);
                 }
