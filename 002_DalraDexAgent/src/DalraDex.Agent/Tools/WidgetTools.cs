@@ -258,7 +258,7 @@ public sealed class WidgetTools
             return Task.FromResult($"Error: Invalid JSON — {ex.Message}");
         }
 
-        if (!root.TryGetProperty("widget", out var widgetProp) || widgetProp.ValueKind != JsonValueKind.String)
+        if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("widget", out var widgetProp) || widgetProp.ValueKind != JsonValueKind.String)
         {
             return Task.FromResult("Error: Missing required field 'widget' (must be a string).");
         }
