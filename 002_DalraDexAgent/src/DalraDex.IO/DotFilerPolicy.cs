@@ -15,7 +15,7 @@ public static class DotFilerPolicy
     /// <c>.filer/</c>, and <c>.filer/artifacts/</c> with everything under it.
     /// </summary>
     public static bool IsAgentWritable(string relativePath)
-        => SegmentsWritable(Segments(relativePath));
+        => SegmentsWritable(Normalize(Segments(relativePath)));
 
     /// <summary>
     /// Whether a full path may be written by a tool: never inside the Filer home
@@ -37,6 +37,22 @@ public static class DotFilerPolicy
 
     private static string[] Segments(string path)
         => path.Split(['/', '\\'], StringSplitOptions.RemoveEmptyEntries);
+
+    private static string[] Normalize(string[] segments)
+    {
+        var result = new List<string>();
+        foreach (var s in segments)
+        {
+            if (s == ".")
+                continue;
+            if (s == ".." && result.Count > 0 && result[^1] != "..")
+                result.RemoveAt(result.Count - 1);
+            else
+                result.Add(s);
+        }
+
+        return result.ToArray();
+    }
 
     private static bool SegmentsWritable(string[] segments)
     {
