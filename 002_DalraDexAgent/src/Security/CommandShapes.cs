@@ -60,6 +60,10 @@ public static class CommandShapes
         var rootFull = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
         foreach (var operand in command.Operands)
         {
+            if (operand.Contains('$') || operand.Contains('%'))
+                return false;
+            if (ExpandHome(operand).StartsWith('~'))
+                return false;
             string full;
             try
             {
