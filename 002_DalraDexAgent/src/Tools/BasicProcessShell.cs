@@ -44,6 +44,11 @@ internal sealed class BasicProcessShell : IShell
             cts.CancelAfter(options.Timeout.Value);
         }
 
+        using var killOnCancel = cts.Token.Register(() =>
+        {
+            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+        });
+
         // Read stdout and stderr
         var stdOutTask = process.StandardOutput.ReadToEndAsync(cts.Token);
         var stdErrTask = process.StandardError.ReadToEndAsync(cts.Token);
