@@ -97,6 +97,25 @@ public sealed class ProcessSupervisorTests
     }
 
     [Fact]
+    public async Task A_start_cancelled_during_readiness_stops_the_child_and_a_later_start_runs_it()
+    {
+        await using var supervisor = new ProcessSupervisor(new ProcessSupervisorOptions
+        {
+            Name = "slow",
+            Command = () => Shell("sleep 0.5; echo ready; sleep 30"),
+            Ready = ReadyLine,
+            ReadyTimeout = null,
+        });
+        using (var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(100)))
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => supervisor.StartAsync(cancel.Token));
+        Assert.Equal(ProcessState.Stopped, supervisor.State);
+        Assert.Null(supervisor.Pid);
+
+        await supervisor.StartAsync(CancellationToken.None);
+        Assert.Equal(ProcessState.Running, supervisor.State);
+    }
+
+    [Fact]
     public async Task A_child_that_misses_its_liveness_probes_is_killed_and_restarted()
     {
         var alive = false;

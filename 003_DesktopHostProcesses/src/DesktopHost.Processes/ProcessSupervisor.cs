@@ -162,6 +162,16 @@ public sealed partial class ProcessSupervisor : IAsyncDisposable
             ScheduleRestart(child);
             return;
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested && !_disposed)
+        {
+            if (child.TryClaimEnd())
+            {
+                await KillAsync(child).ConfigureAwait(false);
+                _child = null;
+                State = ProcessState.Stopped;
+            }
+            throw;
+        }
 
         if (child.Watch.IsCancellationRequested) return; // it exited during readiness; the watcher has it
         State = ProcessState.Running;
@@ -175,7 +185,7 @@ public sealed partial class ProcessSupervisor : IAsyncDisposable
         {
             UseShellExecute = false,
             RedirectStandardInput = true,
-            RedirectStandardOutput = true,
+            RedirectStandardOutput = _options.Ready is not null,
             RedirectStandardError = true,
             WorkingDirectory = command.WorkingDirectory ?? "",
         };
