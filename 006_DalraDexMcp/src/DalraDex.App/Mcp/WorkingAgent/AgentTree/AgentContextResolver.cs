@@ -68,7 +68,7 @@ public sealed partial class AgentContextResolver
         {
             ct.ThrowIfCancellationRequested();
             var folder = chain[i];
-            var isLeaf = i == chain.Count - 1;
+            var isLeaf = string.Equals(folder, fullPath, StringComparison.Ordinal);
             string content;
             try
             {
