@@ -512,7 +512,7 @@ public static class TriggerRuleMatcher
         var sb = new System.Text.StringBuilder("^");
         AppendGlob(sb, pattern);
         sb.Append('$');
-        return new Regex(sb.ToString(), RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(250));
+        return new Regex(sb.ToString(), RegexOptions.CultureInvariant | RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(250));
     }
 
     private static void AppendGlob(System.Text.StringBuilder sb, string pattern)
