@@ -257,12 +257,12 @@ public static class ModelsEndpoints
         var model = body.Model;
         var providerName = body.ProviderName;
         var keyStore = new FilerSecretStore(FilerPaths.In("secrets.dat"), null);
-        if (StoredKeyIsForAnotherAddress(body.ApiKey, providerName, null, endpoint, keyStore.HasSecret, keyStore.GetSecretFor))
+        if (StoredKeyIsForAnotherAddress(body.ApiKey, providerName, body.SecretSection, endpoint, keyStore.HasSecret, keyStore.GetSecretFor))
             return Results.Ok(new TestConnectionResult(
                 reachable: false, modelCount: 0, models: [], modelAvailable: null,
                 errorType: "unauthorized", errorMessage: KeyForAnotherAddress));
-        var apiKey = ResolveApiKey(body.ApiKey, providerName, secretSection: null, endpoint, keyStore.GetSecretFor);
-        var headers = ResolveHeaders(body.Headers is { Count: > 0 } ? body.Headers : null, providerName, secretSection: null, endpoint, keyStore.GetSecretFor);
+        var apiKey = ResolveApiKey(body.ApiKey, providerName, body.SecretSection, endpoint, keyStore.GetSecretFor);
+        var headers = ResolveHeaders(body.Headers is { Count: > 0 } ? body.Headers : null, providerName, body.SecretSection, endpoint, keyStore.GetSecretFor);
 
         var reply = await probe.ProbeAsync(
             new ProbeRequest { Provider = string.IsNullOrWhiteSpace(providerName) ? "openai-compatible" : providerName!, Endpoint = endpoint, ApiKey = apiKey, Headers = headers },
