@@ -436,7 +436,8 @@ public static class WorkingAgentEndpoints
             // A save is how the owner marks their own repo trusted, so growth it wrote is not
             // withheld on their next launch.
             commandAllow.Confirm(agent.FolderPath, req.Settings.Trust.AllowedCommands);
-            await watcherService.StartWatchingAsync(agent.Id, agent.FolderPath, ct);
+            if (agent.Status != WorkingAgentStatus.Paused)
+                await watcherService.StartWatchingAsync(agent.Id, agent.FolderPath, ct);
             return Results.Ok();
         });
 
