@@ -91,10 +91,10 @@ public sealed class PluginCapabilityIndex
             .ToDictionary(
                 g => g.Key,
                 // Host plugin_status surfaces (FORGE-3274) carry one row per plugin name —
-                // disabled / name-conflict rows have `loaded = false` and tools = []. Last-wins
-                // treats the final row as ground truth and prevents disabled rows from
-                // contributing tools under the same name.
-                g => (IReadOnlyList<string>)(g.Last().ToolIds ?? Array.Empty<string>()).ToArray(),
+                // disabled / name-conflict rows have `loaded = false` and tools = []. First-wins
+                // treats the leading row as ground truth and prevents trailing disabled rows from
+                // replacing tools under the same name.
+                g => (IReadOnlyList<string>)(g.First().ToolIds ?? Array.Empty<string>()).ToArray(),
                 StringComparer.Ordinal);
 
         // Inverted index: capability → plugins, for "who can do X?". Host emits at most one
