@@ -55,16 +55,16 @@ public sealed partial class WorkingAgentSettingsLoader
         CancellationToken ct = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(folderPath);
-        var start = Path.GetFullPath(folderPath);
+        var start = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folderPath));
         var boundary = string.IsNullOrWhiteSpace(walkBoundary)
             ? null
-            : Path.GetFullPath(walkBoundary);
+            : Path.TrimEndingDirectorySeparator(Path.GetFullPath(walkBoundary));
 
         // Collect settings files outermost-first. The walk stops at
         // the filesystem root or, when configured, at the walk boundary folder;
         // outside the boundary the loader does not look at all.
         var filesOutermostFirst = new List<string>();
-        var cur = start;
+        string? cur = boundary == null || IsWithin(start, boundary) ? start : null;
         while (!string.IsNullOrEmpty(cur))
         {
             ct.ThrowIfCancellationRequested();
@@ -207,6 +207,13 @@ public sealed partial class WorkingAgentSettingsLoader
                 target[key] = CloneNode(value);
             }
         }
+    }
+
+    private static bool IsWithin(string path, string root)
+    {
+        if (string.Equals(path, root, StringComparison.OrdinalIgnoreCase)) return true;
+        var prefix = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
+        return path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool IsExplicitNull(JsonNode? node) =>
