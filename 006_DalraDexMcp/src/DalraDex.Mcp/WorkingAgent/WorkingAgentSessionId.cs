@@ -11,12 +11,11 @@ internal static class WorkingAgentSessionId
 
     /// <summary>A fresh id per session.</summary>
     public static string Create(string agentId, DateTimeOffset now) =>
-        $"{Prefix}{agentId[..AgentIdPrefixLength]}-{now.ToUnixTimeMilliseconds():x}";
+        $"{Prefix}{agentId[..Math.Min(agentId.Length, AgentIdPrefixLength)]}-{now.ToUnixTimeMilliseconds():x}";
 
     /// <summary>True when <paramref name="sessionId"/> is one this process minted for
     /// <paramref name="agentId"/>.</summary>
     public static bool IsOwnedBy(string? sessionId, string agentId) =>
         sessionId is not null
-        && agentId.Length >= AgentIdPrefixLength
-        && sessionId.StartsWith(Prefix + agentId[..AgentIdPrefixLength] + "-", StringComparison.Ordinal);
+        && sessionId.StartsWith(Prefix + agentId[..Math.Min(agentId.Length, AgentIdPrefixLength)] + "-", StringComparison.Ordinal);
 }
