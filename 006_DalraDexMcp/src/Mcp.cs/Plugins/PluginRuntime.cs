@@ -78,7 +78,7 @@ public sealed partial class PluginManagerUpkeep : BackgroundService
                 {
                     await _jobs.RunAsync("manager/updates/check", null, stoppingToken);
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (ex is not OperationCanceledException || !stoppingToken.IsCancellationRequested)
                 {
                     LogCheckFailed(_logger, ex.Message);
                 }
