@@ -112,7 +112,7 @@ public static class EmbeddingDimDriftDetector
         string driftDetail = string.Join(", ", nonMatching.Select(d =>
             d.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 
-        if (distinctExisting.Length == 1)
+        if (nonMatching.Distinct().Count() == 1)
         {
             // Single drift: re-indexable in place. The host starts; recovery rebuilds the
             // derived embedding tables to the new dimension.
