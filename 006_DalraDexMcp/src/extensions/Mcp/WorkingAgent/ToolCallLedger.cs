@@ -106,7 +106,7 @@ internal static partial class ToolCallWhat
     /// secret, and it can carry a scheme word no other rule names: <c>Authorization: ApiKey
     /// abc123</c> would survive intact without this.</summary>
     [System.Text.RegularExpressions.GeneratedRegex(
-        @"(?i)(\bauthorization\s*[:=]\s*(?:bearer|basic|token)?\s*)[^\s""']+")]
+        @"(?i)(\bauthorization\s*[:=]\s*(?:(?:bearer|basic|token)\s*)?)(?:[A-Za-z][A-Za-z0-9_-]*\s+(?=[^\s""'-]))?[^\s""']+")]
     private static partial System.Text.RegularExpressions.Regex AuthorizationHeader();
 
     /// <summary>A bearer token after its scheme.</summary>
