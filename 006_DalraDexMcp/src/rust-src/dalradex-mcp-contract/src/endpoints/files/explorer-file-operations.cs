@@ -135,7 +135,7 @@ public static partial class ExplorerFileOperations
 		var source = Existing(path);
 		RefuseIntoItself(source, destination);
 		var target = Path.Combine(destination, Path.GetFileName(Path.TrimEndingDirectorySeparator(path)));
-		if (overwrite && !VolumePath.Same(path, target)) { RemoveForReplace(target); }
+		if (overwrite && !VolumePath.Same(path, target) && !Holds(target, path)) { RemoveForReplace(target); }
 		else { target = FreeName(target); }
 		if (source is DirectoryInfo directory) { CopyDirectory(directory, target); }
 		else { File.Copy(path, target); }
@@ -154,17 +154,30 @@ public static partial class ExplorerFileOperations
 		RefuseIntoItself(source, destination);
 		var target = Path.Combine(destination, Path.GetFileName(Path.TrimEndingDirectorySeparator(path)));
 		if (VolumePath.Same(path, target)) { return target; }
-		if (overwrite) { RemoveForReplace(target); }
-		else { target = FreeName(target); }
-		if (source is FileInfo) { FileRetry.MoveFile(path, target, false, log); }
-		else if (SameVolume(path, target)) { FileRetry.MoveDirectory(path, target, log); }
-		else
+		string? aside = null;
+		if (overwrite && !Holds(target, path))
 		{
-			// A folder cannot change volumes in one move; cross them by copy, and remove the
-			// original only once the copy is whole.
-			CopyDirectory((DirectoryInfo)source, target);
-			FileRetry.DeleteDirectory(path, log);
+			if (File.Exists(target) || Directory.Exists(target)) { aside = FreeName(target); Rename(target, aside); }
 		}
+		else { target = FreeName(target); }
+		try
+		{
+			if (source is FileInfo) { FileRetry.MoveFile(path, target, false, log); }
+			else if (SameVolume(path, target)) { FileRetry.MoveDirectory(path, target, log); }
+			else
+			{
+				// A folder cannot change volumes in one move; cross them by copy, and remove the
+				// original only once the copy is whole.
+				CopyDirectory((DirectoryInfo)source, target);
+				FileRetry.DeleteDirectory(path, log);
+			}
+		}
+		catch when (aside is not null && !File.Exists(target) && !Directory.Exists(target))
+		{
+			Rename(aside, target);
+			throw;
+		}
+		if (aside is not null) { RemoveForReplace(aside); }
 		return target;
 	}
 
@@ -198,7 +211,7 @@ public static partial class ExplorerFileOperations
 	}
 
 	/// <summary>
-	/// Removes the file or folder at the target before the source takes its place.
+	/// Removes the file or folder at the target that the source replaces.
 	/// </summary>
 	/// <remarks>
 	/// A plain remove, a folder with everything in it.
@@ -243,6 +256,10 @@ public static partial class ExplorerFileOperations
 	private static bool SameVolume(string a, string b) =>
 		string.Equals(Path.GetPathRoot(Path.GetFullPath(a)), Path.GetPathRoot(Path.GetFullPath(b)),
 			StringComparison.OrdinalIgnoreCase);
+
+	private static bool Holds(string folder, string path) =>
+		VolumePath.IsUnder(Path.TrimEndingDirectorySeparator(Path.GetFullPath(path)),
+			Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)));
 
 	private static IOException Exists() => new(ExistsMessage, unchecked((int)0x80070050));
 
