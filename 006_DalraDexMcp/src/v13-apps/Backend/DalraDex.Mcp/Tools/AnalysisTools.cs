@@ -81,6 +81,11 @@ public sealed class AnalysisTools(IServiceScopeFactory scopeFactory)
     public AnalyzeFileResult AnalyzeFile(
         [Description("Absolute path to the file to analyze")] string filePath)
     {
+        if (ToolPathRefusal.For(filePath, null) is { } refused)
+        {
+            return new AnalyzeFileResult { Success = false, FilePath = filePath, Error = refused };
+        }
+
         using var scope = scopeFactory.CreateScope();
         var analyzer = scope.ServiceProvider.GetRequiredService<FilerFileAnalyzer>();
 
