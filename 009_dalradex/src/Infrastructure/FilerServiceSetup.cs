@@ -909,9 +909,7 @@ public static class FilerServiceSetup
         || config.OpenAI.IsConfigured
         || config.Anthropic.IsConfigured
         || config.GoogleAI.IsConfigured
-        || config.Xai.IsConfigured
-        || config.Ollama.IsConfigured
-        || config.LMStudio.IsConfigured;
+        || config.Ollama.IsConfigured;
 
     private static void RegisterProviders(
         IServiceCollection services,
