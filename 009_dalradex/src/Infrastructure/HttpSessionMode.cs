@@ -107,6 +107,10 @@ internal static class HttpSessionMode
                 {
                     stop = "cancelled";
                 }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    await Console.Error.WriteLineAsync($"[dalradex:WARN] the turn failed: {StderrExceptionFormat.OneLine(ex)}");
+                }
                 Volatile.Write(ref turnCts, null);
                 await PostAsync(new TurnEndEvent(usage is null ? null : usage.Totals.TotalTokens - before) { StopReason = stop }, shutdown.Token);
                 if (routes.Rerouted is { } rerouted)
