@@ -170,7 +170,8 @@ internal static class ErrorMessageSanitizer
             {
                 case OperationCanceledException:
                     return ErrorClass.Cancelled;
-                case IronHive.Abstractions.Exceptions.ProviderResponseException:
+                case IronHive.Abstractions.Exceptions.ProviderResponseException
+                    when step.InnerException is not (OperationCanceledException or HttpRequestException):
                     // A response cut off mid-answer arrives as one of these. So it is classified
                     // as the interruption it reports, ABOVE the generic HTTP branch (HD-173).
                     return ErrorClass.CutOff;
