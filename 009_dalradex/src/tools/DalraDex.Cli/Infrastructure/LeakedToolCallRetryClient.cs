@@ -115,7 +115,7 @@ internal sealed class LeakedToolCallRetryClient : DelegatingChatClient
 
             if (chars > 0 || buffered.Count > 0)
             {
-                if (LeakedToolCall.MayBeLeakInProgress(text.ToString()) && toolCalls == 0)
+                if ((droppedMarkup != null || LeakedToolCall.MayBeLeakInProgress(text.ToString())) && toolCalls == 0)
                 {
                     buffered.Add(update);
                     continue;
