@@ -120,6 +120,7 @@ public class InsightException : Exception
         string message = nativeError ?? NativeLibrary.GetErrorMessage(status);
         string? errorCode = null;
         JsonElement? details = null;
+        int? index = null;
 
         if (body is not null)
         {
@@ -132,7 +133,13 @@ public class InsightException : Exception
                     errorCode = code.GetString();
                 }
 
-                details = root.Clone();
+                if (root.TryGetProperty("details", out JsonElement detailsElement))
+                {
+                    details = detailsElement.Clone();
+                }
+
+                parameter ??= ParameterIn(details) ?? ParameterIn(root);
+                index = IndexIn(details) ?? IndexIn(root);
             }
             catch (JsonException)
             {
@@ -140,17 +147,17 @@ public class InsightException : Exception
             }
         }
 
-        return new InsightException(status, message, parameter, errorCode, details);
+        return new InsightException(status, message, parameter, errorCode, details, index);
     }
 
-    private InsightException(int status, string message, string? parameter, string? errorCode, JsonElement? details)
+    private InsightException(int status, string message, string? parameter, string? errorCode, JsonElement? details, int? index)
         : base(message)
     {
         Status = status;
         ErrorCode = errorCode;
         Details = details;
-        Parameter = parameter ?? ParameterIn(details);
-        Index = IndexIn(details);
+        Parameter = parameter;
+        Index = index;
     }
 
     private static string? ParameterIn(JsonElement? details)
