@@ -41,7 +41,7 @@ public static partial class FileRetry
         TryRun(() => { if (retry) DeleteFile(path, logger, options); else File.Delete(path); }, "File.Delete", path, logger);
 
     public static bool TryDeleteDirectory(string path, ILogger? logger = null, bool retry = false, bool recursive = true, FileRetryOptions? options = null) =>
-        TryRun(() => { if (retry) DeleteDirectory(path, logger, options); else Directory.Delete(path, recursive); }, "Directory.Delete", path, logger);
+        TryRun(() => { if (retry) Run(() => Directory.Delete(path, recursive), "Directory.Delete", path, logger, options); else Directory.Delete(path, recursive); }, "Directory.Delete", path, logger);
 
     private static bool TryRun(Action operation, string operationName, string context, ILogger? logger)
     {
