@@ -107,6 +107,11 @@ public sealed partial class FfmpegProvisioner : IDisposable
                 LogInstallFailed(_logger, ex);
                 return false;
             }
+            catch (OperationCanceledException)
+            {
+                _state = MediaRuntimeState.NotInstalled;
+                throw;
+            }
             finally
             {
                 try
