@@ -340,6 +340,11 @@ public sealed partial class LocalVisionRuntime : ILocalVisionRuntime, IAsyncDisp
 				}
 			}
 		}
+		catch (OperationCanceledException)
+		{
+			_state = MediaRuntimeState.NotInstalled;
+			throw;
+		}
 		catch (Exception ex) when (ex is not OperationCanceledException)
 		{
 			_state = MediaRuntimeState.Failed;
@@ -403,6 +408,11 @@ public sealed partial class LocalVisionRuntime : ILocalVisionRuntime, IAsyncDisp
 
 				_state = MediaRuntimeState.Installed;
 				LogLoaded(_logger, ocr.IsGpuActive);
+			}
+			catch (OperationCanceledException)
+			{
+				_state = MediaRuntimeState.NotInstalled;
+				throw;
 			}
 			catch (Exception ex) when (ex is not OperationCanceledException)
 			{
