@@ -66,26 +66,37 @@ public sealed partial class EmbeddingWarmupService : IHostedService
         // Some test harnesses (and embedder-disabled profiles) construct WebApplicationFactory
         // without registering an IEmbeddingService. Treat absence as "nothing to warm" and exit
         // cleanly so the hosted service can never throw on startup.
-        var embedder = _sp.GetService<IEmbeddingService>();
-        if (embedder is null)
+        IEmbeddingService? embedder;
+        string modelName;
+        try
         {
-            LogNoEmbedder(_logger);
-            _state.MarkSkipped();
+            embedder = _sp.GetService<IEmbeddingService>();
+            if (embedder is null)
+            {
+                LogNoEmbedder(_logger);
+                _state.MarkSkipped();
+                return;
+            }
+
+            // ADR-013: when the store has no indexed chunk rows there is nothing
+            // to embed — emit SkippedNoContent and keep embedder load deferred to
+            // the first memorize/search (the existing lazy path). No task fires,
+            // so no RAM/GPU is held on a fresh empty store.
+            if (_contentProbe is not null && !_contentProbe.HasIndexedContent())
+            {
+                LogSkippedNoContent(_logger);
+                _state.MarkSkippedNoContent();
+                return;
+            }
+
+            modelName = embedder.GetModelName();
+        }
+        catch (Exception ex)
+        {
+            _state.MarkFailed(0, ex.Message);
+            LogWarmupFailed(_logger, 0, ex);
             return;
         }
-
-        // ADR-013: when the store has no indexed chunk rows there is nothing
-        // to embed — emit SkippedNoContent and keep embedder load deferred to
-        // the first memorize/search (the existing lazy path). No task fires,
-        // so no RAM/GPU is held on a fresh empty store.
-        if (_contentProbe is not null && !_contentProbe.HasIndexedContent())
-        {
-            LogSkippedNoContent(_logger);
-            _state.MarkSkippedNoContent();
-            return;
-        }
-
-        var modelName = embedder.GetModelName();
         _state.MarkRunning();
 
         _warmupTask = Task.Run(async () =>
