@@ -15,7 +15,15 @@ internal sealed class LazyConcurrentCache<T>
         var lazy = _entries.GetOrAdd(
             key,
             k => new Lazy<T>(() => loader(k), LazyThreadSafetyMode.ExecutionAndPublication));
-        return lazy.Value;
+        try
+        {
+            return lazy.Value;
+        }
+        catch
+        {
+            _entries.TryRemove(new KeyValuePair<string, Lazy<T>>(key, lazy));
+            throw;
+        }
     }
 
     public IEnumerable<T> MaterializedValues
