@@ -247,9 +247,10 @@ public sealed partial class LocalModelManager : IAsyncDisposable
             var candidates = allowTierFallback ? chain : chain.Take(1);
             foreach (var (candidate, index) in candidates.Select((c, i) => (c, i)))
             {
+                IGeneratorModel? model = null;
                 try
                 {
-                    var model = await LocalGenerator.LoadAsync(candidate, _options.GeneratorOptions(maxContextLength), ct).ConfigureAwait(false);
+                    model = await LocalGenerator.LoadAsync(candidate, _options.GeneratorOptions(maxContextLength), ct).ConfigureAwait(false);
                     if (awaitReady)
                         await model.WarmupAsync(ct).ConfigureAwait(false);
                     var previous = _current;
@@ -270,6 +271,11 @@ public sealed partial class LocalModelManager : IAsyncDisposable
                     onFailed?.Invoke(candidate, ex);
                     LogCandidateFailed(_logger, candidate, ex);
                 }
+                finally
+                {
+                    if (model is not null && !ReferenceEquals(model, _current))
+                        await model.DisposeAsync().ConfigureAwait(false);
+                }
             }
 
             State = _current is null ? LocalModelState.Failed : LocalModelState.Ready;
@@ -283,6 +289,8 @@ public sealed partial class LocalModelManager : IAsyncDisposable
         }
         finally
         {
+            if (State == LocalModelState.Loading)
+                State = _current is null ? LocalModelState.Uninitialized : LocalModelState.Ready;
             _switchLock.Release();
         }
     }
