@@ -588,6 +588,7 @@ public sealed partial class FilerSearchService
 
         var results = await _vault.FindSimilarEntriesAsync(sourcePath, options, ct);
         return results
+            .Where(s => !DalraDex.Security.PathDenylist.IsDenied(s.Entry.SourcePath))
             .Select(s => new FilerSimilarDocument(
                 s.Entry.SourcePath,
                 System.IO.Path.GetFileName(s.Entry.SourcePath),
