@@ -530,7 +530,7 @@ public sealed partial class FilerVaultService
         }
 
         var slice = content[offset..end];
-        return end >= totalChars
+        return end >= totalChars || end - offset >= length
             ? slice
             : $"{slice}\n\n…(truncated, showing characters {offset:N0}–{end:N0} of {totalChars:N0}; "
               + $"call read_document again with offset={end} to continue — do not describe the part you have not read)";
