@@ -166,11 +166,10 @@ public sealed partial class LiveChatRouteResolver
         {
             if (_uiConfigPath is null || !File.Exists(_uiConfigPath))
             {
-                // No file → boot fallback; cache it so the next call is also cheap.
-                if (_cached is null)
-                {
-                    _cached = FromBoot();
-                }
+                // No file → boot fallback; drop any live snapshot so role routes fall back too.
+                _cached = FromBoot();
+                _cachedRoles = new();
+                _lastStamp = default;
                 return _cached.Value;
             }
 
