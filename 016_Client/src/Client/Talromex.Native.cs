@@ -59,6 +59,9 @@ public sealed class PendingSignIn : IDisposable
 
     bool finished;
 
+    /// <summary>How long an accepted connection may stay silent (a browser's preconnect) before the next one is taken.</summary>
+    static readonly TimeSpan RequestWait = TimeSpan.FromSeconds(5);
+
     internal PendingSignIn(NativeClient client, TcpListener listener, Uri url, string redirectUri, string verifier, string state, string nonce)
     {
         this.client = client;
@@ -100,7 +103,18 @@ public sealed class PendingSignIn : IDisposable
                 }
 
                 using var connection = await incoming;
-                var parameters = await ReadRequestAsync(connection, token.Token);
+                using var reading = CancellationTokenSource.CreateLinkedTokenSource(token.Token);
+                reading.CancelAfter(TimeSpan.FromTicks(Math.Clamp((deadline - DateTimeOffset.UtcNow).Ticks, 0, RequestWait.Ticks)));
+                Dictionary<string, string>? parameters;
+                try
+                {
+                    parameters = await ReadRequestAsync(connection, reading.Token);
+                }
+                catch (OperationCanceledException) when (!token.Token.IsCancellationRequested)
+                {
+                    // A silent connection is dropped: the next one may carry the redirect, and the deadline still ends the wait.
+                    continue;
+                }
                 connection.Close();
                 if (parameters == null)
                 {
