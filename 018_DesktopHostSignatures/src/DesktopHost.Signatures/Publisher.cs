@@ -35,5 +35,5 @@ public sealed record Publisher(string Organization)
     }
 
     private static bool Has(string name, string key, string value) =>
-        Regex.IsMatch(name, @$"(?:^|,)\s*{key}={Regex.Escape(value)}\s*(?:,|$)");
+        Regex.IsMatch(name, @$"(?:^|,)\s*{key}=(?:{Regex.Escape(value)}|""{Regex.Escape(value.Replace("\"", "\"\""))}"")\s*(?:,|$)");
 }
