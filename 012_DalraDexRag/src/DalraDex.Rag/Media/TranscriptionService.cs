@@ -244,6 +244,11 @@ public sealed partial class TranscriptionService : IAsyncDisposable
                 }, cancellationToken).ConfigureAwait(false);
             }
         }
+        catch (OperationCanceledException)
+        {
+            _state = MediaRuntimeState.NotInstalled;
+            throw;
+        }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // A cancelled download is not a failure to report.
@@ -282,6 +287,11 @@ public sealed partial class TranscriptionService : IAsyncDisposable
             var result = await _worker.LoadAsync(param, cancellationToken).ConfigureAwait(false);
             _state = MediaRuntimeState.Installed;
             LogLoaded(_logger, result.ModelId, result.IsGpuActive, result.Providers, _worker.Pid ?? 0);
+        }
+        catch (OperationCanceledException)
+        {
+            _state = MediaRuntimeState.NotInstalled;
+            throw;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
