@@ -34,18 +34,18 @@ internal sealed partial class EmbeddingIdentityDetectorHostedService : IHostedSe
         // IEmbeddingService may not be registered in the test harnesses —
         // treat absence as "nothing to detect against" and exit cleanly so
         // it cannot break anything in those scenarios.
-        var embedderRaw = _sp.GetService<IEmbeddingService>();
-        if (embedderRaw is null)
-            return;
-
-        // Resolve detector inside a scope so transient/scoped dependencies
-        // are released deterministically at the end of the evaluation.
-        using var scope = _sp.CreateScope();
-        var detector = scope.ServiceProvider.GetService<EmbeddingIdentityDetector>();
-        if (detector is null) return;
-
         try
         {
+            var embedderRaw = _sp.GetService<IEmbeddingService>();
+            if (embedderRaw is null)
+                return;
+
+            // Resolve detector inside a scope so transient/scoped dependencies
+            // are released deterministically at the end of the evaluation.
+            using var scope = _sp.CreateScope();
+            var detector = scope.ServiceProvider.GetService<EmbeddingIdentityDetector>();
+            if (detector is null) return;
+
             await detector.EvaluateAsync(embedderRaw.GetIdentity(), cancellationToken);
         }
         catch (Exception ex)
