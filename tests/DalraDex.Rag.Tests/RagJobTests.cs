@@ -52,6 +52,19 @@ public sealed class RagJobTests
     }
 
     [Fact]
+    public async Task A_section_read_whole_carries_no_notice_to_read_on()
+    {
+        await using var host = await RagHost.StartAsync();
+        var guide = host.Write("guide.md", "# One\n\nFirst part.\n\n# Two\n\nSecond part.\n");
+        Assert.True((await host.CallAsync<FilerVaultService, MemorizeResult>(v => v.MemorizeFileAsync(guide))).Success);
+
+        var first = await host.CallAsync<FilerVaultService, string>(v => v.ReadDocumentSectionAsync(guide, 0));
+
+        Assert.Contains("First part.", first);
+        Assert.DoesNotContain("truncated", first);
+    }
+
+    [Fact]
     public async Task Sync_check_reports_a_file_changed_after_it_was_memorized()
     {
         var (host, apples, _, _) = await MemorizedAsync();

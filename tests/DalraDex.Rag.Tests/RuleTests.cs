@@ -44,6 +44,10 @@ public sealed class RuleTests
                 (chat.IsLocal, chat.Endpoint, chat.ApiKey, chat.Model, chat.ProviderName, chat.SpeaksHostWire));
             Assert.Equal("filer", chat.Headers!["X-Team"]);
             Assert.Equal((true, "gguf:qwen3-fast"), (planner.IsLocal, planner.Model));
+
+            // With the settings file gone, the route falls back to the boot configuration.
+            File.Delete(path);
+            Assert.True(resolver.Resolve().IsLocal);
         }
         finally
         {

@@ -17,6 +17,8 @@ public class GrantAndSecretTests
 
         Assert.True(CommandShapes.Covers(cmd.Shape, "python tools/gen.py --fast", folder.Path));
         Assert.False(CommandShapes.Covers(cmd.Shape, "python ../../evil.py --fast", folder.Path));
+        Assert.False(CommandShapes.Covers(cmd.Shape, "python $HOME/evil.py --fast", folder.Path));
+        Assert.False(CommandShapes.Covers(cmd.Shape, "python ~other/evil.py --fast", folder.Path));
         Assert.False(CommandShapes.Covers(cmd.Shape, "python gen.py", folder.Path));
         Assert.Null(CommandShapes.Of("git status && rm -rf x"));
         Assert.Empty(CommandShapes.Of("npm test")!.Operands);

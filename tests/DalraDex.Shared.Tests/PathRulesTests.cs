@@ -48,6 +48,7 @@ public class PathRulesTests
     {
         Assert.False(DotFilerPolicy.IsAgentWritable(Path.Combine(".filer", "settings.json")));
         Assert.False(DotFilerPolicy.IsAgentWritable(".filer"));
+        Assert.False(DotFilerPolicy.IsAgentWritable(Path.Combine(".filer", "artifacts", "..", "settings.json")));
         Assert.True(DotFilerPolicy.IsAgentWritable(Path.Combine(".filer", "artifacts", "app", "index.html")));
         Assert.True(DotFilerPolicy.IsAgentWritable(Path.Combine("docs", "a.md")));
 

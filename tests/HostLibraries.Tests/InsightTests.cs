@@ -30,5 +30,9 @@ public sealed class InsightTests
 
         Assert.Equal(("E_PARAM_RANGE", "bandwidth", 4), (error.ErrorCode, error.Parameter, error.Index));
         Assert.Equal(InsightErrorCategory.InvalidParameter, error.Category);
+
+        var nested = InsightException.FromCode(-6, "bandwidth out of range", body: """{"code":"E_PARAM_RANGE","details":{"parameter":"bandwidth","index":4}}""");
+        Assert.Equal(("bandwidth", 4, JsonValueKind.Object), (nested.Parameter, nested.Index, nested.Details?.ValueKind));
+        Assert.Null(error.Details);
     }
 }

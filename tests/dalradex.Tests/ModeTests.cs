@@ -24,6 +24,20 @@ public sealed class ModeTests : IDisposable
     }
 
     [Fact]
+    public async Task Complete_goes_through_the_hosts_gateway_when_the_only_configured_provider_is_one_dalradex_does_not_register()
+    {
+        await using var host = await FakeHost.StartAsync();
+        File.WriteAllText(Path.Combine(_home, "ironhive-config.yaml"), "xai:\n  apiKey: xai-key\n");
+        var env = Dalradex.Environment(_home, host.Url);
+        env["FILER_CHAT_PROVIDER"] = "xai";
+
+        var (exit, stdout, stderr) = await Dalradex.RunAsync("--complete", """{"prompt":"hello there"}""", env);
+
+        Assert.True(exit == 0, stderr);
+        Assert.Equal("Echo: hello there", JsonDocument.Parse(stdout).RootElement.GetProperty("text").GetString());
+    }
+
+    [Fact]
     public async Task Complete_refuses_a_request_without_a_prompt_and_start_fails_without_a_provider()
     {
         await using var host = await FakeHost.StartAsync();

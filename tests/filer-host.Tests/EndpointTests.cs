@@ -152,6 +152,14 @@ public sealed class EndpointTests : IAsyncLifetime
         var into = await _user.PostAsJsonAsync("/api/files/copy", new { path = folder, destination = folder });
         Assert.Equal(HttpStatusCode.Conflict, into.StatusCode);
         Assert.Equal("item_into_itself", (string?)(await into.Content.ReadFromJsonAsync<JsonNode>())!["code"]);
+
+        // Replacing the folder that holds the item would take the item with it: it is placed beside that folder instead.
+        var inner = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "notes")).FullName, "notes");
+        File.WriteAllText(inner, "keep");
+        var copied = await Json(await _user.PostAsJsonAsync("/api/files/copy", new { path = inner, destination = root, overwrite = true }));
+        Assert.Equal(("keep", "keep"), (File.ReadAllText(inner), File.ReadAllText((string)copied["path"]!)));
+        var movedOut = await Json(await _user.PostAsJsonAsync("/api/files/move", new { path = inner, destination = root, overwrite = true }));
+        Assert.Equal("keep", File.ReadAllText((string)movedOut["path"]!));
     }
 
     [Fact]

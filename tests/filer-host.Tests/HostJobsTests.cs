@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 using DalraDex.Mcp.Channels;
+using DalraDex.Mcp.Diagnostics;
 using DalraDex.Mcp.Hosting;
 using DalraDex.Mcp.Plugins.Runtime;
 using DalraDex.Mcp.Sessions;
@@ -91,6 +92,14 @@ public class HostJobsTests
         var outside = await new FileVersionTools(versions, new SessionScopeProvider(manager, new WorkingAgentSettingsLoader()) { SessionId = "none" })
             .RestoreFileVersion(file);
         Assert.False(outside.Success);
+    }
+
+    [Fact]
+    public void Vectors_left_at_one_old_dimension_beside_the_current_one_are_recoverable_and_two_old_ones_are_fatal()
+    {
+        var restartMidReindex = EmbeddingDimDriftDetector.CheckDrift([768, 1536], 1536);
+        Assert.Equal((true, DriftDisposition.Recoverable), (restartMidReindex.HasDrift, restartMidReindex.Disposition));
+        Assert.Equal(DriftDisposition.Fatal, EmbeddingDimDriftDetector.CheckDrift([384, 768], 1536).Disposition);
     }
 
     [Fact]

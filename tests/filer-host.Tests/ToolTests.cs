@@ -97,6 +97,7 @@ public class ToolTests
         Assert.Equal(ToolPathRefusal.Blank, (await vault.MemorizeFile("")).Error);
         Assert.Equal(ToolPathRefusal.Blank, (await vault.UnmemorizeFile(" ")).Message);
         Assert.Equal($"Error: {ToolPathRefusal.Blank}", await host.GetRequiredService<SearchRetrievalTools>().ReadDocument(""));
+        Assert.Equal(ToolPathRefusal.Blank, host.GetRequiredService<AnalysisTools>().AnalyzeFile("").Error);
         var batch = await vault.MemorizeFiles(["", doc]);
         Assert.Equal((1, 1), (batch.SuccessCount, batch.FailedCount));
         Assert.Equal(ToolPathRefusal.Blank, batch.Items[0].Error);

@@ -7,6 +7,7 @@ using DalraDex.Mcp.Endpoints;
 using DalraDex.Mcp.Extensions;
 using DalraDex.Mcp.Hosting;
 using DalraDex.Mcp.WorkingAgent;
+using DalraDex.Mcp.WorkingAgent.CompiledRules;
 using DalraDex.Mcp.WorkingAgent.Delegation;
 using DalraDex.Mcp.WorkingAgent.Pipeline;
 using DalraDex.Rag.Extensions;
@@ -246,6 +247,23 @@ public sealed class WorkingAgentTests : IAsyncLifetime
 
     /// <summary>The scripted model: every request is answered with "Filed: " and the first words of its last message,
     /// except that when a message says "WRITE:&lt;path&gt;" its first answer is a WriteFile call on that path.</summary>
+    [Fact]
+    public void A_file_rule_captures_a_name_whose_case_differs_from_its_pattern()
+    {
+        Assert.True(TriggerRuleMatcher.PatternMatchesPath("inbox/*.PDF", "inbox/Invoice.pdf"));
+        Assert.Equal(["Invoice"], TriggerRuleMatcher.ExtractCaptures("inbox/*.PDF", "inbox/Invoice.pdf"));
+    }
+
+    [Fact]
+    public void An_authorization_header_of_any_scheme_keeps_its_credential_out_of_the_ledger()
+    {
+        var what = ToolCallWhat.MaskSecrets("curl -H \"Authorization: ApiKey abc123\" https://example.com/v1");
+        Assert.DoesNotContain("abc123", what);
+        Assert.Contains("https://example.com/v1", what);
+        Assert.Contains("Bearer ***", ToolCallWhat.MaskSecrets("curl -H \"Authorization: Bearer abc123\""));
+        Assert.DoesNotContain("abc123", ToolCallWhat.MaskSecrets("curl -H Authorization:abc123 https://example.com/v1"));
+    }
+
     private static async Task ModelAsync(HttpContext ctx)
     {
         var body = JsonNode.Parse(await new StreamReader(ctx.Request.Body).ReadToEndAsync())!;
