@@ -1,7 +1,7 @@
 namespace DalraDex.Wire;
 
 /// <summary>
-/// The closed set of verified-outcome reason codes the classifier produces (spec RESULT-OUTCOME-VERIFICATION-102).
+/// The closed set of verified-outcome reason codes the classifier produces.
 ///
 /// Named here because a bare string compiles equally well wrong: a misspelled code still fills
 /// <c>outcome.reason</c> and nothing errors.

@@ -3,9 +3,9 @@ using Microsoft.Extensions.AI;
 namespace DalraDex.Agent.Mcp;
 
 /// <summary>
-/// A single plugin's MCP server connection — spec §20.4 / §20.10.
+/// A single plugin's MCP server connection.
 ///
-/// WHY an interface at all: §20.4 step 3 names the FIRST test of the whole plugin decomposition — does a
+/// WHY an interface at all: the FIRST test of the whole plugin decomposition asks — does a
 /// plugin loaded this way respond to MCP initialize over stdio. That behaviour has to be testable without
 /// spawning a real plugin process, which need not exist on the dev machine. The interface is the seam;
 /// <see cref="PluginMcpConnection"/> is the real implementation behind it.
@@ -30,7 +30,7 @@ public interface IPluginMcpConnection : IAsyncDisposable
 
     /// <summary>
     /// Gets the plugin's tools as AITool instances. These are plugin-namespaced — the agent never sees a
-    /// plugin's tools unprefixed (§20.6).
+    /// plugin's tools unprefixed.
     /// </summary>
     Task<IReadOnlyList<AITool>> GetToolsAsync(CancellationToken cancellationToken = default);
 }

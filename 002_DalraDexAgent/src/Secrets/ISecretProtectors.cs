@@ -1,7 +1,7 @@
 namespace DalraDex.Secrets;
 
 /// <summary>
-/// Produces the machine-wide, file-backed key SSOT-SHAPE-104 permits when a weaker OS protector is deliberate.
+/// Produces the machine-wide, file-backed key permitted when a weaker OS protector is deliberate.
 /// Separate from the protector so a test can inject a fixture key without any fixture writing the user's
 /// store file.
 /// </summary>
@@ -15,7 +15,7 @@ public interface ISecretKeyProvider
 }
 
 /// <summary>
-/// Reversible encryption for a stored secret — SSOT-SHAPE-104 and filer-spec §17.1 (secret-at-rest protection).
+/// Reversible encryption for a stored secret (secret-at-rest protection).
 /// </summary>
 public interface ISecretProtector
 {

@@ -5,7 +5,7 @@ namespace DalraDex.Security;
 /// <summary>
 /// A shell command's shape: the command with each path operand replaced by <see cref="OperandMark"/>.
 /// A standing allow is held on a shape, and a command is covered by it only when it has that shape
-/// and every path it names sits inside the allowed folder (SPEC-062). A command that chains,
+/// and every path it names sits inside the allowed folder. A command that chains,
 /// pipes, redirects or substitutes has no shape.
 /// </summary>
 public static class CommandShapes

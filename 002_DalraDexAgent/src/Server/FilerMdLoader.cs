@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 namespace DalraDex.Agent.Config
 {
     /// <summary>
-    /// Loads and combines FILER.md files according to the hierarchy described in filer-spec §3.5:
+    /// Loads and combines FILER.md files according to this hierarchy:
     ///   1. FILER.md files in the target's directory and its ancestors, so every subdirectory
     ///      inherits project instructions committed to its parent.
     ///   2. FILER_HOME/FILER.md  (user-level)

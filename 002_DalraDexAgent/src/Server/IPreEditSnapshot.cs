@@ -1,7 +1,7 @@
 namespace DalraDex.Agent.Server;
 
 /// <summary>
-/// Spec RESULT-ROLLBACK-102: forensic backing for <see cref="FilerFileToolExecutor"/>'s
+/// Forensic backing for <see cref="FilerFileToolExecutor"/>'s
 /// <c>filer_rollback</c> compensation.
 ///
 /// WHY AN INTERFACE: the executor lives in the agent, while the object store that implements this lives

@@ -1,7 +1,7 @@
 namespace DalraDex.Agent.Tools;
 
 /// <summary>
-/// jsonProps key names placed on file-tool results (RESULT-PROGRESS-LINKS-102): completeness, scope, and
+/// jsonProps key names placed on file-tool results: completeness, scope, and
 /// recovery affordance. Server-side keys only — the UI shares no type.
 ///
 /// Placement mirrors the other structured keys on results: the AI-facing JSON body, plus a jsonProps

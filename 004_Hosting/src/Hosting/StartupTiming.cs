@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 namespace DalraDex.Host.Diagnostics;
 
 /// <summary>
-/// Per-hosted-service start/stop timing (ISSUE-217 Slice 1). Use <c>AddHostedServiceTiming()</c> immediately
+/// Per-hosted-service start/stop timing. Use <c>AddHostedServiceTiming()</c> immediately
 /// after registering real <see cref="IHostedService"/> implementations.
 /// </summary>
 internal sealed class TimedHostedService : IHostedLifecycleService

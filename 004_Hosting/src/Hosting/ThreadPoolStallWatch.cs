@@ -7,7 +7,7 @@ using DalraDex.Mcp.Telemetry;
 namespace DalraDex.Host.Diagnostics;
 
 /// <summary>
-/// Host lifecycle wrapper for <see cref="ThreadPoolStallMonitor"/> (#257 diagnostics): starts the watchdog on host startup and stops/disposes it on
+/// Host lifecycle wrapper for <see cref="ThreadPoolStallMonitor"/>: starts the watchdog on host startup and stops/disposes it on
 /// host shutdown. On a resolved freeze it emits one <c>appTelemetry</c> event recording the duration and the ThreadPool queue peak.
 /// </summary>
 internal sealed class ThreadPoolStallWatch : IHostedService, IDisposable

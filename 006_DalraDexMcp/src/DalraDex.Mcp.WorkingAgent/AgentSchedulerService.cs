@@ -12,7 +12,7 @@ namespace DalraDex.Mcp.WorkingAgent;
 /// Each schedule gets a Cronex trigger that invokes AgentTriggerService.RunScheduleAsync
 /// with the schedule's prompt and passes the result through the action matrix.
 ///
-/// SCHEDULER TOPOLOGY (HD-253 readback): this is ONE of two schedulers. This one
+/// SCHEDULER TOPOLOGY: this is ONE of two schedulers. This one
 /// schedules working-agent crons only. System reindex/stats (scan_now) are owned
 /// by a SEPARATE scheduler — DalraDex.Mcp.Scheduling.SchedulingService + SchedulingWorker
 /// in Program.cs — which registers schedules from <c>scheduled_tasks</c> +
@@ -41,7 +41,7 @@ public sealed partial class AgentSchedulerService : IHostedService, IAsyncDispos
         _logger = logger;
     }
 
-    // SCHEDULE-MISFIRE-1 — a cron that was due while Filer was off used to vanish:
+    // A cron that was due while Filer was off used to vanish:
     // Cronex is tick-driven, so no trigger fire ran, nothing failed, nothing
     // written — and successor derivation / on-complete chains hang off
     // `last_run_at`, so that silence cascaded. There is no catch-up in v1 (running
@@ -321,7 +321,7 @@ public sealed partial class AgentSchedulerService : IHostedService, IAsyncDispos
     ///
     /// HARD RULE: this reads <c>CronexScheduler.GetTrigger(...).NextFireTime</c> and
     /// NOTHING else. Do NOT add a parallel cron evaluator here (the
-    /// AgentTriggerService at-odds-with-Cronex divergence that v3.5 landmine 3
+    /// AgentTriggerService at-odds-with-Cronex divergence that was
     /// flagged). The one second of disagreement between this value and the real
     /// fire is the accepted seam; reporting an estimate instead creates a real gap,
     /// which is exactly the trap this exists to remove.

@@ -6,9 +6,8 @@ using DalraDex.Rag.Services;
 namespace DalraDex.Mcp;
 
 /// <summary>
-/// DL-CONSENT helpers: ask LMSupply whether each load-chain entry is already on
-/// disk, and describe a missing one so the desktop can ask the user (issue #1035
-/// Phase 2, Layer B).
+/// Helpers: ask LMSupply whether each load-chain entry is already on
+/// disk, and describe a missing one so the desktop can ask the user.
 ///
 /// The probe and the describer take the LMSupply facts as plain primitives (a
 /// bool, the resolved registry entry) so the precedents are unit-testable without
@@ -54,12 +53,12 @@ public static partial class LocalModelDownloadGate
     /// <c>DownloadConfig { CacheDirectory = null }</c> that LMSupply has not yet
     /// defaulted to the profile-based <c>~/.lmsupply</c>, so it reads a different
     /// (empty) directory and reports nothing cached — which wedges the consent modal
-    /// permanently (#1105 v0.22.26). The lifecycle abstraction resolves the default
+    /// permanently. The lifecycle abstraction resolves the default
     /// cache itself, and its <c>Available</c> state is exactly "complete on disk": the
     /// source tries the ONNX sidecar first then falls back to the GGUF cache at the
     /// same directory, and <c>Downloaded</c> additionally requires a
     /// <c>model_manifest.json</c> that GGUF models delete on
-    /// completion (#1040), so keying off it reads every cached model as missing and
+    /// completion, so keying off it reads every cached model as missing and
     /// re-triggers the consent modal on every subsequent load — the v0.23.0 regression:
     /// v0.22.x keyed off the standalone manager's presence-only availability check and
     /// never saw it.

@@ -9,7 +9,7 @@ using LMSupply.Reranker.Models;
 namespace DalraDex.Mcp;
 
 /// <summary>
-/// Backs <c>/local/models</c> (#1634 — this used to scan the same cache directory a
+/// Backs <c>/local/models</c> (this used to scan the same cache directory a
 /// second time and diverge from the status count). Every row is an LMSupply catalog
 /// <c>repoId</c> — the SAME key the cached-files panel and export join on — with
 /// the friendly name, on-disk size, and an In-use flag. No filesystem scanning and
@@ -34,7 +34,7 @@ internal static class LocalModelInventory
         // ever regresses to this map still lands the model in the Chat panel rather
         // than reporting it as an uninstallable "other". Embeddings — the one kind
         // the runtime never loads this way, and itself the most plausible collision
-        // (an embedding-only cache entry scanning as causal-LM; #2435) — come last.
+        // (an embedding-only cache entry scanning as causal-LM) — come last.
         foreach (var info in GgufModelRegistry.GetAllModels())
         {
             map.TryAdd(info.RepoId, ("chat", info.DisplayName));
@@ -65,7 +65,7 @@ internal static class LocalModelInventory
 
     /// <summary>
     /// One cached model as the picker renders it. SHARED between <c>/local/models</c>
-    /// (online) and <c>/local/models/offline</c> (#1054: the two had drifted into
+    /// (online) and <c>/local/models/offline</c> (the two had drifted into
     /// different JSON shapes, so the selector had to translate between them; the
     /// offline route now serves this same type).
     /// </summary>
@@ -73,20 +73,20 @@ internal static class LocalModelInventory
 
     /// <summary>
     /// The downloaded catalog: every cached weight set that is one LMSupply KNOWS by
-    /// its own name (#1111) and that is big enough to be a real model — a repo whose
+    /// its own name and that is big enough to be a real model — a repo whose
     /// weight file can't be found is a remnant of an abandoned download, which is
     /// exactly what "Clean Up" removes, so it must not be listed as installed.
     ///
-    /// Keyed off <c>CacheManager.GetCachedModelsWithInfo</c> (#2798), NOT the
+    /// Keyed off <c>CacheManager.GetCachedModelsWithInfo</c>, NOT the
     /// alias-registry-driven <c>GetCachedModels</c> — which walks the same directories
     /// but keeps only the subset it maps back to a known alias, SILENTLY dropping a
-    /// content-only cache dir the runtime loads fine via path fallback (#2140/#2514:
-    /// any model absent from the resolver's built-in table). #2808's bulk-download
+    /// content-only cache dir the runtime loads fine via path fallback (
+    /// any model absent from the resolver's built-in table). The bulk-download
     /// completion path counts completions from THIS same listing and its verify pass
     /// abandons the run if a download's resulting view isn't a strict superset — it
     /// can never be, against a listing missing the very models that were just
     /// downloaded, so every bulk run self-aborted before reporting progress at all.
-    /// Same shape <c>/discover/cache</c> (#2805) switched to, for the same reason.
+    /// Same shape <c>/discover/cache</c> switched to, for the same reason.
     /// </summary>
     internal static IReadOnlyList<DownloadedModel> ListDownloaded(
         string cacheDir,
@@ -131,7 +131,7 @@ internal static class LocalModelInventory
                 continue;
 
             // LMSupply's ModelManager keys its download state on LMSupply (GGUF)
-            // repoIds — #2580: for a GGUF model the local hot path resolves a GGUF
+            // repoIds — for a GGUF model the local hot path resolves a GGUF
             // repo (ModelBuilder.BuildGenerator), not an ONNX one. Mapping a GGUF
             // alias to its ONNX repoId left every GGUF chat model's
             // localPath/cachePath unset, so clients that match the cache by
@@ -176,7 +176,7 @@ internal static class LocalModelInventory
     /// LMSupply generator ONNX repo for a logical chat alias, when registered. Kept for
     /// callers that genuinely need the ONNX repoId. The chat
     /// warmup administrative pull path used to consume this as its "technical repo"
-    /// and throw for any GGUF alias (#2559); it now resolves the provider-EXACT GGUF
+    /// and throw for any GGUF alias; it now resolves the provider-EXACT GGUF
     /// repoId through <see cref="AdministrativeDownloadModels.ResolveRepoId"/> instead.
     /// </summary>
     internal static string? OnnxRepoOf(string? id) =>

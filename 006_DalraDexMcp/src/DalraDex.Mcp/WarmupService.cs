@@ -14,7 +14,7 @@ namespace DalraDex.Mcp;
 /// </summary>
 /// <remarks>
 /// Uses <see cref="LocalModelManager"/> directly to eliminate the second
-/// LMSupply model instance that doubled GPU memory (#1139).
+/// LMSupply model instance that doubled GPU memory.
 /// </remarks>
 public sealed partial class WarmupService : BackgroundService
 {
@@ -66,7 +66,7 @@ public sealed partial class WarmupService : BackgroundService
             var warmupChain = LocalAutoModelResolver.BuildLoadChain(
                 modelId,
                 contextLength: maxCtx ?? LocalAutoModelResolver.DefaultBudgetContextLength);
-            // DL-CONSENT: never start a multi-GB download on the user's behalf just
+            // Never start a multi-GB download on the user's behalf just
             // because the app booted. Keep only the entries whose weights are already
             // on disk; if that is empty, defer the whole chain to the desktop app and
             // let the user approve the download (see LocalModelDownloadGate).

@@ -8,12 +8,12 @@ namespace DalraDex.Mcp.Sessions;
 
 /// <summary>
 /// What the operator has standing answers for in one chat, from the "don't ask again" an
-/// Allow can carry (SPEC-062). Kinds of act are keyed on the terms the permission prompt
+/// Allow can carry. Kinds of act are keyed on the terms the permission prompt
 /// already uses; the answers are held here and the rule that turns one into an allowance is
 /// <see cref="Covers"/>.
 /// </summary>
 /// <remarks>
-/// Software Architecture: This is a PATTERN — it carries no Roslyn syntax (the #44 bar). A
+/// Software Architecture: This is a PATTERN — it carries no Roslyn syntax. A
 /// grant speaks for the folder a chat works in; a command's grant is held under its concrete
 /// shape, apart from the per-kind grants, so no kind name reaches a command. Grants live in
 /// memory and die with the chat.
@@ -27,13 +27,13 @@ public sealed class ChatGrants
     private readonly ConcurrentDictionary<string, Grant> _grants = new(StringComparer.OrdinalIgnoreCase);
 
     // One-shape grants, on a head apart from the per-kind grants above, so no kind can
-    // name one (SPEC-062). They die with the chat like the rest.
+    // name one. They die with the chat like the rest.
     private readonly ConcurrentDictionary<string, Grant> _shapes = new(StringComparer.Ordinal);
 
     private readonly ConcurrentDictionary<string, Pending> _pending = new(StringComparer.Ordinal);
 
     /// <summary>
-    /// Remember an ask so an Allow can say "don't ask again" (SPEC-062). The record stores the
+    /// Remember an ask so an Allow can say "don't ask again". The record stores the
     /// prompt's action, target and description under the request id.
     /// </summary>
     public void Asked(string requestId, string action, string target, string description)
@@ -54,12 +54,12 @@ public sealed class ChatGrants
         return broad;
     }
 
-    /// <summary>Withdraw a kind of act's grant — the settings listing's revoke (SPEC-062).</summary>
+    /// <summary>Withdraw a kind of act's grant — the settings listing's revoke.</summary>
     public bool Revoke(string category) => _grants.TryRemove(category, out _);
 
     /// <summary>
     /// Withdraw one command shape's grant — the settings listing's revoke of an Allow on one
-    /// command's concrete shape (SPEC-062).
+    /// command's concrete shape.
     /// </summary>
     public bool RevokeShape(string shape) => _shapes.TryRemove(shape, out _);
 
@@ -68,7 +68,7 @@ public sealed class ChatGrants
     /// A command is held under its concrete shape; every other kind of act under its category.
     /// Declines when the request is no longer waiting, when the kind of act has no standing
     /// answer, when the working path is not fully qualified, or when it is a drive root or the
-    /// home directory (SPEC-062).
+    /// home directory.
     /// </summary>
     public bool TryGrant(string requestId, string workingPath, out Grant grant, out string reason, string home = null)
     {
@@ -81,7 +81,7 @@ public sealed class ChatGrants
         }
 
         // Only a command the handler promoted to Execute is held under its concrete shape; the
-        // category check keeps the listing's own actions away from that parse (SPEC-062).
+        // category check keeps the listing's own actions away from that parse.
         var cmd = IsCommand(pending.Action, pending.Description)
             ? CommandShapes.Of(pending.Target) : null;
         var category = cmd is not null ? "execute" : Categorize(pending.Action, pending.Description);
@@ -104,7 +104,7 @@ public sealed class ChatGrants
         if (cmd is not null)
         {
             // The ask must still frame as what the parse just said; a concrete-shape grant
-            // cannot be minted around a request that does not fit the folder (SPEC-062).
+            // cannot be minted around a request that does not fit the folder.
             if (!CommandShapes.Covers(cmd.Shape, pending.Target, root))
             {
                 reason = "This command asks every time.";
@@ -124,7 +124,7 @@ public sealed class ChatGrants
     }
 
     /// <summary>
-    /// Whether a staged action falls under a standing grant (SPEC-062).
+    /// Whether a staged action falls under a standing grant.
     /// </summary>
     /// <remarks>
     /// Middle Layer: a promoted command is covered only by a grant on its concrete shape whose
@@ -169,7 +169,7 @@ public sealed class ChatGrants
     /// <summary>
     /// The standing-answer key for an action, or <c>null</c> when no kind of standing answer
     /// applies to it. One decision backs the minting and the covering, so the two cannot
-    /// disagree about which actions are grantable (SPEC-062).
+    /// disagree about which actions are grantable.
     /// </summary>
     /// <remarks>
     /// Middle Layer: <c>create</c> and <c>modify</c> are grantable; <c>delete</c> only for a
@@ -227,7 +227,7 @@ public sealed class ChatGrants
     }
 
     /// <summary>
-    /// One standing answer — a kind-of-act grant or a command-shape grant (SPEC-062).
+    /// One standing answer — a kind-of-act grant or a command-shape grant.
     /// </summary>
     /// <param name="Category">Which kind of act this answers for.</param>
     /// <param name="Root">The chat's working folder, fully qualified and normalised.</param>

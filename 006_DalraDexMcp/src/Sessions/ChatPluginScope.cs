@@ -8,8 +8,8 @@ namespace DalraDex.Mcp.Sessions;
 /// <c>null</c> when no folder is given.
 /// </summary>
 /// <remarks>
-/// Software Architecture: A PATTERN — no Roslyn syntax (the S24 bar). The settings loader is
-/// the source (SPEC-020). Read failure declines — <c>[]</c> — so an unreadable file cannot
+/// Software Architecture: A PATTERN — no Roslyn syntax. The settings loader is
+/// the source. Read failure declines — <c>[]</c> — so an unreadable file cannot
 /// hand a session every declared plugin by looking like the unrequested default.
 /// </remarks>
 public static class ChatPluginScope

@@ -8,19 +8,19 @@ namespace DalraDex.Mcp.Sessions;
 /// <c>onAgentComplete</c>.
 /// </summary>
 /// <remarks>
-/// Software Architecture: A PATTERN — no Roslyn syntax (the S24 bar). Payload SHAPE lives
-/// here once (P6), so no driver hand-rolls a second <c>onAgentComplete</c>.
+/// Software Architecture: A PATTERN — no Roslyn syntax. Payload SHAPE lives
+/// here once, so no driver hand-rolls a second <c>onAgentComplete</c>.
 /// </remarks>
 public static class ChatTurnHooks
 {
     /// <summary>
-    /// The <c>onAgentComplete</c> summary's cap — one source for every driver (P6).
+    /// The <c>onAgentComplete</c> summary's cap — one source for every driver.
     /// </summary>
     public const int CompleteSummaryMaxChars = 500;
 
     /// <summary>
-    /// An <c>onToolCall</c> payload (SPEC-012, item 11). One builder serves every driver, so the
-    /// agent log's breadcrumb is shaped once (P6).
+    /// An <c>onToolCall</c> payload. One builder serves every driver, so the
+    /// agent log's breadcrumb is shaped once.
     /// </summary>
     public static JsonObject ToolCall(string tool, JsonNode input, string output, bool success) => new()
     {

@@ -14,13 +14,13 @@ namespace DalraDex.Mcp.Sessions;
 /// <summary>
 /// The record of confirmed <c>commandAllowList</c> declarations, per working folder. A
 /// declaration is a claim — anything that can write next to the folder can plant one — so a
-/// folder's list is honoured only once THIS host has confirmed it (SPEC-062).
+/// folder's list is honoured only once THIS host has confirmed it.
 /// </summary>
 /// <remarks>
-/// Software Architecture: This is a PATTERN — it carries no Roslyn syntax (the #44 bar).
+/// Software Architecture: This is a PATTERN — it carries no Roslyn syntax.
 /// Confirmations are keyed by folder path, with a hash of the confirmed list as the value.
 /// Behaviors the API owes: an empty list removes the record, an unreadable record reads as no
-/// confirmation, and a declared list is normalised before it is matched or confirmed (SPEC-062).
+/// confirmation, and a declared list is normalised before it is matched or confirmed.
 /// </remarks>
 public sealed class CommandAllowList
 {
@@ -40,7 +40,7 @@ public sealed class CommandAllowList
     }
 
     /// <summary>
-    /// A declared list reduced to its deterministic shape keys (SPEC-062).
+    /// A declared list reduced to its deterministic shape keys.
     /// </summary>
     /// <remarks>
     /// Middle Layer: only listable lines survive; each becomes its command shape, de-duplicated
@@ -57,20 +57,20 @@ public sealed class CommandAllowList
 
     /// <summary>
     /// A declared line this record may confirm or list — it parses as a command with no
-    /// operands and is already its own shape (SPEC-062).
+    /// operands and is already its own shape.
     /// </summary>
     public static bool IsListable(string shape) =>
         shape is not null && CommandShapes.Of(shape) is { Operands.Count: 0 } cmd
         && string.Equals(cmd.Shape, shape.Trim(), StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Confirm a folder's declared list once the operator has confirmed it (SPEC-062). An empty
+    /// Confirm a folder's declared list once the operator has confirmed it. An empty
     /// list removes the record.
     /// </summary>
     public void Confirm(string folder, IEnumerable<string> shapes)
     {
         // Normalised before the write: the record is exactly what this folder has been
-        // granted (SPEC-062).
+        // granted.
         var granted = Normalize(shapes);
 
         lock (_gate)
@@ -111,7 +111,7 @@ public sealed class CommandAllowList
     }
 
     /// <summary>
-    /// Whether a folder declares shapes that this host has not confirmed (SPEC-062).
+    /// Whether a folder declares shapes that this host has not confirmed.
     /// </summary>
     public bool NeedsConfirmation(string folder, IEnumerable<string> declared) =>
         Normalize(declared).Count > 0 && Honoured(folder, declared).Count == 0;
@@ -131,7 +131,7 @@ public sealed class CommandAllowList
                 ? new(StringComparer.OrdinalIgnoreCase)
                 : new(JsonSerializer.Deserialize<Dictionary<string, string>>(text) ?? [], StringComparer.OrdinalIgnoreCase);
         }
-        // "No confirmation" is the safe reading (SPEC-062) — an unreadable record honours no
+        // "No confirmation" is the safe reading — an unreadable record honours no
         // folder's declared commands, with the cause in the log.
         catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
         {

@@ -37,7 +37,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     internal static bool ContainsCategory(IEnumerable<string>? list, string category) =>
         list is not null && list.Any(s => string.Equals(s, category, StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>冗余规整：把 <paramref name="value"/> 规整成 RunContext 的入站记录头部（§3.10）。</summary>
+    /// <summary>冗余规整：把 <paramref name="value"/> 规整成 RunContext 的入站记录头部。</summary>
     internal static string? ContextInbound(string? value)
     {
         if (string.IsNullOrWhiteSpace(value))

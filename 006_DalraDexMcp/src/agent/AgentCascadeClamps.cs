@@ -9,7 +9,7 @@ namespace DalraDex.Mcp.WorkingAgent;
 /// </summary>
 internal static class CascadeClamps
 {
-    /// <summary>Trust bound (§20.2): a subfolder's trust.level must keep the effective trust
+    /// <summary>Trust bound: a subfolder's trust.level must keep the effective trust
     /// level no greater than the ancestor chain's. An elevating value is dropped.</summary>
     public static void Trust(
         JsonObject accumulated, JsonObject patch, string folder, AgentSettingsCascade.ICascadeClampLog? log)
@@ -50,7 +50,7 @@ internal static class CascadeClamps
         if (trust.Count == 0) patch.Remove("trust");
     }
 
-    /// <summary>Guard-rules bound (§20.2): disabling a rule at a subfolder removes its checks for
+    /// <summary>Guard-rules bound: disabling a rule at a subfolder removes its checks for
     /// every file beneath, so a subfolder may only disable rules the ancestor chain has already
     /// disabled. A disable the ancestors left enabled is dropped; rules already disabled pass.</summary>
     public static void GuardRules(

@@ -8,7 +8,7 @@ namespace DalraDex.Cli.Infrastructure;
 
 internal static class TurnStream
 {
-    // OT-1: a turn that never completed, as opposed to one that answered badly. The tags are
+    // A turn that never completed, as opposed to one that answered badly. The tags are
     // `context_overflow`, `local_model_unavailable` and `step_limit_reached`; any other failure
     // yields no tag.
     internal static string? UnfulfilledReason(Exception streamError)
@@ -50,14 +50,14 @@ internal static class TurnStream
             {
                 await Console.Error.WriteLineAsync(
                     $"[{logPrefix}] Streaming generation failed (model={modelSpec ?? "default"}): {StderrExceptionFormat.OneLine(moveError)}");
-                // HD-167: record the answer stage's own failure as soon as it happens, before
+                // Record the answer stage's own failure as soon as it happens, before
                 // the `unfulfilled` report below.
                 if (onAnswerFailed is not null)
                 {
                     var answerReason = ErrorMessageSanitizer.AnswerStageFailureReason(moveError);
                     if (answerReason is not null) await onAnswerFailed(answerReason, ct);
                 }
-                // OT-1: reported through the injected callback before the `failure` event is
+                // Reported through the injected callback before the `failure` event is
                 // yielded.
                 if (onUnfulfilled is not null)
                 {
@@ -72,7 +72,7 @@ internal static class TurnStream
         }
         // Flush tail events held back by the thinking-tag parser.
         foreach (var tail in TurnEventMerge.FlushTail(thinkParser, counters)) yield return tail;
-        // ISSUE-042: a tool call that was announced but never received arguments nor completed.
+        // A tool call that was announced but never received arguments nor completed.
         // Written to stderr so it does not corrupt the response body.
         if (counters.ToolCall > 0 && counters.ToolCallArg == 0 && counters.ToolEnd == 0)
         {

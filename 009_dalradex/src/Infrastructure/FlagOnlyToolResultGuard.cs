@@ -7,7 +7,7 @@ using IronHive.Agent.Mode;
 namespace DalraDex.Cli.Infrastructure;
 
 /// <summary>
-/// FluxGuard over each tool result, flag-only (HD-187): a flagged result raises the turn's guard flag, a guard
+/// FluxGuard over each tool result, flag-only: a flagged result raises the turn's guard flag, a guard
 /// error or timeout is reported as a defensive event, and the result always reaches the model.
 /// </summary>
 public sealed class FlagOnlyToolResultGuard(IFluxGuard guard, TurnGuardState state, IDefensiveEventReporter? reporter, Action<string> log)

@@ -3,7 +3,7 @@ using LMSupply.Exceptions;
 namespace DalraDex.Cli.Infrastructure;
 
 /// <summary>
-/// A failure of the on-machine model route, with wording for someone who never left their machine (HD-151).
+/// A failure of the on-machine model route, with wording for someone who never left their machine.
 /// <see cref="NeedsPerson"/> is set when only the person can fix it (the model is missing or must be downloaded).
 /// </summary>
 public sealed record LocalRouteFailure(string Message, bool NeedsPerson)

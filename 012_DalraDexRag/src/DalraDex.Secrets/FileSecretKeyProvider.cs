@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 namespace DalraDex.Secrets;
 
 /// <summary>
-/// The machine-wide, file-backed key SSOT-SHAPE-104 permits where no OS protector is at hand: 32
+/// The machine-wide, file-backed key permitted where no OS protector is at hand: 32
 /// random bytes in a file only the user can read.
 /// </summary>
 public sealed class FileSecretKeyProvider(string path) : ISecretKeyProvider

@@ -7,7 +7,7 @@ namespace DalraDex.Secrets;
 
 /// <summary>
 /// The operator's secret store: one file of sections of named secrets, each value protected at rest
-/// (filer-spec §17.1) and optionally bound to the origin it was saved for (SECRET-PROVENANCE.md).
+/// and optionally bound to the origin it was saved for (SECRET-PROVENANCE.md).
 /// The file is read on every call and rewritten whole, so the host and agent processes share it.
 /// </summary>
 /// <remarks>

@@ -114,7 +114,7 @@ public sealed class ComponentVersion {
     [JsonPropertyName("previousVersion")]
     public string PreviousVersion { get; set; } = "";
 
-    /// <summary>A runtime-layer slot's digest (ADR-0011 §1); <c>null</c> when the slot has none.</summary>
+    /// <summary>A runtime-layer slot's digest; <c>null</c> when the slot has none.</summary>
     [JsonPropertyName("runtime")]
     public string? Runtime { get; set; }
 

@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace Filer.Launcher.Services;
 
 /// <summary>
-/// The declaration a <i>managed</i> UI slot carries (SPEC §6.13.2, §6.5/E): its kind and the files that prove it complete —
+/// The declaration a <i>managed</i> UI slot carries: its kind and the files that prove it complete —
 /// relative to the slot root. A slot without the file is an <i>unmanaged</i> Electron slot, judged by
 /// <see cref="Electron"/>'s set; any other kind carries its own.
 /// </summary>

@@ -76,7 +76,7 @@ public sealed class UpdateManager
             CheckComponent("launcher", manifest.Launcher, local.Launcher, available);
 
         // A candidate whose signature was already refused isn't offered again — a tampered
-        // release can't cost a re-download on every check (ISSUE-205).
+        // release can't cost a re-download on every check.
         var refused = UpdateSignatures.ReadRefused(UpdateRoot, _logger);
         foreach (var update in available.Where(a =>
             refused.TryGetValue(a.Component, out var v) && v == a.ToVersion).ToList())
@@ -302,7 +302,7 @@ public sealed class UpdateManager
                 onProgress?.Invoke(component, progressBase + componentProgressRange);
             }
 
-            // ISSUE-200: keep the Windows uninstall entry's shown version in step with the ui we
+            // Keep the Windows uninstall entry's shown version in step with the ui we
             // just installed.
             UninstallEntry.SetDisplayVersion(local.Ui.Version, _logger);
 
@@ -375,7 +375,7 @@ public sealed class UpdateManager
 
     /// <summary>
     /// Runs a signature check on a downloaded file. A refused file is deleted and recorded
-    /// as refused, so it is not offered again (ISSUE-205); the refusal is rethrown.
+    /// as refused, so it is not offered again; the refusal is rethrown.
     /// </summary>
     private void Verified(Action check, string component, string version, string downloaded)
     {
@@ -397,8 +397,7 @@ public sealed class UpdateManager
     /// Call ApplyPendingUpdates() later (e.g. on next launch) to complete the update.
     ///
     /// <para>The files written here form a staged candidate that only becomes live in
-    /// <see cref="ApplyPendingUpdates"/>; they are never swapped into the running set here
-    /// (ISSUE-203).</para>
+    /// <see cref="ApplyPendingUpdates"/>; they are never swapped into the running set here.</para>
     /// </summary>
     public async Task DownloadPendingAsync(string component, Action<string, int>? onProgress = null, CancellationToken ct = default)
     {
@@ -468,7 +467,7 @@ public sealed class UpdateManager
                 component, componentManifest.Version);
         }
 
-        // The native runtime package the component runs on (ISSUE-215). Fetched, verified
+        // The native runtime package the component runs on. Fetched, verified
         // and stored BEFORE the zip finishes, so a component can never go live without it.
         if (isSplit)
         {
@@ -501,7 +500,7 @@ public sealed class UpdateManager
                         DeleteDirectoryWithRetry(tmp);
                     ZipFile.ExtractToDirectory(runtimeZip, tmp);
                     // The store must carry its sentinel at the root, or it is not a complete
-                    // runtime (ISSUE-218).
+                    // runtime.
                     if (!RuntimeStores.IsValid(tmp, runtimeLayer.Name))
                         throw new InvalidOperationException(
                             $"The {runtimeLayer.Name} runtime {runtimeLayer.Id} has no " +
@@ -564,7 +563,7 @@ public sealed class UpdateManager
     }
 
     /// <summary>
-    /// Stages an update set for the next promotion (ISSUE-211/212): the set.staging marker goes
+    /// Stages an update set for the next promotion: the set.staging marker goes
     /// down first, so nothing staged so far can be promoted while this runs; each component is
     /// downloaded through <see cref="DownloadPendingAsync"/>; then set.txt lists the staged
     /// components and the marker goes. An interrupted or failed staging keeps the marker, so the
@@ -592,8 +591,8 @@ public sealed class UpdateManager
     }
 
     /// <summary>
-    /// Promotes a downloaded update as ONE ordered set — and only as a set (ISSUE-203):
-    /// a set.staging marker (ISSUE-211) means an update is still staging and the present set
+    /// Promotes a downloaded update as ONE ordered set — and only as a set:
+    /// a set.staging marker means an update is still staging and the present set
     /// remains active; a listed set (set.txt) is promoted only complete, and what it already
     /// swapped is restored when a later component fails.
     /// </summary>
@@ -615,14 +614,13 @@ public sealed class UpdateManager
         var local = ComponentState.Read(_componentsJsonPath);
 
         // Read the promotion list set.txt records — recorded once the whole set finished
-        // downloading, so a drain never commits only the part of a set that already exists
-        // (ISSUE-211).
+        // downloading, so a drain never commits only the part of a set that already exists.
         var setFile = Path.Combine(pendingDir, PendingSetFileName);
         var listed = File.Exists(setFile)
             ? File.ReadAllLines(setFile).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray()
             : null;
 
-        // A listed set is promoted ONLY complete (ISSUE-212): a missing file is a torn drain
+        // A listed set is promoted ONLY complete: a missing file is a torn drain
         // or an interrupted copy-up, so applying the rest would commit a partial set and lose
         // the evidence. The stage stays for the next attempt. A pre-marker stage keeps its
         // historical behavior (ui only).
@@ -770,7 +768,7 @@ public sealed class UpdateManager
             else
             {
                 // Read the runtime sidecar before touching the live directory, so an
-                // unreadable one fails before anything is swapped (ISSUE-215).
+                // unreadable one fails before anything is swapped.
                 var pendingRuntime = ReadPendingRuntime(zipFile, component);
 
                 // Backup current.
@@ -804,7 +802,7 @@ public sealed class UpdateManager
                 UpdateComponentVersion(local, component, version);
 
                 // The old runtime becomes the probation way back; the new one is the
-                // sidecar's, or none (ISSUE-216).
+                // sidecar's, or none.
                 var stateComponent = ComponentOf(local, component);
                 stateComponent.PreviousRuntime = stateComponent.Runtime;
                 stateComponent.Runtime = pendingRuntime is { } rt
@@ -824,7 +822,7 @@ public sealed class UpdateManager
 
     /// <summary>
     /// Moves a component's rollback dir back over its live dir, for when a staged set failed
-    /// part-way: the set promotes whole or not at all (ISSUE-203), and every other component
+    /// part-way: the set promotes whole or not at all, and every other component
     /// it already swapped must go back to what the live set runs.
     /// </summary>
     private void RestoreFromRollback(string component)
@@ -861,7 +859,7 @@ public sealed class UpdateManager
     }
 
     /// <summary>
-    /// <see cref="MoveDirectory"/>, retried and verified through FileRetry (ISSUE-206):
+    /// <see cref="MoveDirectory"/>, retried and verified through FileRetry:
     /// create the parent, then move. An exhausted move throws rather than reporting a
     /// promotion that left the directory behind.
     /// </summary>
@@ -874,21 +872,21 @@ public sealed class UpdateManager
     }
 
     /// <summary>
-    /// Deletes a file, retrying transient lock errors (ISSUE-203).
+    /// Deletes a file, retrying transient lock errors.
     /// Throws when the file survives, so a consume step reports failure instead of leaving
     /// a marker that marks an already-promoted update as pending again.
     /// </summary>
     internal void DeleteFileWithRetry(string path) => FileRetry.DeleteFile(path, _logger);
 
     /// <summary>
-    /// ISSUE-214/228: replaces the ui by (1) extracting the new bundle into a versioned slot
+    /// Replaces the ui by (1) extracting the new bundle into a versioned slot
     /// (<c>ui-versions/{version}</c>) next to the live one — never over it — and (2) flipping
     /// the state pointer ONLY after the slot is complete and ready to mount. A failure at any
     /// step leaves the live slot and pointer untouched; a failed promotion removes the
     /// partial slot.
     ///
     /// <para>When a runtime id is given, the slot is composed from that runtime before the
-    /// completeness check (ISSUE-215).</para>
+    /// completeness check.</para>
     /// </summary>
     private void ApplyUiVersioned(string zipFile, string version, string? runtimeId, ComponentState local)
     {
@@ -915,7 +913,7 @@ public sealed class UpdateManager
                 "Failed to compose UI slot " + version + " from runtime " + runtimeId);
         }
 
-        // Gate the flip on the slot's completeness (ISSUE-228): an incomplete slot cannot mount.
+        // Gate the flip on the slot's completeness: an incomplete slot cannot mount.
         if (!UiSlots.IsComplete(slotDir))
         {
             var descriptor = UiSlotDescriptor.Read(slotDir, out var reason);
@@ -936,7 +934,7 @@ public sealed class UpdateManager
         }
 
         // Preserve the CURRENT ui version before the pointer flips so a post-update
-        // regression can flip back (ISSUE-214). Only on a real change (pointer matching
+        // regression can flip back. Only on a real change (pointer matching
         // this version was skipped above); never on a first-run/garbage pointer.
         if (!string.IsNullOrEmpty(local.Ui.Version) && local.Ui.Version != "0.0.0" && local.Ui.Version != version)
             local.Ui.PreviousVersion = local.Ui.Version;
@@ -945,7 +943,7 @@ public sealed class UpdateManager
         UpdateComponentVersion(local, "ui", version);
         // The pointer flip is the only thing that makes this version visible.
         ComponentState.Write(_componentsJsonPath, local);
-        // ISSUE-200 × ISSUE-214: the shown version must move WITH the pointer.
+        // The shown version must move WITH the pointer.
         UninstallEntry.SetDisplayVersion(local.Ui.Version, _logger);
         // Sweep only after the pointer is written, so the live slot and runtime are referenced.
         UiSlots.Sweep(_componentsDir, local, _logger);
@@ -954,11 +952,11 @@ public sealed class UpdateManager
     }
 
     /// <summary>
-    /// Fallback (ISSUE-214/214a): if a DOWNLOADED ui update was never promoted (a crash
+    /// Fallback: if a DOWNLOADED ui update was never promoted (a crash
     /// between "download finished" and the pointer flip) while the pointer still serves an
     /// older version, stage the pending ui into its versioned slot and flip NOW, before the
     /// UI launches — so a downloaded update shows on the next start instead of being lost.
-    /// A recovery failure keeps the pending zip for the next boot (ISSUE-214a).
+    /// A recovery failure keeps the pending zip for the next boot.
     /// </summary>
     public UiRecoveryOutcome RecoverUiIfNeeded()
     {
@@ -1035,13 +1033,13 @@ public sealed class UpdateManager
     /// </summary>
     public void RecordProbation(ComponentState local, string component, string from, string to)
     {
-        // ISSUE-200: a launcher change has nothing it could regress against, so it never
+        // A launcher change has nothing it could regress against, so it never
         // opens probation.
         if (component is "launcher")
             return;
 
         // No regression baseline → nothing to measure. A first install and an EMPTY "from" both
-        // mean "there was no version": both leave Probation untouched (ISSUE-227).
+        // mean "there was no version": both leave Probation untouched.
         if (string.IsNullOrEmpty(from) || from == "0.0.0")
             return;
         if (from == to)
@@ -1109,7 +1107,7 @@ public sealed class UpdateManager
     /// Rolls the ENTIRE untested set back as one unit: host/ai dirs swap back through
     /// rollback/, ui's POINTER flips back to its untouched slot, the probation set is recorded
     /// as known-bad, and probation clears. Slots and stores are swept only AFTER the recovery
-    /// target is committed (ISSUE-214/215).
+    /// target is committed.
     /// Throws when a rollback source is missing — a set that cannot be fully restored must
     /// not be declared rolled back, or the launcher would run a mixed set while telling
     /// itself it is safe.
@@ -1188,7 +1186,7 @@ public sealed class UpdateManager
         {
             UpdateComponentVersion(state, "ui", uiProbation.From);
             state.Ui.PreviousVersion = ""; // the regression target is now the live version
-            UninstallEntry.SetDisplayVersion(uiProbation.From, _logger); // ISSUE-200 × ISSUE-214
+            UninstallEntry.SetDisplayVersion(uiProbation.From, _logger);
             _logger.LogInformation("Rolled back ui {To} → {From} (pointer flipped)", uiProbation.To, uiProbation.From);
         }
 
@@ -1212,7 +1210,7 @@ public sealed class UpdateManager
         return state.LastRollback;
     }
 
-    /// <summary>Native runtime package next to a downloaded pending zip (ISSUE-215).</summary>
+    /// <summary>Native runtime package next to a downloaded pending zip.</summary>
     /// <exception cref="InvalidOperationException">sidecar exists but is unreadable</exception>
     private static (string name, string id)? ReadPendingRuntime(string zipFile, string component)
     {

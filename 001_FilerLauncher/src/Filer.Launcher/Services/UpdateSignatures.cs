@@ -10,14 +10,14 @@ using Microsoft.Extensions.Logging;
 namespace Filer.Launcher.Services;
 
 /// <summary>
-/// What decides whether a signed update may be taken (ADR-0009).
+/// What decides whether a signed update may be taken.
 ///
 /// A downloaded version is not taken until its entry program was signed by one of these
 /// publishers and, for a component, the signed catalog it carries vouches for its files.
 ///
 /// <para>
 /// The pins live in code, not in configuration: a single text file in the install directory must
-/// not be able to vouch for a file in that directory (ADR-0009 §1). What is compiled in is the
+/// not be able to vouch for a file in that directory. What is compiled in is the
 /// known set (<see cref="Evlato"/>, <see cref="OpenJs"/>). A machine whose publisher changes
 /// overrides them with a user file, and the override is the whole truth of that machine until it
 /// is removed.
@@ -39,7 +39,7 @@ public sealed class UpdateSignatures {
     public const string OverrideKey = "TrustedPublishers";
 
     /// <summary>
-    /// The sidecar file inside an UpdateComponent zip (ADR-0009 §3). It names every signable file
+    /// The sidecar file inside an UpdateComponent zip. It names every signable file
     /// in that zip and the SHA-256 of its content, so a file whose signature is missing — a DLL, a
     /// ps1, an exe not listed on its own — is caught by comparing hashes. The name is the contract
     /// between the build and our verification.
@@ -184,7 +184,7 @@ public sealed class UpdateSignatures {
             : new[] { Evlato });
 
     /// <summary>
-    /// Checks a downloaded UpdateComponent zip before its files may be used (ADR-0009 §3).
+    /// Checks a downloaded UpdateComponent zip before its files may be used.
     ///
     /// <para>
     /// Two checks together. The single-file check reads the zip's main entry (see
@@ -201,7 +201,7 @@ public sealed class UpdateSignatures {
     }
 
     /// <summary>
-    /// Checks a downloaded runtime layer archive before it becomes a slot (ADR-0009 §11) — the
+    /// Checks a downloaded runtime layer archive before it becomes a slot — the
     /// single-file check over the layer's sentinel, with the layer's runtime named in a refusal.
     /// </summary>
     public void CheckRuntime(string zipPath, string layerName, string layerId) =>
@@ -248,7 +248,7 @@ public sealed class UpdateSignatures {
     }
 
     /// <summary>
-    /// Checks the catalog a zip carries — the whole-component file-set check (ADR-0009 §3). This
+    /// Checks the catalog a zip carries — the whole-component file-set check. This
     /// extracts the zip to a per-call temp directory and refuses the version unless the catalog
     /// check trusts it. A failure throws <see cref="UpdateSignatureRefusedException"/>; the caller
     /// drops what was staged and nothing is written into a slot.

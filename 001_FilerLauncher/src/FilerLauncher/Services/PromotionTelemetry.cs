@@ -3,10 +3,10 @@ using Microsoft.Extensions.Logging;
 
 namespace Filer.Launcher.Services;
 
-/// <summary>Pieces of the update telemetry that have a testable contract (§20.6.3).</summary>
+/// <summary>Pieces of the update telemetry that have a testable contract.</summary>
 public static class PromotionTelemetry
 {
-    /// <summary>The §20.6.3 age bucket of a staged version by the time it waited: lt1h, 1to6h, 6to24h, 1to3d, gt3d.</summary>
+    /// <summary>The age bucket of a staged version by the time it waited: lt1h, 1to6h, 6to24h, 1to3d, gt3d.</summary>
     public static string StagedAgeBucket(TimeSpan waited) => waited.TotalHours switch
     {
         < 1 => "lt1h",

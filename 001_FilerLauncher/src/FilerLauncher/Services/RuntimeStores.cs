@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 namespace Filer.Launcher.Services;
 
 /// <summary>
-/// The runtime layer's contract with the rest of the launcher (SPEC §6.13.6): where a runtime store lives, how a
+/// The runtime layer's contract with the rest of the launcher: where a runtime store lives, how a
 /// store is recognized as complete, how a runtime is written and read as text, and which stores must never be removed.
 /// </summary>
 public static class RuntimeStores

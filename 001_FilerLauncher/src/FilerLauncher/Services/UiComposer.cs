@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 namespace Filer.Launcher.Services;
 
 /// <summary>
-/// Assembles an Electron UI slot (SPEC §6.13.6): the runtime store holds the runtime's files, and the slot is the
+/// Assembles an Electron UI slot: the runtime store holds the runtime's files, and the slot is the
 /// UI's own files laid over it. Every runtime file is hard-linked from the store, so many versions share one copy and
 /// the per-version cost is the UI's own files alone.
 ///

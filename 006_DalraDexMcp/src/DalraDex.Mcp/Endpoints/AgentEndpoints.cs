@@ -13,7 +13,7 @@ using DalraDex.Mcp.Hosting;
 namespace DalraDex.Mcp.Endpoints;
 
 /// <summary>
-/// Agent Protocol (DESIGN.md §16A): Rust→Rust request/response traffic only.
+/// Agent Protocol (DESIGN.md): Rust→Rust request/response traffic only.
 ///
 ///   GET  /api/agent/{sessionId}/inbox       SSE: Rust agent reads user messages,
 ///                                            cancel, HITL responses, shutdown
@@ -95,7 +95,7 @@ public static class AgentEndpoints
 
             if (ev is null) return Results.BadRequest(new { error = "Empty event body" });
 
-            // W3-5 RP-1: lifecycle side effects for the declared-write pipeline.
+            // Lifecycle side effects for the declared-write pipeline.
             //  tool_start(write tool) → synthesize Declared pending writes
             //  tool_end               → close the pairing (GraphCrawl closes here)
             //  turn_end               → reconciliation fallback (close all attempts)
@@ -136,7 +136,7 @@ public static class AgentEndpoints
             return Results.NoContent();
         });
 
-        // Per-turn cryptic outcome (D1). 202-equivalent NoContent.
+        // Per-turn cryptic outcome. 202-equivalent NoContent.
         group.MapPost("{sessionId}/outcome", async (
             string sessionId,
             AgentProcessManager mgr,
@@ -183,7 +183,7 @@ public static class AgentEndpoints
                     }
                     else if (outcome == "rerouted")
                     {
-                        // Slice 7: the session's resolved model. Latest event
+                        // The session's resolved model. Latest event
                         // wins (a further chain hop re-fires).
                         if (doc.RootElement.TryGetProperty("provider", out var providerEl)
                             && providerEl.GetString() is { Length: > 0 and <= 64 } provider)
@@ -198,7 +198,7 @@ public static class AgentEndpoints
                     }
                     else if (outcome == "offered_tools")
                     {
-                        // Slice 5 / ADR-0108: the tools the SPA actually
+                        // The tools the SPA actually
                         // offered its session agent this turn. Latest wins
                         // (one truth per session turn). Observability only —
                         // never influences the crawl's authority lane.
@@ -214,7 +214,7 @@ public static class AgentEndpoints
                     }
                     else if (outcome == "defensive_event")
                     {
-                        // Tool hot path Step 2: a defensive-path firing (the
+                        // A defensive-path firing (the
                         // CWD-fallback WARN). Record into the per-session
                         // defensive-path tracker. Category values are Rust's
                         // field_guard dimension names (agent_hostwire::Category).
@@ -273,7 +273,7 @@ public static class AgentEndpoints
     };
 
     /// <summary>
-    /// W3-5 RP-1: synthesize a Declared pending write per affected parent
+    /// Synthesize a Declared pending write per affected parent
     /// directory for recognized write tools (chat: WriteFileHandler.cs:80-81).
     /// Catalog-driven; positional envelope only (never RustChatAssembler's
     /// value-matching pairer, which caused the 29→45 duplication).
@@ -296,13 +296,13 @@ public static class AgentEndpoints
         var effects = FsWriteToolCatalog.GetEffects(toolName, input, sessionFolder);
         foreach (var effect in FsWriteToolCatalog.WithParentDirectories(effects))
         {
-            // RX-1 runtime consumption: stamp the chain's lineage item for this
+            // Runtime consumption: stamp the chain's lineage item for this
             // exact output path (worker-declared target ⊇ this effect = the
             // binding case; no target = untraced/ambiguous, nothing stamped) so
             // the Ordered folder reorder can never silently move a declared
             // output. BridgeActivities materializes AgentWorkerRegistered before
             // the call's start event, and the delegation call never emits
-            // tool_start — no race. LXD-1: the stamp is the item's array as
+            // tool_start — no race. The stamp is the item's array as
             // declared (the multi-output CHAIN — producer followedBy reads
             // output 0 / followedBy[i] writes output i); Lineage==null is
             // byte-identical to before.

@@ -4,7 +4,7 @@ namespace DalraDex.Mcp.Endpoints;
 
 /// <summary>
 /// The agent-start failure UX (operator lived: ~60-70% of crawls dead-ended
-/// behind reload-only, and the RX-1 "Failed" state needed a single home too).
+/// behind reload-only, and the "Failed" state needed a single home too).
 ///
 /// ONE decision seam: BOTH the in-UI crawl path (AgentCrawlDivExecutor's
 /// SpawnExecutor surfaces) AND the completion host (CrawlInvokeBridge, the
@@ -15,7 +15,7 @@ namespace DalraDex.Mcp.Endpoints;
 /// agent-start MDC in the persisted store; the persisted user-msg/crawl
 /// (154-156) vs agent-start (157+) ordering is the proven-correct shape).
 ///
-/// The respawn path is NEVER the proven Chat completion path (ADR-0116/0117: a
+/// The respawn path is NEVER the proven Chat completion path (a
 /// respawn is a fresh agent session and can only widen the folder; Chat-routed
 /// crawls are EXEMPT). Completion-path spawn failures never reroute — re-spawn
 /// + idempotent retry, right folder.
@@ -30,7 +30,7 @@ public static class AgentStartRecovery
 
     /// <summary>True when a failed completion-path agent start must be respawned
     /// (the warm-continuation re-decision). Exempt: WorkingAgent-completion
-    /// sessions (the proven path — ADR-0116/0117) and already-live sessions.</summary>
+    /// sessions (the proven path) and already-live sessions.</summary>
     public static bool ShouldRespawn(AgentSessionState state, bool isWorkingAgent)
         => state == AgentSessionState.Ended && !isWorkingAgent;
 }

@@ -219,7 +219,7 @@ public static class ConfigEndpoints
                 secretStore.SetSecret(section, key, value, origin);
             }
 
-            // Per-header headers dictionaries (UI-LANGUAGE-MODEL-ARCH.md §Headers):
+            // Per-header headers dictionaries (UI-LANGUAGE-MODEL-ARCH.md):
             // the editor's whole map (empty map = unchanged). Header bags are origin-bound
             // like the key itself (SECRET-PROVENANCE.md).
             void SetOrRemoveHeaders(Dictionary<string, string>? headers, string section,

@@ -34,18 +34,18 @@ public static partial class DiagnosticsEndpoints
 
     public static void MapDiagnosticsEndpoints(this WebApplication app)
     {
-        // SPEC-AI003 WP07 FR-007 — local-model diagnostics surface. Frontend
-        // AiModelSettings Step 3 reads this to render the SelectionDiagnostics
-        // + GPU summary panels (T067, T069, T070). Loopback-only (HookAuth
-        // middleware from feature 078), no PII surfaced — only library version
+        // Local-model diagnostics surface. Frontend
+        // AiModelSettings reads this to render the SelectionDiagnostics
+        // + GPU summary panels. Loopback-only (HookAuth
+        // middleware), no PII surfaced — only library version
         // strings + the embedder config (model + provider names).
         app.MapGet("/api/diagnostics/local-model", (Delegate)HandleLocalModel);
 
-        // Phase 4C (Defensive Core) — LLM defensive-path telemetry. Returns the
+        // LLM defensive-path telemetry. Returns the
         // last N events from the in-memory tracker. Behind HookAuth (loopback only).
         app.MapGet("/api/diagnostics/defensive-events", (Delegate)HandleDefensiveEvents);
 
-        // [026] FR-002 — process-wide memory diagnostic. Loopback only (HookAuth).
+        // Process-wide memory diagnostic. Loopback only (HookAuth).
         // Intended for acceptance/troubleshooting: sample idle, exercise the app
         // through index + chat work, sample again.
         app.MapGet("/api/diagnostics/process", (Delegate)HandleProcess);
@@ -147,18 +147,18 @@ public static partial class DiagnosticsEndpoints
             model = chatOptions?.Model,
 
             // Load-state snapshot (used by both badge UI + GPU recommendation
-            // re-evaluation — T071d). currentModelId is the loaded model's ID,
+            // re-evaluation). currentModelId is the loaded model's ID,
             // isWarming is true while a download/load is in flight.
             currentModelId = manager?.CurrentModelId,
             isWarming = manager?.IsWarming ?? false,
 
-            // Context window visibility (T100d — FR-007h): maximum input the
+            // Context window visibility: maximum input the
             // loaded model can accept. Frontend renders this read-only next to
             // the model-name picker so the user sees what budget InputAssembler
             // / reranker truncation will use.
             maxContextLength = manager?.CurrentModel?.MaxContextLength,
 
-            // Phase 3.3 — adjusted runtime context length (post native ceiling)
+            // Adjusted runtime context length (post native ceiling)
             // and configured ceiling. These let the Settings UI show "configured
             // N, using M" so operators can see when the server adjusted the
             // request (e.g. KV-cache memory exhaustion or architectural limit).
@@ -166,7 +166,7 @@ public static partial class DiagnosticsEndpoints
             configuredMaxContext = manager?.ConfiguredMaxContext,
             nativeMaxContext = modelInfo?.GgufMetadata?.ContextLength,
 
-            // PR-B — last-known load failure from the LocalModelManager. Cleared
+            // Last-known load failure from the LocalModelManager. Cleared
             // on successful SwitchModelAsync. Drop-stale handling is enforced
             // server-side in the manager.
             lastLoadError = manager?.LastLoadError,
@@ -179,7 +179,7 @@ public static partial class DiagnosticsEndpoints
             selectionDiagnostics = selection,
             environmentSummary = TryGetEnvironmentSummary(logger),
 
-            // T100a — state-machine snapshot for the frontend's {start,stop}LocalModelPolling
+            // State-machine snapshot for the frontend's {start,stop}LocalModelPolling
             // orchestrator. State string maps to LocalModelState enum names.
             state = manager?.State.ToString() ?? LocalModelState.Uninitialized.ToString(),
             downloadFileName = manager?.DownloadFileName,
@@ -189,7 +189,7 @@ public static partial class DiagnosticsEndpoints
             offloadEstimatedVramBytes = manager?.OffloadEstimatedVramBytes,
             offloadEstimatedRamBytes = manager?.OffloadEstimatedRamBytes,
 
-            // Issue #629 (WP06) + Z1251557353 (WP07a) — embedder warmup timing
+            // Embedder warmup timing
             // surface. Read-only: does NOT invoke warmup or mutate state.
             embedderWarmupState = warmupState?.Status.ToString(),
             embedderWarmupElapsedMs = warmupState?.ElapsedMs,
@@ -249,7 +249,7 @@ public static partial class DiagnosticsEndpoints
     }
 
     /// <summary>
-    /// PR-B / Z212187630 — defensive query on <see cref="LocalModelManager.CurrentModel"/>.
+    /// Defensive query on <see cref="LocalModelManager.CurrentModel"/>.
     /// <c>GetModelInfo()</c> runs GGUF metadata reflection per call; on some Gemma GGUFs
     /// the reflection chokes (<c>llama_params_fit</c> / GGUF mmap errors) and TAKES DOWN
     /// the entire diagnostic payload, leaving every frontend panel rendering
@@ -281,9 +281,9 @@ public static partial class DiagnosticsEndpoints
     }
 
     /// <summary>
-    /// Issue #120 (v0.31.5 + v0.31.6) — empirical GPU-VRAM-fit / RAM-fallback / CPU-only
+    /// Empirical GPU-VRAM-fit / RAM-fallback / CPU-only
     /// selection breakdown surfaced in the Settings → Model panel. Defensive against
-    /// library-version drift + Gemma GGUF reflection failures (PR-B / Z212187630 hotfix):
+    /// library-version drift + Gemma GGUF reflection failures:
     /// the CurrentModel / GetModelInfo / Diagnostics chain can throw on incompatible
     /// builds; isolating the call lets the rest of the diagnostic payload
     /// (load-state, lastLoadError, gpu) still render.
@@ -329,7 +329,7 @@ public static partial class DiagnosticsEndpoints
     }
 
     /// <summary>
-    /// PR-B / Z212187630 — defensive query on <see cref="LMSupply.Runtime.GpuDetector.DetectPrimaryGpu"/>.
+    /// Defensive query on <see cref="LMSupply.Runtime.GpuDetector.DetectPrimaryGpu"/>.
     /// Some hosts (NAS, virtual GPU drivers, headless CUDA images) make the detector
     /// throw; without this guard the entire diagnostic payload bailed and the frontend
     /// showed "Diagnostics unavailable" instead of the model-load state.
@@ -363,7 +363,7 @@ public static partial class DiagnosticsEndpoints
             vendor = gpu.Vendor.ToString(),
             deviceName = gpu.DeviceName,
             totalMemoryMB = gpu.TotalMemoryMB,
-            // Issue #120 — surface raw free bytes so client can refresh
+            // Surface raw free bytes so client can refresh
             // hysteresis margin against the currently-loaded model's budget.
             freeMemoryBytes = gpu.FreeMemoryBytes,
             // Frontend reads `effectiveAvailableBytes` for the GPU-fit verdict.
@@ -381,7 +381,7 @@ public static partial class DiagnosticsEndpoints
         => raw is null ? null : string.IsNullOrWhiteSpace(raw) ? "Auto" : raw;
 
     /// <summary>
-    /// PR-B / Z212187630 — defensive query on
+    /// Defensive query on
     /// <see cref="LMSupply.Runtime.EnvironmentDetector.GetEnvironmentSummary"/>. The
     /// summary touches docker / package-manager flags many of which can throw on
     /// constrained hosts.

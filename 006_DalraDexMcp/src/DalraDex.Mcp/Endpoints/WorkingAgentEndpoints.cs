@@ -188,7 +188,7 @@ public static class WorkingAgentEndpoints
             return Results.Ok(agent);
         });
 
-        // Pending-trigger preview (trigger-runbook W4): counts the eligible files a run would queue,
+        // Pending-trigger preview: counts the eligible files a run would queue,
         // without queuing anything, so Filerz can ask before it makes the call.
         group.MapGet("{id}/pending-files", async (string id, WorkingAgentStore store,
             CompiledRulesReader rulesReader, ILoggerFactory loggerFactory, CancellationToken ct) =>
@@ -313,7 +313,7 @@ public static class WorkingAgentEndpoints
             return Results.Ok(new { content });
         });
 
-        // Rule runner (rules-index WI-8): the folder's compiled rules, so the GUI renders them over
+        // Rule runner: the folder's compiled rules, so the GUI renders them over
         // the same parsed view the dispatcher acts on.
         group.MapGet("{id}/compiled-rules", async (string id, WorkingAgentStore store,
             CompiledRulesReader compiledRulesReader, CancellationToken ct) =>
@@ -376,7 +376,7 @@ public static class WorkingAgentEndpoints
             settings.Trust.Level = TrustTierTable.Resolve(settings.Trust.Level).Id;
             settings.Trust.ApplyTier();
             // The Compact form never names a tool-scope bound, so this returns nothing about policy
-            // the caller is not meant to see (agent-config-vocabulary, R4).
+            // the caller is not meant to see (agent-config-vocabulary).
             return Results.Json(settings, AgentSettingsJson.Compact);
         });
 

@@ -14,7 +14,7 @@ public sealed record PluginCapabilitySummary(
 public sealed record PluginCapabilityMatch(string PluginName, IReadOnlyList<string> ToolIds);
 
 /// <summary>
-/// Mutable index of what each installed plugin can do (FORGE-3102). Refreshed on every
+/// Mutable index of what each installed plugin can do. Refreshed on every
 /// <c>plugin_status</c> payload pushed by ControlPlane — the agent always reads the latest
 /// snapshot, so out-of-band install/uninstall is reflected without a daemon restart.
 /// </summary>
@@ -33,13 +33,13 @@ public sealed class PluginCapabilityIndex
     // and lets callers tell an unknown plugin apart from an installed-but-no-capability one.
     private volatile IReadOnlyDictionary<string, IReadOnlyList<string>> _byPluginName = EmptyByPluginName;
 
-    // Pushed-plugin presence sets (FORGE-3269). The push item's `directory` field is a UUID
+    // Pushed-plugin presence sets. The push item's `directory` field is a UUID
     // bundle id for received plugins — NOT a filesystem path usable for `reachesOutside`
-    // containment checks (FORGE-2913). Detection therefore uses name-keyed presence.
+    // containment checks. Detection therefore uses name-keyed presence.
     private volatile HashSet<string> _pluginNames = new(StringComparer.Ordinal);
     private volatile Dictionary<string, IReadOnlyList<string>> _toolsByPlugin = new(StringComparer.Ordinal);
 
-    // Plugins that declare the procedural-memory session-message relay hook (FORGE-3285).
+    // Plugins that declare the procedural-memory session-message relay hook.
     // DalraDex.Rag.FilerPluginSessionStore.RelayAsync filters by
     // `Hooks.Contains("onSessionMessage", StringComparer.Ordinal)`; mirror that exact
     // predicate here so the diagnostic surface never disagrees with the runtime relay.
@@ -55,7 +55,7 @@ public sealed class PluginCapabilityIndex
         => !string.IsNullOrWhiteSpace(pluginName) && _pluginNames.Contains(pluginName);
 
     /// <summary>True when the installed plugin declares the procedural-memory session-message relay
-    /// hook (FORGE-3285). Consumed by the unified <c>plugin_session_store_unavailable</c>
+    /// hook. Consumed by the unified <c>plugin_session_store_unavailable</c>
     /// diagnostic; the value flows transitively into
     /// <c>TransactionalSessionMessageStore.IsRelayEnabled</c> through <c>UnifiedMemoryTools</c>.</summary>
     public bool RelaysSessionMessages(string pluginName)
@@ -90,7 +90,7 @@ public sealed class PluginCapabilityIndex
             .GroupBy(p => p.PluginName!, StringComparer.Ordinal)
             .ToDictionary(
                 g => g.Key,
-                // Host plugin_status surfaces (FORGE-3274) carry one row per plugin name —
+                // Host plugin_status surfaces carry one row per plugin name —
                 // disabled / name-conflict rows have `loaded = false` and tools = []. First-wins
                 // treats the leading row as ground truth and prevents trailing disabled rows from
                 // replacing tools under the same name.

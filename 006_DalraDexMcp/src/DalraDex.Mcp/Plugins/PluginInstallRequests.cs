@@ -2,8 +2,8 @@ using System.Collections.Concurrent;
 
 namespace DalraDex.Mcp.Plugins;
 
-/// <summary>One staged plugin install (FORGE-3253). The agent records this when the user
-/// confirms an install in chat; the Plugins-page loader (FORGE-3254) consumes it to prefill its
+/// <summary>One staged plugin install. The agent records this when the user
+/// confirms an install in chat; the Plugins-page loader consumes it to prefill its
 /// install dialog. Installing a plugin is a consent gate, so the loader only ever learns about it
 /// from this user-confirmed record — never from a model-supplied URL or path.</summary>
 public sealed record PluginInstallRequest(

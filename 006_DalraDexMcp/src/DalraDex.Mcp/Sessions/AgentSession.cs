@@ -13,7 +13,7 @@ namespace DalraDex.Mcp.Sessions;
 /// <summary>
 /// One agent thread in the process table. The primary identity is our generated
 /// <see cref="SessionId"/> — agent threads are plain, dumb processes with no platform logic,
-/// and the same code runs on every platform (decision: §4.9, Concept §14).
+/// and the same code runs on every platform.
 /// </summary>
 public sealed class AgentSession : IAsyncDisposable
 {
@@ -25,7 +25,7 @@ public sealed class AgentSession : IAsyncDisposable
       public required string SessionId { get; init; }
 
       /// <summary>The platform-adapter channel id used for inbound/outbound routing.
-      /// Phase 2 uses a single fixed "mcp-client" channel; Phase 4 onwards may
+      /// Uses a single fixed "mcp-client" channel; later versions may
       /// introduce per-terminal channels.</summary>
       public required string ChannelId { get; init; }
 
@@ -47,14 +47,14 @@ public sealed class AgentSession : IAsyncDisposable
             set => Volatile.Write(ref _state, (int)value);
       }
 
-      /// <summary>Path the manager spawned the agent with (for diagnostics / for Phase 5's filer-lens-write evidence).</summary>
+      /// <summary>Path the manager spawned the agent with (for diagnostics / for filer-lens-write evidence).</summary>
       /// <summary>True while the child is still starting up, before it takes its first turn.</summary>
       public bool IsBusy => State is AgentSessionState.Spawning or AgentSessionState.Starting;
 
       public string? ExplorerPath { get; set; }
 
       /// <summary>Session id the agent process reported on its ready event.
-      /// Distinct from <see cref="SessionId"/> when a Phase 4b resume mint takes effect.</summary>
+      /// Distinct from <see cref="SessionId"/> when a resume mint takes effect.</summary>
       public string? ActualSessionId { get; set; }
 
       /// <summary>The agent process itself. Null until <see cref="ISessionRunner.LaunchAsync"/>
@@ -65,7 +65,7 @@ public sealed class AgentSession : IAsyncDisposable
       /// <summary>Transcript path the agent reported for its session.</summary>
       public string? TranscriptPath { get; set; }
 
-      /// <summary>Whether this session is a first-class working agent (Concept §13) —
+      /// <summary>Whether this session is a first-class working agent —
       /// otherwise it is a generic explorer agent.</summary>
       public bool IsWorkingAgent { get; init; }
 
@@ -104,8 +104,8 @@ public sealed class AgentSession : IAsyncDisposable
       /// <summary>Folder path associated with this session.</summary>
       public string? FolderPath { get; set; }
 
-      /// <summary>The delegation chain this turn descends, when it is delegated (delegation
-      /// invariant D10). Null for a turn that did not descend one.</summary>
+      /// <summary>The delegation chain this turn descends, when it is delegated.
+      /// Null for a turn that did not descend one.</summary>
       public DelegationChain? ActiveChain { get; set; }
       /// <summary>Why this working-agent session could not complete its startup reads and MCP
       /// readiness invariant. The failed startup turn is emitted before this terminal reason.</summary>
@@ -131,12 +131,12 @@ public sealed class AgentSession : IAsyncDisposable
       /// turn exited: (verb, cause). <c>null</c> when the agent turn exited unprompted.</summary>
       public (string Target, string Reason)? LastTurnRerouted { get; set; }
 
-      // === plugin lifecycle (Phase 6b) ===
+      // === plugin lifecycle ===
       private readonly ConcurrentQueue<FsWriteEffect> _pluginWrites = new();
       private readonly ConcurrentQueue<OutboundSend> _outboundSends = new();
 
       /// <summary>Records a write on behalf of an approved plugin call, drained by the
-      /// lifecycle at workload end (architecture v2 §4.4: plugin ⇒ materialized).</summary>
+      /// lifecycle at workload end (architecture v2: plugin ⇒ materialized).</summary>
       public void RecordPluginWrite(FsWriteEffect effect) => _pluginWrites.Enqueue(effect);
 
       /// <summary>Removes and returns all plugin writes recorded since the last drain.</summary>
@@ -149,7 +149,7 @@ public sealed class AgentSession : IAsyncDisposable
       }
 
       /// <summary>Records an outbound send, drained by the
-      /// lifecycle at workload end (architecture v2 §4.4).</summary>
+      /// lifecycle at workload end (architecture v2).</summary>
       public void RecordOutboundSend(OutboundSend send) => _outboundSends.Enqueue(send);
 
       /// <summary>Removes and returns all outbound sends recorded since the last drain.</summary>
@@ -271,7 +271,7 @@ public sealed class AgentSession : IAsyncDisposable
       // === lifecycle ===
       /// <summary>Synchronous callback fired by <see cref="DisposeAsync"/> before the
       /// awaited teardown. Used by lifecycle-bearing plugins to remove their workload
-      /// registration — cancellation (architecture v2 §4.9) — independent of whether
+      /// registration — cancellation (architecture v2) — independent of whether
       /// the wrapper's normal exit path runs <c>ConcludeAsync</c>.</summary>
       private Action? _onDispose;
 
@@ -285,7 +285,7 @@ public sealed class AgentSession : IAsyncDisposable
       /// </summary>
       public async ValueTask DisposeAsync()
       {
-            // Remove the plugin workload registration (cancellation, §4.9) first — synchronously —
+            // Remove the plugin workload registration (cancellation) first — synchronously —
             // so a heartbeat racing teardown sees the registration gone.
             Interlocked.Exchange(ref _onDispose, null)?.Invoke();
 
@@ -334,7 +334,7 @@ public sealed class AgentSession : IAsyncDisposable
       /// <summary>Per-session chat grants.</summary>
       public ChatGrants Grants { get; } = new();
       /// <summary>Per-session tally of fully-approved write operations the session's
-      /// own agent has initiated. (§4.5 trigger 2; Concept §13: the user
+      /// own agent has initiated. (The user
       /// need not cross-reference the log.)</summary>
       public ApprovalTurnLedger ApprovalLoad { get; } = new();
 

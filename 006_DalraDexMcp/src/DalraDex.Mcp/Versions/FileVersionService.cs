@@ -8,10 +8,10 @@ using Microsoft.Extensions.Logging;
 namespace DalraDex.Mcp.Versions;
 
 /// <summary>
-/// Drives the bundled <c>oops</c> CLI (ADR 024, 455) — DalraDex's git-style
+/// Drives the bundled <c>oops</c> CLI — DalraDex's git-style
 /// version store for single files. It shells out rather than linking: <c>oops</c>
-/// is a Go binary, it is the canonical implementation (<c>docs/design/FILE-VERSIONING.md</c>
-/// §14), and subprocess-over-HTTP-JSON stays cheap at the volumes this store sees.
+/// is a Go binary, it is the canonical implementation (<c>docs/design/FILE-VERSIONING.md</c>),
+/// and subprocess-over-HTTP-JSON stays cheap at the volumes this store sees.
 ///
 /// <para>Every call passes <c>--json</c> and a <b>per-user</b> <c>--store</c>, so
 /// Filer never inherits a store discovered in an arbitrary working directory and
@@ -22,7 +22,7 @@ public sealed partial class FileVersionService
     /// <summary>
     /// Generous for a file that changed behind our back many times over: an
     /// inherited history is expanded for everyone, because no client can
-    /// reconstruct a delta chain from the middle (<c>FILE-VERSIONING.md</c> §5.3).
+    /// reconstruct a delta chain from the middle (<c>FILE-VERSIONING.md</c>).
     /// </summary>
     public static readonly TimeSpan CallTimeout = TimeSpan.FromSeconds(60);
 
@@ -38,18 +38,18 @@ public sealed partial class FileVersionService
     /// A folder's own version store — Filer's explicit root, never discovered.
     /// This must agree with <see cref="StoreForFile"/> below: the file tree's
     /// manual <c>POST /v1/files/versions</c> scopes to this, and a mismatch
-    /// silently minted a second, empty history (<c>FILER-HUB-5</c>).
+    /// silently minted a second, empty history.
     /// </summary>
     public static string StoreFor(string folder) => Path.Combine(folder, ".filer", "versions");
 
     /// <summary>
-    /// The store for <paramref name="filePath"/> — changed in <c>FILER-HUB-89</c>.
+    /// The store for <paramref name="filePath"/>.
     /// The file is saved into the repository whose <c>.filer/</c> the file itself
     /// belongs to, not one shared per <i>drive</i>: a project under
     /// <c>D:\work\git\oops\.filer</c> versions to <c>...\.filer\versions</c>, and
     /// a sibling under <c>D:\work\git\other\.filer</c> versions to its own. One
     /// drive-wide store had nothing to carry indexed history <i>across</i>, which
-    /// was FILER-HUB-7' — every server rescanned alone from zero.
+    /// meant every server rescanned alone from zero.
     /// <para>
     /// The walk runs <b>upward</b> from the file: the nearest ancestor holding a
     /// <c>.filer/</c> wins. That is <c>oops</c>' own rule and fs-store's
@@ -60,7 +60,7 @@ public sealed partial class FileVersionService
     /// <para>
     /// A file with no repository at all — <c>C:\Users\someone\Downloads\x.pdf</c> —
     /// and the marker must not be the <b>home</b> <c>.filer/</c>, which is the
-    /// agent profile feeding the capability surface (<c>DALRADEX-1405</c> §Bug 1),
+    /// agent profile feeding the capability surface,
     /// not a folder this user chose to watch. Those fall back to the per-user
     /// store, exactly as before, so an un-marked import is never filed away in a
     /// folder its owner did not know Filer was writing into.
@@ -103,7 +103,7 @@ public sealed partial class FileVersionService
 
     /// <summary>
     /// Whether the engine will answer — the installer normally ships it, but a
-    /// build without it must not fail outright (FILE-VERSIONING.md §3). Callers
+    /// build without it must not fail outright (FILE-VERSIONING.md). Callers
     /// that need history should check this and say so, not surface a bare error.
     /// </summary>
     public bool IsAvailable => _binary is not null;
@@ -172,7 +172,7 @@ public sealed partial class FileVersionService
     /// <summary>
     /// Same history, scoped to versions whose manifest meta contains every
     /// pair in <paramref name="where"/> — the generalization missing since
-    /// v0.11 (DALRADEX-1644). Like the overload above, an untracked path
+    /// v0.11. Like the overload above, an untracked path
     /// answers with an empty history.
     /// </summary>
     public async Task<IReadOnlyList<FileVersion>> HistoryAsync(string store, string path,
@@ -196,11 +196,11 @@ public sealed partial class FileVersionService
     }
 
     /// <summary>
-    /// Every path this store tracks (<c>oops files</c>, v0.11) — ADR 033: a
+    /// Every path this store tracks (<c>oops files</c>, v0.11) — a
     /// tracked file <i>is</i> a museum piece, including a source version a
     /// refinement has come to mirror, and the tree must know that once, not
     /// re-derive it per caller. One subprocess round-trip instead of one per
-    /// file (<c>DALRADEX-PERF</c>). Strict: throws <c>not_tracked</c>, so a
+    /// file. Strict: throws <c>not_tracked</c>, so a
     /// caller can tell "nothing here" from "no such store".
     /// </summary>
     public async Task<IReadOnlyList<VersionedFile>> FilesAsync(string store, CancellationToken ct = default)
@@ -296,7 +296,7 @@ public sealed partial class FileVersionService
         catch (OperationCanceledException ex) when (!ct.IsCancellationRequested)
         {
             // Named — not left to escape as a bare cancellation an endpoint
-            // swallows into an unexplained 502 (DALRADEX-1644).
+            // swallows into an unexplained 502.
             throw new FileVersionException(
                 "timeout",
                 $"File versioning did not answer within {CallTimeout.TotalSeconds:0} seconds.",
@@ -382,7 +382,7 @@ public sealed partial class FileVersionService
         [property: JsonPropertyName("code")] string Code,
         [property: JsonPropertyName("message")] string Message);
 
-    // FILE-VERSIONS-1 — a `versions` invocation failed for a reason other than
+    // A `versions` invocation failed for a reason other than
     // not_tracked. The engine's code and message are logged so the failure can
     // be diagnosed from the log instead of being reproduced by hand.
     [LoggerMessage(

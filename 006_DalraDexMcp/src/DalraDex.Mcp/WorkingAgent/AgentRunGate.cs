@@ -5,8 +5,8 @@ namespace DalraDex.Mcp.WorkingAgent;
 
 /// <summary>
 /// Single-flight gate in front of <see cref="WorkingAgentEngine"/>
-/// runs (refs #923): re-entrancy through the public concrete type is
-/// tolerated by the DI singleton promise (refs #906) but not
+/// runs: re-entrancy through the public concrete type is
+/// tolerated by the DI singleton promise but not
 /// desirable — a file change arriving while the agent is already
 /// running used to start a second concurrent run that raced the
 /// first. A per-agent gate queues the trigger behind the running one
@@ -14,7 +14,7 @@ namespace DalraDex.Mcp.WorkingAgent;
 /// state), so a queued trigger can safely be dropped if its agent was
 /// removed while it waited.
 ///
-/// Refs #1020: triggers that arrive while an agent RUNS are no longer
+/// Triggers that arrive while an agent RUNS are no longer
 /// dropped. <see cref="TryFoldIntoFollowUp"/> merges their file
 /// changes into a per-agent pending set (latest change per path
 /// winning, no screen multiplication); when the current run exits,
@@ -87,7 +87,7 @@ internal sealed partial class AgentRunGate
 
     /// <summary>
     /// True while <paramref name="agentId"/>'s run is in flight. Raced
-    /// lock-free by the watcher's context hook (refs #923); defaults
+    /// lock-free by the watcher's context hook; defaults
     /// to false for an agent that never ran. The snapshot is
     /// advisory: a context read between this check and the trigger
     /// reconciling with the gate is re-read by the queued run, which
@@ -110,7 +110,7 @@ internal sealed partial class AgentRunGate
     /// (Forget can arrive after waiters acquire — RunAsync callers
     /// still hold pointers).
     ///
-    /// Trade-off (refs #1020): a timeout here means the trigger was
+    /// Trade-off: a timeout here means the trigger was
     /// DROPPED, so its file changes are never folded into the
     /// pending follow-up — that loss is acceptable because a timeout
     /// implies an entrant holds the gate, and that entrant's own run
@@ -165,7 +165,7 @@ internal sealed partial class AgentRunGate
 
     /// <summary>
     /// Folds a trigger's file changes into the agent's pending
-    /// follow-up set when a run is in flight (refs #1020). Returns
+    /// follow-up set when a run is in flight. Returns
     /// false when no run is in flight — the caller dispatches its own
     /// run over <paramref name="changes"/> as usual.
     ///
@@ -205,7 +205,7 @@ internal sealed partial class AgentRunGate
         LogFileChangesMergedIntoFollowUp(
             logger, agentId, changes.Count, merged, batches);
 
-        // Exit-race net (review #1321 ADV-1): the lock-free IsRunning
+        // Exit-race net: the lock-free IsRunning
         // above can read "running" just as the run exits — the run will
         // then never dispatch the changeset this call lodges, and
         // without this check it would sit in _pending until something

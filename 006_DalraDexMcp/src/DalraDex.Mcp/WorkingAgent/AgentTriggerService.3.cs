@@ -14,7 +14,7 @@ namespace DalraDex.Mcp.WorkingAgent;
 ///
 /// Every agent run flows through <see cref="IWorkingAgentService.ExecuteAsync"/>,
 /// which is the single sink for <see cref="AgentExecutionEvent"/>s. This service
-/// supplies the self-heal recovery hook (PUB-2) and publishes each event it
+/// supplies the self-heal recovery hook and publishes each event it
 /// produces on the bus (which fans it out to per-agent and global subscribers).
 /// </summary>
 public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgentEventPublisher
@@ -52,7 +52,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     void IAgentEventPublisher.Publish(AgentExecutionEvent evt) => PublishEvent(evt);
 
     /// <summary>
-    /// HD-6 structured agent notification (FileChangeNotification AgentExecution contract).
+    /// Structured agent notification (FileChangeNotification AgentExecution contract).
     /// Published on the agent's event stream with <c>type=file_change_notify</c> and
     /// the populated structured fields.
     /// </summary>
@@ -94,7 +94,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     public IReadOnlyList<string> RunningAgentIds() => _eventBus.RunningAgentIds();
 
     /// <summary>
-    /// RESTORE-2: cancel every execution currently registered for
+    /// Cancel every execution currently registered for
     /// <paramref name="agentId"/> and release its run-gate slot.
     /// Returns the number of executions cancelled.
     /// </summary>
@@ -110,7 +110,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
 
     /// <summary>
     /// Agent-removal sink: complete every live stream registered for
-    /// <paramref name="agentId"/> AND cancel any HITL waits owned by that agent (PUB-4).
+    /// <paramref name="agentId"/> AND cancel any HITL waits owned by that agent.
     /// </summary>
     public void CloseAgentStreams(string agentId)
     {

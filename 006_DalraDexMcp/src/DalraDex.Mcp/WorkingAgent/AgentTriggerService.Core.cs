@@ -307,7 +307,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, SelfH
         var prompt = await BuildFileChangePrompt(agent, changes, ruleContext);
         var writeScope = WriteScopeFor(agent.FolderPath, localMatches, changes, expectedOutputs, itemRun, foreignPaths);
 
-        // Hand-off offers (A10): the folder's delegation targets the run may hand files to.
+        // Hand-off offers: the folder's delegation targets the run may hand files to.
         HandOffOffers.Window? offer = null;
         var targets = partition.DelegationEdges
             .Select(e => new HandOffOffers.Target(e.Match.Rule.Id, e.ResolvedTargetFolder,

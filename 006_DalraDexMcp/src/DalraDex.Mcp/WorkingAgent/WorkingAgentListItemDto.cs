@@ -5,21 +5,21 @@ using System.Linq;
 namespace DalraDex.Mcp.WorkingAgent;
 
 /// <summary>
-/// Wire DTO for the <c>dalradex://agents</c> resource's <c>agents[]</c> array
-/// (FR-001, FR-069, FR-072). Mirrors the design-doc shape at
-/// <c>.dalradex/design/012-working-agents.md</c> §4.1.
+/// Wire DTO for the <c>dalradex://agents</c> resource's <c>agents[]</c> array.
+/// Mirrors the design-doc shape at
+/// <c>.dalradex/design/012-working-agents.md</c>.
 /// </summary>
 /// <remarks>
 /// <para>
 /// Field naming is snake_case at the wire (matches the rest of the
-/// sidecar's JSON contract — see FR-057 walkthrough payload).
+/// sidecar's JSON contract).
 /// <see cref="TotalRuns"/> is serialised as <c>total_runs</c> and
-/// <see cref="LastTriggeredAt"/> as <c>last_triggered_at</c> per FR-001.
+/// <see cref="LastTriggeredAt"/> as <c>last_triggered_at</c>.
 /// </para>
 /// <para>
-/// <see cref="DisabledGuardRulesCount"/> carries the Option A summary —
+/// <see cref="DisabledGuardRulesCount"/> carries the summary —
 /// total <c>enabled: false</c> entries across this agent's
-/// <c>.dalradex.d/settings.json &gt; intentGuardRules</c> (FR-072). The
+/// <c>.dalradex.d/settings.json &gt; intentGuardRules</c>. The
 /// Settings UI's per-row badge consumes this summary; the full
 /// <c>dalradex://skills</c> per-rule breakdown is served by
 /// <c>dalradex_activate_agent</c> when a specific agent's instructions
@@ -28,7 +28,7 @@ namespace DalraDex.Mcp.WorkingAgent;
 /// <para>
 /// Defaults on <see cref="DisabledGuardRulesCount"/> /
 /// <see cref="FolderMissing"/> / <see cref="HasInstructions"/> exist so
-/// existing call sites that pre-date the FR-072 additions remain valid
+/// existing call sites that pre-date these additions remain valid
 /// without modification. Production code paths that compute these values
 /// pass them explicitly via the list resource's per-row scan
 /// (<see cref="GuardRuleLoader.CountDisabledRules"/>) and the watcher's
@@ -55,8 +55,8 @@ public sealed record WorkingAgentListItemDto(
 
 /// <summary>
 /// Sub-object disclosed on the list / state-changed shapes when a
-/// working agent's <c>SettingsPath</c> exists but is malformed
-/// (Constitution §VI.3 / §VIII.4 — GOV-006 disclosure). The user cannot
+/// working agent's <c>SettingsPath</c> exists but is malformed.
+/// The user cannot
 /// otherwise see WHY
 /// their agent's settings are being ignored: the dispatcher reverts to
 /// defaults (read path) and the settings command fails with
@@ -68,7 +68,7 @@ public sealed record WorkingAgentListItemDto(
 /// <remarks>
 /// <para>
 /// <b>Wire shape.</b> The outer error envelope code is the static
-/// <c>"settings_unreadable"</c> literal — the design's GOV-006 wire
+/// <c>"settings_unreadable"</c> literal — the design's wire
 /// contract. The <see cref="Code"/> computed property projects that
 /// same literal at the sub-object level so consumers can switch-case on
 /// one field across both surfaces (`WorkingAgentStateChangedEventArgs`
@@ -94,18 +94,18 @@ public sealed record AgentSettingsErrorDto(
     string Message)
 {
     /// <summary>
-    /// Projects the static <c>settings_unreadable</c> code (Constitution
-    /// §VII.1 wire-name). Stable across reads — the underlying
+    /// Projects the static <c>settings_unreadable</c> code (the
+    /// wire-name). Stable across reads — the underlying
     /// <see cref="Kind"/> distinguishes <c>"io"</c> from <c>"malformed"</c>.
     /// </summary>
     public string Code => "settings_unreadable";
 }
 
 /// <summary>
-/// Response DTO for <c>dalradex_activate_agent</c> (FR-002). The
+/// Response DTO for <c>dalradex_activate_agent</c>. The
 /// <see cref="RootAgentsMdCollision"/> flag is set by the tool when the
 /// workspace's root <c>AGENTS.md</c> would shadow the agent's own
-/// instructions (design-doc §15.5).
+/// instructions.
 /// </summary>
 public sealed record ActivateAgentResponseDto(
     string Id,

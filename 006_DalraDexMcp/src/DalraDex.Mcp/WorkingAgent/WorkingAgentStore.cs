@@ -144,22 +144,22 @@ CREATE INDEX IF NOT EXISTS idx_schedules_agent ON agent_schedules(agent_id);";
             ("warning", "TEXT"),
             ("failure_message", "TEXT"),
             ("warning_code", "TEXT"),
-            // STABLE-WATCHED-OUTCOME-001: WorkingAgentRunners outcome report
+            // WorkingAgentRunners outcome report
             ("files_written", "TEXT"),
             ("rerouted_from", "TEXT"),
             ("answered_by", "TEXT"),
-            // OUTBOUND-COMMS-001: the outbound tools a run actually ran (a JSON list of OutboundSend)
+            // The outbound tools a run actually ran (a JSON list of OutboundSend)
             ("sent", "TEXT"),
-            // FACT-VERIFICATION-001: the runner's grounding check (a JSON list of unverified spans)
+            // The runner's grounding check (a JSON list of unverified spans)
             ("fact_mismatches", "TEXT"),
         ]),
         ("agent_schedules",
         [
             ("prompt", "TEXT"),
-            // SCHEDULE-MISFIRE-1: how many scheduled runs a night of downtime would have fired
+            // How many scheduled runs a night of downtime would have fired
             ("missed_runs", "INTEGER NOT NULL DEFAULT 0"),
             ("missed_first_due_at", "TEXT"),
-            // SCHEDULE-BUILDER-UI-1B: the builder's unbuilt cards persist as origin=ui-builder schedules
+            // The builder's unbuilt cards persist as origin=ui-builder schedules
             ("origin", "TEXT"),
         ]),
     ];
@@ -369,7 +369,7 @@ WHERE id = @id;";
 
     /// <summary>
     /// Gets the raw value stored under a host-state key, or null when unset.
-    /// SCHEDULE-MISFIRE-1: the facts that must survive a restart, not the schedule rows.
+    /// The facts that must survive a restart, not the schedule rows.
     /// </summary>
     public async Task<string?> GetHostStateAsync(string key, CancellationToken ct = default)
     {

@@ -5,8 +5,8 @@ using FluxGuard.Core;
 namespace DalraDex.Security;
 
 /// <summary>
-/// Non-enforcing observability probe around the in-process <see cref="IFluxGuard"/> pipeline
-/// (HD-187). A trip is LOGGED ONLY — the wrapped agent call always proceeds. Raw classifier
+/// Non-enforcing observability probe around the in-process <see cref="IFluxGuard"/> pipeline.
+/// A trip is LOGGED ONLY — the wrapped agent call always proceeds. Raw classifier
 /// verdicts must NOT surface to the chat turn.
 ///
 /// Every failure mode — a FluxGuard-internal error, a vendor outage, or the wall-clock
@@ -16,7 +16,7 @@ namespace DalraDex.Security;
 /// </summary>
 public static class FluxGuardProbe
 {
-    /// <summary>The inspection budget (HD-187 acceptance criterion 2: "enable and bound").</summary>
+    /// <summary>The inspection budget.</summary>
     public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
 
     /// <summary>Hard cap on the text passed to the <i>tool_result</i> classifier. Every in-turn

@@ -6,8 +6,7 @@ using Microsoft.Extensions.Logging;
 namespace DalraDex.Rag.Services;
 
 /// <summary>
-/// Startup-time evaluator for embedding-identity drift
-/// (Path-of-clis §16.6, ISSUE-filer-20260622-0001 layer 1).
+/// Startup-time evaluator for embedding-identity drift.
 ///
 /// Runs once at host start (via
 /// <see cref="IHostedService.StartAsync"/>), reads the live embedder's

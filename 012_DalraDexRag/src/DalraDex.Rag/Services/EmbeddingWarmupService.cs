@@ -47,7 +47,7 @@ public sealed partial class EmbeddingWarmupService : IHostedService
         _logger = logger;
         _state = state;
         _lastGoodStore = lastGoodStore;
-        // ADR-013 / ISSUE-filer-20260717-0004: probe only; absent in
+        // Probe only; absent in
         // non-SQLite test contexts → load never skipped there (preserves
         // historical behavior for harnesses that resolve a live embedder).
         _contentProbe = contentProbe;
@@ -78,7 +78,7 @@ public sealed partial class EmbeddingWarmupService : IHostedService
                 return;
             }
 
-            // ADR-013: when the store has no indexed chunk rows there is nothing
+            // When the store has no indexed chunk rows there is nothing
             // to embed — emit SkippedNoContent and keep embedder load deferred to
             // the first memorize/search (the existing lazy path). No task fires,
             // so no RAM/GPU is held on a fresh empty store.

@@ -9,7 +9,7 @@ public static class MemorizeFailureCodes
     /// <summary>Code for a document rejected because it is encrypted or password-protected.</summary>
     public const string DocumentProtectedCode = "document_protected";
 
-    // The canonical encrypted-document reason token (FileFlux ADR-018, metadata contract v10).
+    // The canonical encrypted-document reason token (FileFlux metadata contract v10).
     private const string EncryptedToken = "extraction_failure_reason=encrypted_document";
 
     /// <summary>

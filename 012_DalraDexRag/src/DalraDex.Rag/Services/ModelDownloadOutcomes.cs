@@ -3,7 +3,7 @@ namespace DalraDex.Rag.Services;
 /// <summary>
 /// The <c>outcome</c> and <c>failure_class</c> strings of the <c>local_model.download_completed</c>
 /// ending row in DIAGNOSTICS.md ("Local model inventory and downloads"). `failure_class` is the
-/// bounded taxonomy ADR-026 decision 5 picked: no raw exception strings (filesystem paths,
+/// bounded taxonomy: no raw exception strings (filesystem paths,
 /// usernames) ever, and <c>other</c> keeps future causes representable — adding a cause later
 /// widens the vocabulary, never the row shape.
 /// </summary>

@@ -55,7 +55,7 @@ public sealed class ModelDownloadTracker
 
     /// <summary>
     /// The host declares the request's expected combined total before the download starts (the
-    /// PersistentState.CurrentBytes beyond-visible accounting, ADR-021 (host layer)). It is the
+    /// PersistentState.CurrentBytes beyond-visible accounting). It is the
     /// ending's total only when no progress event reported one.
     /// </summary>
     public void Expect(long? estimatedTotalBytes = null)
@@ -75,7 +75,7 @@ public sealed class ModelDownloadTracker
 
     /// <summary>
     /// Feeds one normalized LMSupply progress event. Only download events are accounted; their one
-    /// non-downloading phase (ProcessingFile, ADR-021 (LMSupply seam realized)) parks the declared
+    /// non-downloading phase (ProcessingFile) parks the declared
     /// Downloading state — extraction is not a download — without closing out the request, which a
     /// *later* Downloading event for the same file may still continue.
     /// </summary>
@@ -146,7 +146,7 @@ public sealed class ModelDownloadTracker
 
     /// <summary>
     /// Deliberate cancellations an ending row must not speak for — reset, reinstall, account
-    /// deletion (ADR-026 decision 6). The host wrapper slots this before <see cref="Close"/>; all
+    /// deletion. The host wrapper slots this before <see cref="Close"/>; all
     /// three leave the Diagnostics row store empty, so there is nothing to delete or purge.
     /// </summary>
     public void Abandon()

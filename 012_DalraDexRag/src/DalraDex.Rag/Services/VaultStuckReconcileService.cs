@@ -12,7 +12,7 @@ using Microsoft.Extensions.Options;
 namespace DalraDex.Rag.Services;
 
 /// <summary>
-/// VAULT-STUCK-1: keeps vault entries from being shown as processing indefinitely.
+/// Keeps vault entries from being shown as processing indefinitely.
 ///
 /// A host crash or deploy mid-processing leaves an entry orphaned at `Refined`. Two mechanisms:
 /// 1. Startup: once per host lifetime, before entering the loop, mark ALL Refined entries stale.
@@ -56,7 +56,7 @@ public sealed partial class VaultStuckReconcileService : BackgroundService
             LogReconcileFailed(ex);
         }
 
-        // VAULT-KEYWORD-REPAIR: after orphan reconciliation, before the steady-state loop.
+        // After orphan reconciliation, before the steady-state loop.
         // Failures are logged, not fatal — the host must still come up.
         try
         {
@@ -117,7 +117,7 @@ public sealed partial class VaultStuckReconcileService : BackgroundService
     }
 
     /// <summary>
-    /// Startup self-check (VAULT-KEYWORD-REPAIR): audit the vault's keyword and vector index legs and
+    /// Startup self-check: audit the vault's keyword and vector index legs and
     /// rebuild the keyword leg from the vector leg when entries hold different id sets.
     /// Returns null when the audit shows no drift.
     /// </summary>

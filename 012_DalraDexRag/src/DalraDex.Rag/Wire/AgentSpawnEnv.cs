@@ -38,8 +38,8 @@ public static class AgentSpawnEnv
 
     /// <summary>The effective action categories AUTO-APPROVED under the run's trust — the
     /// host resolves this from its own policy chain and forwards it so the agent's
-    /// sandbox can hide the model's hands on anything the policy would DENY (issue
-    /// #266). Comma-separated category names from
+    /// sandbox can hide the model's hands on anything the policy would DENY.
+    /// Comma-separated category names from
     /// <see cref="TrustActionCategories"/>; read only alongside
     /// <see cref="TrustConfirmActions"/> — itself sent on EVERY host spawn, so a set
     /// <see cref="TrustLevel"/> without it means an older host.</summary>
@@ -82,7 +82,7 @@ public static class AgentSpawnEnv
 
     /// <summary>The run's file-write budget per path: the pace declines the
     /// (n+1)-th write of one file within a run, so an iterative assembly
-    /// writes a file whole instead of rewriting it tail by tail (issue #613).
+    /// writes a file whole instead of rewriting it tail by tail.
     /// Unset or <c>0</c> disables the pace.</summary>
     public const string WriteRetryMax = "FILER_WRITE_RETRY_MAX";
 
@@ -108,10 +108,10 @@ public static class AgentSpawnEnv
 /// how, and writes the file once; the run reads this file verbatim. The run
 /// receives it as a PATH on its spawn environment and recomputes nothing it
 /// could read — the file is data, as <c>FILER_TRUST_AUTO_ACTIONS</c> is before
-/// it (issue #266). This is the filesystem-write scope's host-to-run handoff
-/// (issue #611); the run's <em>self</em>-writes stay behind the write-scope
+/// it. This is the filesystem-write scope's host-to-run handoff;
+/// the run's <em>self</em>-writes stay behind the write-scope
 /// dialog regardless, which this handoff does not widen to the run's own
-/// writes when disclosure is off (issue #595).
+/// writes when disclosure is off.
 ///
 /// JSON rather than env variables: the set is variable-length (every read root
 /// the host permits, plus one path per compose target) and file-System paths
@@ -126,24 +126,24 @@ public static class AgentSpawnEnv
 /// with double-check and GateGuard), but for a tree the person has
 /// already trusted there is nothing left to question: the run writes
 /// snugly without asking again.</param>
-/// <param name="Only">The run's <em>own</em> writes, upon disclosure failure
-/// (issue #595): when the host trusted nothing because disclosure could not
+/// <param name="Only">The run's <em>own</em> writes, upon disclosure failure:
+/// when the host trusted nothing because disclosure could not
 /// reach the person, a folder name pick scopes the run's self-write
-/// approvals to exactly its targets while reads disclose in full (id
-/// 2026-07-30T0044); without a pick the run writes under the standard dialog
-/// (id 2026-07-30T0042). Null leaves the run's self-writes on the dialog,
-/// the pre-#611 contract.</param>
+/// approvals to exactly its targets while reads disclose in full;
+/// without a pick the run writes under the standard dialog.
+/// Null leaves the run's self-writes on the dialog,
+/// the earlier contract.</param>
 /// <param name="Items">The standing novelty ledger behind
 /// <paramref name="Foreign"/>: the raw token each granted tree maps back to.
 /// Run-self writes (the cowork /assignment folder) append here host-side, so
 /// a mid-call ledger read resolves a persisted grant to its raw target and
-/// <c>list_commands</c> discloses it (issue #1777313) — the same file the
+/// <c>list_commands</c> discloses it — the same file the
 /// agent re-reads between tool calls, so the ledger never goes stale.</param>
 /// <param name="HandOffs">The run's standing hand-off targets
 /// (<see cref="RunHandOffTarget"/>): ACTIVE hand-offs the person put in the
 /// run's Journey menu, handed in as data on its opening prompt — and, under
 /// LM Host cowork's dynamic scope, granted as standing realized targets at
-/// spawn (issue #1777287). Empty opens the immediate-only default: the same
+/// spawn. Empty opens the immediate-only default: the same
 /// file with no targets is what spares a cowork child's dynamic ledger
 /// nothing but its own folder.
 /// </param>

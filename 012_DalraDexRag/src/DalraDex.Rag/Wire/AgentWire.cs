@@ -32,7 +32,7 @@ public static class TrustActionCategories
 /// the host forwards the resolved action lists on the spawn
 /// (<see cref="AgentSpawnEnv.TrustAutoActions"/> /
 /// <see cref="AgentSpawnEnv.TrustConfirmActions"/>), and the agent's own
-/// sandbox filters its tools against them (issue #266). Whatever tier the
+/// sandbox filters its tools against them. Whatever tier the
 /// host resolved is pass-through: the agent recomputes nothing it can read.
 /// When the host sends NO action lists (an older host sending only the tier)
 /// the agent falls back to this table, which carries exactly the lists

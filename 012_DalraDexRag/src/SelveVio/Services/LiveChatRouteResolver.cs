@@ -44,8 +44,8 @@ public readonly record struct ResolvedChatRoute(
 
 /// <summary>
 /// Resolves <see cref="ResolvedChatRoute"/> from Research's settings sidecar with a fallback to
-/// boot-time <see cref="FilerChatOptions"/>, per SelveVio#1856 (chat-assist half) and SelveVio#2594
-/// (Option C — capability roles). Used by chat assist (<see cref="Resolve()"/> — 'Chat from'
+/// boot-time <see cref="FilerChatOptions"/>.
+/// Used by chat assist (<see cref="Resolve()"/> — 'Chat from'
 /// governs the assistant ONLY) and the deeper-search planner (<see cref="Resolve(ModelRole)"/> with
 /// <see cref="ModelRole.Planner"/>) so a Settings → External providers save takes effect without
 /// rebuilding the index.
@@ -57,7 +57,7 @@ public readonly record struct ResolvedChatRoute(
 ///    <c>FilerRag:Chat</c> shape (with the per-role projection, for <see cref="Resolve(ModelRole)"/>),
 ///    use that — reprojected to an equivalent <see cref="ResolvedChatRoute"/>. Return it.
 /// 2. Otherwise fall back to the boot's projected <see cref="FilerChatOptions"/>. This preserves
-///    the pre-#1856 behaviour byte-for-byte when no ui-config exists at all.
+///    the earlier behaviour byte-for-byte when no ui-config exists at all.
 ///
 /// **Last-good on a corrupt/unreadable file.** A transient torn/partial file is possible: the host 
 /// normally writes <c>ui-config.json</c> atomically (temp + rename), but the gate and other out-of-band 
@@ -194,7 +194,7 @@ public sealed partial class LiveChatRouteResolver
                 return _cached.Value;
             }
 
-            // SelveVio#1962: a failed apply keeps serving LAST-GOOD, so the stamp gate alone could
+            // A failed apply keeps serving LAST-GOOD, so the stamp gate alone could
             // keep that last-good for the life of an unchanged file. While the retry window is
             // open (and this is the same failed stamp), stop short — no apply, no log, no
             // last-good overwrite — and serve the cache. A genuinely corrupt file pays the
@@ -216,7 +216,7 @@ public sealed partial class LiveChatRouteResolver
             {
                 var json = AtomicFile.ReadAllTextShared(_uiConfigPath);
                 var map = UiConfigMapper.Map(json, _getSecret);
-                // Option C: ONE lock-guarded read builds the whole snapshot. A role resolved between
+                // ONE lock-guarded read builds the whole snapshot. A role resolved between
                 // two reads of the file could otherwise mix values from two different saves.
                 var rolesMap = UiConfigMapper.MapRoles(json, _getSecret);
                 var rolesMapped = rolesMap.ToDictionary(static r => r.Key, r => FromMap(r.Value));
@@ -233,7 +233,7 @@ public sealed partial class LiveChatRouteResolver
                 // to the boot IsLocal default. Keep serving the last-good route and retry on the next
                 // change; only fall back to boot when we have nothing good to keep.
                 // Stamp the gate with the file we are NOT applying, so an unchanged failed file
-                // doesn't re-run the apply next call (SelveVio#1962) — the retry window above
+                // doesn't re-run the apply next call — the retry window above
                 // reopens it after RetryFailedApplyAfter.
                 var firstFailureForStamp = _lastApplyFailure is null || stamp != _failedStamp;
                 _lastApplyFailure = DescribeApplyFailure(ex);
@@ -255,12 +255,12 @@ public sealed partial class LiveChatRouteResolver
     }
 
     /// <summary>
-    /// Resolves the route for a specific <see cref="ModelRole"/> (Option C — SelveVio#2594). Same
+    /// Resolves the route for a specific <see cref="ModelRole"/>. Same
     /// file-stamp gate and last-good fallback as <see cref="Resolve()"/>; THE difference is the
     /// role-specific selection: the role's own route when the current snapshot holds one,
     /// otherwise the assistant's general route. A <see cref="ModelRole.Chat"/> call is
     /// byte-equivalent to <see cref="Resolve()"/> — assist behaviour is unchanged.
-    /// SelveVio#1962's stamped-retry talks through
+    /// The stamped-retry talks through
     /// <see cref="Resolve()"/> (the gate and the shared apply state); this method only SELECTS
     /// among the already-built snapshot.
     /// </summary>
@@ -270,7 +270,7 @@ public sealed partial class LiveChatRouteResolver
         {
             // The stamp gate, the failed-apply retry window, and the (re)build of BOTH snapshots
             // (general + per-role) all live in Resolve() — one code path, the same fallback chain
-            // the assistant uses (SelveVio#1962 keeps talking through it).
+            // the assistant uses (the stamped-retry keeps talking through it).
             var snapshot = Resolve();
             return role != ModelRole.Chat && _cachedRoles.TryGetValue(role, out var roleRoute)
                 ? roleRoute
@@ -278,13 +278,13 @@ public sealed partial class LiveChatRouteResolver
         }
     }
 
-    // -- Live-apply failure CLASSIFICATION (SelveVio#2012) ---------------------
+    // -- Live-apply failure CLASSIFICATION ---------------------
     // A live-apply failure must never INVENT a state (mislabelling an expired session as a reset) and
     // must never carry secret material into a log line or a user message. The exception TYPE is the
     // only thing every failure path shares and that is safe to describe: store/file text and headers
     // (AtomicFile, UiConfigMapper's InvalidDataException) can carry credential material for the very
     // values this live path reads out of secrets.bin. Key material itself (DPAPI key files on
-    // unprotected hosts, SelveVio#2009) is redacted one layer down, in
+    // unprotected hosts) is redacted one layer down, in
     // DesktopHost.Processes.ProviderSecretsCipher — that is the chokepoint every such Try*
     // decrypt-failure reason flows through, so describing only the error class here lets the
     // vocabulary GROW there with no change to this redaction boundary.
@@ -292,7 +292,7 @@ public sealed partial class LiveChatRouteResolver
     /// <summary>
     /// Describes a live-apply failure by exception TYPE only, for <see cref="LastApplyFailure"/> —
     /// never the exception message, which for these paths can carry secret material.
-    /// Malformed JSON is called out precisely (the #2000 investigation's readiness note on a broken
+    /// Malformed JSON is called out precisely (a readiness note on a broken
     /// settings file reading as "hosted &amp; key-locked"); a <see cref="InvalidDataException"/> from
     /// <see cref="UiConfigMapper"/> means a stored provider secret's custom headers could not be
     /// read, not that the file is invalid; a dead session is already a distinct warden-availability
@@ -309,7 +309,7 @@ public sealed partial class LiveChatRouteResolver
     /// <summary>
     /// Stable machine code for <see cref="LastApplyFailureCode"/> — the same exception-TYPE
     /// classification as <see cref="DescribeApplyFailure"/>. The vocabulary grows with the failure
-    /// cases the shape supports (SelveVio#2012).
+    /// cases the shape supports.
     /// </summary>
     internal static string ClassifyApplyFailure(Exception ex) => ex switch
     {

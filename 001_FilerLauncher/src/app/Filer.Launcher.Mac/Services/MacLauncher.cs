@@ -10,32 +10,31 @@ using Microsoft.Extensions.Logging;
 namespace Filer.Launcher.Services;
 
 /// <summary>
-/// The Mac launcher — read <c>app/docs/filerlauncher-detail-design.md</c>
-/// §2.1–§2.6, §5.3 and ADR-003.
+/// The Mac launcher — read <c>app/docs/filerlauncher-detail-design.md</c>.
 ///
 /// It runs from inside the application bundle
 /// (<c>Contents/Library/LoginItems/FilerLauncher.app</c>), so it:
 ///
 /// <list type="bullet">
 ///   <item>never spawns AppleScript / osascript (no <c>do shell script</c>,
-///     no <c>quit</c> AppleEvent, no chmod/xattr) — ADR-003;</item>
+///     no <c>quit</c> AppleEvent, no chmod/xattr);</item>
 ///   <item>stops the host gracefully through the supervisor and only kills
 ///     it on timeout;</item>
-///   <item>runs the host that ships in the bundle (DEC-220-019);</item>
+///   <item>runs the host that ships in the bundle;</item>
 ///   <item>applies an update by staging and verifying a new bundle and
-///     swapping the bundle itself (DEC-220-004), then keeps the new bundle on
+///     swapping the bundle itself, then keeps the new bundle on
 ///     trial until its host has run steadily, rolling back otherwise.</item>
 /// </list>
 ///
 /// The pipe handlers themselves (<c>status</c>, <c>restart-host</c>,
 /// <c>shutdown</c>) are the shared fragment: <see cref="ProcessSupervisor"/>,
 /// the Contract v2 messages and the <c>host:status</c>/<c>shutting-down</c>
-/// events are unchanged (F-220-003).
+/// events are unchanged.
 /// </summary>
 public static class MacLauncher
 {
     /// <summary>Discovery-file name under <c>$FILER_HOME/run/</c> — this PR's
-    /// implementation choice for §2.3 discovery; the host reads the same path
+    /// implementation choice for discovery; the host reads the same path
     /// (<see cref="Services.HostDiscovery.DiscoverLauncherPipe"/>).</summary>
     public const string DiscoveryFileName = "launcher.json";
 
@@ -45,16 +44,16 @@ public static class MacLauncher
     public static IBundleVerifier? BundleVerifier { get; set; }
 
     /// <summary>Where the launcher writes its discovery document for a
-    /// sandboxed host to find it (<c>~/.filer/run/launcher.json</c>, §2.3).</summary>
+    /// sandboxed host to find it (<c>~/.filer/run/launcher.json</c>).</summary>
     public static string DiscoveryPath(string filerDir) =>
         Path.Combine(filerDir, "run", DiscoveryFileName);
 
     /// <summary>The CoreFX UNIX-socket file for a <see cref="NamedPipeServerStream"/>
-    /// name: <c>&lt;TMPDIR&gt;CoreFxPipe_&lt;name&gt;</c> (DEC-220-004).</summary>
+    /// name: <c>&lt;TMPDIR&gt;CoreFxPipe_&lt;name&gt;</c>.</summary>
     public static string PipeSocketPath(string pipeName) =>
         Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + pipeName);
 
-    /// <summary>The discovery document (§2.3): the launcher's pid, the pipe's
+    /// <summary>The discovery document: the launcher's pid, the pipe's
     /// socket file and its own version. It carries no secret.</summary>
     public static string DiscoveryJson(int pid, string pipeSocket, string version)
     {
@@ -123,7 +122,7 @@ public static class MacLauncher
 
         var downloader = new ComponentDownloader(logger: loggerFactory.CreateLogger<ComponentDownloader>());
         var manifestUrl = opts["ManifestUrl"] ?? Models.UpdateManifest.DefaultUrl;
-        // DEC-220-015 P2 / R-220-004: a Mac launcher update ships inside a new
+        // A Mac launcher update ships inside a new
         // bundle, so a swap that went wrong is caught here. The latest failed
         // version is quarantined so the launcher does not re-stage and re-swap it
         // on every start while it waits for the next release.
@@ -136,8 +135,7 @@ public static class MacLauncher
             () => probation.FailedVersion());
 
         // A swap that stopped half way leaves the bundle absent — put the
-        // previous bundle back before anything else happens (§2.4 step 7,
-        // DEC-220-004 step e).
+        // previous bundle back before anything else happens.
         if (updater.RecoverIfInterrupted())
             logger.LogWarning("An interrupted bundle swap was recovered: the previous bundle is back");
 
@@ -180,7 +178,7 @@ public static class MacLauncher
             healthCheckFailureThreshold: Count(opts["HealthCheckFailureThreshold"], fallback: 3),
             steadyRunMs: 900_000)
         {
-            // The bundle's own host (DEC-220-019).
+            // The bundle's own host.
             HostExecutablePath = layout.HostExecutable,
             PluginRuntimeOverride = layout.PluginRuntime(File.Exists),
         };
@@ -235,7 +233,7 @@ public static class MacLauncher
         pipeServer.RegisterHandler("ui-ready", req =>
             Task.FromResult(new PipeResponse { Id = req.Id, Ok = true }));
 
-        // Contract v2 §2.6 — the UI process calls this immediately before
+        // The UI process calls this immediately before
         // exiting (DesktopHost.DesktopHostApp.OnExit). On a Mac the launcher is
         // not supervising the shell's window, so a close here means the whole
         // desktop app is going away; it does not relaunch the shell.
@@ -249,9 +247,9 @@ public static class MacLauncher
             return new PipeResponse { Id = req.Id, Ok = true };
         });
 
-        // Contract v2 §2.6 — same shutdown path, but without the UI having
+        // Same shutdown path, but without the UI having
         // counted itself closing first; the UI treats the launcher pipe closing as
-        // expected (Contract v2 §2.5, step 2).
+        // expected.
         pipeServer.RegisterHandler("shutdown", async req =>
         {
             logger.LogInformation("Shutdown requested via pipe");
@@ -260,7 +258,7 @@ public static class MacLauncher
             return new PipeResponse { Id = req.Id, Ok = true };
         });
 
-        // ---- Version / update surface (ADR-003; ADR-001 / DEC-220-019) ----
+        // ---- Version / update surface ----
         //
         // The whole bundle is the unit of update, so every component reports the
         // bundle's version and an update is offered as "app".
@@ -296,7 +294,7 @@ public static class MacLauncher
                     ? []
                     : [new UpdateInfo { Component = "app", From = layout.Version, To = offer.Version }],
                 Compatible = true,
-                // Contract v2 §2.2 — the launcher's own version, in every
+                // The launcher's own version, in every
                 // launcher-emitted response that carries availability.
                 Launcher = layout.Version,
             };
@@ -349,7 +347,7 @@ public static class MacLauncher
         });
 
         // apply-updates only stages the new bundle. restart-all swaps a staged
-        // bundle in, relaunches it and stops this launcher (DEC-220-004).
+        // bundle in, relaunches it and stops this launcher.
         pipeServer.RegisterHandler("restart-all", async req =>
         {
             if (!updater.HasStaged)
@@ -430,8 +428,8 @@ public static class MacLauncher
             shutdownCts.Cancel();
         };
 
-        // Login item launcher (DEC-220-020 P3). A Mac launcher update is a whole
-        // new bundle (DEC-220-015); registering the launcher as a login item lets
+        // Login item launcher. A Mac launcher update is a whole
+        // new bundle; registering the launcher as a login item lets
         // the new build start at the next login. It is synced once at startup and
         // again whenever the UI asks through "login-item".
         string? loginItemExe = Environment.ProcessPath;
@@ -451,8 +449,8 @@ public static class MacLauncher
         await pipeServer.StartAsync(shutdownCts.Token);
 
         // Discovery: written before the host is started so a sandboxed host
-        // that starts first finds it (§2.3). The pipe parameter is the
-        // CoreFX socket file a sandboxed client connects to (DEC-220-004).
+        // that starts first finds it. The pipe parameter is the
+        // CoreFX socket file a sandboxed client connects to.
         var discovery = DiscoveryPath(filerDir);
         WriteDiscovery(discovery, DiscoveryJson(
             Environment.ProcessId, PipeSocketPath(pipeName), layout.Version));
@@ -465,7 +463,7 @@ public static class MacLauncher
         logger.LogInformation("Filer.Launcher stopping");
 
         // The supervisor's graceful shutdown stops the host first and only kills
-        // on timeout (§2.4 step 2). Quit sends no AppleEvent (ADR-003).
+        // on timeout. Quit sends no AppleEvent.
         await hostGate.WaitAsync();
         await supervisor.StopHostAsync();
 

@@ -2,9 +2,9 @@ namespace DalraDex.Mcp.Endpoints;
 
 /// <summary>
 /// The local-route replies the chat ribbon speaks verbatim, one place: WebAPI's
-/// <c>LocalModelServerManager.cs</c> swallows every status but 202/503/400 (DEC-MFR02-003) into its own
+/// <c>LocalModelServerManager.cs</c> swallows every status but 202/503/400 into its own
 /// generic copy, and the local route's own sharper wording is this contract — GUI-side surfaces matching
-/// a message string must agree with WebAPI only on the status code (DEC-MFR16-006). Plain strings, no
+/// a message string must agree with WebAPI only on the status code. Plain strings, no
 /// LINQ: the NativeAOT trim walk must not meet either.
 /// </summary>
 internal static class LocalRouteMessages

@@ -14,7 +14,7 @@ namespace DalraDex.Mcp.WorkingAgent;
 /// </summary>
 public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgentEventPublisher
 {
-    /// <summary>Every name <b>another</b> parted rule fixes its output to (§4.2 gate, §4.7).</summary>
+    /// <summary>Every name <b>another</b> parted rule fixes its output to.</summary>
     private static List<string> ForeignTo(List<IReadOnlyList<string>> owned, int index)
     {
         var own = new HashSet<string>(owned[index], StringComparer.OrdinalIgnoreCase);
@@ -78,11 +78,11 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     /// <summary>
     /// <b>Whether the run writes as one output-bound item</b> — it was triggered by
     /// events, exactly one of them, there is at least one rule match, and the run
-    /// is either split one rule per part (<paramref name="splitPart"/>, S8) or a
+    /// is either split one rule per part (<paramref name="splitPart"/>) or a
     /// whole-folder run over exactly one item. A schedule, a manual run, an
     /// inbound, or an untemplated run never is one. A single event under a split
     /// part is an <b>item run</b> for that part <b>only</b> — its siblings in the
-    /// folder are not this part's item (WF-S8, S8-5, 15).
+    /// folder are not this part's item.
     /// </summary>
     internal static bool IsItemRun(
         IReadOnlyList<TriggerRuleMatch> activeMatches,
@@ -106,7 +106,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     }
 
     /// <summary>
-    /// <b>The write-restriction of an item-run</b> (§14, S1–S3, S8): the trigger
+    /// <b>The write-restriction of an item-run</b>: the trigger
     /// items and the expected outputs, as full paths, or <c>null</c> when the run
     /// writes freely — no output is expected, or a rule has no output template.
     /// </summary>
@@ -132,7 +132,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     }
 
     /// <summary>
-    /// The fixed output names of the folder's <b>other</b> rules (§14, S1–S4, S8):
+    /// The fixed output names of the folder's <b>other</b> rules:
     /// each output template that carries no tokens, as a full path in the folder.
     /// </summary>
     internal static IReadOnlyList<string> OtherRulesFixedOutputs(
@@ -151,7 +151,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     }
 
     /// <summary>
-    /// Folds the offered hand-offs (A10, §7.4) into a copy of the run's write-scope.
+    /// Folds the offered hand-offs into a copy of the run's write-scope.
     /// The scope is returned unchanged when nothing is offered.
     /// </summary>
     internal static RunWriteScope WithHandOffs(RunWriteScope scope, HandOffOffers.Window offer)
@@ -225,8 +225,8 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         IReadOnlyList<string> hand;
 
         // Delegation-only rule match, no prompt: a scheduled hand-off fixes no Goal —
-        // the rule names the Target Filer and what it asks (DOCS/05-delegation.md §7.4,
-        // DOCS/architecture.md § 18) — so it hands the hand-offs to the Targets and
+        // the rule names the Target Filer and what it asks (DOCS/05-delegation.md,
+        // DOCS/architecture.md) — so it hands the hand-offs to the Targets and
         // writes nothing locally. (With a prompt, the merged prompt above is an
         // instruction for this Filer's own run, as for a file event.)
         if (string.IsNullOrWhiteSpace(prompt) && HandsOffOnly(partition.LocalMatches, partition))
@@ -240,7 +240,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             ? BuildRuleContextSection(partition.LocalMatches, _pluginCapabilityIndex, _templateExpander, sched.TriggeredAt)
             : resolution.Context;
 
-        // WF-S5/backup §18: extract expected output paths from trigger templates.
+        // Extract expected output paths from trigger templates.
         var expectedOutputs = ExtractExpectedOutputPaths(
             partition.LocalMatches, _templateExpander, sched.TriggeredAt, agent.FolderPath, _logger);
 
@@ -252,7 +252,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             pinnedTools: RuleCapabilityTools.ForMatches(partition.LocalMatches, _pluginCapabilityIndex),
             runRole: AppBuildingRuns.RoleFor(partition.LocalMatches));
 
-        // Hand off (A10, §7.4): the schedule's own Rule matches Delegation Targets —
+        // Hand off: the schedule's own Rule matches Delegation Targets —
         // the schedule has nothing to wait for, so each hand-off leaves at once.
         if (partition.DelegationEdges.Count > 0)
         {
@@ -264,7 +264,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
 
     /// <summary>
     /// The status a schedule trigger run ends with, from its hand-offs' run
-    /// stages (A15, §7.3.2), decided by the first stage that did not complete:
+    /// stages, decided by the first stage that did not complete:
     /// never reported → unfulfilled; untriggerable → skipped; anything else →
     /// failed. All completed, or nothing handed off → completed.
     /// </summary>
@@ -289,7 +289,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     private Task HandleManualTriggerAsync(string agentId) => HandleManualTriggerAsync(agentId, DelegationChain.Empty);
 
     /// <summary>
-    /// Runs a Filer asked to run by another Filer's hand-off (A10): a targeted run,
+    /// Runs a Filer asked to run by another Filer's hand-off: a targeted run,
     /// not an automatic one — it renders this Filer's own Rules (including any
     /// Delegation Rule) with no goal of its own, and its `chain` rides the
     /// standing ledger.
@@ -324,7 +324,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
                 runRole: AppBuildingRuns.RoleFor(activeMatches));
         }
 
-        // Hand off (A10, §7.4): only a Filer's own manual run routes its hand-offs —
+        // Hand off: only a Filer's own manual run routes its hand-offs —
         // a delegated-in manual is the *receiving* end, and routing on from it is a
         // deliberate limitation of the first delegation slice.
         if (!chain.IsDelegatedChild && partition.DelegationEdges.Count > 0)
@@ -344,9 +344,9 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         => HandleInboundAsync(envelope, DelegationChain.Empty);
 
     /// <summary>
-    /// Inbound intake with a delegation chain (A10): a delegated-in message
+    /// Inbound intake with a delegation chain: a delegated-in message
     /// routes on from its receiver only by the receiver's own Rules, and a target
-    /// Filer that already handled the same message stamps a refusal (§8.1) rather
+    /// Filer that already handled the same message stamps a refusal rather
     /// than running.
     /// </summary>
     private async Task HandleInboundAsync(TriggerEnvelope.Inbound envelope, DelegationChain chain)
@@ -354,7 +354,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         var agent = await ResolveTriggerableAgentAsync(envelope.AgentId);
         if (agent == null) return;
 
-        // Duplicate suppression ("already processed → skip silently", §44/BL-6)
+        // Duplicate suppression ("already processed → skip silently")
         // proper: a (source plugin, message id) pair already recorded in the agent
         // thread means this message was already handled (bridge echo, self-post) —
         // consult the ledger before doing anything else, including recording again.
@@ -362,8 +362,8 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             agent.FolderPath, envelope.SourcePlugin, envelope.MessageId, _logger);
         if (alreadyProcessed)
         {
-            // Already handled (§8.1): this Filer runs nothing, so every Filer onto
-            // the folder (§7.3.2) reads the same "did not run" refusal.
+            // Already handled: this Filer runs nothing, so every Filer onto
+            // the folder reads the same "did not run" refusal.
             chain.Delegated?.NotStarted("The target folder had already handled this message.");
             LogInboundAlreadyProcessed(envelope.AgentId, envelope.SourcePlugin, envelope.MessageId);
             return;
@@ -378,9 +378,9 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         var activeMatches = chain.IsDelegatedChild ? resolution.Matches : partition.LocalMatches;
 
         // Store the inbound exactly once, here, so every run below finds it already
-        // in the thread — the prompt pins it (Q1), and a no-echo plugin (Telegram)
+        // in the thread — the prompt pins it, and a no-echo plugin (Telegram)
         // would otherwise render the operator's message only through that pin. The
-        // single thread write the Q6 contract requires (DOCS/prompting.md, inv. 16);
+        // single thread write the contract requires (DOCS/prompting.md);
         // the dispatcher no longer stores.
         await WriteInboundLedgerEntryAsync(
             envelope, chain, agent.Id,
@@ -392,17 +392,17 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         // hand-off instead (the file-change trigger's exact guard shape).
         if (!HandsOffOnly(activeMatches, partition))
         {
-            // Q14: carry to the prompt + invariants. Upstream provenance rides in the
+            // Carry to the prompt + invariants. Upstream provenance rides in the
             // envelope (SourcePlugin / SourceAddress), not in the thread.
             var ruleContext = activeMatches.Count > 0
                 ? BuildRuleContextSection(activeMatches, _pluginCapabilityIndex, _templateExpander, envelope.TriggeredAt)
                 : resolution.Context;
 
-            // Backup §18: iterate expected-output paths so inbound drops get the same
+            // Iterate expected-output paths so inbound drops get the same
             // "expected output vs generic manifest/DONE" prompt clause as watcher runs.
-            // DOCS/04-intake.md §6.6 (gate 1): the handler's disk enumeration is
+            // DOCS/04-intake.md (gate 1): the handler's disk enumeration is
             // skipped — an inbound names a message, not a file.
-            // --- WF-S5/backup §18: extract expected output paths from trigger templates.
+            // --- Extract expected output paths from trigger templates.
             var expectedOutputs = ExtractExpectedOutputPaths(
                 activeMatches, _templateExpander, envelope.TriggeredAt, agent.FolderPath, _logger);
 
@@ -420,7 +420,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
                 runRole: AppBuildingRuns.RoleFor(activeMatches));
         }
 
-        // Hand off (A10, §7.4): the message's run also matches this Filer's own
+        // Hand off: the message's run also matches this Filer's own
         // Delegation Rules — the same match, the same send, the same ledger;
         // routing on from a delegated-in message needs its receiver's own Rules
         // (depth 1 always adds).
@@ -456,10 +456,10 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     /// <param name="prompt">The prompt pair.</param>
     /// <param name="chain">The delegation chain of an agent-delegated run
     /// (<see cref="DelegationChain.Empty"/> for a native trigger) — its counters
-    /// override the agent's own standing ceilings for this run (DOCS/05-delegation.md §7.5.2).</param>
-    /// <param name="pinnedTools">The rules' declared capability tools (A25) to have
+    /// override the agent's own standing ceilings for this run (DOCS/05-delegation.md).</param>
+    /// <param name="pinnedTools">The rules' declared capability tools to have
     /// on hand from the start — merged over the agent's own pinned set for this run.</param>
-    /// <returns>The receipt-first batches the run reported complete (A10) — empty
+    /// <returns>The receipt-first batches the run reported complete — empty
     /// when the run resolves to no terminal status (timeout, gate wait, skip) or
     /// none completed; the delegated-run callers ignore it.</returns>
     private async Task<IReadOnlyList<string>> ExecuteAgentAsync(
@@ -484,7 +484,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             prompt = prompt with { Request = prompt.Request.TrimEnd() + Environment.NewLine + Environment.NewLine + task.PromptBlock() };
         }
 
-        // A worked Filer is reachable again (DOCS/05-delegation.md §7.3.2) — cancel
+        // A worked Filer is reachable again (DOCS/05-delegation.md) — cancel
         // any pending notify-timeout marker for this agent.
         if (_pendingNotifyTimeouts.TryRemove(agent.Id, out var pendingCts))
         {
@@ -509,7 +509,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
                 await _agentStore.UpdateExecutionAsync(execution);
                 return Array.Empty<string>();
 
-            // Removed while queued: no run to end any way at all (the A16 outcome map).
+            // Removed while queued: no run to end any way at all.
             case AgentRunGate.GateEntry.Removed:
                 // The narration cannot say "stopped by you" — nothing stopped it
                 execution.Status = AgentExecutionStatus.Cancelled;

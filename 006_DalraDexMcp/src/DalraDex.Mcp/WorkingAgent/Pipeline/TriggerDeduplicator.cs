@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 namespace DalraDex.Mcp.WorkingAgent.Pipeline;
 
 /// <summary>
-/// RP-5: dedups triggered evaluations so a single user save doesn't re-run the same rule
+/// Dedups triggered evaluations so a single user save doesn't re-run the same rule
 /// twice. Two layered guards:
 ///
 /// <list type="bullet">

@@ -15,7 +15,7 @@ namespace DalraDex.Mcp.WorkingAgent;
 public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgentEventPublisher
 {
     /// <summary>
-    /// One output a rule matched on disk must have — the expected side of the POST-RUN-OUTPUT-WATCH-1
+    /// One output a rule matched on disk must have — the expected side of the post-run output-watch
     /// comparison, with <c>{date}</c> already resolved against the trigger instant.
     /// </summary>
     internal readonly record struct ExpectedRuleOutput(

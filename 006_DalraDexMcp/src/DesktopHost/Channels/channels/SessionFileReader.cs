@@ -10,10 +10,10 @@ namespace DalraDex.Mcp.Endpoints;
 // A channel/workspace pane's transcripts and per-session working-dir sidecars live in that channel's
 // `sessions/` dir; transcripts are <sessionId>.jsonl so <sessionId>.meta.json is unambiguous. The meta records
 // the session's own workingPath (verified end-to-end: originating chat → sidecar → folder view) plus an optional
-// user-set `title` that overrides the first-message fallback (ISSUE-198).
+// user-set `title` that overrides the first-message fallback.
 internal static partial class SessionFileReader
 {
-    // ISSUE-193 — per-item skips: ONE unreadable session item (corrupt meta sidecar, transcript read error)
+    // Per-item skips: ONE unreadable session item (corrupt meta sidecar, transcript read error)
     // must never abort the whole scan and hide every other conversation in the pane. Each skip is logged
     // specifically rather than caught blanket.
     [LoggerMessage(Level = LogLevel.Warning, Message = "Session meta sidecar {Path} is unreadable — folder binding lost for this session (ISSUE-193).")]
@@ -22,9 +22,9 @@ internal static partial class SessionFileReader
     [LoggerMessage(Level = LogLevel.Warning, Message = "Session transcript {Path} could not be summarized — session omitted from the list (ISSUE-193).")]
     private static partial void LogSessionSummaryUnreadable(ILogger logger, string path, Exception ex);
 
-    // `PropertyNameCaseInsensitive` is illegal with source-gen JSON (KB-IH-8); snake_case names already make
+    // `PropertyNameCaseInsensitive` is illegal with source-gen JSON; snake_case names already make
     // lookup case-insensitive. UnsafeRelaxedJsonEscaping: working_path holds '&' (the dir picker's "New folder"
-    // path) and meta is an internal machine file (never served over HTTP — DC-179), so &/</>/' must round-trip
+    // path) and meta is an internal machine file (never served over HTTP), so &/</>/' must round-trip
     // raw, not as \u0026 etc.
     private static readonly JsonSerializerOptions TranscriptJsonOpts = new()
     {
@@ -74,7 +74,7 @@ internal static partial class SessionFileReader
         => IsPlainSessionId(sessionId) ? ParseSessionMeta(MetaPath(sessionsDir, sessionId), logger)?.Title : null;
 
     // Empty = no non-blank lines (missing or whitespace-only file): a transcript a session.create opened but
-    // no message body ever reached (ISSUE-205). ReadLinesShared* tolerates a live writer (DesktopHost.Files).
+    // no message body ever reached. ReadLinesShared* tolerates a live writer (DesktopHost.Files).
     public static bool IsTranscriptEmpty(string transcriptPath)
         => !ReadLinesSharedIfExists(transcriptPath).Any(l => !string.IsNullOrWhiteSpace(l));
 
@@ -95,7 +95,7 @@ internal static partial class SessionFileReader
         {
             // Genuinely unreadable (rare). channelFolderPath is the fallback, so a null return is safe — but this
             // folds into a channel-LEVEL snapshot list (GET /channels/sessions), so an unlogged swallow here was
-            // the ISSUE-193 blank channel list. Log specifically; callers without a logger keep old behavior.
+            // the blank channel list. Log specifically; callers without a logger keep old behavior.
             if (logger != null)
                 LogSessionMetaUnreadable(logger, path, ex);
             return null;
@@ -109,12 +109,12 @@ internal static partial class SessionFileReader
             .Where(f => !f.Contains(".execlog."))
             // `wa-` sessions are workspace-agent internals (the maintainer chat's first-message front door), not
             // userland conversations — keep them out of every pane's session list so the working session is the
-            // only entry; the file + "wa-" dir prefix stay ISSUE-307's hidden/preserved-on-reset path, untouched.
+            // only entry; the file + "wa-" dir prefix stay the hidden/preserved-on-reset path, untouched.
             .Where(f => !Path.GetFileName(f).StartsWith("wa-", StringComparison.OrdinalIgnoreCase))
             .Select(f => TryReadSummary(f, channelId, channelFolderPath, logger))
             .OfType<SessionSummaryDto>();
 
-    // Streams a .jsonl transcript's visible chat turns in order — user/assistant only (Finding 4: tool/system/
+    // Streams a .jsonl transcript's visible chat turns in order — user/assistant only (tool/system/
     // tool_result rows are execution detail the live SessionLoaded path never rendered either, so excluding
     // them keeps the snapshot equal to what the user actually saw). Assistant entries carry the per-message
     // `model` the session.message sink stamps; old user-only transcripts were written without a non-null model
@@ -186,7 +186,7 @@ internal static partial class SessionFileReader
         return null;
     }
 
-    // Delete every on-disk file for ONE session, across channels (ISSUE-162). Mirrors FindTranscriptAcrossChannels
+    // Delete every on-disk file for ONE session, across channels. Mirrors FindTranscriptAcrossChannels
     // (the session→channel mapping) but removes ALL <channels_base>/*/sessions/<sessionId>* artifacts plus a
     // <sessionId> subdirectory when present.
     // Best-effort: a file that can't be deleted (OS lock on a live writer) goes in Skipped rather than throwing, and
@@ -224,7 +224,7 @@ internal static partial class SessionFileReader
     }
 
     // Shared best-effort delete: absent-now counts as success (already gone); a transient handle/IO lock retries ONCE
-    // after a short delay (ISSUE-162); a persistent I/O or access error returns false (the caller surfaces
+    // after a short delay; a persistent I/O or access error returns false (the caller surfaces
     // it via Skipped).
     private static async Task<bool> TryDeleteAsync(Action delete)
     {
@@ -236,7 +236,7 @@ internal static partial class SessionFileReader
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
             }
-            // ISSUE-162 — delay only the transient-lock path; a not-found is never retried.
+            // Delay only the transient-lock path; a not-found is never retried.
             if (attempt >= 1) return false;
             await Task.Delay(75);
         }
@@ -262,7 +262,7 @@ internal static partial class SessionFileReader
             var name = meta?.Title;
             if (string.IsNullOrWhiteSpace(name))
             {
-                // ISSUE-198 fallback: a session without a user title is named from its first
+                // Fallback: a session without a user title is named from its first
                 // transcript line's content, truncated to 50 chars. Scan only until that first non-blank line — stopping
                 // early, so a long transcript is never fully read to name one session.
                 name = "New Chat";
@@ -285,7 +285,7 @@ internal static partial class SessionFileReader
         }
         catch (Exception ex)
         {
-            // ISSUE-193: a transcript that vanished or can't be read mid-enumeration must not abort the
+            // A transcript that vanished or can't be read mid-enumeration must not abort the
             // whole channel listing — skip it, visibly (the caller's null filter sees the null return).
             if (logger != null)
                 LogSessionSummaryUnreadable(logger, path, ex);

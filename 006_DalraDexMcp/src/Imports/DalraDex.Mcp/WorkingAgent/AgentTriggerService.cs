@@ -20,7 +20,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     /// a set of <see cref="TriggerRuleMatch"/> values that commit to specific rule ids and
     /// assert those rules' text appears in the rendered section.
     /// <para>
-    /// DI-1 / DS-5: when a matched rule specifies an <c>output_template</c> and a
+    /// When a matched rule specifies an <c>output_template</c> and a
     /// <see cref="IOutputTemplateExpander"/> is supplied, the section also names that rule's
     /// EXPANDED output path when the rule has exactly one matched file - the concrete turn-1
     /// answer to the firing surface's "What does Verify check? - The path on disk". The path
@@ -29,11 +29,11 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     /// Verify resolves - one shared contract, not a second composition. References the
     /// expander seam only and writes nothing.
     /// </para>
-    /// DI-1: a rule whose <c>output_template</c> expands to MORE than one path - one whose
+    /// A rule whose <c>output_template</c> expands to MORE than one path - one whose
     /// matched paths resolve to distinct expanded outputs: a per-file template over several
     /// photos, a per-page template over a multi-page capture - names EVERY expanded path,
     /// explicitly one for each matched file, so the agent owes one output per path rather
-    /// than only one of them (&#167;81 PR-8.5-LANE1 DI-1). The multi-line manifest takes the
+    /// than only one of them. The multi-line manifest takes the
     /// place of the single output-path line.
     /// </summary>
     internal static string BuildRuleContextSection(
@@ -66,11 +66,11 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
                 b.AppendLine(CultureInfo.InvariantCulture, $"- **Output template:** `{rule.OutputTemplate}`");
                 if (templateExpander is not null)
                 {
-                    // DI-1: expand EVERY matched path, not the first - a per-file or
+                    // Expand EVERY matched path, not the first - a per-file or
                     // per-page rule names one concrete output per matched path, and the
                     // agent must see each one ("an expanded output path per matched path -
-                    // never only the first", &#167;81 family, issue 115).
-                    // FE-1 (issue 127): expand against the SAME per-file context
+                    // never only the first").
+                    // Expand against the SAME per-file context
                     // ExtractExpectedOutputs resolves with - capture groups and the
                     // matched TriggerItem included - so the turn-1 named path is the path
                     // Verify resolves, byte for byte, on a rule whose OutputTemplate
@@ -120,11 +120,11 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     /// <summary>
     /// The per-rule <see cref="TemplateContext"/> for one match: the firing clock, the
     /// matched path, the capture groups, and the matched item (so <c>{item.*}</c> and
-    /// <c>{time}</c> resolve). FE-1 (issue 127) collapsed the two verbatim copies
+    /// <c>{time}</c> resolve). This collapsed the two verbatim copies
     /// <c>BuildRuleContextSection</c> and <c>ExtractExpectedOutputs</c> carried: the
-    /// DS-5 turn-1 named path and the RP-5 watch must resolve against the SAME context,
+    /// turn-1 named path and the watch must resolve against the SAME context,
     /// or the named path and the verified path diverge on any <c>{capture}</c> /
-    /// <c>{item.*}</c> token. Pure - no host state, no I/O (FE-14 discipline).
+    /// <c>{item.*}</c> token. Pure - no host state, no I/O.
     /// </summary>
     private static TemplateContext BuildPerRuleTemplateContext(
         TriggerRuleMatch match, DateTimeOffset firedAt)
@@ -173,26 +173,26 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             .ToList();
 
     /// <summary>
-    /// Every expanded rule output the firing names, as (match, output) pairs (DI-1).
+    /// Every expanded rule output the firing names, as (match, output) pairs.
     /// <see cref="ExtractExpectedOutputPaths"/> keeps only the outputs; the per-match
     /// lineage keeps the pairs.
     /// <para>
-    /// DI-1 / DS-5: the expander + disk-watch half of the turn-1 surface
+    /// The expander + disk-watch half of the turn-1 surface
     /// ("What must be true?" - the expanded-output + disk-predicate watch the system put in
     /// place). Every matched rule whose
     /// <see cref="CompiledRule.OutputTemplate"/> is set expands to the output path the
     /// agent owes this turn - ALL of the rule's expanded paths, never only the first: a
     /// rule whose single template expands to N distinct paths (per-file tokens over N
     /// matched paths) and a rule whose N matched paths each carry their own template
-    /// each owe all N (&#167;81 PR-8.5-LANE1 DI-1). One
+    /// each owe all N. One
     /// <see cref="ExpectedRuleOutput"/> is returned per (match path, expanded output) pair,
     /// in first-appearance order; per-file tokens expand through
-    /// <see cref="BuildPerRuleTemplateContext"/> (FE-1 #127) against the SAME matched path
-    /// the rule context above just named, so the RP-3e disk-predicate watch verifies EXACTLY
+    /// <see cref="BuildPerRuleTemplateContext"/> against the SAME matched path
+    /// the rule context above just named, so the disk-predicate watch verifies EXACTLY
     /// the paths the rule context told the agent to write - one shared expander, one match
     /// set, no read-path twin to drift from.
     /// </para>
-    /// VC-2 (&#167;81 PR-8.5-LANE1 DI-4, issue 79): an output template carrying a token
+    /// An output template carrying a token
     /// the runtime cannot expand (see <see cref="OutputTemplateTokens.Unresolved"/>)
     /// expands to NO watchable path - and is logged here rather than silently dropped.
     /// </summary>
@@ -206,7 +206,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     {
         if (templateExpander is null) return [];
         List<(TriggerRuleMatch, ExpectedRuleOutput)>? expected = null;
-        // WS-T4: the watch set is keyed by RULE and path. Distinct RULES matching one
+        // The watch set is keyed by RULE and path. Distinct RULES matching one
         // item that expand to the SAME resolved path are two independent watches and
         // both keep theirs.
         var seen = new HashSet<(string RuleId, string Path)>();
@@ -214,7 +214,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         {
             var rule = match.Rule;
             if (string.IsNullOrWhiteSpace(rule.OutputTemplate)) continue;
-            // FE-1 (issue 127), DI-1 (issue 78): expand against the CURRENT match's
+            // Expand against the CURRENT match's
             // context - the SAME path and capture groups the matched-rules prose above
             // just named - so the turn-1 named path, an each-matched-object per-item
             // template, and the watched path are one and the same, not a duplicate twist.
@@ -223,7 +223,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             var unresolved = OutputTemplateTokens.Unresolved(expanded);
             if (unresolved.Count > 0)
             {
-                // DI-4 / VC-2: an unexpandable token leaves no watchable path; it is
+                // An unexpandable token leaves no watchable path; it is
                 // logged rather than silently dropped.
                 if (logger is not null)
                     LogRuleOutputTemplateUnresolvable(
@@ -242,8 +242,8 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     }
 
     /// <summary>
-    /// Attach the turn's graph lineage to its delegation chain (W2-E GR-E). The expected
-    /// output paths are derived through the SAME expander the prose and the RP-3e watch
+    /// Attach the turn's graph lineage to its delegation chain. The expected
+    /// output paths are derived through the SAME expander the prose and the watch
     /// use (<see cref="BuildRuleContextSection(IReadOnlyList{TriggerRuleMatch}, PluginCapabilityIndex?, IOutputTemplateExpander?, DateTimeOffset?)"/>),
     /// so a graph edge can never name a different path than the instruction the agent was
     /// given. A turn with no active matches carries no lineage.
@@ -257,9 +257,9 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         DateTimeOffset firedAt)
     {
         if (activeMatches.Count == 0) return chain;
-        // Per match, not per rule (WS-T4): the source changes are carried through from
+        // Per match, not per rule: the source changes are carried through from
         // the event, so the pair keeps which item fed which output - the per-item
-        // lineage FE-1 R1 needs to compose a per-item proof row.
+        // lineage needed to compose a per-item proof row.
         var expectedOutputs = ExtractExpectedOutputs(
             activeMatches, _templateExpander, firedAt, agentFolderPath)
             .Select(x => (x.Match, x.Output.ResolvedPath)).ToList();
@@ -268,9 +268,9 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     }
 
     /// <summary>
-    /// RULE-LANE-2 / DS-3 (PR-8.5-LANE1 issue 78): a rule output template carries a token
-    /// the runtime cannot expand - no path is computable for it this turn, so no DS-2
-    /// record can form (RP-5 then credits the rule on completion alone, the declared
+    /// A rule output template carries a token
+    /// the runtime cannot expand - no path is computable for it this turn, so no
+    /// record can form (the dispatch ledger then credits the rule on completion alone, the declared
     /// fallback). Logged as a warning, not debug: the rule named a deliverable the system
     /// cannot see.
     /// </summary>
@@ -281,7 +281,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
         ILogger logger, string ruleId, string template, string tokens);
 
     /// <summary>
-    /// FE-13 (&#167;76 refinement, PR-8.5-LANE1 DS-3): the turn wrote the rule's expected
+    /// The turn wrote the rule's expected
     /// output path.
     /// </summary>
     [LoggerMessage(Level = LogLevel.Information,
@@ -289,7 +289,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     private partial void LogRuleOutputMatch(string ruleId, string agentId, string executionId, string expectedPath);
 
     /// <summary>
-    /// FE-13: the Mismatch case - the turn wrote no object at the rule's expected path;
+    /// The Mismatch case - the turn wrote no object at the rule's expected path;
     /// the paths it did write are named alongside.
     /// </summary>
     [LoggerMessage(Level = LogLevel.Warning,
@@ -297,7 +297,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     private partial void LogRuleOutputMismatch(string ruleId, string agentId, string executionId, string expectedPath, string actualWrites);
 
     /// <summary>
-    /// FE-13 (&#167;76 refinement, PR-8.5-LANE1 DS-3): the turn-complete hook. For each
+    /// The turn-complete hook. For each
     /// owed rule-expected path, log whether the turn wrote it (info) or not (warning) as ONE
     /// event naming the rule, the agent, the execution and the expected path.
     /// </summary>
@@ -339,12 +339,12 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
     }
 
     /// <summary>
-    /// Photo metadata operator-intent (FR-7 reader extension): the capture date, GPS
+    /// Photo metadata operator-intent: the capture date, GPS
     /// location, and camera model of a photo change, as directive lines. Empty for
     /// anything not a photo, for a deleted photo, and for a photo not yet on disk
     /// (a watcher Created event can beat the camera's final write). Best-effort by
     /// construction - one photo that cannot be parsed must not abort a directive
-    /// over many changes ("best effort; a clear answer" - MU-3.3), so every read
+    /// over many changes ("best effort; a clear answer"), so every read
     /// failure degrades to no facts for that file.
     /// </summary>
     internal static IEnumerable<string> PhotoFactLines(FileChangeInfo change)
@@ -360,7 +360,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             facts = PhotoProperties.Read(change.Path);
         }
         // MetadataExtractor wraps a truncated container, an intact-but-unsupported
-        // form, and inconsistent IFD pointers in one exception family. Intake MU-2.
+        // form, and inconsistent IFD pointers in one exception family.
         catch (Exception ex) when (
             ex is MetadataExtractor.ImageProcessingException
             or IOException
@@ -369,7 +369,7 @@ public sealed partial class AgentTriggerService : ITriggerEnvelopeHandler, IAgen
             return [];
         }
 
-        // MU-3.3 decision tree, honest form: the recorded capture date when present, the
+        // Decision tree, honest form: the recorded capture date when present, the
         // file's last-write fact when not - labelled with the basis it actually is (a
         // screenshot's real EXIF carries neither date tag).
         var lastWrite = File.GetLastWriteTime(change.Path);

@@ -17,7 +17,7 @@ public static partial class SessionEndpoints
     /// JSON options for the session endpoints. <see cref="FilerServerEventResolver"/> makes serialisation
     /// total: Filer's own wire events (references, model selection, title, addendum, local-model wait)
     /// are part of this wire format, and a bare <c>JsonSerializer.Serialize(evt)</c> on the abstract
-    /// <see cref="ServerEvent"/> cannot name their concrete types — every one of them failed with NotSupportedException (#1205).
+    /// <see cref="ServerEvent"/> cannot name their concrete types — every one of them failed with NotSupportedException.
     /// </summary>
     internal static readonly System.Text.Json.JsonSerializerOptions JsonOpts = new()
     {
@@ -91,7 +91,7 @@ public static partial class SessionEndpoints
             var sessionId = $"{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds():x}-{Guid.NewGuid().ToString("N")[..8]}";
             var channelId = dto?.ChannelId ?? resolver.Resolve(dto?.Path);
 
-            // #1121: resolve plugins from scope_root + user, pass to SW.
+            // Resolve plugins from scope_root + user, pass to SW.
             var created = await SpawnChatSessionAsync(
                 mgr, settingsLoader, loggerFactory,
                 sessionId, channelId, dto?.Path, "user_chat", ct);
@@ -113,7 +113,7 @@ public static partial class SessionEndpoints
             return Results.Json(new { sessionId, channelId }, JsonOpts);
         });
 
-        // #1354 — "is this session/project chat still alive?" Lets the caller
+        // "is this session/project chat still alive?" Lets the caller
         // re-attach across page refresh + desktop restart while the detached
         // SW process is still running.
         group.MapGet("{id}", (string id, AgentProcessManager mgr) =>
@@ -143,7 +143,7 @@ public static partial class SessionEndpoints
             if (session is null || session.State == AgentSessionState.Ended)
                 return Results.NotFound();
 
-            // #1351 (2): counted once, whatever the answer resolves to.
+            // Counted once, whatever the answer resolves to.
             var decision = !resp.Approved ? "denied"
                 : string.Equals(resp.Scope, "chat", StringComparison.OrdinalIgnoreCase) ? "approved_for_chat"
                 : "approved";
@@ -152,7 +152,7 @@ public static partial class SessionEndpoints
 
             ChatGrants.Grant? granted = null;
             string? refusal = null;
-            // Session scope (ADR-0036 Amendment §2): remembered for this chat only,
+            // Session scope: remembered for this chat only,
             // discarded with the session.
             if (resp.Approved && string.Equals(resp.Scope, "chat", StringComparison.OrdinalIgnoreCase))
                 session.Grants.TryGrant(
@@ -163,7 +163,7 @@ public static partial class SessionEndpoints
             return Results.Ok(new HitlAnswerResult(granted?.Category, granted?.Root, refusal, granted?.Shape));
         });
 
-        // The session's grants, for the chat card's access list (ADR-0036 Amendment §2).
+        // The session's grants, for the chat card's access list.
         group.MapGet("{id}/grants", (string id, AgentProcessManager mgr) =>
         {
             var session = mgr.Get(id);
@@ -187,7 +187,7 @@ public static partial class SessionEndpoints
         group.MapGet("{id}/undo", (string id, AgentProcessManager mgr, AppUndoService undo, CancellationToken ct)
             => SessionEndpoints.UndoPreviewAsync(mgr.Get(id), undo, ct));
 
-        // Backward switch, scoped to one App (ADR-0034 §4).
+        // Backward switch, scoped to one App.
         group.MapPost("{id}/undo", ([FromBody] AppUndoDto dto, string id,
             AgentProcessManager mgr, AppUndoService undo, CancellationToken ct)
             => SessionEndpoints.UndoApplyAsync(mgr.Get(id), dto, undo, ct));
@@ -225,7 +225,7 @@ public static partial class SessionEndpoints
         });
 
         // Single-session delete. Returns 204 on success.
-        // (#836): also deletes the on-disk session transcript AND
+        // Also deletes the on-disk session transcript AND
         // session-summary file so the delete is persistent (page refresh /
         // mcp restart no longer resurrects the chat).
         group.MapDelete("{id}", async (
@@ -241,7 +241,7 @@ public static partial class SessionEndpoints
             return Results.NoContent();
         });
 
-        // (#836): bulk delete. Body: { "ids": ["a", "b", ...] }.
+        // Bulk delete. Body: { "ids": ["a", "b", ...] }.
         // Used by the chat-history page's Clear Selected button + Select-All.
         group.MapDelete("bulk", async (
             HttpRequest request,
@@ -272,7 +272,7 @@ public static partial class SessionEndpoints
 
     /// <summary>
     /// Read-only precheck shared by <c>undo_preview</c> and the service that
-    /// applies it: no SW means nothing to put back (ADR-0034 §4.4).
+    /// applies it: no SW means nothing to put back.
     /// </summary>
     internal static async Task<IResult> UndoPreviewAsync(
         AgentSession? session, AppUndoService undo, CancellationToken ct)
@@ -297,7 +297,7 @@ public static partial class SessionEndpoints
     }
 
     /// <summary>
-    /// Applies the preview's own id to the agent the session is attached to (ADR-0034 §4.1).
+    /// Applies the preview's own id to the agent the session is attached to.
     /// </summary>
     internal static async Task<IResult> UndoApplyAsync(
         AgentSession? session, AppUndoDto dto, AppUndoService undo, CancellationToken ct)
@@ -319,7 +319,7 @@ public static partial class SessionEndpoints
             restored = outcome.Restored,
             removed = outcome.Removed,
             failed = outcome.Failed is { } f ? new { path = f.Path, code = f.Code, message = f.Message } : null,
-            // Pages this turn made that this agent no longer owns (ADR-0034 §4.3).
+            // Pages this turn made that this agent no longer owns.
             notReached = outcome.NotReached,
         });
     }
@@ -334,7 +334,7 @@ public static partial class SessionEndpoints
 
     /// <summary>
     /// Empties a stream whose turn was cancelled, so the client reads a clean
-    /// turn_end rather than the cancelled run's stale events (#1111). The wait is
+    /// turn_end rather than the cancelled run's stale events. The wait is
     /// bounded well inside the client's stream watchdog.
     /// </summary>
     private static async Task DrainUntilTurnEndAsync(AgentSession session, CancellationToken ct)
@@ -403,7 +403,7 @@ public static partial class SessionEndpoints
         "Send it again when Filer's folder tasks are done, or choose a cloud model in Settings > AI.";
 
     /// <summary>
-    /// What a turn's guard said, as the error event it ends the stream with (#813).
+    /// What a turn's guard said, as the error event it ends the stream with.
     /// </summary>
     internal static MelnoTro.Host.Protocol.ErrorEvent GuardStopEvent(
         ChatStreamGuard.Stop verdict, string? warmupMessage,
@@ -418,7 +418,7 @@ public static partial class SessionEndpoints
 
     /// <summary>
     /// What the turn's deadline tells the screen when one tool call ran past its
-    /// budget (ADR-0038 §6, #1254).
+    /// budget.
     /// </summary>
     internal static string ToolBudgetMessage(
         string? tool, Microsoft.Extensions.Logging.ILogger logger, string sessionId)
@@ -463,7 +463,7 @@ public static partial class SessionEndpoints
     }
 
     /// <summary>
-    /// Revives a session whose SW process has been reclaimed (#1354 lazy
+    /// Revives a session whose SW process has been reclaimed (lazy
     /// path). The session's transcript file still lives on disk under
     /// `{ChannelsBase}/{channelId}/sessions/{sessionId}.json` even when the
     /// process is gone — find it across channel directories, then go through
@@ -492,7 +492,7 @@ public static partial class SessionEndpoints
         {
             log.LogInformation("Reviving reclaimed session {SessionId} (channel={ChannelId}) — transcript found on disk", sessionId, channelId);
 
-            // #1121: resolve plugin scope_root + user_root so the lazy-
+            // Resolve plugin scope_root + user_root so the lazy-
             // revived SW inherits the same plugins as the original spawn.
             var revived = await SpawnChatSessionAsync(
                 mgr, settingsLoader, loggerFactory,
@@ -512,7 +512,7 @@ public static partial class SessionEndpoints
 
     /// <summary>
     /// One place a chat's SW is spawned, with the plugin scope a chat gets —
-    /// resolved once here rather than at every call site that starts one (#1121, ADR-0025).
+    /// resolved once here rather than at every call site that starts one.
     /// </summary>
     internal static async Task<AgentSession> SpawnChatSessionAsync(
         AgentProcessManager mgr,

@@ -9,7 +9,7 @@ namespace DalraDex.Mcp.WorkingAgent.CompiledRules;
 /// Reads a folder's compiled rules file from disk and caches the parsed form keyed
 /// on <c>LastWriteTimeUtc</c>. The cache is per-folder, so an edit by the
 /// Rule Compiler Agent invalidates only that folder's entry — it does not
-/// flush the rest of the container (HD-128).
+/// flush the rest of the container.
 /// </summary>
 public sealed partial class CompiledRulesReader
 {
@@ -35,7 +35,7 @@ public sealed partial class CompiledRulesReader
 	}
 
 	/// <summary>
-	/// Record that this folder has a table Automation could not read (FB-400).
+	/// Record that this folder has a table Automation could not read.
 	/// This is distinct from every other missing-outcome case: those mean the
 	/// folder is simply not compiled yet. <c>null</c> reports nothing, which is
 	/// how standalone callers and tests construct the reader.
@@ -58,7 +58,7 @@ public sealed partial class CompiledRulesReader
 	/// JSON, unreadable files, and structural validation failures (including
 	/// a schema version this build does not understand) also return
 	/// <c>null</c> and report TableUnreadable: Filer can see the table but
-	/// cannot use it, and (FB-400) saying so beats letting it fail silently.
+	/// cannot use it, and saying so beats letting it fail silently.
 	/// </summary>
 	public CompiledRulesDocument? TryLoad(string folderPath)
 	{
@@ -90,7 +90,7 @@ public sealed partial class CompiledRulesReader
 
 			if (doc.Rules is { } rules)
 			{
-				// HD-192: a trigger only uses its own kind's fields, so a
+				// A trigger only uses its own kind's fields, so a
 				// field that belongs to another kind is dropped and logged.
 				doc = doc with
 				{

@@ -64,7 +64,7 @@ public static class CompiledRulesValidator
 			errors.Add($"{prefix}.action is required");
 		}
 
-		// HD-316: absent = the dispatcher's action is the whole automation
+		// Absent = the dispatcher's action is the whole automation
 		// (today's behavior, and what every legacy table means). Present but
 		// blank is a shape no writer should produce — fail closed rather than
 		// silently treating it as absent.
@@ -119,7 +119,7 @@ public static class CompiledRulesValidator
 				}
 				else if (TriggerRuleMatcher.UnsupportedPatternSyntax(trigger.Pattern) is { } unsupportedSyntax)
 				{
-					// HD-454: the trigger dispatcher can't evaluate
+					// The trigger dispatcher can't evaluate
 					// these shapes. Treat this rule's table as invalid
 					// so Filer can't mark it active from a pattern that
 					// will never match.
@@ -137,7 +137,7 @@ public static class CompiledRulesValidator
 				return;
 		}
 
-		// HD-192: every recognized kind is also guarded against fields that
+		// Every recognized kind is also guarded against fields that
 		// belong to another kind.
 		foreach (var (field, ownerKind) in TriggerFields.Foreign(trigger))
 		{

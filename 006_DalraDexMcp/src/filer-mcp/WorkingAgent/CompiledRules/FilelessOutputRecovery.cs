@@ -4,14 +4,14 @@ using System.Text.RegularExpressions;
 namespace DalraDex.Mcp.WorkingAgent.CompiledRules;
 
 /// <summary>
-/// HD-446 follow-up (2026-06-16): a file-scoped table saved BEFORE the HD-447
+/// A file-scoped table saved BEFORE the
 /// resync guard can still be executing the silent, data-losing wrong-
 /// destination error — a rule whose destination names the source file's own
-/// name (<c>{name}.md</c> against a source line that names no file of its own,
-/// confirmed 2026-06-15) creates the folder and emits nothing with no signal
+/// name (<c>{name}.md</c> against a source line that names no file of its own)
+/// creates the folder and emits nothing with no signal
 /// at any layer. No re-save reaches it (the hash-exempt sync's whole contract
 /// is "the table on disk never changes for these rules"), and the guard
-/// allowlist ratchet (HD-396) forbids extending <c>HandWrittenTrackedAllowed</c>.
+/// allowlist ratchet forbids extending <c>HandWrittenTrackedAllowed</c>.
 /// So the repair lives here instead — the only write path with the compiled
 /// form already in hand, and the same loader-side shape as the type-coercion
 /// recovery next to it.
@@ -41,7 +41,7 @@ internal static partial class FilelessOutputRecovery
 	/// <summary>
 	/// The corrected compiled rules, or the input unchanged when no rule
 	/// needs it. <paramref name="agentsMarkdown"/> is the source instruction
-	/// read verbatim (HD-462 RuleSourceReader shape at the caller).
+	/// read verbatim (RuleSourceReader shape at the caller).
 	/// <paramref name="onRecovered"/> reports rule id, original destination,
 	/// corrected destination.
 	/// </summary>
@@ -105,7 +105,7 @@ internal static partial class FilelessOutputRecovery
 			return null;
 		}
 
-		// HD-389/HD-395 grammar: file names are letter/digit/./-/_ runs; backslash
+		// File names are letter/digit/./-/_ runs; backslash
 		// is both Path.GetFileName-equivalent-ish and how the instructions spell
 		// folder levels, so segments are taken at either separator first.
 		var names = (
@@ -139,7 +139,7 @@ internal static partial class FilelessOutputRecovery
 		return prefix + stripped;
 	}
 
-	/// <summary>Output folderRelativePath / fileName of HD-394's origin-relative set.</summary>
+	/// <summary>Output folderRelativePath / fileName of the origin-relative set.</summary>
 	private static (string prefix, string operand) Split(string template)
 	{
 		var normalized = template.Replace('\\', '/');

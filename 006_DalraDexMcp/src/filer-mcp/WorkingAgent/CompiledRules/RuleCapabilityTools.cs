@@ -3,22 +3,22 @@ using DalraDex.Mcp.Plugins;
 namespace DalraDex.Mcp.WorkingAgent.CompiledRules;
 
 /// <summary>
-/// HD-217 / HD-318: turns a rule's <see cref="CompiledRule.CapabilityRefs"/>
+/// Turns a rule's <see cref="CompiledRule.CapabilityRefs"/>
 /// into the concrete tools the Working Agent must subset its registry to
 /// before it acts.
 /// <para>
 /// Filer-native references (<c>stt</c>, <c>convert-audio</c>, <c>search</c>)
 /// are intentionally NOT plugins: they have no manifest, no vault grant, no
-/// install path — the compiler's Filer Capabilities list (HD-149) names only
-/// plugin refs (folder-rules-compiler §6). So they resolve through a static
+/// install path — the compiler's Filer Capabilities list names only
+/// plugin refs. So they resolve through a static
 /// map onto Filer's own built-in tool IDs, which are what the dispatcher's
 /// registry actually contains.
 /// </para>
 /// <para>
 /// Plugin refs resolve through the provides-index: every tool of every active
 /// plugin that advertises the capability. Declaring a capability in a manifest
-/// IS the contract by which a plugin exposes it to the Working Agent (HD-218
-/// reuses this path for the HD-212 conversion hook), so the whole plugin tool
+/// IS the contract by which a plugin exposes it to the Working Agent (the
+/// conversion hook reuses this path), so the whole plugin tool
 /// set is what gets allowed — not just the one tool that serves this rule.
 /// A capability no active plugin provides resolves to nothing, and the caller
 /// then drops the rule's claim entirely: a rule that cannot act at all must
@@ -70,8 +70,8 @@ internal static class RuleCapabilityTools
 		};
 
 	/// <summary>
-	/// Whether a built-in capability plausibly concerns the rule's files
-	/// (HD-318/HD-322). Decided from the pattern's leaf: a rule fits when any
+	/// Whether a built-in capability plausibly concerns the rule's files.
+	/// Decided from the pattern's leaf: a rule fits when any
 	/// of its extensions falls inside the domain. Any wildcard or a leafless
 	/// pattern fits.
 	/// </summary>
@@ -89,7 +89,7 @@ internal static class RuleCapabilityTools
 		}
 
 		// Braces expand: `{mp3,wav}` names two extensions, and the dispatcher
-		// grants on that pair — the authorization must agree (HD-341).
+		// grants on that pair — the authorization must agree.
 		var leaves = TriggerRuleMatcher.ExpandBraces(rule.Trigger.Pattern)
 			.Select(alt => alt[(alt.LastIndexOf('/') + 1)..])
 			.Select(leaf =>

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 namespace DalraDex.Mcp.Sessions;
 
 /// <summary>
-/// Deliberated auto-approval, folder tier (Concept §13.7, §13.8).
+/// Deliberated auto-approval, folder tier.
 /// A request the agent's own effective <c>trust</c> already authorizes — read through
 /// <see cref="WorkingAgentSettingsLoader"/>, the governing folder's settings, HOME
 /// out of the chain — slides through without a chat prompt. A request the settings do
@@ -44,7 +44,7 @@ public static class ChatFolderTier
       }
 
       /// <summary>
-      /// The covering predicate, shared with the HITL request handler (architecture v2 §5.1):
+      /// The covering predicate, shared with the HITL request handler:
       /// <c>true</c> when the governing folder's effective <c>trust</c> permits the category
       /// for every target. Every target must be absolute (otherwise the check short-circuits
       /// to the pending prompt); a move checks both its source and its target. The governing
@@ -144,7 +144,7 @@ public static class ChatFolderTier
             if (!ChatGrants.IsCommand(action, description) || string.IsNullOrEmpty(workingPath))
                   return false;
 
-            // v2 §5.3 — governance starts from the working path: its nearest governing
+            // Governance starts from the working path: its nearest governing
             // folder names the tree.
             var folder = GoverningFolder(workingPath, home);
             if (folder is null) return false;
@@ -173,7 +173,7 @@ public static class ChatFolderTier
       /// The settings authority's own walk rule: the nearest ancestor carrying a
       /// <c>.filer/settings.json</c> file governs, the folder itself when it has one — and the
       /// user's home folder never does. Both approval predicates consult this helper, so they
-      /// cannot disagree about which folder governs (Concept §13.9).
+      /// cannot disagree about which folder governs.
       /// </summary>
       private static string? GoverningFolder(string? start, string? home)
       {

@@ -5,7 +5,7 @@ namespace DalraDex.Mcp.Sessions;
 /// <summary>How MCP spawns agent processes.</summary>
 /// <remarks>
 /// Bound from the <c>AgentProcess</c> section. The default mirrors the
-/// pre-existing Phase 4a behavior — spawn <c>dotnet run --project DalraDex.Agent</c>
+/// pre-existing behavior — spawn <c>dotnet run --project DalraDex.Agent</c>
 /// with the host URL on the command line. Launchers and prod configurations
 /// override <see cref="ExecutablePath"/> with the path-resolver-chosen executable so
 /// MCP does not depend on a developer SDK on PATH.
@@ -36,7 +36,7 @@ public class AgentProcessOptions
 
       /// <summary>
       /// Path to spawn. Default <c>dotnet</c> (PATH lookup). Production launchers set
-      /// this to the path-resolver-resolved absolute path; Phase 9 packaging replaces
+      /// this to the path-resolver-resolved absolute path; packaging replaces
       /// it with the executable next to DalraDex.Mcp.
       /// </summary>
       [Required]
@@ -58,7 +58,7 @@ public class AgentProcessOptions
       /// <summary>
       /// How long a session may sit <see cref="AgentSessionState.Idle"/> before the sweep
       /// disposes it and releases its process. A session persists for its Space's lifetime
-      /// (architecture v2 §4.2) — parking between turns is the normal state, not a leak —
+      /// — parking between turns is the normal state, not a leak —
       /// this bounds how long one stays resident, the next continue finds it
       /// <see cref="AgentSessionState.Suspended"/> and <see cref="AgentProcessManager.ContinueAsync"/> resumes it.
       /// Set to <see cref="TimeSpan.Zero"/> to disable the sweep.

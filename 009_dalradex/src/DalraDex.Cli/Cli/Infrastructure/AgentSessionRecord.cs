@@ -6,7 +6,7 @@ using Microsoft.Extensions.AI;
 namespace DalraDex.Cli.Infrastructure;
 
 /// <summary>
-/// Durable per-turn record of the in-process IronHive agent (<i>HD-180</i> / <i>CP-045</i> Part A).
+/// Durable per-turn record of the in-process IronHive agent.
 ///
 /// This is an independent transcript append after each turn. Writes go through
 /// <c>ISessionManager</c>. Session CREATION is the handler's job; this type only appends the

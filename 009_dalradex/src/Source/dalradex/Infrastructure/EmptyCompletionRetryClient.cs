@@ -7,7 +7,7 @@ namespace DalraDex.Cli.Infrastructure;
 /// <summary>
 /// Retries a chat call once with reasoning turned <b>off</b> when the completion came back
 /// completely empty (no text, no tool call). Once an earlier round-trip has burned its budget,
-/// it keeps reasoning off for the rest of the turn — HD-122.
+/// it keeps reasoning off for the rest of the turn.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -21,7 +21,7 @@ namespace DalraDex.Cli.Infrastructure;
 /// <para>
 /// Two burn sources reach this client, both with the reasoning-only signature documented
 /// in <see cref="DalraDex.Agent.Turns.ReasoningBurnState"/>. In the first, the call's own
-/// completion came back empty with reasoning on (the original HD-122 case). In the second,
+/// completion came back empty with reasoning on (the original case). In the second,
 /// an earlier round-trip on the same turn was already marked as burned. In that case every
 /// following round-trip of the turn runs with reasoning off, so it does not burn its budget
 /// the same way.
@@ -70,7 +70,7 @@ internal sealed class EmptyCompletionRetryClient : DelegatingChatClient
         ChatOptions? options = null,
         CancellationToken cancellationToken = default)
     {
-        // HD-137: an earlier round-trip on this turn produced reasoning-only output.
+        // An earlier round-trip on this turn produced reasoning-only output.
         // Another reasoning-on round-trip would just burn its budget the same way,
         // so the redo runs cold and this one is not probed at all.
         ReasoningBurnState? turn = ReasoningBurnState.TryGet(options);
@@ -97,7 +97,7 @@ internal sealed class EmptyCompletionRetryClient : DelegatingChatClient
 
         // The empty completion marks the burn on the per-turn state from this probe alone.
         // Later round-trips of the turn then stay cold, whether or not anything else
-        // has wrapped the pipeline (HD-151).
+        // has wrapped the pipeline.
         ChatFinishReason? finishReason = response.FinishReason;
         turn?.MarkBurned(finishReason?.Value);
 
@@ -111,7 +111,7 @@ internal sealed class EmptyCompletionRetryClient : DelegatingChatClient
         ChatOptions? options = null,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        // HD-137: see GetResponseAsync.
+        // See GetResponseAsync.
         ReasoningBurnState? turn = ReasoningBurnState.TryGet(options);
         if (turn is not null && turn.Burned && !ReasoningAlreadyOff(options))
         {
@@ -144,7 +144,7 @@ internal sealed class EmptyCompletionRetryClient : DelegatingChatClient
             yield break;
         }
 
-        // The empty stream marks the burn on the per-turn state (HD-151); see GetResponseAsync.
+        // The empty stream marks the burn on the per-turn state; see GetResponseAsync.
         turn?.MarkBurned(finishReason);
 
         Log(finishReason);
@@ -155,7 +155,7 @@ internal sealed class EmptyCompletionRetryClient : DelegatingChatClient
         }
     }
 
-    /// <summary>Centralises the HD-137 kept-off log line.</summary>
+    /// <summary>Centralises the kept-off log line.</summary>
     private void LogKeptOff(ReasoningBurnState turn)
     {
         try

@@ -9,7 +9,7 @@ namespace DalraDex.Cli.Infrastructure;
 /// <summary>
 /// Converts the provider's raw failure into a one-line, user-appropriate message. The message
 /// carries NO HTTP status code, endpoint path, URL or provider JSON. All of these would be
-/// meaningless to a user who can't run curl against <c>127.0.0.1:8000</c> (HD-49).
+/// meaningless to a user who can't run curl against <c>127.0.0.1:8000</c>.
 /// </summary>
 /// <remarks>
 /// The full technical exception stays in the log file via <see cref="FilerExceptionLogger"/>. This
@@ -37,7 +37,7 @@ internal static class ErrorMessageSanitizer
         "The chat request failed. Try again in a moment; if it keeps failing, restart Filer.";
 
     /// <summary>
-    /// Returned when the provider ends its answer early — HD-173. This happens when the
+    /// Returned when the provider ends its answer early. This happens when the
     /// connection drops partway through, or when the stream can't be parsed as received.
     /// The message names the cause instead of the generic failure text.
     /// </summary>
@@ -54,7 +54,7 @@ internal static class ErrorMessageSanitizer
     {
         ArgumentNullException.ThrowIfNull(ex);
 
-        // Framework signals from the layer below (HD-135) each carry their own wording.
+        // Framework signals from the layer below each carry their own wording.
         // They are shown as stated rather than buried under the generic classification
         // the chain walk below would give them.
         FilerModelNotAvailableException? missingModel = FindInChain<FilerModelNotAvailableException>(ex);
@@ -63,7 +63,7 @@ internal static class ErrorMessageSanitizer
             return missingModel.Message;
         }
 
-        // Context overflow is a task-size problem, not a provider outage (HD-134). It gets
+        // Context overflow is a task-size problem, not a provider outage. It gets
         // its own sanitised message before any classification below.
         if (ContextOverflowFailure.Find(ex) is { } overflow)
         {
@@ -71,13 +71,13 @@ internal static class ErrorMessageSanitizer
         }
 
         // A local runtime failure keeps the library's own wording on purpose. That message
-        // already reads in the user's terms and tells them how to get further (HD-130).
+        // already reads in the user's terms and tells them how to get further.
         if (FindInChain<InferenceBackendException>(ex) is { } backend)
         {
             return backend.Message;
         }
 
-        // HD-151: a failure the local route could not recover from keeps the local-specific
+        // A failure the local route could not recover from keeps the local-specific
         // wording, because "reaching the AI provider's endpoint" is wrong for someone who
         // never left their machine.
         if (LocalRouteFailure.Find(ex) is { } localRoute)
@@ -85,9 +85,9 @@ internal static class ErrorMessageSanitizer
             return localRoute.Message;
         }
 
-        // HD-41: the model wrote its tool call as plain text, so the file was never opened.
+        // The model wrote its tool call as plain text, so the file was never opened.
         // This is checked before the generic classification so a task-shape failure isn't
-        // shown as an outage with an "Open Settings" suggestion (HD-94).
+        // shown as an outage with an "Open Settings" suggestion.
         if (FindInChain<LeakedToolCallMarkupException>(ex) is { } leaked)
         {
             return leaked.Message;
@@ -111,13 +111,13 @@ internal static class ErrorMessageSanitizer
     }
 
     /// <summary>
-    /// The answer-stage plan failure reason for a turn whose plan step failed (HD-94).
+    /// The answer-stage plan failure reason for a turn whose plan step failed.
     /// Returns <c>"leaked_tool_call_markup"</c> when the captured failure carries the runtime's
-    /// HD-41 shape. The review shows it under its own heading, so the user sees that the
+    /// leaked-tool-call shape. The review shows it under its own heading, so the user sees that the
     /// model never opened their file, not just that the answer is "incomplete".
     /// Returns <c>null</c> for every other cause. The returned strings are deliberately the
     /// same values as <see cref="CliAnswerFailure.PlanFailureReason"/> and the desktop
-    /// ExecutionOutcome's, so the three surfaces share one vocabulary (HD-43).
+    /// ExecutionOutcome's, so the three surfaces share one vocabulary.
     /// </summary>
     internal static string? AnswerStageFailureReason(Exception ex)
         => FindInChain<LeakedToolCallMarkupException>(ex) is not null
@@ -125,7 +125,7 @@ internal static class ErrorMessageSanitizer
             : null;
 
     /// <summary>
-    /// Whether the failure is the agent's step ceiling (HD-134). Every surface can then say
+    /// Whether the failure is the agent's step ceiling. Every surface can then say
     /// the one true thing: a limit this high means the task is the problem, and retrying or
     /// lowering the setting would not help.
     /// </summary>
@@ -139,7 +139,7 @@ internal static class ErrorMessageSanitizer
     private static ErrorClass Classify(Exception ex)
     {
         // An AggregateException shows up when an awaited task's failure is rethrown through
-        // .GetAwaiter().GetResult() or a provider fallback (HD-44 / HD-40). Exhausted fallbacks
+        // .GetAwaiter().GetResult() or a provider fallback. Exhausted fallbacks
         // are recognised from its message. A single leaf is classified on its own.
         if (ex is AggregateException aggregate)
         {
@@ -173,7 +173,7 @@ internal static class ErrorMessageSanitizer
                 case IronHive.Abstractions.Exceptions.ProviderResponseException
                     when step.InnerException is not (OperationCanceledException or HttpRequestException):
                     // A response cut off mid-answer arrives as one of these. So it is classified
-                    // as the interruption it reports, ABOVE the generic HTTP branch (HD-173).
+                    // as the interruption it reports, ABOVE the generic HTTP branch.
                     return ErrorClass.CutOff;
                 case System.Text.Json.JsonException:
                     return ErrorClass.MalformedJson;
@@ -184,7 +184,7 @@ internal static class ErrorMessageSanitizer
             // A truncated body can surface as a raw transport drop before the driver's own
             // wrapping runs. For example, LM Studio abandoning a generation mid-stream drops
             // the connection. Without this branch the user was told to "open Settings and use
-            // Test connection", which is true only for an endpoint outage (HD-173).
+            // Test connection", which is true only for an endpoint outage.
             if (DalraDex.Net.DroppedConnection.Is(step))
             {
                 return ErrorClass.CutOff;

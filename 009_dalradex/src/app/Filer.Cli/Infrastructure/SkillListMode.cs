@@ -22,7 +22,7 @@ namespace DalraDex.Cli.Infrastructure;
 /// </summary>
 internal static class SkillListMode
 {
-    /// <summary>スキル一覧モードを選ぶオプション（spec.md「CLI・呼び出し契約」節）。</summary>
+    /// <summary>スキル一覧モードを選ぶオプション。</summary>
     public const string Flag = "--list-skills";
 
     public const int ExitReplied = 0;
@@ -60,7 +60,7 @@ internal static class SkillListMode
         var result = SkillDiscovery.Discover(new SkillsConfig
         {
             Roots = request.Roots,
-            // Tolerant。読めない項目は黙って捨てず診断に上げる（FT-EXT-0002）。
+            // Tolerant。読めない項目は黙って捨てず診断に上げる。
             UnknownFields = UnknownFieldPolicy.Tolerant
         });
 

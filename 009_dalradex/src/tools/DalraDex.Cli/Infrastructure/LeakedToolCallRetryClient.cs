@@ -7,7 +7,7 @@ namespace DalraDex.Cli.Infrastructure;
 
 /// <summary>
 /// Catches tool-call markup at the top of the pipeline, before the agent's loop and event stream are
-/// committed. BUNDLED-CHAT-PROBE-1: when an answer is nothing but the dropped tool-call markup and
+/// committed. When an answer is nothing but the dropped tool-call markup and
 /// nothing else came out of it, the call is issued once more with reasoning off and no tools. The
 /// retry's answer is what the caller sees; a second markup-only answer is reported as an error rather
 /// than the raw markup. Per-call state - no singleton.

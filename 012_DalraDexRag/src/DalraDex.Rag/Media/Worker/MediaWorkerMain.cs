@@ -9,17 +9,15 @@ using Microsoft.Extensions.Logging;
 namespace DalraDex.Rag.Media.Worker;
 
 /// <summary>
-/// The body of the media-worker process (#6102 Phase 2 — isolation): the JSON-RPC method handlers
+/// The body of the media-worker process: the JSON-RPC method handlers
 /// wired onto the wire transport, a thin wrapper around the LMSupply Transcriber. One loaded model;
 /// a second load disposes the previous one first.
 ///
-/// <para>See #6106 and parent epic #6102.</para>
-///
 /// <para><b>Cooperative cancellation.</b> Each transcribe passes its own
 /// <see cref="CancellationToken"/> into <see cref="ITranscriberModel.TranscribeAsync"/>; the in-model
-/// cancellation checkpoints (between chunks / in VAD, #6104) surface it as a cancelled
+/// cancellation checkpoints (between chunks / in VAD) surface it as a cancelled
 /// <c>-32011</c> response. There is deliberately no hard kill here — a process kill is the host
-/// supervisor's policy decision (#6105), keeping process management out of this layer.</para>
+/// supervisor's policy decision, keeping process management out of this layer.</para>
 /// </summary>
 public sealed partial class MediaWorkerMain : IDisposable
 {
@@ -71,7 +69,7 @@ public sealed partial class MediaWorkerMain : IDisposable
     }
 
     /// <summary>
-    /// The host's in-band cancellation (#6107). The cancel reader task calls this directly — it must
+    /// The host's in-band cancellation. The cancel reader task calls this directly — it must
     /// NOT queue behind the transcribe it's supposed to cancel, which is the whole point of the
     /// out-of-band path. A cancel for an unknown <c>requestId</c> (the transcribe already finished, or
     /// the request never ran) is a no-op.
@@ -96,7 +94,7 @@ public sealed partial class MediaWorkerMain : IDisposable
         }
         else
         {
-            // The cancel beat the transcribe to the wire (#7016): remember it briefly so the
+            // The cancel beat the transcribe to the wire: remember it briefly so the
             // transcribe cancels the moment it registers.
             var now = DateTime.UtcNow;
             foreach (var stale in _cancelledBeforeStart.Where(e => now - e.Value > EarlyCancelMemory).Select(e => e.Key).ToList())
@@ -135,7 +133,7 @@ public sealed partial class MediaWorkerMain : IDisposable
                     ?? throw new JsonRpcException(JsonRpcError.InvalidParams,
                         $"{MediaWorkerProtocol.Transcribe} needs {{ path, wordTimestamps, diarize, requestId }}");
                 // The crash-containment test hook (MediaWorkerProtocol.IsFailFastSentinel): verify
-                // (#6103) drives a real crash against the worker instead of hoping for one in the
+                // drives a real crash against the worker instead of hoping for one in the
                 // ONNX runtime. FailFast exits with a non-zero code, so an unexpected exit in the
                 // logs means the isolation contract broke.
                 if (MediaWorkerProtocol.IsFailFastSentinel(p.Path))
@@ -154,9 +152,9 @@ public sealed partial class MediaWorkerMain : IDisposable
 
                 try
                 {
-                    // Adopt a cancel that beat the transcribe to the wire (#7016). Hooked BEFORE
+                    // Adopt a cancel that beat the transcribe to the wire. Hooked BEFORE
                     // TranscribeAsync begins its cooperative-cancellation checkpoints
-                    // (between chunks / in VAD, #6104), so the pre-cancelled token is observed at
+                    // (between chunks / in VAD), so the pre-cancelled token is observed at
                     // the first checkpoint. Without the hook the request hangs forever.
                     if (_cancelledBeforeStart.TryRemove(p.RequestId, out _))
                     {
@@ -200,7 +198,7 @@ public sealed partial class MediaWorkerMain : IDisposable
             await UnloadAsync().ConfigureAwait(false);
             var options = TranscriptionService.TranscriberOptionsFor(p);
             options.LogLevel = LMSupply.OrtLogLevel.Warning;
-            // The quantization hint (#6043/#6085) is re-applied on every (re)load: the policy lives in
+            // The quantization hint is re-applied on every (re)load: the policy lives in
             // the model repo catalog/metadata, not in this process.
             LogLoading(_logger, p.ModelId, TranscriptionService.ParseExecutionProvider(p.Provider)?.ToString() ?? nameof(ExecutionProvider.Auto));
             var model = await _loadModel(options, ct).ConfigureAwait(false);

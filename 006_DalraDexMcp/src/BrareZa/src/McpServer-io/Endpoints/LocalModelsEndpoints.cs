@@ -29,7 +29,7 @@ public static partial class LocalModelsEndpoints
     [LoggerMessage(Level = LogLevel.Error, Message = "Counting the prompt's tokens failed on {ModelId} — answered as a failed generation; the model stays loaded (a server that exited is replaced on its next call).")]
     private static partial void LogTokenCountFailed(ILogger logger, Exception ex, string modelId);
 
-    // ISSUE-183: make lazy auto-load observable in the log.
+    // Make lazy auto-load observable in the log.
     [LoggerMessage(Level = LogLevel.Information, Message = "No local model resident — lazy auto-loading {ModelId} for first chat message (ISSUE-183).")]
     private static partial void LogLazyAutoLoad(ILogger logger, string modelId);
 

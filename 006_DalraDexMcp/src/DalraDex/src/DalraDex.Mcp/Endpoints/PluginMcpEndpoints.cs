@@ -354,9 +354,9 @@ public static partial class PluginMcpEndpoints
 
     /// <summary>
     /// The outbound-send observation of a relayed call, when the runtime's
-    /// declaration (ADR 0042, carried in the tool's annotations) claims one
+    /// declaration (carried in the tool's annotations) claims one
     /// and the result admits one: an observed send through the connector
-    /// multiplexer (ADR 0035 — records against the session's workspace,
+    /// multiplexer (records against the session's workspace,
     /// silent no-op without one); the plugin still performs the send itself.
     /// No annotations, or `openWorldHint` false, is the explicit "none".
     /// </summary>
@@ -387,7 +387,7 @@ public static partial class PluginMcpEndpoints
     // Method/tool/channel only. Tool arguments are NEVER logged — a
     // plugin's arguments can carry raw source, case bundles or a child's
     // privacy-sensitive capture, and none of that belongs in the product
-    // logs (DEVELOPMENT §8.7).
+    // logs.
 
     [LoggerMessage(LogLevel.Debug, Message = "[plugin-mcp] {Method} channel={ChannelId}")]
     static partial void LogRequest(ILogger logger, string method, string channelId);

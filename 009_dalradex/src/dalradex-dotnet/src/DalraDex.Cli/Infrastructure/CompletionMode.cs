@@ -8,14 +8,14 @@ namespace DalraDex.Cli.Infrastructure;
 
 /// <summary>
 /// `--complete` mode — one stateless text completion, driven from the browser process's AI transport
-/// adapter over stdio (ADR-0014 decision 9). Reads a <see cref="CompletionRequest"/> from stdin, answers with
+/// adapter over stdio. Reads a <see cref="CompletionRequest"/> from stdin, answers with
 /// one or more <see cref="CompletionReply"/> lines on stdout, exits.
 /// </summary>
 /// <remarks>
 /// <para>
 /// No agent loop, no thread, no tools, no permission gate — the caller already decided a completion is
-/// wanted (ADR-0017 decisions 2 and 8). The CLI process boundary stays until the host-decoupling pass
-/// (ISSUE-1543) lands; this mode does not ride it.
+/// wanted. The CLI process boundary stays until the host-decoupling pass
+/// lands; this mode does not ride it.
 /// </para>
 /// </remarks>
 internal static class CompletionMode
@@ -80,7 +80,7 @@ internal static class CompletionMode
             request, provider.ProviderName, model, cancellationToken);
         var ms = (long)Stopwatch.GetElapsedTime(started).TotalMilliseconds;
 
-        // Stderr is an operational transcript (ADR-0011), never where completed work is filed.
+        // Stderr is an operational transcript, never where completed work is filed.
         await stderr.WriteLineAsync(
             $"[dalradex:complete] provider={provider.ProviderName} model={model ?? "(default)"} ms={ms} "
             + (reply.Ok ? $"outcome=ok chars={reply.Text?.Length ?? 0} rerouted={reply.Rerouted}"
@@ -105,7 +105,7 @@ internal static class CompletionMode
             var response = await client.GetResponseAsync(BuildMessages(request), BuildOptions(request), cancellationToken);
 
             // IronHive's fallback provider records the origin on the response, which is the only place
-            // that signal survives the call (ADR-0017 decision 6) — asking IModelFallbackSignal instead
+            // that signal survives the call — asking IModelFallbackSignal instead
             // would race this request against every other in-process caller.
             var rerouted = response.AdditionalProperties is { } props
                 && props.TryGetValue("filer.rerouted-from", out var from)

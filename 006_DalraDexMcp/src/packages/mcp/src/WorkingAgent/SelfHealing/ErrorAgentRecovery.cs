@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 namespace DalraDex.Mcp.WorkingAgent.SelfHealing;
 
 /// <summary>
-/// SH-3 — decides whether an agent stuck in <see cref="WorkingAgentStatus.Error"/> should be
+/// Decides whether an agent stuck in <see cref="WorkingAgentStatus.Error"/> should be
 /// auto-recovered: when self-healing is enabled and
 /// <see cref="SelfHealingSettings.ErrorRecoveryCooldownMinutes"/> have elapsed since its last
 /// trigger (or it has never been triggered), it is flipped back to

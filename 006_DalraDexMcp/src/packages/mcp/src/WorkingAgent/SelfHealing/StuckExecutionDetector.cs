@@ -1,7 +1,7 @@
 namespace DalraDex.Mcp.WorkingAgent.SelfHealing;
 
 /// <summary>
-/// SH-1 — identifies executions stuck in <see cref="AgentExecutionStatus.Running"/> past a
+/// Identifies executions stuck in <see cref="AgentExecutionStatus.Running"/> past a
 /// per-execution timeout threshold. Pure: no clock source, I/O, or store access — the caller
 /// supplies <c>now</c> explicitly, so the same input always yields the same output.
 /// </summary>

@@ -4,13 +4,13 @@ using System.Text;
 namespace DalraDex.Mcp.WorkingAgent.Templates;
 
 /// <summary>
-/// Default single-pass token runtime for the OA-V1-T outputTemplate language. Walks a template
+/// Default single-pass token runtime for the outputTemplate language. Walks a template
 /// string once, replaces each <c>{token}</c> it recognises, and passes anything else through
 /// verbatim. A token's value is a pure function of the <see cref="TemplateContext"/> — the
 /// expander itself holds no state and reads no clock or environment.
 /// </summary>
 /// <remarks>
-/// Recognised tokens (OA-V1-T §1, v1 MVP):
+/// Recognised tokens (v1 MVP):
 /// | token | value |
 /// | --- | --- |
 /// | <c>{name}</c> | <see cref="TemplateContext.TriggerFilePath"/> stem (file name minus extension); empty for a triggerless fire |
@@ -87,7 +87,7 @@ public sealed class DefaultOutputTemplateExpander : IOutputTemplateExpander
             }
 
             // 1-based capture group; an index past the rule's groups yields empty
-            // per OA-V1-T §1 (a missing group is not an error).
+            // (a missing group is not an error).
             if (index <= 0)
             {
                 return string.Empty;

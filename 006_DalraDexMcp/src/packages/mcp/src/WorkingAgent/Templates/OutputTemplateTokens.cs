@@ -1,14 +1,14 @@
 namespace DalraDex.Mcp.WorkingAgent.Templates;
 
 /// <summary>
-/// The canonical set of <c>outputTemplate</c> token names and the vetting helpers the OA-V9
+/// The canonical set of <c>outputTemplate</c> token names and the vetting helpers the
 /// test endpoint and editor save paths share — the single source of the accepted token
-/// list (OA-V1-T §1).
+/// list.
 /// </summary>
 public static class OutputTemplateTokens
 {
     /// <summary>
-    /// The recognised non-numeric token names, in the order OA-V1-T §1 lists them. The digit
+    /// The recognised non-numeric token names, in their canonical order. The digit
     /// family (<c>{1}</c>..<c>{n}</c>) is open-ended by capture-group count and recognised
     /// separately by <see cref="IsKnown"/>.
     /// </summary>
@@ -22,7 +22,7 @@ public static class OutputTemplateTokens
         "isoweek",
     ];
 
-    /// <summary><c>{name}</c>/<c>{ext}</c> synonyms the UI's outputTemplate hint prompts with — all OrdinalIgnoreCase (OA-V13 §4 Q1).</summary>
+    /// <summary><c>{name}</c>/<c>{ext}</c> synonyms the UI's outputTemplate hint prompts with — all OrdinalIgnoreCase.</summary>
     private static readonly Dictionary<string, string> NameSynonyms = new(StringComparer.OrdinalIgnoreCase)
     {
         ["basename"] = "name",
@@ -31,7 +31,7 @@ public static class OutputTemplateTokens
         ["stem"] = "name",
         ["filestem"] = "name",
         ["file_stem"] = "name",
-        // NAMING-CONSOLIDATION Q2(a): filename alias set — canonicalized to {name}.
+        // Filename alias set — canonicalized to {name}.
         ["filename"] = "name",
         ["file_name"] = "name",
         ["file-name"] = "name",
@@ -106,7 +106,7 @@ public static class OutputTemplateTokens
         return false;
     }
 
-    /// <summary>Every token in <paramref name="template"/> that is not recognised — the tokens the UI flags as an error tooltip (OA-V13 §4 Q1). Null/empty ⇒ empty.</summary>
+    /// <summary>Every token in <paramref name="template"/> that is not recognised — the tokens the UI flags as an error tooltip. Null/empty ⇒ empty.</summary>
     public static IReadOnlyList<string> Unresolved(string? template)
     {
         List<string>? unresolved = null;
@@ -121,7 +121,7 @@ public static class OutputTemplateTokens
     }
 
     /// <summary>
-    /// Request-time normalizer for outputTemplate (NAMING-CONSOLIDATION Q2(a)): an unrecognised
+    /// Request-time normalizer for outputTemplate: an unrecognised
     /// token in the known synonym family
     /// (<c>{basename}</c>/<c>{base_name}</c>/<c>{base-name}</c>/<c>{stem}</c>/<c>{filestem}</c>/
     /// <c>{file_stem}</c>/<c>{filename}</c>/<c>{file_name}</c>/<c>{file-name}</c>/<c>{file}</c> →

@@ -14,17 +14,17 @@ namespace DalraDex.Mcp.WorkingAgent.Templates;
 /// </param>
 /// <param name="TriggerFilePath">
 /// Absolute path of the file that triggered this fire. <c>null</c> for a schedule-only /
-/// triggerless fire (OA-V1-T §1) — every file token then resolves to empty string, not a
+/// triggerless fire — every file token then resolves to empty string, not a
 /// NullReferenceException.
 /// </param>
 /// <param name="CaptureGroups">
 /// Ordered capture groups 1..n of the <strong>trigger rule's</strong> regex against the file
 /// name/path (e.g. <c>^report_(\d+)$</c> against <c>report_7</c> → <c>{1}</c>="7"). Empty or
-/// <c>null</c> ⇒ every <c>{n}</c> token resolves to empty string (OA-V1-T §1: "a missing group is
+/// <c>null</c> ⇒ every <c>{n}</c> token resolves to empty string ("a missing group is
 /// not an error"). The expander only ever surfaces an individual index of this collection.
 /// </param>
 /// <param name="Item">
-/// The matched container's member-file name for <c>ForEach folder items</c> consumers (OA-V5);
+/// The matched container's member-file name for <c>ForEach folder items</c> consumers;
 /// when <c>null</c> or empty, <c>{item}</c> falls back to the trigger file stem, or empty for a
 /// triggerless fire.
 /// </param>

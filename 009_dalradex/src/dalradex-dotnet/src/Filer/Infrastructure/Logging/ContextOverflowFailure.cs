@@ -5,7 +5,7 @@ using LMSupply.Exceptions;
 namespace DalraDex.Cli.Infrastructure;
 
 /// <summary>
-/// The human-meaningful clauses of a context-window overflow (TEXT_COMPLETION ~§9, ~§11).
+/// The human-meaningful clauses of a context-window overflow.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -23,7 +23,7 @@ public sealed class SqlitePipelineLedger : IAsyncDisposable
     private readonly ILogger<SqlitePipelineLedger>? _logger;
     private bool _initialized;
 
-    // RP-12: ordered additive migration list. An existing .filer/ledger.sqlite keeps its table
+    // Ordered additive migration list. An existing .filer/ledger.sqlite keeps its table
     // but predates the columns added later; CREATE TABLE IF NOT EXISTS never adds a column, so an
     // append naming a missing one fails. Each (table, (column, colDefinition)[]) is added only when
     // absent. Add a new agent-visible column by appending here.
@@ -250,7 +250,7 @@ public sealed class SqlitePipelineLedger : IAsyncDisposable
         return entries;
     }
 
-    // ─── Idempotency check (RP-5) ────────────────────────────────────────────
+    // ─── Idempotency check ────────────────────────────────────────────
 
     public async Task<bool> HasProcessedAsync(
         string ruleId, string contentHash, CancellationToken ct = default)
@@ -271,10 +271,10 @@ public sealed class SqlitePipelineLedger : IAsyncDisposable
         return count > 0;
     }
 
-    // ─── Inbound idempotency (AGENT-CHANNEL-PIPELINE-1 Decision 4) ───────────
+    // ─── Inbound idempotency ───────────
 
     /// <summary>
-    /// Idempotency for inbound events (C-BP6): an inbound message with no local body exists on no
+    /// Idempotency for inbound events: an inbound message with no local body exists on no
     /// disk, so the path-keyed content-hash check can't apply. Dedup on the delivery key a channel
     /// knows is a stable watermark. "Already handled" means a committed Allow entry for this
     /// (source_plugin, message_id) — a re-poll of the same message is skipped; a distinct message
@@ -300,7 +300,7 @@ public sealed class SqlitePipelineLedger : IAsyncDisposable
         return count > 0;
     }
 
-    // ─── Stage lookup (Ex1) ──────────────────────────────────────────────────
+    // ─── Stage lookup ──────────────────────────────────────────────────
 
     /// <summary>
     /// Returns, per stage key, how many ledger entries the path has.
@@ -440,7 +440,7 @@ public sealed class LedgerEntry
     public long Id { get; init; }
     public required DateTimeOffset Timestamp { get; init; }
 
-    // Common fields (mirror RP-1 PipelineLedgerEntry)
+    // Common fields (mirror PipelineLedgerEntry)
     public string? AgentId { get; init; }
     public string? TriggerType { get; init; }
     public string? Path { get; init; }
@@ -458,20 +458,20 @@ public sealed class LedgerEntry
     public int? TrustLevel { get; init; }
     public bool? AutoApproved { get; init; }
 
-    // Inbound origin (CR-1-F2 / AGENT-CHANNEL-PIPELINE-1)
+    // Inbound origin
     public string? ChannelId { get; init; }
     public string? SourcePlugin { get; init; }
     public string? MessageId { get; init; }
 
-    // Model identity (LEDGER-MODEL-ID-1): provider = local | endpoint host; model_id = resident
+    // Model identity: provider = local | endpoint host; model_id = resident
     // local model or configured remote model. Nullable when the agent runs no model.
     public string? ModelProvider { get; init; }
     public string? ModelId { get; init; }
 
     /// <summary>
     /// Strategy γ: example-specific + custom fields stored as JSON.
-    /// Known keys: run_id, output_path (Ex2), topic_id (Ex3),
-    /// parent_agent_id, child_agent_id, task_id, result_status (Ex4).
+    /// Known keys: run_id, output_path, topic_id,
+    /// parent_agent_id, child_agent_id, task_id, result_status.
     /// </summary>
     public Dictionary<string, string> Metadata { get; init; } = new();
 }
