@@ -16,8 +16,8 @@ internal static class Programs
         Environment.SetEnvironmentVariable("DO_NOT_TRACK", null);
     }
 
-    public static string FilerHost => Built("006_DalraDexMcp", "filer-host");
-    public static string Dalradex => Built("009_dalradex", "dalradex");
+    public static string FilerHost => Built("DalraDex.Mcp", "filer-host");
+    public static string Dalradex => Built("DalraDex.Cli", "dalradex");
     public static string Oops => Built("stubs/Oops", "oops");
     public static string PluginRuntime => Built("stubs/PluginRuntime", "plugin-runtime");
 
