@@ -29,7 +29,7 @@ public static class FileLockHolders
             if (RmRegisterResources(session, (uint)files.Length, files, 0, null, 0, null) != 0)
                 return found;
 
-            uint needed = 0, count = 0, reasons = 0;
+            uint needed, count = 0, reasons = 0;
             if (RmGetList(session, out needed, ref count, null, ref reasons) != ErrorMoreData || needed == 0) return found;
 
             var info = new RmProcessInfo[needed];

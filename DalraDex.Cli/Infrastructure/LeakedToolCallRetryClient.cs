@@ -177,7 +177,7 @@ internal sealed class LeakedToolCallRetryClient : DelegatingChatClient
     internal static bool IsLeak(IEnumerable<AIContent> contents, string? droppedMarkup = null)
     {
         var text = new StringBuilder();
-        var (chars, calls) = Count(contents, text);
+        var (_, calls) = Count(contents, text);
         return calls == 0 && (droppedMarkup != null || LeakedToolCall.ContainsLeakedTemplate(text.ToString()));
     }
 
