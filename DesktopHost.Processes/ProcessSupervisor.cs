@@ -10,8 +10,8 @@ namespace DesktopHost.Processes;
 /// Keeps one child process going: starts it from <see cref="ProcessSupervisorOptions.Command" />,
 /// waits for it to report ready, restarts it under the <see cref="RestartPolicy" /> when it exits,
 /// fails readiness or stops answering its liveness probe, and stops it under the
-/// <see cref="StopPolicy" />. The child's standard streams are redirected: the ready callback
-/// owns stdin and stdout, the supervisor keeps the last stderr lines.
+/// <see cref="StopPolicy" />. The child's stdin and stderr are redirected, and its stdout when there
+/// is a ready callback: that callback owns stdin and stdout, the supervisor keeps the last stderr lines.
 /// </summary>
 public sealed partial class ProcessSupervisor : IAsyncDisposable
 {
