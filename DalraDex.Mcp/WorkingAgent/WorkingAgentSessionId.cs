@@ -11,11 +11,14 @@ internal static class WorkingAgentSessionId
 
     /// <summary>A fresh id per session.</summary>
     public static string Create(string agentId, DateTimeOffset now) =>
-        $"{Prefix}{agentId[..Math.Min(agentId.Length, AgentIdPrefixLength)]}-{now.ToUnixTimeMilliseconds():x}";
+        $"{Prefix}{AgentPart(agentId)}-{now.ToUnixTimeMilliseconds():x}";
 
     /// <summary>True when <paramref name="sessionId"/> is one this process minted for
     /// <paramref name="agentId"/>.</summary>
     public static bool IsOwnedBy(string? sessionId, string agentId) =>
         sessionId is not null
-        && sessionId.StartsWith(Prefix + agentId[..Math.Min(agentId.Length, AgentIdPrefixLength)] + "-", StringComparison.Ordinal);
+        && sessionId.StartsWith(Prefix + AgentPart(agentId) + "-", StringComparison.Ordinal);
+
+    // The first characters of the agent id that a session id carries; Create and IsOwnedBy must agree on them.
+    private static string AgentPart(string agentId) => agentId[..Math.Min(agentId.Length, AgentIdPrefixLength)];
 }

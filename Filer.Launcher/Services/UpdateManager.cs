@@ -366,6 +366,11 @@ public sealed class UpdateManager
     internal const string PendingSetFileName = "set.txt";
     internal const string StagingMarkFileName = "set.staging";
 
+    /// <summary>The components a promotion list (set.txt) names, or null when there is none.</summary>
+    private static string[]? ReadListedSet(string setFile) => File.Exists(setFile)
+        ? File.ReadAllLines(setFile).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray()
+        : null;
+
     /// <summary>The components of the running session, in promotion order.</summary>
     internal static readonly string[] SessionComponents = ["host", "ai", "ui"];
 
@@ -616,9 +621,7 @@ public sealed class UpdateManager
         // Read the promotion list set.txt records — recorded once the whole set finished
         // downloading, so a drain never commits only the part of a set that already exists.
         var setFile = Path.Combine(pendingDir, PendingSetFileName);
-        var listed = File.Exists(setFile)
-            ? File.ReadAllLines(setFile).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray()
-            : null;
+        var listed = ReadListedSet(setFile);
 
         // A listed set is promoted ONLY complete: a missing file is a torn drain
         // or an interrupted copy-up, so applying the rest would commit a partial set and lose
@@ -969,8 +972,7 @@ public sealed class UpdateManager
         // A set still staging, or a listed set with more than the ui, is promoted only as a set.
         if (File.Exists(Path.Combine(pendingDir, StagingMarkFileName)))
             return UiRecoveryOutcome.NotNeeded;
-        var setFile = Path.Combine(pendingDir, PendingSetFileName);
-        if (File.Exists(setFile) && File.ReadAllLines(setFile).Any(l => l.Trim().Length > 0 && l.Trim() != "ui"))
+        if (ReadListedSet(Path.Combine(pendingDir, PendingSetFileName)) is { } listed && listed.Any(c => c != "ui"))
             return UiRecoveryOutcome.NotNeeded;
 
         var versionFile = Path.Combine(pendingDir, "ui.version");
