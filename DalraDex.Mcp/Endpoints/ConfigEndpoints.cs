@@ -225,8 +225,8 @@ public static class ConfigEndpoints
             void SetOrRemoveHeaders(Dictionary<string, string>? headers, string section,
                                     string key, string? origin, string label)
             {
-                if (headers is null) return; // unchanged
-                SetOrRemove(headers.Count == 0 ? "" : System.Text.Json.JsonSerializer.Serialize(headers),
+                if (headers is null || headers.Count == 0) return; // unchanged
+                SetOrRemove(System.Text.Json.JsonSerializer.Serialize(headers),
                     section, key, origin, label);
             }
 

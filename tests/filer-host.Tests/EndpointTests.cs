@@ -126,6 +126,24 @@ public sealed class EndpointTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Saved_provider_secrets_stay_when_a_later_save_sends_no_key_and_an_empty_header_map()
+    {
+        var name = "team-" + Guid.NewGuid().ToString("N");
+        var address = new { providers = new[] { new { name, endpoint = "http://127.0.0.1:1234" } } };
+        async Task<JsonNode> SaveAsync(object provider)
+        {
+            Assert.True((bool)(await Json(await _user.PutAsJsonAsync("/api/config/secrets", new { providers = new[] { provider } })))["updated"]!);
+            return await Json(await _user.PostAsJsonAsync("/api/config/secrets/status", address));
+        }
+
+        await SaveAsync(new { name, apiKey = "k1", headers = new Dictionary<string, string> { ["X-Team"] = "filer" }, endpoint = "http://127.0.0.1:1234" });
+        var status = await SaveAsync(new { name, headers = new Dictionary<string, string>(), endpoint = "http://127.0.0.1:1234" });
+
+        Assert.True((bool)status["chatApiKeysSaved"]![name]!);
+        Assert.True((bool)status["chatHeadersSaved"]![name]!);
+    }
+
+    [Fact]
     public async Task Explorer_creates_moves_lists_probes_and_previews_and_refuses_a_folder_moved_into_itself()
     {
         var root = Programs.NewFolder();
