@@ -68,7 +68,7 @@ public sealed partial class StaleReindexService : Microsoft.Extensions.Hosting.B
             var vaultService = scope.ServiceProvider.GetRequiredService<FilerVaultService>();
 
             var staleEntries = await vault.ListAsync(ProcessingStage.Active, stoppingToken);
-            var activeStale = staleEntries.ToList();
+            var activeStale = staleEntries.Where(e => e.SyncStatus == SyncStatus.Stale).ToList();
 
             if (activeStale.Count == 0)
             {

@@ -1,5 +1,8 @@
 using DalraDex.Rag.Services;
+using FluxFeed.Domain.Enums;
+using FluxFeed.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace DalraDex.Rag.Tests;
 
@@ -76,6 +79,26 @@ public sealed class RagJobTests
 
         var changed = Assert.Single(results);
         Assert.Equal((apples, "changed"), (changed.SourcePath, changed.Status));
+    }
+
+    [Fact]
+    public async Task On_start_only_the_entries_marked_stale_are_memorized_again()
+    {
+        var (host, apples, rockets, _) = await MemorizedAsync();
+        await using var _ = host;
+        using var scope = host.Services.CreateScope();
+        var vault = scope.ServiceProvider.GetRequiredService<IVault>();
+        var stale = (await vault.GetAsync(rockets))!;
+        stale.MarkStale();
+        stale.SaveMetadata();
+        var applesProcessed = (await vault.GetAsync(apples))!.LastProcessedAt;
+
+        var service = new StaleReindexService(host.Services, NullLogger<StaleReindexService>.Instance, TimeSpan.Zero);
+        await service.StartAsync(default);
+        await service.ExecuteTask!;
+
+        Assert.Equal(SyncStatus.Synced, (await vault.GetAsync(rockets))!.SyncStatus);
+        Assert.Equal(applesProcessed, (await vault.GetAsync(apples))!.LastProcessedAt);
     }
 
     [Fact]
