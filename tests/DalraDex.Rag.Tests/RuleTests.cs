@@ -91,4 +91,40 @@ public sealed class RuleTests
     public void A_timed_out_retrieval_is_reported_as_timeout_and_an_answerable_one_as_ok()
         => Assert.Equal(("timeout", "ok"),
             (RetrievalStatusWire.For(RetrievalStatus.TimedOut), RetrievalStatusWire.For(RetrievalStatus.Answerable)));
+
+    [Fact]
+    public async Task A_remote_stream_passes_over_chunks_that_carry_no_choice()
+    {
+        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        port.Start();
+        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/v1/";
+        port.Stop();
+        using var server = new System.Net.HttpListener { Prefixes = { url } };
+        server.Start();
+        var served = Task.Run(async () =>
+        {
+            var ctx = await server.GetContextAsync();
+            ctx.Response.ContentType = "text/event-stream";
+            await using var body = new StreamWriter(ctx.Response.OutputStream);
+            await body.WriteAsync("""
+                data: {"choices":[],"prompt_filter_results":[]}
+
+                data: {"choices":[{"index":0,"delta":{"content":"Hello "}}]}
+
+                data: {"choices":[{"index":0,"delta":{"content":"there"}}]}
+
+                data: {"choices":[],"usage":{"total_tokens":3}}
+
+                data: [DONE]
+
+
+                """);
+        });
+        using var service = new OpenAICompatibleCompletionService(url, "key", "remote-model", NullLogger.Instance);
+
+        var text = string.Concat(await service.CompleteStreamingAsync("hi").ToListAsync());
+
+        await served;
+        Assert.Equal("Hello there", text);
+    }
 }
