@@ -785,6 +785,7 @@ public sealed class FilerAgentLoopFactory : FilerIAgentLoopFactory
             var slash = modelName.IndexOf('/');
             var bareName = slash >= 0 ? modelName.Substring(slash + 1) : modelName;
             int? firstWindow = null;
+            int? looseWindow = null;
             var count = 0;
             foreach (var model in data.EnumerateArray())
             {
@@ -802,13 +803,14 @@ public sealed class FilerAgentLoopFactory : FilerIAgentLoopFactory
                     firstWindow = window;
 
                 if (string.Equals(id, modelName, StringComparison.OrdinalIgnoreCase)
-                    || modelName.EndsWith("/" + id, StringComparison.OrdinalIgnoreCase)
-                    || id.Contains(bareName, StringComparison.OrdinalIgnoreCase)
-                    || modelName.Contains(id, StringComparison.OrdinalIgnoreCase))
+                    || modelName.EndsWith("/" + id, StringComparison.OrdinalIgnoreCase))
                     return window;
+                if (id.Contains(bareName, StringComparison.OrdinalIgnoreCase)
+                    || modelName.Contains(id, StringComparison.OrdinalIgnoreCase))
+                    looseWindow ??= window;
             }
 
-            return count == 1 ? firstWindow : null;
+            return looseWindow ?? (count == 1 ? firstWindow : null);
         }
         catch (Exception ex)
         {

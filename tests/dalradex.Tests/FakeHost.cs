@@ -35,7 +35,8 @@ public sealed class FakeHost : IAsyncDisposable
         Url = app.Urls.First();
     }
 
-    public static async Task<FakeHost> StartAsync()
+    /// <param name="models">The models <c>/v1/models</c> lists with their context windows; none lists <c>local</c> at 32768.</param>
+    public static async Task<FakeHost> StartAsync(params (string Id, int ContextLength)[] models)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
@@ -47,7 +48,7 @@ public sealed class FakeHost : IAsyncDisposable
             if (ctx.Request.Headers.Authorization != $"Bearer {Token}") { ctx.Response.StatusCode = 401; return; }
             await next();
         });
-        app.MapGet("/v1/models", () => Results.Json(new { data = new[] { new { id = "local", context_length = 32768 } } }));
+        app.MapGet("/v1/models", () => Results.Json(new { data = (models.Length > 0 ? models : [("local", 32768)]).Select(m => new { id = m.Id, context_length = m.ContextLength }) }));
         app.MapPost("/v1/chat/completions", async (HttpContext ctx) => await ModelAsync(ctx));
         app.MapPost("/api/agent/{sid}/ready", () => { host!.Ready.TrySetResult(); return Results.NoContent(); });
         app.MapPost("/api/agent/{sid}/events", async (HttpContext ctx) =>

@@ -84,11 +84,13 @@ public sealed class ModeTests : IDisposable
     [Fact]
     public async Task Http_session_runs_a_turn_with_a_file_tool_a_refused_tool_call_and_a_cancelled_one()
     {
-        await using var host = await FakeHost.StartAsync();
+        // A listed model whose id holds the requested one's name comes first; the requested one's own window counts.
+        await using var host = await FakeHost.StartAsync(("local-mini", 4096), ("local", 32768));
         var folder = Directory.CreateDirectory(Path.Combine(_home, "work")).FullName;
         var file = Path.Combine(folder, "notes.txt");
         File.WriteAllText(file, "keep me");
         var env = Dalradex.Environment(_home, host.Url);
+        (env["FILER_CHAT_PROVIDER"], env["FILER_CHAT_MODEL"]) = ("local", "local");
         env["FILER_SESSION_ID"] = "s1";
         env["FILER_WORKING_PATH"] = Directory.CreateDirectory(Path.Combine(_home, "sessions", "s1", "working")).FullName;
         using var agent = Dalradex.Start("--http --session-id s1", env);
@@ -131,6 +133,7 @@ public sealed class ModeTests : IDisposable
         await host.Inbox.Writer.WriteAsync(new ShutdownRequest());
         await agent.WaitForExitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
         Assert.True(agent.ExitCode == 0, await stderr);
+        Assert.Contains("[dalradex:context] window=32768 source=host", await stderr);
         Assert.Contains("DeleteFile", File.ReadAllText(Path.Combine(_home, "sessions", "s1", "agent", "sessions", "s1.jsonl")));
     }
 
